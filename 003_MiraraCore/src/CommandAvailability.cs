@@ -105,9 +105,9 @@ public static class CommandAvailability
             ? null : CheckoutProblem(c.Selection[0], c);
         if (command == WorkspaceCommand.Add)
             return c.Selection.Any(CanAdd) ? null : "This selection has no new, unignored files to add.";
-        if (command is WorkspaceCommand.CompareWith or WorkspaceCommand.CompareDeep)
+        if (command is WorkspaceCommand.DiffHave or WorkspaceCommand.DiffHead)
             return c.Selection.Count > 0 ? null : "Select files or a folder to compare.";
-        if (command == WorkspaceCommand.ForceSync)
+        if (command == WorkspaceCommand.OpenFile)
             return c.Selection.Count == 1 && c.Selection[0].Exists ? null : "Select one local file. Sync server-only files before opening them.";
         if (command == WorkspaceCommand.LocalFiles)
             return null;

@@ -10,6 +10,10 @@ public record UpdateConnection(string Server, string User, string Workspace);
 /// <summary>Parameters passed to a post-exit desktop update process.</summary>
 public record UpdateJob(string Target, string Archive, SignedDocument Manifest, int ParentProcess, string Server, UpdateConnection[]? Connections = null);
 
+/// <summary>Base64 payload and its base64 publisher signature.</summary>
+public record SignedDocument(string Payload, string Signature);
+/// <summary>The signed release details; Expires and Published are Unix seconds.</summary>
+public record DesktopRelease(string Version, string Kind, string Platform, string Channel, long Size, string Sha256, long Expires, long Published, string Notes = "");
 /// <summary>Verifies and stages desktop app updates.</summary>
 public static class ProductUpdates
 {

@@ -103,7 +103,7 @@ public sealed class BridgeSession : IAsyncDisposable
                     var state = f.Pending == "" && f.Checkout != "Checked out by you" ? CommandAvailability.BaseState(f) : "";
                     if (f.Pending == "" && f.Checkout != "Checked out by you" && state is not ("Modified" or "Missing locally")) throw new IOException($"No changes to revert: {f.Path}");
                 }
-                foreach (var f in selected) await local.RevertLocal(api, f.Path, RevertMode.SaveCopy);
+                foreach (var f in selected) await local.RevertLocal(api, f.Path, RevertMode.Restore);
                 break;
             case "submit": await Submit(request, selected); break;
             default: throw new IOException($"Unsupported Unreal operation: {request.Command}");
@@ -275,7 +275,7 @@ public sealed class BridgeSession : IAsyncDisposable
                 NewFile = f.Remote?.Action == "add", Deleted = f.Remote?.Action == "delete", WorkspaceDeleted = false, TransferBlocked = f.Checkout == "Checked out by you",
                 LockOwner = f.Checkout is { } o && o.StartsWith("Locked by ", StringComparison.Ordinal) ? o[10..] : "",
                 Dirty = state == "Modified", Synced = f.Have == f.Head, FileRevertable = f.Head > f.Have && state is "Modified" or "Missing locally" or "Unverified local file",
-                Revert = CommandAvailability.DisabledReason(WorkspaceCommand.RevertSelected, context) is null,
+                Revert = CommandAvailability.DisabledReason(WorkspaceCommand.Revert, context) is null,
                 Submit = writer && available && (f.Head == 0 || f.Remote?.Deleted == true || changed) && (f.Pending != "" || checkedOut && (settings.SubmitUnchanged || state != "Up to date")),
                 Add = writer && f.Exists && f.Pending == "" && (f.Head == 0 || f.Remote?.Deleted == true),
                 Delete = CommandAvailability.DisabledReason(WorkspaceCommand.Delete, context) is null,
