@@ -48,7 +48,7 @@ public sealed class BridgeSession : IAsyncDisposable
         var locks = await api.WorkspaceLocks(local.State.Workspace);
         // Every later eligibility check compares against these exact strings. "Locked by " is 10
         // characters, which is why the snapshot takes the owner name with o[10..].
-        rows = rows.Select(f => { var c = locks.FirstOrDefault(l => l.Path == f.Path)?.User; return f with { Checkout = c is null ? "" : c == api.Username ? "Checked out by you" : $"Locked by {c}" }; }).ToList();
+        rows = rows.Select(f => { var l = locks.FirstOrDefault(l => l.Path == f.Path); var c = l?.User; return f with { Checkout = c is null ? "" : c == api.Username && (l!.Workspace == "" || l.Workspace == local.State.Workspace) ? "Checked out by you" : $"Locked by {c}" }; }).ToList();
         var files = Expand(request.Files ?? [], rows);
         if (request.Command == "status")
             return await Snapshot(rows, request.Files ?? [], request.History);
@@ -103,7 +103,7 @@ public sealed class BridgeSession : IAsyncDisposable
                     var state = f.Pending == "" && f.Checkout != "Checked out by you" ? CommandAvailability.BaseState(f) : "";
                     if (f.Pending == "" && f.Checkout != "Checked out by you" && state is not ("Modified" or "Missing locally")) throw new IOException($"No changes to revert: {f.Path}");
                 }
-                foreach (var f in selected) await local.RevertLocal(api, f.Path, RevertMode.Restore);
+                foreach (var f in selected) await local.RevertLocal(api, f.Path, RevertMode.KeepAddedFiles);
                 break;
             case "submit": await Submit(request, selected); break;
             default: throw new IOException($"Unsupported Unreal operation: {request.Command}");
@@ -259,11 +259,14 @@ public sealed class BridgeSession : IAsyncDisposable
         var selected = rows.Where(f => f.Path.StartsWith(prefix, StringComparison.Ordinal) && (all || paths.Contains(f.Path))).ToArray();
 
         // Centralized eligibility means this table cannot disagree with a command's own validation.
+        // Delete is judged against this project's changelist, or the one that PendingChange makes.
+        var change = (await api.Changes(local.State.Workspace)).FirstOrDefault(c => c.Status == "pending" && c.Description == changeTag)
+            ?? new("", local.State.Workspace, local.State.Repo, api.Username, changeTag, "pending", [], default);
         var entries = new List<object>();
         foreach (var f in selected)
         {
             string state = CommandAvailability.BaseState(f);
-            var context = new CommandContext(true, false, false, writer ? "writer" : "reader", true, true, true, settings, null, [f], rows, local.State.Files);
+            var context = new CommandContext(true, false, false, writer ? "writer" : "reader", true, true, true, settings, change, [f], rows, local.State.Files);
             // A stored hash can validate itself. Until it has done so, opening
             // or saving a file must not look identical to a published change.
             bool storedMatch = local.State.Files.TryGetValue(f.Path, out var baseline) && !baseline.Deleted && baseline.Revision == f.Head && f.Remote?.Have == baseline.Revision;

@@ -1,0 +1,334 @@
+// Stand-in for the Mirara server: its whole state, in memory, and the rules it enforces.
+// Revision numbers are per file, from 1, +1 per submit; blobs are kept by lowercase SHA-256; a
+// workspace has a have revision per path; one lock per repository path. Workspace views are
+// honoured where they map a client path onto the same path in the workspace's repository.
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Mirara.Core;
+
+namespace MiraraServer;
+
+public sealed class State
+{
+    public static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
+    readonly Dictionary<string, User> users = [];
+    readonly Dictionary<string, Dictionary<string, string>> roles = [];
+    readonly Dictionary<string, WorkspaceSettings> workspaces = [];
+    readonly Dictionary<(string Repo, string Path), List<Rev>> depot = [];
+    readonly Dictionary<string, byte[]> blobs = [];
+    readonly Dictionary<(string Workspace, string Path), int> have = [];
+    readonly Dictionary<string, Changelist> changes = [];
+    readonly Dictionary<(string Repo, string Path), FileLock> locks = [];
+    readonly Dictionary<string, Shelf> shelves = [];
+    readonly Dictionary<string, Upload> uploads = [];
+    readonly Dictionary<string, (User User, DateTimeOffset Issued)> tokens = [];
+    long number;
+    public SessionPolicy Policy { get; }
+
+    public State(JsonObject seed)
+    {
+        Policy = seed["session_policy"]?.Deserialize<SessionPolicy>(Api.Json) ?? new(1, 24, true);
+        foreach (var u in seed["users"]!.AsArray()) users[Text(u!.AsObject(), "name")] = new(Text(u.AsObject(), "name"), Text(u.AsObject(), "password"), u["admin"]?.GetValue<bool>() == true);
+        foreach (var r in seed["repositories"]!.AsArray()) roles[Text(r!.AsObject(), "name")] = r["roles"]?.Deserialize<Dictionary<string, string>>() ?? [];
+        foreach (var w in seed["workspaces"]!.Deserialize<WorkspaceSettings[]>(Api.Json)!)
+        {
+            workspaces[w.Name] = w;
+            // Every workspace has a default changelist that can't be deleted.
+            changes["default-" + w.Name] = new("default-" + w.Name, w.Name, w.Repo, w.Owner, "Default", "pending", [], DateTimeOffset.UtcNow, true, 0, ++number);
+        }
+    }
+
+    // Request bodies come camelCase or snake_case; names match with underscores and case ignored.
+    public static JsonNode? Field(JsonObject o, string name) => o.FirstOrDefault(p => p.Key.Replace("_", "").Equals(name.Replace("_", ""), StringComparison.OrdinalIgnoreCase)).Value;
+    public static string Text(JsonObject o, string name) => Field(o, name)?.GetValue<string>() ?? "";
+    public static int Number(JsonObject o, string name) => Field(o, name)?.GetValue<int>() ?? 0;
+    static string NewId(string kind) => kind + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8));
+
+    public string Login(string name, string password)
+    {
+        if (!users.TryGetValue(name, out var user) || user.Password != password) throw new Fail(401, "");
+        var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).Replace('+', '-').Replace('/', '_').TrimEnd('=');
+        tokens[token] = (user, DateTimeOffset.UtcNow);
+        return token;
+    }
+    static string Bearer(string header) => header.StartsWith("Bearer ", StringComparison.Ordinal) ? header[7..] : "";
+    public void Logout(string header) => tokens.Remove(Bearer(header));
+    public User Authenticate(string header)
+    {
+        if (!tokens.TryGetValue(Bearer(header), out var session)) throw new Fail(401, "");
+        if (Policy.LifetimeHours > 0 && session.Issued.AddHours(Policy.LifetimeHours) < DateTimeOffset.UtcNow) { tokens.Remove(Bearer(header)); throw new Fail(401, ""); }
+        return session.User;
+    }
+
+    string? Role(User user, string repo) => roles.GetValueOrDefault(repo)?.GetValueOrDefault(user.Name);
+    void Writer(User user, string repo)
+    {
+        if (!user.Admin && Role(user, repo) is not ("writer" or "maintainer" or "admin")) throw new Fail(403, "Writer access is required.");
+    }
+    public (string Repo, string Path) Readable(User user, string repo, string path) =>
+        roles.ContainsKey(repo) && (user.Admin || Role(user, repo) != null) ? (repo, path) : throw new Fail(404, "Repository not found.");
+    public WorkspaceSettings Workspace(User user, string name) =>
+        workspaces.TryGetValue(name, out var w) && (w.Owner == user.Name || user.Admin) ? w : throw new Fail(404, "Workspace not found.");
+
+    public Catalog Catalog(User user) => new(new Account(user.Name, user.Admin),
+        roles.Where(r => user.Admin || r.Value.ContainsKey(user.Name)).Select(r => new Repository(r.Key, r.Value.GetValueOrDefault(user.Name) ?? "admin")).ToArray(),
+        workspaces.Values.Where(w => w.Owner == user.Name).Select(w => new Workspace(w.Name, w.Repo, w.Root, w.Host, w.Owner, true,
+            Pending(w).Count(), shelves.Values.Count(s => s.Workspace == w.Name))).ToArray());
+
+    /// <summary>Client path to repository path through the workspace's view.</summary>
+    public static (string Repo, string Path) Target(WorkspaceSettings ws, string client)
+    {
+        if (ws.View is null) return (ws.Repo, client);
+        var depot = ws.View.DepotPath(client) ?? throw new Fail(404, "Outside the workspace mappings: " + client);
+        var slash = depot.IndexOf('/', 2);
+        return (depot[2..slash], depot[(slash + 1)..]);
+    }
+    static bool Mapped(WorkspaceSettings ws, string path) => ws.View is null || ws.View.DepotPath(path) == "//" + ws.Repo + "/" + path;
+    Rev? Head((string Repo, string Path) target) => depot.GetValueOrDefault(target)?[^1];
+    IEnumerable<(Changelist Change, ChangeFile File)> Pending(WorkspaceSettings ws) =>
+        changes.Values.Where(c => c.Workspace == ws.Name && c.Status == "pending").SelectMany(c => c.Files.Values.Select(f => (c, f)));
+
+    public RemoteFile[] Status(WorkspaceSettings ws)
+    {
+        var pending = Pending(ws).ToDictionary(p => p.File.Path);
+        return depot.Keys.Where(k => k.Repo == ws.Repo && Mapped(ws, k.Path)).Select(k => k.Path).Concat(pending.Keys).Distinct().Order(StringComparer.Ordinal).Select(path =>
+        {
+            var head = Head(Target(ws, path)); var at = have.GetValueOrDefault((ws.Name, path));
+            var p = pending.GetValueOrDefault(path);
+            return new RemoteFile(path, at, head?.Number ?? 0, head?.Deleted ?? false, at != (head?.Number ?? 0), p.Change?.Id ?? "", p.File?.Action ?? "", head?.Size ?? 0, head?.CreatedAt ?? default);
+        }).ToArray();
+    }
+    public FileLock[] WorkspaceLocks(WorkspaceSettings ws) => locks.Values.Where(l => l.Repo == ws.Repo && Mapped(ws, l.Path)).ToArray();
+    public void Acknowledge(WorkspaceSettings ws, string path, int revision, string hash)
+    {
+        var rev = depot.GetValueOrDefault(Target(ws, path))?.FirstOrDefault(r => r.Number == revision);
+        if (rev is null || rev.Hash != hash) throw new Fail(409, "No such revision: " + path);
+        have[(ws.Name, path)] = revision;
+    }
+
+    public (int Revision, string Hash, bool Deleted, byte[] Bytes) Revision((string Repo, string Path) target, int revision)
+    {
+        var list = depot.GetValueOrDefault(target) ?? throw new Fail(404, "No such file: " + target.Path);
+        var rev = revision == 0 ? list[^1] : list.FirstOrDefault(r => r.Number == revision) ?? throw new Fail(404, "No such revision: " + target.Path);
+        return (rev.Number, rev.Hash, rev.Deleted, rev.Deleted ? [] : blobs[rev.Hash]);
+    }
+    public RemoteFile[] Files(string repo) => depot.Where(d => d.Key.Repo == repo).OrderBy(d => d.Key.Path, StringComparer.Ordinal)
+        .Select(d => new RemoteFile(d.Key.Path, 0, d.Value[^1].Number, d.Value[^1].Deleted, true, "", "", d.Value[^1].Size, d.Value[^1].CreatedAt)).ToArray();
+    public Revision[] History((string Repo, string Path) target) =>
+        (depot.GetValueOrDefault(target) ?? []).Select(r => new Revision(r.Number, r.Hash, r.Size, r.User, r.Message, r.CreatedAt, r.Deleted)).ToArray();
+    /// <summary>Every revision of the file and of each file it was copied, moved or merged from.</summary>
+    public GraphNode[] Graph((string Repo, string Path) target)
+    {
+        var nodes = new List<GraphNode>();
+        var seen = new HashSet<(string, string)>();
+        var queue = new Queue<(string Repo, string Path)>([target]);
+        while (queue.TryDequeue(out var file))
+            if (seen.Add(file))
+                foreach (var r in depot.GetValueOrDefault(file) ?? [])
+                {
+                    RevisionSource[] sources = [.. r.Number > 1 ? [new RevisionSource(file.Repo, file.Path, r.Number - 1, "previous")] : Array.Empty<RevisionSource>(), .. r.Source is { } s ? [s] : Array.Empty<RevisionSource>()];
+                    if (r.Source is { } from) queue.Enqueue((from.Repo, from.Path));
+                    nodes.Add(new(file.Repo, file.Path, r.Number, r.User, r.Message, r.CreatedAt, r.Deleted, sources));
+                }
+        return nodes.ToArray();
+    }
+
+    void NoForeignLock(User user, string workspace, (string Repo, string Path) target)
+    {
+        if (locks.TryGetValue(target, out var l) && (l.User != user.Name || l.Workspace != "" && l.Workspace != workspace))
+            throw new Fail(409, "Checked out by " + l.User + ": " + target.Path);
+    }
+    public void Lock(User user, string repo, string path, string workspace)
+    {
+        Writer(user, repo);
+        if (workspace != "") Workspace(user, workspace);
+        NoForeignLock(user, workspace, (repo, path));
+        locks.TryAdd((repo, path), new(repo, path, user.Name, DateTimeOffset.UtcNow, workspace));
+    }
+    public void Unlock(User user, string repo, string path)
+    {
+        if (locks.TryGetValue((repo, path), out var l) && l.User != user.Name && !user.Admin) throw new Fail(409, "Checked out by " + l.User + ": " + path);
+        locks.Remove((repo, path));
+    }
+
+    Changelist Change(User user, string id)
+    {
+        if (!changes.TryGetValue(id, out var change) || change.Status != "pending") throw new Fail(409, "Select a pending changelist.");
+        Workspace(user, change.Workspace);
+        return change;
+    }
+    public Changelist[] Changes(WorkspaceSettings ws) => changes.Values.Where(c => c.Workspace == ws.Name)
+        .Select(c => c with { ShelfCount = shelves.Values.Count(s => s.ChangeId == c.Id) }).ToArray();
+    public Changelist CreateChange(User user, string workspace, string description)
+    {
+        var ws = Workspace(user, workspace); Writer(user, ws.Repo);
+        var change = new Changelist(NewId("c"), ws.Name, ws.Repo, user.Name, description, "pending", [], DateTimeOffset.UtcNow, false, 0, ++number);
+        return changes[change.Id] = change;
+    }
+    public void Describe(User user, string id, string description) => changes[id] = Change(user, id) with { Description = description };
+    public void DeleteChange(User user, string id)
+    {
+        var change = Change(user, id);
+        if (change.Default || change.Files.Count > 0 || shelves.Values.Any(s => s.ChangeId == id)) throw new Fail(409, "Only an empty changelist without shelves can be deleted.");
+        changes.Remove(id);
+    }
+
+    string Store(byte[] bytes) { var hash = LocalWorkspace.Hash(bytes); blobs[hash] = bytes; return hash; }
+
+    /// <summary>Stages one file: the base must be the head, adds need no live head, edits and
+    /// deletes need one, and the path may be pending nowhere else in the workspace.</summary>
+    void Put(User user, Changelist change, string path, string action, int @base, byte[] bytes, RevisionSource? source)
+    {
+        var ws = workspaces[change.Workspace]; var target = Target(ws, path); Writer(user, target.Repo);
+        var head = Head(target);
+        if (@base != (head?.Number ?? 0)) throw new Fail(409, "The server revision changed: " + path);
+        if (action == "add" ? head is { Deleted: false } : action is not ("edit" or "delete") || head is null or { Deleted: true })
+            throw new Fail(409, (action == "add" ? "Already on the server: " : "Not live on the server: ") + path);
+        if (Pending(ws).Any(p => p.File.Path == path && p.Change.Id != change.Id)) throw new Fail(409, "Pending in another changelist: " + path);
+        NoForeignLock(user, ws.Name, target);
+        change.Files[path] = new(path, action, @base, action == "delete" ? "" : Store(bytes), action == "delete" ? 0 : bytes.Length, source);
+    }
+    public void Stage(User user, string id, string path, string action, int @base, byte[] bytes) => Put(user, Change(user, id), path, action, @base, bytes, null);
+    public void Unstage(User user, string id, string path) => Change(user, id).Files.Remove(path);
+
+    /// <summary>Publishes the staged files, or the listed ones, as new revisions.</summary>
+    public Changelist Submit(User user, string id, string? description, ChangeFile[]? selected)
+    {
+        var change = Change(user, id); var ws = workspaces[change.Workspace];
+        var files = selected ?? change.Files.Values.ToArray();
+        if (files.Length == 0) throw new Fail(409, "Nothing to submit.");
+        foreach (var f in files)
+        {
+            if (change.Files.GetValueOrDefault(f.Path) != f) throw new Fail(409, "The changelist changed: " + f.Path);
+            var target = Target(ws, f.Path); var head = Head(target);
+            if (f.BaseRevision != (head?.Number ?? 0)) throw new Fail(409, "Resolve the newer server revision of " + f.Path);
+            NoForeignLock(user, ws.Name, target);
+        }
+        description ??= change.Description;
+        foreach (var f in files)
+        {
+            var target = Target(ws, f.Path);
+            if (!depot.TryGetValue(target, out var list)) depot[target] = list = [];
+            list.Add(new(f.BaseRevision + 1, f.BlobHash, f.Size, user.Name, description, DateTimeOffset.UtcNow, f.Action == "delete", f.Source));
+            have[(ws.Name, f.Path)] = f.BaseRevision + 1;
+            if (!ws.KeepCheckedOut && locks.GetValueOrDefault(target)?.User == user.Name) locks.Remove(target);
+            change.Files.Remove(f.Path);
+        }
+        // A whole ordinary changelist is submitted as itself; the default one and a partial
+        // submit hand the files to a new submitted changelist.
+        var done = change.Files.Count == 0 && !change.Default ? change : change with { Id = NewId("c"), Default = false, Number = ++number };
+        return changes[done.Id] = done with { Status = "submitted", Description = description, Files = files.ToDictionary(f => f.Path) };
+    }
+
+    /// <summary>Stages a resolved result on the head; the base and staged hash must be what the
+    /// client reviewed. The workspace then has the head.</summary>
+    public void Resolve(User user, string id, string path, int head, int expectedBase, string pendingHash, RevisionSource? source, byte[] bytes)
+    {
+        var change = Change(user, id); var ws = workspaces[change.Workspace]; var target = Target(ws, path); Writer(user, target.Repo);
+        if (Head(target) is not { Deleted: false } current || current.Number != head) throw new Fail(409, "The server revision changed again: " + path);
+        var entry = change.Files.GetValueOrDefault(path);
+        if ((entry?.BlobHash ?? "") != pendingHash || (entry?.BaseRevision ?? have.GetValueOrDefault((ws.Name, path))) != expectedBase) throw new Fail(409, "The pending file changed since review: " + path);
+        if (Pending(ws).Any(p => p.File.Path == path && p.Change.Id != change.Id)) throw new Fail(409, "Pending in another changelist: " + path);
+        NoForeignLock(user, ws.Name, target);
+        change.Files[path] = new(path, "edit", head, Store(bytes), bytes.Length, source);
+        have[(ws.Name, path)] = head;
+    }
+
+    public void Copy(User user, string id, string sourceRepo, bool move, (string Source, string Destination, int Base)[] paths)
+    {
+        var change = Change(user, id); var ws = workspaces[change.Workspace];
+        foreach (var (source, destination, @base) in paths)
+        {
+            var from = sourceRepo == "" ? Target(ws, source) : Readable(user, sourceRepo, source);
+            if (Head(from) is not { Deleted: false } rev || rev.Number != @base) throw new Fail(409, "The source changed: " + source);
+            Put(user, change, destination, "add", Head(Target(ws, destination))?.Number ?? 0, blobs[rev.Hash], new(from.Repo, from.Path, @base, move ? "move" : "copy"));
+            if (move) Put(user, change, source, "delete", @base, [], null);
+        }
+    }
+    public void Move(User user, string id, string targetId, ChangeFile[] files)
+    {
+        var source = Change(user, id); var target = Change(user, targetId);
+        if (source.Workspace != target.Workspace) throw new Fail(409, "Move files within one workspace.");
+        foreach (var f in files) if (source.Files.GetValueOrDefault(f.Path) != f) throw new Fail(409, "The changelist changed: " + f.Path);
+        foreach (var f in files) { target.Files[f.Path] = f; source.Files.Remove(f.Path); }
+    }
+
+    public Shelf Shelve(User user, string id, string description, ChangeFile[] files)
+    {
+        var change = Change(user, id);
+        foreach (var f in files) if (change.Files.GetValueOrDefault(f.Path) != f) throw new Fail(409, "The changelist changed: " + f.Path);
+        var shelf = new Shelf(NewId("s"), change.Workspace, change.Repo, user.Name, description, files.ToDictionary(f => f.Path), DateTimeOffset.UtcNow, change.Id);
+        return shelves[shelf.Id] = shelf;
+    }
+    Shelf OwnShelf(User user, string id)
+    {
+        if (!shelves.TryGetValue(id, out var shelf)) throw new Fail(404, "Shelf not found.");
+        Workspace(user, shelf.Workspace);
+        return shelf;
+    }
+    public Shelf[] Shelves(WorkspaceSettings ws) => shelves.Values.Where(s => s.Workspace == ws.Name).ToArray();
+    public (int Revision, string Hash, bool Deleted, byte[] Bytes) ShelfContent(User user, string id, string path)
+    {
+        var file = OwnShelf(user, id).Files.GetValueOrDefault(path) ?? throw new Fail(404, "Not in this shelf: " + path);
+        return (file.BaseRevision, file.BlobHash, file.Action == "delete", file.Action == "delete" ? [] : blobs[file.BlobHash]);
+    }
+    /// <summary>Copies shelved entries into a pending changelist. A stale entry (its base is no
+    /// longer the head) needs allowStale and the head the client saw; the workspace then has the
+    /// shelf's base, so the entry resolves like any other.</summary>
+    public void Restore(User user, string id, string targetId, string[] paths, bool replaceExisting, bool allowStale, Dictionary<string, int> updateBaselines)
+    {
+        var shelf = OwnShelf(user, id); var target = Change(user, targetId); var ws = workspaces[shelf.Workspace];
+        if (target.Workspace != shelf.Workspace) throw new Fail(409, "Restore into a changelist of the shelf's workspace.");
+        foreach (var path in paths)
+        {
+            var file = shelf.Files.GetValueOrDefault(path) ?? throw new Fail(404, "Not in this shelf: " + path);
+            if (!replaceExisting && Pending(ws).Any(p => p.File.Path == path)) throw new Fail(409, "Already pending: " + path);
+            var head = Head(Target(ws, path))?.Number ?? 0;
+            if (updateBaselines.TryGetValue(path, out var seen) ? !allowStale || seen != head : head != file.BaseRevision) throw new Fail(409, "The server revision changed since shelving: " + path);
+            NoForeignLock(user, ws.Name, Target(ws, path));
+        }
+        foreach (var path in paths)
+        {
+            foreach (var (change, _) in Pending(ws).Where(p => p.File.Path == path).ToArray()) change.Files.Remove(path);
+            target.Files[path] = shelf.Files[path];
+            if (updateBaselines.ContainsKey(path)) have[(ws.Name, path)] = shelf.Files[path].BaseRevision;
+        }
+    }
+    public void DeleteShelf(User user, string id) => shelves.Remove(OwnShelf(user, id).Id);
+
+    /// <summary>Starts a resumable upload, or resumes the same one, at the bytes already held.</summary>
+    public UploadState StartUpload(User user, JsonObject body)
+    {
+        var change = Change(user, Text(body, "change"));
+        var resolution = Field(body, "resolution") as JsonObject;
+        var upload = uploads.Values.FirstOrDefault(u => u.User == user.Name && u.Change == change.Id && u.Path == Text(body, "path") && u.Action == Text(body, "action")
+            && u.Base == Number(body, "base") && u.Hash == Text(body, "hash") && u.Size == Field(body, "size")!.GetValue<long>() && JsonNode.DeepEquals(u.Resolution, resolution));
+        upload ??= new Upload
+        {
+            Id = NewId("u"), Change = change.Id, Path = Text(body, "path"), Action = Text(body, "action"), Base = Number(body, "base"),
+            Hash = Text(body, "hash"), Size = Field(body, "size")!.GetValue<long>(), User = user.Name, Resolution = resolution?.DeepClone().AsObject(),
+        };
+        uploads[upload.Id] = upload;
+        return new(upload.Id, upload.Data.Length);
+    }
+    Upload OwnUpload(User user, string id) => uploads.TryGetValue(id, out var u) && u.User == user.Name ? u : throw new Fail(404, "Upload not found.");
+    public UploadState Append(User user, string id, long offset, byte[] bytes)
+    {
+        var upload = OwnUpload(user, id);
+        if (offset != upload.Data.Length || offset + bytes.Length > upload.Size) throw new Fail(409, "Resume the upload at " + upload.Data.Length + ".");
+        upload.Data.Write(bytes);
+        return new(upload.Id, upload.Data.Length);
+    }
+    /// <summary>Checks the whole upload, then stages it; a resolution's head_revision carries the
+    /// base the client reviewed and base the head it resolved onto.</summary>
+    public void Finish(User user, string id)
+    {
+        var upload = OwnUpload(user, id); var bytes = upload.Data.ToArray();
+        if (bytes.Length != upload.Size || LocalWorkspace.Hash(bytes) != upload.Hash) throw new Fail(409, "The upload is incomplete or corrupt.");
+        uploads.Remove(id);
+        if (upload.Resolution is null) Put(user, Change(user, upload.Change), upload.Path, upload.Action, upload.Base, bytes, null);
+        else Resolve(user, upload.Change, upload.Path, upload.Base, Number(upload.Resolution, "head_revision"), Text(upload.Resolution, "pending_hash"),
+            Field(upload.Resolution, "source")?.Deserialize<RevisionSource>(Web), bytes);
+    }
+}
