@@ -862,8 +862,8 @@ public sealed class LocalWorkspace : IDisposable
             var full = Resolve(file.Path);
             if (File.Exists(full) != file.Exists || (file.Exists && FileHash(full) != file.Hash)) throw new IOException("File changed during revert; remaining files were left untouched: " + file.Path);
             // Added files are deleted only when removeAdded is set. Otherwise the baseline is
-            // restored.
-            results.Add(await RevertLocalCore(api, file.Path, deleteLocal || (removeAdded && file.Action == "add") ? RevertMode.DeleteLocalFiles : RevertMode.Restore));
+            // restored, and an added file stays on disk.
+            results.Add(await RevertLocalCore(api, file.Path, deleteLocal || (removeAdded && file.Action == "add") ? RevertMode.DeleteLocalFiles : RevertMode.KeepAddedFiles));
         }
         return results.ToArray();
     }, api.Cancellation);
@@ -890,7 +890,8 @@ public sealed class LocalWorkspace : IDisposable
         var temp = target + ".mirara-undo-" + Guid.NewGuid().ToString("N");
         try { File.Copy(file.File, temp, false); if (FileHash(target) != before) throw new IOException("Local file changed during undo; no replacement made."); CheckAncestors(target); File.Move(temp, target, true); }
         finally { if (File.Exists(temp)) File.Delete(temp); }
-        await Stage(api, change, local, false);
+        // Staged as the revision's bytes now on disk, not the hash scanned before replacing them.
+        await Stage(api, change, local with { Hash = file.Hash }, false);
     }, api.Cancellation);
     private string TransferCache()
     {

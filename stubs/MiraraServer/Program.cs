@@ -160,7 +160,7 @@ app.MapPost("/v1/shelves/{id}/restore", async (HttpContext c, string id) =>
 });
 app.MapDelete("/v1/shelves/{id}", (HttpContext c, string id) => { state.DeleteShelf(Caller(c), id); return Results.Ok(); });
 
-app.MapPost("/v1/transfers/uploads", async (HttpContext c) => state.StartUpload(Caller(c), await Body(c.Request)));
+app.MapPost("/v1/transfers/uploads", async (HttpContext c) => { var body = await Body(c.Request); return state.StartUpload(Caller(c), body); });
 app.MapPut("/v1/transfers/uploads/{id}", async (HttpContext c, string id) => state.Append(Caller(c), id, long.Parse(Q(c, "offset")), await Bytes(c.Request)));
 app.MapPost("/v1/transfers/uploads/{id}/finish", (HttpContext c, string id) => { state.Finish(Caller(c), id); return Results.Ok(); });
 

@@ -164,4 +164,182 @@ public class WorkspaceTests
         Assert.StartsWith("Local content changed after upload", error.Message);
         Assert.Empty(await ann.Api.History("game", "a.txt"));
     }
+
+    [Fact]
+    public async Task ImportFilesCopiesAndStagesDroppedFilesAndReportsSkips()
+    {
+        using var server = new TestServer();
+        using var ann = new Client(server, "ann", "ann-main", "ann");
+        ann.Write(".miraraignore", "*.log");
+        var dropped = Path.Combine(server.Folder, "Drop");
+        Directory.CreateDirectory(Path.Combine(dropped, "Sub"));
+        File.WriteAllText(Path.Combine(dropped, "Sub", "mesh.fbx"), "mesh");
+        File.WriteAllText(Path.Combine(dropped, "build.log"), "log");
+        var change = await ann.NewChange();
+        var result = await ann.Local.ImportFiles(ann.Api, change, [dropped], "Content");
+        Assert.Equal(new[] { "Content/Drop/Sub/mesh.fbx" }, result.Added);
+        Assert.Equal("Content/Drop/build.log", result.Skipped.Single().Path);
+        Assert.Equal("Excluded by workspace ignore rules.", result.Skipped.Single().Reason);
+        Assert.Equal("mesh", ann.Read("Content/Drop/Sub/mesh.fbx"));
+        Assert.Equal("add", (await ann.Current(change)).Files["Content/Drop/Sub/mesh.fbx"].Action);
+    }
+
+    [Fact]
+    public async Task CopyFilesBranchesAndMovesWithTheirSources()
+    {
+        using var server = new TestServer();
+        using var ann = new Client(server, "ann", "ann-main", "ann");
+        await ann.Publish(("a.txt", "alpha"), ("b.txt", "beta"));
+        var change = await ann.NewChange();
+        await ann.Local.CopyFiles(ann.Api, change, new Dictionary<string, string> { ["a.txt"] = "Branch/a.txt" }, false);
+        await ann.Local.CopyFiles(ann.Api, change, new Dictionary<string, string> { ["b.txt"] = "Moved/b.txt" }, true);
+        Assert.Equal("alpha", ann.Read("a.txt"));
+        Assert.Equal("alpha", ann.Read("Branch/a.txt"));
+        Assert.False(File.Exists(ann.Full("b.txt")));
+        Assert.Equal("beta", ann.Read("Moved/b.txt"));
+        var files = (await ann.Current(change)).Files;
+        Assert.Equal(new RevisionSource("game", "a.txt", 1, "copy"), files["Branch/a.txt"].Source);
+        Assert.Equal(new RevisionSource("game", "b.txt", 1, "move"), files["Moved/b.txt"].Source);
+        Assert.Equal("delete", files["b.txt"].Action);
+        await ann.Local.Submit(ann.Api, await ann.Current(change));
+        Assert.Contains((await ann.Api.Get<GraphNode[]>("v1/history/graph" + Api.Query(("repo", "game"), ("path", "Moved/b.txt")))), n => n.Path == "b.txt" && n.Number == 1);
+        Assert.True((await ann.Api.History("game", "b.txt"))[^1].Deleted);
+    }
+
+    [Fact]
+    public async Task MovePendingMovesStagedAndCheckedOutFiles()
+    {
+        using var server = new TestServer();
+        using var ann = new Client(server, "ann", "ann-main", "ann");
+        await ann.Publish(("a.txt", "a"));
+        await ann.Local.Checkout(ann.Api, ["a.txt"]);
+        ann.Write("a.txt", "a2");
+        ann.Write("new.txt", "n");
+        var first = await ann.NewChange("First");
+        var second = await ann.NewChange("Second");
+        await ann.Local.Stage(ann.Api, first, await ann.Row("new.txt"), false);
+        await ann.Local.MovePending(ann.Api, await ann.Current(first), await ann.Current(second), ["a.txt", "new.txt"]);
+        Assert.Empty((await ann.Current(first)).Files);
+        Assert.Equal(new[] { "a.txt", "new.txt" }, (await ann.Current(second)).Files.Keys.Order());
+        Assert.Equal(LocalWorkspace.Hash(Encoding.UTF8.GetBytes("a2")), (await ann.Current(second)).Files["a.txt"].BlobHash);
+    }
+
+    [Fact]
+    public async Task ShelveReadAndRestoreIntoAnotherChangelist()
+    {
+        using var server = new TestServer();
+        using var ann = new Client(server, "ann", "ann-main", "ann");
+        await ann.Publish(("a.txt", "a"));
+        await ann.Local.Checkout(ann.Api, ["a.txt"]);
+        ann.Write("a.txt", "shelved");
+        ann.Write("new.txt", "new");
+        var change = await ann.NewChange("Shelving");
+        await ann.Local.Stage(ann.Api, change, await ann.Row("new.txt"), false);
+        var shelf = await ann.Local.Shelve(ann.Api, await ann.Current(change), ["a.txt", "new.txt"], "Half done");
+        Assert.Equal("Half done", (await ann.Api.Shelves("ann-main")).Single().Description);
+        Assert.Equal("shelved", Encoding.UTF8.GetString(await ann.Api.ReadShelf(shelf, shelf.Files["a.txt"])));
+        await ann.Local.RevertLocal(ann.Api, "a.txt");
+        await ann.Local.RevertLocal(ann.Api, "new.txt");
+        Assert.Equal("a", ann.Read("a.txt"));
+        Assert.False(File.Exists(ann.Full("new.txt")));
+        var target = await ann.NewChange("Restored");
+        await ann.Local.RestoreShelf(ann.Api, shelf, target, ["a.txt", "new.txt"]);
+        Assert.Equal("shelved", ann.Read("a.txt"));
+        Assert.Equal("new", ann.Read("new.txt"));
+        Assert.Equal(new[] { "a.txt", "new.txt" }, (await ann.Current(target)).Files.Keys.Order());
+    }
+
+    [Fact]
+    public async Task ResolveMergesOrTakesAVersionAndTheResultReachesTheServer()
+    {
+        using var server = new TestServer();
+        using var ann = new Client(server, "ann", "ann-main", "ann");
+        using var bob = new Client(server, "bob", "bob-main", "bob");
+        await ann.Publish(("a.txt", "one\ntwo\nthree\n"), ("b.txt", "base"));
+        var change = await ann.NewChange();
+        ann.Write("a.txt", "ONE\ntwo\nthree\n");
+        ann.Write("b.txt", "mine");
+        await ann.Local.Stage(ann.Api, change, await ann.Row("a.txt"), false);
+        await bob.Local.Sync(bob.Api, await bob.Remote("a.txt", "b.txt"));
+        await bob.Local.Checkout(bob.Api, ["a.txt", "b.txt"]);
+        await bob.Publish(("a.txt", "one\ntwo\nTHREE\n"), ("b.txt", "theirs"));
+
+        change = await ann.Current(change);
+        var plan = await ann.Local.ReviewResolve(ann.Api, change, "a.txt");
+        Assert.Equal("ONE\ntwo\nTHREE\n", Encoding.UTF8.GetString(plan.Merge.Bytes!));
+        await ann.Local.ApplyResolve(ann.Api, plan, plan.Merge.Bytes!);
+        Assert.Equal("ONE\ntwo\nTHREE\n", ann.Read("a.txt"));
+        var version = await ann.Local.ReviewResolve(ann.Api, change, "b.txt");
+        Assert.Null(version.Merge.Bytes);
+        await ann.Local.ApplyResolveVersion(ann.Api, version, incoming: true);
+        Assert.Equal("theirs", ann.Read("b.txt"));
+        await ann.Local.Submit(ann.Api, await ann.Current(change));
+        Assert.Equal("ONE\ntwo\nTHREE\n", Encoding.UTF8.GetString((await ann.Api.ReadRevision("game", "a.txt", 3)).Bytes!));
+        Assert.Equal("theirs", Encoding.UTF8.GetString((await ann.Api.ReadRevision("game", "b.txt", 3)).Bytes!));
+        Assert.Equal("Up to date", (await ann.Row("a.txt")).State);
+    }
+
+    [Fact]
+    public async Task ApplyRevertRevertsOnlyWhatItsOptionsSay()
+    {
+        using var server = new TestServer();
+        using var ann = new Client(server, "ann", "ann-main", "ann");
+        await ann.Publish(("a.txt", "a"), ("b.txt", "b"), ("d.txt", "d"));
+        await ann.Local.Checkout(ann.Api, ["a.txt", "b.txt", "d.txt"]);
+        ann.Write("b.txt", "b2");
+        ann.Write("d.txt", "d2");
+        ann.Write("c.txt", "c");
+        var change = await ann.NewChange();
+        await ann.Local.Stage(ann.Api, change, await ann.Row("c.txt"), false);
+        var review = await ann.Local.ReviewRevert(ann.Api, ["a.txt", "b.txt", "c.txt"]);
+        Assert.Equal(new[] { true, false, false }, review.Select(f => f.Unchanged));
+        ann.Write("b.txt", "b3");
+        await Assert.ThrowsAsync<IOException>(() => ann.Local.ApplyRevert(ann.Api, review, false, false, false));
+        Assert.Equal("b3", ann.Read("b.txt"));
+        review = await ann.Local.ReviewRevert(ann.Api, ["a.txt", "b.txt", "c.txt"]);
+        Assert.Equal(new[] { "a.txt" }, (await ann.Local.ApplyRevert(ann.Api, review, true, false, false)).Select(r => r.Path));
+        Assert.Equal(new[] { "b.txt", "d.txt" }, (await ann.Api.WorkspaceLocks("ann-main")).Select(l => l.Path).Order());
+        await ann.Local.ApplyRevert(ann.Api, await ann.Local.ReviewRevert(ann.Api, ["b.txt", "c.txt"]), false, false, false);
+        Assert.Equal("b", ann.Read("b.txt"));
+        Assert.Equal("c", ann.Read("c.txt"));
+        Assert.Empty((await ann.Current(change)).Files);
+        await ann.Local.Stage(ann.Api, change, await ann.Row("c.txt"), false);
+        await ann.Local.ApplyRevert(ann.Api, await ann.Local.ReviewRevert(ann.Api, ["c.txt"]), false, true, false);
+        Assert.False(File.Exists(ann.Full("c.txt")));
+        var result = (await ann.Local.ApplyRevert(ann.Api, await ann.Local.ReviewRevert(ann.Api, ["d.txt"]), false, false, true)).Single();
+        Assert.False(File.Exists(ann.Full("d.txt")));
+        Assert.Equal("d2", File.ReadAllText(result.Backup));
+        Assert.Empty(await ann.Api.WorkspaceLocks("ann-main"));
+    }
+
+    [Fact]
+    public async Task RevertLocalAndUndoRevisionLeaveTheFileWhenRefused()
+    {
+        using var server = new TestServer();
+        using var ann = new Client(server, "ann", "ann-main", "ann");
+        using var second = new Client(server, "ann", "ann-second", "second");
+        using var bob = new Client(server, "bob", "bob-main", "bob");
+        await ann.Publish(("a.txt", "v1"), ("b.txt", "b"));
+        await ann.Local.Checkout(ann.Api, ["a.txt"]);
+        await ann.Publish(("a.txt", "v2"));
+        var change = await ann.NewChange();
+        await ann.Local.UndoRevision(ann.Api, change, "a.txt", 1);
+        Assert.Equal("v1", ann.Read("a.txt"));
+        await ann.Local.Submit(ann.Api, await ann.Current(change));
+        Assert.Equal("v1", Encoding.UTF8.GetString((await ann.Api.ReadRevision("game", "a.txt", 3)).Bytes!));
+
+        await bob.Local.Sync(bob.Api, await bob.Remote("a.txt"));
+        await bob.Local.Checkout(bob.Api, ["a.txt"]);
+        await Assert.ThrowsAsync<ApiException>(() => ann.Local.UndoRevision(ann.Api, change, "a.txt", 2));
+        Assert.Equal("v1", ann.Read("a.txt"));
+
+        await second.Local.Sync(second.Api, await second.Remote("b.txt"));
+        await second.Local.Checkout(second.Api, ["b.txt"]);
+        ann.Write("b.txt", "edited");
+        await Assert.ThrowsAsync<IOException>(() => ann.Local.RevertLocal(ann.Api, "b.txt"));
+        Assert.Equal("edited", ann.Read("b.txt"));
+        await second.Local.RevertLocal(second.Api, "b.txt");
+        await ann.Local.RevertLocal(ann.Api, "b.txt");
+        Assert.Equal("b", ann.Read("b.txt"));
+    }
 }
