@@ -1173,7 +1173,7 @@ public sealed class LocalWorkspace : IDisposable
         var folder = string.IsNullOrWhiteSpace(selection) ? Root : Resolve(selection.TrimEnd('/', '\\'));
         CheckAncestors(folder); if (file) folder = Path.GetDirectoryName(folder)!;
         // Climbs to the nearest existing folder, stopping at Root.
-        while (!Directory.Exists(folder) && !string.Equals(folder, Root, StringComparison.OrdinalIgnoreCase))
+        while (!Directory.Exists(folder) && !string.Equals(folder.TrimEnd(Path.DirectorySeparatorChar), Root.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
             folder = Path.GetDirectoryName(folder) ?? Root;
         if (!Directory.Exists(folder)) throw new DirectoryNotFoundException("The workspace folder is not available on this computer.");
         return folder;

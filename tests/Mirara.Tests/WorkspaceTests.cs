@@ -342,4 +342,91 @@ public class WorkspaceTests
         await ann.Local.RevertLocal(ann.Api, "b.txt");
         Assert.Equal("b", ann.Read("b.txt"));
     }
+
+    [Fact]
+    public async Task CompareAgainstHaveAndHeadThenShowTheLines()
+    {
+        using var server = new TestServer();
+        using var ann = new Client(server, "ann", "ann-main", "ann");
+        using var bob = new Client(server, "bob", "bob-main", "bob");
+        await ann.Publish(("a.txt", "one\ntwo"), ("n.txt", "n"));
+        await bob.Local.Sync(bob.Api, await bob.Remote("a.txt"));
+        await ann.Local.Checkout(ann.Api, ["a.txt"]);
+        await ann.Publish(("a.txt", "one\nTWO"));
+        bob.Write("a.txt", "one\ntwo\nthree");
+        var have = (await bob.Local.CompareFiles(bob.Api, ["a.txt", "n.txt"], head: false));
+        Assert.Equal(new[] { "Different", "Absent on both sides" }, have.Select(c => c.State));
+        Assert.Equal(1, have[0].Revision);
+        var lines = await bob.Local.CompareFileContents(bob.Api, have[0]);
+        Assert.Equal("1 added lines · 0 removed lines", lines.Summary);
+        var head = (await bob.Local.CompareFiles(bob.Api, ["a.txt"], head: true)).Single();
+        Assert.Equal(2, head.Revision);
+        Assert.Equal("2 added lines · 1 removed lines", (await bob.Local.CompareFileContents(bob.Api, head)).Summary);
+        bob.Write("a.txt", "changed again");
+        await Assert.ThrowsAsync<IOException>(() => bob.Local.CompareFileContents(bob.Api, head));
+    }
+
+    [Fact]
+    public async Task ReconcileStagesNewEditedAndDeletedFiles()
+    {
+        using var server = new TestServer();
+        using var ann = new Client(server, "ann", "ann-main", "ann");
+        await ann.Publish(("edit.txt", "e"), ("gone.txt", "g"), ("same.txt", "s"));
+        ann.Write("edit.txt", "e2");
+        File.Delete(ann.Full("gone.txt"));
+        ann.Write("new.txt", "n");
+        var items = ann.Local.Reconcile(await ann.Api.Status("ann-main"));
+        Assert.Equal(new[] { "edit.txt:edit", "gone.txt:delete", "new.txt:add" }, items.Select(i => i.Path + ":" + i.Action).Order());
+        var change = await ann.NewChange();
+        await ann.Local.ApplyReconcile(ann.Api, change, items);
+        var files = (await ann.Current(change)).Files;
+        Assert.Equal(new[] { "edit.txt:edit", "gone.txt:delete", "new.txt:add" }, files.Values.Select(f => f.Path + ":" + f.Action).Order());
+        Assert.Equal(new[] { "edit.txt", "gone.txt" }, (await ann.Api.WorkspaceLocks("ann-main")).Select(l => l.Path).Order());
+        Assert.Empty(ann.Local.Reconcile(await ann.Api.Status("ann-main")));
+    }
+
+    [Fact]
+    public async Task LargeFilesUploadInChunksAndDownloadsResumeTheirPartialFile()
+    {
+        using var server = new TestServer();
+        using var ann = new Client(server, "ann", "ann-main", "ann");
+        using var bob = new Client(server, "bob", "bob-main", "bob");
+        var bytes = new byte[9 << 20];
+        new Random(7).NextBytes(bytes);
+        File.WriteAllBytes(ann.Full("big.bin"), bytes);
+        var uploaded = new List<long>();
+        ann.Api.TransferObserved += p => uploaded.Add(p.Completed);
+        var change = await ann.NewChange();
+        await ann.Local.Stage(ann.Api, change, await ann.Row("big.bin"), false);
+        Assert.Equal(new long[] { 0, 4 << 20, 8 << 20, 9 << 20 }, uploaded);
+        await ann.Local.Submit(ann.Api, await ann.Current(change));
+
+        var hash = LocalWorkspace.Hash(bytes);
+        Directory.CreateDirectory(bob.Full(".mirara/transfers"));
+        File.WriteAllBytes(bob.Full(".mirara/transfers/" + hash + ".part"), bytes[..(5 << 20)]);
+        var downloaded = new List<long>();
+        bob.Api.TransferObserved += p => downloaded.Add(p.Completed);
+        await bob.Local.Sync(bob.Api, await bob.Remote("big.bin"));
+        Assert.Equal(new long[] { 5 << 20, 9 << 20 }, downloaded);
+        Assert.Equal(bytes, File.ReadAllBytes(bob.Full("big.bin")));
+    }
+
+    [Fact]
+    public void WatcherReportsChangesOutsideItsOwnFolderAndContainingFolderStaysInside()
+    {
+        var root = Directory.CreateTempSubdirectory("mirara-watched-").FullName;
+        using var local = new LocalWorkspace(root, "http://127.0.0.1:1", "ann", "ann-main", "game");
+        using var watcher = new WorkspaceWatcher(root);
+        File.WriteAllText(Path.Combine(root, ".mirara", "note.tmp"), "x");
+        Thread.Sleep(500);
+        Assert.False(watcher.TakeChanges());
+        File.WriteAllText(Path.Combine(root, "a.txt"), "a");
+        Assert.True(SpinWait.SpinUntil(watcher.TakeChanges, 5000));
+        Assert.False(watcher.TakeChanges());
+
+        Directory.CreateDirectory(Path.Combine(root, "Art"));
+        Assert.Equal(Path.Combine(root, "Art"), local.ContainingFolder("Art/Sub/x.png", true));
+        Directory.Delete(root, true);
+        Assert.Throws<DirectoryNotFoundException>(() => local.ContainingFolder("Art/x.png", true));
+    }
 }
