@@ -4,8 +4,10 @@ using Mirara.Core;
 namespace Mirara.Desktop;
 
 /// <summary>
-/// Declares no members; all behaviour is inherited from Application.
+/// The desktop's start: one App, whose first window is the main window.
 /// </summary>
 public sealed class App : Application
 {
+    [STAThread]
+    public static void Main() => new App().Run(new MainWindow());
 }

@@ -13,7 +13,7 @@ public sealed partial class MainWindow : Window
         Input("Server address", server); Input("Username", username); Input("Password", password);
         // IsDefault makes Enter trigger Connect.
         var connect = Action("Connect", SignIn); connect.IsDefault = true; connect.Margin = new(0, 22, 0, 15); panel.Children.Add(connect);
-        panel.Children.Add(Action("Forgot password…", ForgotPassword, false, WorkspaceCommand.AskAdministrator));
+        panel.Children.Add(Action("Forgot password…", ForgotPassword, false, WorkspaceCommand.Always));
         panel.Children.Add(loginError);
         panel.Children.Add(new TextBlock { Text = "Sign in once to share access with Unreal. Windows Credential Manager protects your session ticket; your password is never saved. Leave Password blank to reuse a valid ticket. Sign out revokes this ticket for all clients using it.", TextWrapping = TextWrapping.Wrap, Foreground = Theme.Muted, Margin = new(0, 20, 0, 0) });
         return panel;
@@ -25,7 +25,7 @@ public sealed partial class MainWindow : Window
         var actionsPanel = new StackPanel { Margin = new(0, 0, 4, 0), Orientation = Orientation.Vertical };
         refreshButton = ToolbarAction("Refresh", "Refresh", Refresh);
         actionsPanel.Children.Add(refreshButton);
-        actionsPanel.Children.Add(ToolbarAction("Sync selected", "Sync", () => Sync(false), WorkspaceCommand.SyncLatest));
+        actionsPanel.Children.Add(ToolbarAction("Sync selected", "Sync", () => Sync(false), WorkspaceCommand.Sync));
         actionsPanel.Children.Add(ToolbarAction("Sync all", "Sync all", () => Sync(true), WorkspaceCommand.SyncAll));
         actionsPanel.Children.Add(ToolbarAction("Check out", "Checkout", Checkout));
         actionsPanel.Children.Add(ToolbarAction("Submit…", "Submit", Submit));

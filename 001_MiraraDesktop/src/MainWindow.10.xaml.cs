@@ -231,7 +231,7 @@ UpdateJob job=new(source,archive,signed,Environment.ProcessId,api!.Address);
 string jobPath=Path.Combine(folder,"job.json");
 pendingUpdate=jobPath;
 File.WriteAllText(jobPath,JsonSerializer.Serialize(job));
-AddLog(LogLevel.Informational,"Verified update ready. Waiting for all connections to be idle.");
+AddLog(LogLevel.Message,"Verified update ready. Waiting for all connections to be idle.");
 updateWait ??= new(){Interval=TimeSpan.FromSeconds(2)};
 // Removing before adding keeps a repeated install from attaching the tick handler twice.
 updateWait.Tick-=UpdateIdleTick;updateWait.Tick+=UpdateIdleTick;updateWait.Start();

@@ -219,7 +219,7 @@ public sealed partial class MainWindow : Window
         {
             LogPaths("shelve --change " + ChangeLogArgument(source), paths);
             await Local().Shelve(api!, source, paths, description.Text.Trim());
-            AddLog(LogLevel.Information, $"{paths.Length} files shelved in changelist ‘{source.Description}’.");
+            AddLog(LogLevel.Message, $"{paths.Length} files shelved in changelist ‘{source.Description}’.");
             if (revert.IsChecked == true)
             {
                 LogPaths("revert --after-shelve", paths);

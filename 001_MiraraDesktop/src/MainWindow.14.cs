@@ -134,7 +134,7 @@ public sealed partial class MainWindow : Window
         finally { await Refresh(); }
         SelectPending(target.Id);
         status.Text = $"{paths.Length} files unshelved into {ChangeCaption(target)}." + (needsResolve ? " Select the restored files and use Resolve before Submit." : "");
-        AddLog(needsResolve ? LogLevel.Warning : LogLevel.Information, status.Text);
+        AddLog(needsResolve ? LogLevel.Warning : LogLevel.Message, status.Text);
     }
     void SyncPendingTreeSelection(string[] paths)
     {

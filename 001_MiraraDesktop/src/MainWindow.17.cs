@@ -356,7 +356,7 @@ public sealed partial class MainWindow : Window
                 StartPreparedUpdate();
                 return;
             }
-            AddLog(LogLevel.Info, $"Mirara {release.Version} is available. Help > Check for updates to review and install.");
+            AddLog(LogLevel.Message, $"Mirara {release.Version} is available. Help > Check for updates to review and install.");
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         { AddLog(LogLevel.Warning, "Automatic update unavailable; your work can continue. Use Help > Check for updates to retry."); }

@@ -187,7 +187,7 @@ buttons.Children.Add(row("New workspace…",()=>{nextAction="new";window.DialogR
  if(switchTo!=null){await SwitchWorkspace(switchTo);if(nextAction=="setup"||local==null)await ChooseFolder();}}
 
  private Task EditWorkspaceSettings()=>EditWorkspace(WorkspaceName);
-private static readonly (string Tag,string Header,double Width)[] ChangeFields={("Change","Change",95),("Description","Description",-1),("User","User",110),("Workspace","Workspace",160),("Repo","Depot / stream",150),("Date","Created",150),("Status","Status",90),("Access","Access",90)};
+private static readonly (string Key,string Label,double Width)[] ChangeFields={("Change","Change",95),("Description","Description",-1),("User","User",110),("Workspace","Workspace",160),("Repo","Depot / stream",150),("Date","Created",150),("Status","Status",90),("Access","Access",90)};
  private static readonly Brush Green=Theme.Accent;
  private record RecoveryKey(string Code,DateTimeOffset Expires);
  private sealed class GroupGrantEditor(string repo,string role){ public string Repo{get;}=repo; public string Role{get;set;}=role; }

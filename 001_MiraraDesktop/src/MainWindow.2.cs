@@ -52,7 +52,7 @@ public sealed partial class MainWindow : Window
             // back to 10 seconds.
             preferences.RefreshSeconds = int.TryParse((string)interval.SelectedItem, out var seconds) ? seconds : 10;
             // Preferences are saved before theme and timer are applied.
-            Preferences.Save(preferences);
+            preferences.Save();
             ApplyTheme();
             UpdateLocalRefreshTimer();
             dialog.Close();

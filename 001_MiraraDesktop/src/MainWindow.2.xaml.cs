@@ -157,10 +157,10 @@ public sealed partial class MainWindow : Window {
 					grid.SelectionChanged += (_, _) => { SelectPending(change.Id); PaintPendingSelection(); };
 					var fileMenu = new ContextMenu();
 					fileMenu.Items.Add(MenuAction("Submit…", Submit));
-					fileMenu.Items.Add(MenuAction("Revert…", () => RevertPending(false), "", WorkspaceCommand.Edit));
-					fileMenu.Items.Add(MenuAction("Revert and delete local files…", () => RevertPending(true), "", WorkspaceCommand.Edit));
-					fileMenu.Items.Add(MenuAction("Move to changelist…", MovePending, "", WorkspaceCommand.Edit));
-					fileMenu.Items.Add(MenuAction("Shelve…", ShelvePending, "", WorkspaceCommand.Edit));
+					fileMenu.Items.Add(MenuAction("Revert…", () => RevertPending(false), "", WorkspaceCommand.Change));
+					fileMenu.Items.Add(MenuAction("Revert and delete local files…", () => RevertPending(true), "", WorkspaceCommand.Change));
+					fileMenu.Items.Add(MenuAction("Move to changelist…", MovePending, "", WorkspaceCommand.Change));
+					fileMenu.Items.Add(MenuAction("Shelve…", ShelvePending, "", WorkspaceCommand.Change));
 					RefreshPendingMenuOnOpen(fileMenu);
 					grid.ContextMenu = fileMenu;
 					// Right-clicking a row outside the selection replaces the selection with that
@@ -188,7 +188,7 @@ public sealed partial class MainWindow : Window {
 				root.ContextMenu.Items.Add(MenuAction("Edit description…", EditDescription));
 				root.ContextMenu.Items.Add(MenuAction("Browse all changelists…", BrowseChanges));
 				root.ContextMenu.Items.Add(MenuAction("Delete changelist…", CancelChange));
-				root.ContextMenu.Items.Add(MenuAction("Shelve files…", ShelvePending, "", WorkspaceCommand.Edit));
+				root.ContextMenu.Items.Add(MenuAction("Shelve files…", ShelvePending, "", WorkspaceCommand.Change));
 				// Records which changelist the right-click was over, for the delete action.
 				root.PreviewMouseRightButtonDown += (_, e) => selectedChangeForDelete = change.Id;
 				root.MouseDoubleClick += (_, _) => ViewChangelist(change);

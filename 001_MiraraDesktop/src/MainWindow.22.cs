@@ -1,6 +1,7 @@
 using Mirara.Core;
 using System.Collections;
 using System.ComponentModel;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 

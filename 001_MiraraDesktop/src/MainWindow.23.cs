@@ -286,7 +286,7 @@ public sealed partial class MainWindow : Window
             var ready = folder != null && WorkspaceFolders.Matches(folder, owner.api!.Address, owner.api.Username, w.Name, w.Repo);
             // State precedence: a matching known folder, then a known folder that does not match,
             // then a host recorded elsewhere, then none.
-            return new WorkspaceRow(w.Name, w.Repo, folder ?? (w.Root != "" ? w.Root : "No local folder recorded"), folder != null ? Environment.MachineName : w.Host, ready ? "Ready" : folder != null ? "Locate / repair folder" : w.Host != "" ? "Another computer" : "Needs local setup", WorkspaceViews.IsSmokeFixture(w.Name, w.Repo), folder);
+            return new WorkspaceRow(w.Name, w.Repo, ready ? "Ready" : folder != null ? "Locate / repair folder" : w.Host != "" ? "Another computer" : "Needs local setup", folder ?? (w.Root != "" ? w.Root : "No local folder recorded"), folder != null ? Environment.MachineName : w.Host, folder != null, WorkspaceViews.IsSmokeFixture(w.Name, w.Repo), $"{w.Name} {w.Repo} {folder} {w.Host}");
         }
 
         internal void AddButton(string label, Action action, Func<bool>? can = null)

@@ -40,10 +40,10 @@ public sealed partial class MainWindow : Window
         {
             Header = IconLabel(file.Action == "add" ? "Add" : file.Action == "delete" ? "Delete" : "Checkout", file.Path),
             Tag = "shelf:" + shelf.Id, ToolTip = "Base revision " + file.BaseRevision,
-            ContextMenu = new ContextMenu { Items = { MenuAction("Unshelve…", () => BrowseShelves(shelf.Id), "", WorkspaceCommand.UnshelveChange), MenuAction("Delete saved shelf file…", () => RemoveShelfSelection(shelf, new[] { file.Path }), "", WorkspaceCommand.UnshelveChange) } }
+            ContextMenu = new ContextMenu { Items = { MenuAction("Unshelve…", () => BrowseShelves(shelf.Id), "", WorkspaceCommand.Unshelve), MenuAction("Delete saved shelf file…", () => RemoveShelfSelection(shelf, new[] { file.Path }), "", WorkspaceCommand.Unshelve) } }
         });
         // The shelf-level delete passes every file key in the shelf.
-        node.ContextMenu = new() { Items = { MenuAction("Unshelve…", () => BrowseShelves(shelf.Id), "", WorkspaceCommand.UnshelveChange), MenuAction("Delete saved shelf…", () => RemoveShelfSelection(shelf, shelf.Files.Keys.ToArray()), "", WorkspaceCommand.UnshelveChange) } };
+        node.ContextMenu = new() { Items = { MenuAction("Unshelve…", () => BrowseShelves(shelf.Id), "", WorkspaceCommand.Unshelve), MenuAction("Delete saved shelf…", () => RemoveShelfSelection(shelf, shelf.Files.Keys.ToArray()), "", WorkspaceCommand.Unshelve) } };
         return node;
     }
     bool IsCurrentChange(Changelist change) => change.User == api?.Username && change.Workspace == WorkspaceName;
@@ -257,7 +257,7 @@ public sealed partial class MainWindow : Window
         try { await api.Command(HttpMethod.Post, "v1/shelves/" + Uri.EscapeDataString(shelf.Id) + "/remove-files", new { paths }); }
         finally { await Refresh(); }
         status.Text = paths.Length + " saved shelf files deleted; local and pending work kept.";
-        AddLog(LogLevel.Info, status.Text);
+        AddLog(LogLevel.Message, status.Text);
     }
     private async Task CleanupSmoke()
     {
@@ -281,10 +281,10 @@ public sealed partial class MainWindow : Window
         // A pending delete counts only while the remembered target is still the selected
         // changelist.
         bool pendingDeleted = selectedChangeForDelete != null && selectedChangeForDelete == (pending.SelectedItem as Changelist)?.Id;
-        return directoryDeleted || pendingDeleted ? WorkspaceCommand.DeletePendingChange : WorkspaceCommand.StagePendingChange;
+        return directoryDeleted || pendingDeleted ? WorkspaceCommand.DeleteChange : WorkspaceCommand.Delete;
     }
     /// <summary>
     /// Stage is passed true when staging is chosen; otherwise the change is cancelled.
     /// </summary>
-    Task DeleteSelected() => CurrentDeleteCommand() is WorkspaceCommand.StagePendingChange ? Stage(true) : CancelChange();
+    Task DeleteSelected() => CurrentDeleteCommand() is WorkspaceCommand.Delete ? Stage(true) : CancelChange();
 }

@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
                 // While another workspace's changelist is selected, only read-only commands and
                 // delete get past this check.
                 if (owner.directorySelectedChange is not null &&
-                    kind is not (WorkspaceCommand.Refresh or WorkspaceCommand.Sync or WorkspaceCommand.Diff or WorkspaceCommand.History or WorkspaceCommand.Describe or WorkspaceCommand.Delete) &&
+                    kind is not (WorkspaceCommand.Connected or WorkspaceCommand.Sync or WorkspaceCommand.DiffHave or WorkspaceCommand.HistoryFile or WorkspaceCommand.Change or WorkspaceCommand.Delete) &&
                     action.Method.Name != nameof(owner.DeleteSelected))
                     return "Switch to the current workspace's changelist to edit or submit files.";
                 // DeleteSelected is judged by whichever delete command currently applies, not by
@@ -154,7 +154,7 @@ public sealed partial class MainWindow : Window
         public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
     }
 
-    private sealed class ReconcileChoice(ReconcileItem item) : System.ComponentModel.INotifyPropertyChanged
+    internal sealed class ReconcileChoice(ReconcileItem item) : System.ComponentModel.INotifyPropertyChanged
     {
         private bool include = true;
         public ReconcileItem Item { get; } = item;
@@ -172,11 +172,21 @@ public sealed partial class MainWindow : Window
         /// Files with a problem start excluded and can never be included.
         /// </summary>
         public SubmitChoice(SubmitFile file, bool included) { File = file; allowUnchanged = true; include = included && file.Problem is null; }
+        public SubmitChoice(SubmitFile file) : this(file, true) { }
+        /// <summary>A shelved file, with the workspace row it would restore over.</summary>
+        public SubmitChoice(string path, bool included, RemoteFile? review, string action) : this(new SubmitFile(path, action, review?.Head ?? 0, ""), included) => Review = review;
+        public RemoteFile? Review { get; }
+        /// <summary>Marks an add that the operation will remove from disk.</summary>
+        public bool WillRemove { get => willRemove; set { willRemove = value; PropertyChanged?.Invoke(this, new(nameof(WillRemove))); } }
+        private bool willRemove, blocked;
         public SubmitFile File { get; }
         public string Path => File.Path;
         public string DisplayAction => File.DisplayAction;
         public long Size => File.Size;
-        public bool CanInclude => File.Problem == null && (!File.Unchanged || allowUnchanged);
+        /// <summary>
+        /// Setting it false blocks the file and excludes it; setting it true lifts only that block.
+        /// </summary>
+        public bool CanInclude { get => !blocked && File.Problem == null && (!File.Unchanged || allowUnchanged); set { blocked = !value; if (blocked) Include = false; PropertyChanged?.Invoke(this, new(nameof(CanInclude))); } }
         public string Problem => File.Problem ?? (File.Unchanged && !allowUnchanged ? "Unchanged: enable the option above to include" : "Ready");
         /// <summary>
         /// Unchanged files follow the toggle, and are selected only when both value and select are

@@ -42,35 +42,35 @@ namespace Mirara.Desktop
         /// </summary>
         private WorkspaceCommand IdentifyCommand(Func<Task> action)=>action.Method.Name switch
         {
-            nameof(SignIn)or nameof(About)or nameof(Help)or nameof(EditPreferences)=>WorkspaceCommand.General,
-            nameof(NewRepository)or nameof(CreateUser)or nameof(OpenAdministration)or nameof(CleanupSmoke)=>WorkspaceCommand.Server,
-            nameof(SetRole)=>WorkspaceCommand.Membership,
-            nameof(NewWorkspace)=>WorkspaceCommand.NewWorkspace,
-            nameof(History)=>WorkspaceCommand.HistoryOpen,
-            nameof(DeleteWorkspace)or nameof(BrowseChanges)or nameof(ChooseFolder)or nameof(WorkspaceDetails)or nameof(EditWorkspaceSettings)=>WorkspaceCommand.WorkspaceManage,
-            nameof(EditIgnoreRules)or nameof(OpenFolder)=>WorkspaceCommand.WorkspaceFiles,
+            nameof(SignIn)or nameof(About)or nameof(Help)or nameof(EditPreferences)=>WorkspaceCommand.Always,
+            nameof(NewRepository)or nameof(CreateUser)or nameof(OpenAdministration)or nameof(CleanupSmoke)=>WorkspaceCommand.Administrator,
+            nameof(SetRole)=>WorkspaceCommand.Maintainer,
+            nameof(NewWorkspace)=>WorkspaceCommand.Connected,
+            nameof(History)=>WorkspaceCommand.HistoryFile,
+            nameof(DeleteWorkspace)or nameof(BrowseChanges)or nameof(ChooseFolder)or nameof(WorkspaceDetails)or nameof(EditWorkspaceSettings)=>WorkspaceCommand.Workspace,
+            nameof(EditIgnoreRules)or nameof(OpenFolder)=>WorkspaceCommand.Local,
             nameof(Checkout)=>WorkspaceCommand.Checkout,
             nameof(Unlock)=>WorkspaceCommand.Unlock,
             nameof(Revert)=>WorkspaceCommand.Revert,
             nameof(ShelvePending)=>WorkspaceCommand.Shelve,
-            nameof(BrowseShelves)=>WorkspaceCommand.ShowShelves,
+            nameof(BrowseShelves)=>WorkspaceCommand.Unshelve,
             nameof(Submit)=>WorkspaceCommand.Submit,
             nameof(NewChange)=>WorkspaceCommand.NewChange,
-            nameof(EditDescription)=>WorkspaceCommand.EditDescription,
+            nameof(EditDescription)=>WorkspaceCommand.Change,
             nameof(DeleteSelected)=>CurrentDeleteCommand(),
-            nameof(CancelChange)=>WorkspaceCommand.CancelChange,
+            nameof(CancelChange)=>WorkspaceCommand.DeleteChange,
             nameof(ResolveSelected)=>WorkspaceCommand.Resolve,
-            nameof(MergeSelected)=>WorkspaceCommand.Merge,
-            nameof(BranchFromStream)=>WorkspaceCommand.Switch,
-            nameof(ShowRevisionGraph)=>WorkspaceCommand.Graph,
-            nameof(GetRevisions)=>WorkspaceCommand.GetRevisions,
-            nameof(UndoSubmittedChanges)=>WorkspaceCommand.ReverseIntegration,
-            nameof(RevisionBrowser)=>WorkspaceCommand.Graph,
-            nameof(CopyPaths)=>WorkspaceCommand.CopyPaths,
-            nameof(CopyLocalPaths)or nameof(OpenContainingFolder)=>WorkspaceCommand.OpenLocal,
+            nameof(MergeSelected)=>WorkspaceCommand.Resolve,
+            nameof(BranchFromStream)=>WorkspaceCommand.BranchFromStream,
+            nameof(ShowRevisionGraph)=>WorkspaceCommand.HistoryFile,
+            nameof(GetRevisions)=>WorkspaceCommand.GetRevision,
+            nameof(UndoSubmittedChanges)=>WorkspaceCommand.Undo,
+            nameof(RevisionBrowser)=>WorkspaceCommand.HistoryFile,
+            nameof(CopyPaths)=>WorkspaceCommand.SelectFiles,
+            nameof(CopyLocalPaths)or nameof(OpenContainingFolder)=>WorkspaceCommand.LocalFiles,
             nameof(VerifyLocalFiles)=>WorkspaceCommand.Verify,
             nameof(Reconcile)=>WorkspaceCommand.Reconcile,
-            _=>WorkspaceCommand.NewWorkspace
+            _=>WorkspaceCommand.Connected
         };
 
         /// <summary>
@@ -135,13 +135,13 @@ namespace Mirara.Desktop
         }
 
         private MainWindow CreateConnectionWindow(string? address = null, string? user = null, Preferences? connectionPreferences = null) =>
-            new(address ?? api?.Address ?? server.Text, connectionPreferences, true, user ?? api?.Username ?? username.Text,connect:true);
+            new(address ?? api?.Address ?? server.Text, connectionPreferences, true, user ?? api?.Username ?? username.Text,reuseSavedConnection:true);
 
         /// <summary>
         /// With both flags off, the new window neither connects nor restores a saved sign-in.
         /// </summary>
         private MainWindow CreateNewConnectionWindow() =>
-            new(api?.Address ?? server.Text, connect: false, user: api?.Username ?? username.Text, restore: false);
+            new(api?.Address ?? server.Text, autoConnect: false, initialUser: api?.Username ?? username.Text, reuseSavedConnection: false);
 
         /// <summary>
         /// With neither value given, a fresh window opens without connecting. If only one is given,
@@ -167,8 +167,8 @@ namespace Mirara.Desktop
             // preferences.
             recent.SubmenuOpened+=(_,e)=>{ if(!ReferenceEquals(e.Source,recent))return; PopulateRecent(recent); };
             var favorites=new MenuItem{Header="Favorite connections"};
-            favorites.Items.Add(MenuAction("Add favorite connection…",SaveFavorite,required:WorkspaceCommand.General));
-            favorites.Items.Add(MenuAction("Manage favorite connections…",ManageFavorites,required:WorkspaceCommand.General));
+            favorites.Items.Add(MenuAction("Add favorite connection…",SaveFavorite,required:WorkspaceCommand.Always));
+            favorites.Items.Add(MenuAction("Manage favorite connections…",ManageFavorites,required:WorkspaceCommand.Always));
             favorites.Items.Add(new Separator());
             favorites.SubmenuOpened+=(_,e)=>{ if(ReferenceEquals(e.Source,favorites)) PopulateFavorites(favorites); };
             // The new items go after the menu's first item, so the menu must already hold at least
@@ -354,7 +354,7 @@ namespace Mirara.Desktop
                     // property throws KeyNotFoundException and a root that is not an object throws
                     // InvalidOperationException. All three are caught below.
                     using var request=new StringContent(JsonSerializer.Serialize(payload),Encoding.UTF8,"application/json");using var http=new HttpClient();using var response=await http.PostAsync(ProductUpdates.FeedbackEndpoint,request);var text=await response.Content.ReadAsStringAsync();var reference=JsonDocument.Parse(text).RootElement.GetProperty("reference").GetString();
-                    result.Foreground=Theme.Green;result.Text="Thank you. Reference: "+reference;
+                    result.Foreground=Green;result.Text="Thank you. Reference: "+reference;
                 }
                 catch(Exception exception) when(exception is HttpRequestException or TimeoutException or JsonException or IOException or KeyNotFoundException or InvalidOperationException)
                 {result.Foreground=Theme.IconRed;result.Text="Mirara could not send it. Please try again.";}

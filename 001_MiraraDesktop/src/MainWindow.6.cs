@@ -162,7 +162,7 @@ public sealed partial class MainWindow : Window
         ActivateSearchSelection();
         // When opening is not available for the selection, a single file result is shown in the
         // tree instead.
-        if (CommandAvailability.DisabledReason(WorkspaceCommand.OpenFileInApp, CurrentCommands()) is null)
+        if (CommandAvailability.DisabledReason(WorkspaceCommand.OpenFile, CurrentCommands()) is null)
             await Run(OpenSelectedFile);
         else if (searchResults.SelectedItem is LocalFile)
             JumpToSearchResult();

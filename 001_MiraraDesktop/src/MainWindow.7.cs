@@ -94,7 +94,7 @@ public sealed partial class MainWindow : Window
         b.Content = stack;
         return b;
     }
-    static void ActionColumn(DataGrid grid, string binding, double width)
+    static void ActionColumn(DataGrid grid, string binding, double width = 85)
     {
         var icon = new FrameworkElementFactory(typeof(ContentControl));
         icon.SetBinding(ContentControl.ContentProperty, new Binding(binding) { Converter = new ActionIconConverter() });

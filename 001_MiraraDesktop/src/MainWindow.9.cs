@@ -28,8 +28,8 @@ public sealed partial class MainWindow : Window
     ComboBox changesWorkspace = new() { Width = 190, DisplayMemberPath = "Label", IsTextSearchEnabled = true, ToolTip = "Filter pending changelists by workspace" };
     TreeView changeDirectoryTree = new() { Visibility = Visibility.Collapsed, BorderThickness = new Thickness(0) };
     TreeView changelistTree = new() { BorderThickness = new Thickness(0) };
-    IReadOnlyList<Shelf> workspaceShelves = Array.Empty<Shelf>();
-    IReadOnlyList<Changelist> workspaceChanges = Array.Empty<Changelist>();
+    Shelf[] workspaceShelves = Array.Empty<Shelf>();
+    Changelist[] workspaceChanges = Array.Empty<Changelist>();
     Grid changeMetadataHeader = new() { Background = Theme.Surface, HorizontalAlignment = HorizontalAlignment.Stretch };
     ScrollViewer changeMetadataScroll = new()
     {
@@ -99,7 +99,7 @@ public sealed partial class MainWindow : Window
     TextBlock connecting = new() { Text = "Connecting…", HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed };
     string localProblem = "";
     List<LocalFile> rows = new();
-    IReadOnlyList<RemoteFile> remote = Array.Empty<RemoteFile>();
+    RemoteFile[] remote = Array.Empty<RemoteFile>();
     StackPanel progressPanel = new()
     {
         Orientation = Orientation.Horizontal,
@@ -130,7 +130,7 @@ public sealed partial class MainWindow : Window
     };
     string folderPrefix = "";
     string treeFile = "";
-    IReadOnlyList<string> localDirectories = Array.Empty<string>();
+    string[] localDirectories = Array.Empty<string>();
     DispatcherTimer feedbackTimer = new() { Interval = TimeSpan.FromMilliseconds(100) };
     ActivityLogView outputLog = new()
     {
@@ -323,7 +323,7 @@ public sealed partial class MainWindow : Window
         Background = Theme.Surface
     };
 
-    static void Column(DataGrid grid, string label, string binding, double width) => grid.Columns.Add(new DataGridTextColumn
+    static void Column(DataGrid grid, string label, string binding, double width = -1) => grid.Columns.Add(new DataGridTextColumn
     {
         Header = label,
         Binding = new Binding(binding),
@@ -347,7 +347,7 @@ public sealed partial class MainWindow : Window
 /// </summary>
 async Task Run(Func<Task> action, string? label = null)
     {
-        LogLevel outcome = LogLevel.Info;
+        LogLevel outcome = LogLevel.Message;
         if (busy || updateHandoff) return;
         busy = true;
         RefreshCommands();

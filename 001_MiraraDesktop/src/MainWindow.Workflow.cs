@@ -9,6 +9,10 @@ using MenuItem = System.Windows.Controls.MenuItem;
 using TextBox = System.Windows.Controls.TextBox;
 using Task = System.Threading.Tasks.Task;
 using WpfDataGrid = System.Windows.Controls.DataGrid;
+using Border = System.Windows.Controls.Border;
+using Button = System.Windows.Controls.Button;
+using ProgressBar = System.Windows.Controls.ProgressBar;
+using Panel = System.Windows.Controls.Panel;
 
 namespace Mirara.Desktop;
 
@@ -66,7 +70,7 @@ public partial class MainWindow
         {
             var item = new MenuItem
             {
-                Header = level == LogLevel.Output ? "Output" : level + "s",
+                Header = level == LogLevel.Message ? "Output" : level + "s",
                 Tag = level, IsCheckable = true,
                 IsChecked = logLevels.Contains(level),
                 StaysOpenOnClick = true
@@ -169,7 +173,7 @@ public partial class MainWindow
                 LogLevel.Command => "Command", LogLevel.Warning => "Warning",
                 LogLevel.Error => "Error", _ => "Output"
             }, 12);
-            icon.ToolTip = entry.Level == LogLevel.Output ? "Output" : entry.Level.ToString();
+            icon.ToolTip = entry.Level == LogLevel.Message ? "Output" : entry.Level.ToString();
             paragraph.Inlines.Add(new System.Windows.Documents.InlineUIContainer(icon){ BaselineAlignment = BaselineAlignment.Center });
             // HH gives a 24-hour clock, e.g. 14:05:09.
             if (preferences.ShowLogTimestamps) paragraph.Inlines.Add(new System.Windows.Documents.Run(entry.Time.ToString("HH:mm:ss") + "  ")

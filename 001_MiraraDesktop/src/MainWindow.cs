@@ -391,7 +391,7 @@ Still planned: nested groups, triggers, configurable history retention and ident
         LogPaths($"revert --server-state --workspace {LogName(change.Workspace)} --change {LogName(change.DisplayName)}", files.Select(f => f.Path));
         await AdministratorPendingActions.RevertServerPending(api, change.Id, files, locks.Values);
         await LoadChangeDirectory();
-        status.Text = $"{files.Length} server-side pending files reverted; remote PC files kept."; AddLog(LogLevel.Info, status.Text);
+        status.Text = $"{files.Length} server-side pending files reverted; remote PC files kept."; AddLog(LogLevel.Message, status.Text);
     }
 
     void ApplyAppearance()

@@ -73,7 +73,7 @@ public partial class MainWindow
             var byPath = Files.ToDictionary(f => f.Path);
             // Rows are files checked out by you in the default changelist (empty Pending) or this
             // one, limited to the selected set. A null changelist gives no rows.
-            staged.ItemsSource = change == null ? [] : Filter(change).Where(f => f.Checkout == "Checked out by you" && (f.Pending == "" || f.Pending == change?.Id)).Select(f => new PendingFileRow(change.Id, current, null, f.Path)).Select(f => f with { File = byPath.GetValueOrDefault(f.Path) }).Where(f => selected.Contains(f.Path)).ToArray();
+            staged.ItemsSource = change == null ? [] : Filter(change).Where(f => f.Checkout == "Checked out by you" && (f.Pending == "" || f.Pending == change?.Id)).Select(f => new PendingFileRow(f.Path, change.Files.GetValueOrDefault(f.Path)?.Action ?? "edit", f.State, null)).Select(f => f with { File = byPath.GetValueOrDefault(f.Path) }).Where(f => selected.Contains(f.Path)).ToArray();
             RefreshCommands();
         }
         finally { rebuildingPending = false; }

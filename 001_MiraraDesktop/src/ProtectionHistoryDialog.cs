@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Text.Json;
+using System.Net.Http;
 
 using Mirara.Core;
 
