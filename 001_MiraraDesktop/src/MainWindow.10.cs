@@ -52,7 +52,7 @@ public sealed partial class MainWindow : Window
         editor.ColumnDefinitions.Add(rightColumn);
         editor.Children.Add(BuildFileArea()); Grid.SetColumn(paneSplitter, 1); editor.Children.Add(paneSplitter);
         var changes = new DockPanel { Margin = new(5) };
-        ActionColumn(staged, ".", 140); Column(staged, "Pending file", nameof(PendingFile.Path), -1); Column(staged, "State", nameof(PendingFile.State), 140);
+        ActionColumn(staged, ".", 140); Column(staged, "Pending file", nameof(PendingFileRow.Path), -1); Column(staged, "State", nameof(PendingFileRow.State), 140);
         var changeFilters = BuildChangeDirectoryFilters(); DockPanel.SetDock(changeFilters, Dock.Top); changes.Children.Add(changeFilters);
         var changeMetadataHeader = BuildChangeMetadataHeader(); DockPanel.SetDock(changeMetadataHeader, Dock.Top); changes.Children.Add(changeMetadataHeader);
         changes.Children.Add(BuildChangeDirectoryHost());

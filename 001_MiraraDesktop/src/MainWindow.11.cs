@@ -207,4 +207,16 @@ public sealed partial class MainWindow : Window
         item.Command = BindCommand(item, label, action, kind);
         return item;
     }
+    /// <summary>
+    /// A pending-file menu item with its own help. Without can, it needs a writer, a local
+    /// workspace, a selected pending changelist and selected files.
+    /// </summary>
+    MenuItem MenuAction(string label, string help, Func<Task> action, Func<bool>? can = null)
+    {
+        var item = new MenuItem { Header = label, ToolTip = help };
+        ToolTipService.SetShowOnDisabled(item, true);
+        if (ActionIcon(label) is { } icon) item.Icon = DrawIcon(icon, 14, false);
+        item.Command = new PendingCommand(this, action, can ?? (() => Writer && local != null && pending.SelectedItem is Changelist { Status: "pending" } && staged.SelectedItems.Count > 0));
+        return item;
+    }
 }

@@ -174,6 +174,61 @@ Streams and revision ancestry are available under Repository. Resolve supports c
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// The tree of the selected tab: Workspace at index 1, Server otherwise.
+    /// </summary>
+    private TreeView ActiveTree => treeTabs.SelectedIndex == 1 ? folderTree : serverTree;
+
+    /// <summary>
+    /// Every node below root, parents before children; visibleOnly skips collapsed folders' contents.
+    /// </summary>
+    private static IEnumerable<TreeViewItem> TreeNodes(ItemsControl root, bool visibleOnly = false)
+    {
+        foreach (TreeViewItem node in root.Items.OfType<TreeViewItem>())
+        {
+            yield return node;
+            if (!visibleOnly || node.IsExpanded) foreach (TreeViewItem child in TreeNodes(node, visibleOnly)) yield return child;
+        }
+    }
+
+    /// <summary>
+    /// The nearest ancestor of type T, node included. Nodes that are not Visuals, such as text
+    /// runs, climb the logical tree.
+    /// </summary>
+    internal static T? TreeAncestor<T>(DependencyObject? node) where T : DependencyObject
+    {
+        while (node != null && node is not T)
+            node = node is Visual ? VisualTreeHelper.GetParent(node) : LogicalTreeHelper.GetParent(node);
+        return node as T;
+    }
+
+    /// <summary>
+    /// The rows of the active view that the tree selection holds; a selected folder brings all
+    /// the files beneath it.
+    /// </summary>
+    private LocalFile[] SelectedTreeFiles() => [.. ViewRows().Where(f => treeSelection.Any(s => s == f.Path || (s == "" || s.EndsWith('/')) && f.Path.StartsWith(s, StringComparison.Ordinal)))];
+
+    /// <summary>
+    /// The tooltip and status text for one file.
+    /// </summary>
+    private static string FileDetails(LocalFile file) => file.Path + "\n" + file.DisplayState
+        + (file.Head > 0 ? $" · have #{file.Have} of #{file.Head}" : " · not on the server")
+        + (file.Checkout != "" ? "\n" + file.Checkout : "") + (file.Pending != "" ? "\nPending in changelist " + file.Pending : "");
+
+    /// <summary>
+    /// Every row of the last workspace scan, whatever the view shows.
+    /// </summary>
+    private IEnumerable<LocalFile> CurrentRows() => rows;
+
+    /// <summary>
+    /// The workspace's ignore-rules file, which is submitted like any other file.
+    /// </summary>
+    private static class RemoteMetadataFile
+    {
+        public const string Path = "RMTSignore";
+        public static bool IsChange(string? action) => action is "add" or "edit" or "delete";
+    }
+
 	/// <summary>
 	/// Index 1 is the Workspace tab, added second in BuildFileArea; index 0 is the Server tab.
 	/// </summary>

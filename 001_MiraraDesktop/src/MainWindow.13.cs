@@ -45,25 +45,25 @@ public sealed partial class MainWindow : Window
         var menu = new ContextMenu();
         menu.Items.Add(MenuAction("Submit…", Submit, ""));
         menu.Items.Add(new Separator());
-        MenuAction("Revert…",
+        menu.Items.Add(MenuAction("Revert…",
             "Restore tracked files; keep newly added files locally. Removes pending entries and releases your checkouts.",
-            () => RevertPending(false));
-        MenuAction("Revert and delete local files…",
+            () => RevertPending(false)));
+        menu.Items.Add(MenuAction("Revert and delete local files…",
             "Revert pending actions and remove selected local copies, with recovery backups. Does not delete server revisions.",
-            () => RevertPending(true));
-        MenuAction("Move to changelist…",
+            () => RevertPending(true)));
+        menu.Items.Add(MenuAction("Move to changelist…",
             "Move selected files together to an existing or new pending changelist. Local contents and checkouts stay intact.",
-            MovePending);
+            MovePending));
         menu.Items.Add(new Separator());
-        MenuAction("Shelve selected files…",
+        menu.Items.Add(MenuAction("Shelve selected files…",
             "Save the latest saved local contents on the server without submitting or reverting them.",
-            ShelvePending);
-        MenuAction("Browse / restore shelves…",
+            ShelvePending));
+        menu.Items.Add(MenuAction("Browse / restore shelves…",
             "Review saved shelves for this workspace and restore selected files.",
-            BrowseShelves, () => Selection().Length == 0 || Selection().Any(f => f.Action == "Shelved checkout"));
+            BrowseShelves, () => Selection().Length == 0 || Selection().Any(f => f.Action == "Shelved checkout")));
         menu.Items.Add(new Separator());
         menu.Items.Add(MenuAction("Edit changelist description…", EditDescription, ""));
-        MenuAction("Copy file paths", "Copy selected repository-relative paths.", async () => Clipboard.SetText(string.Join("\n", Selection().Select(f => f.Path))), () => Selection().Length == 0);
+        menu.Items.Add(MenuAction("Copy file paths", "Copy selected repository-relative paths.", async () => Clipboard.SetText(string.Join("\n", Selection().Select(f => f.Path))), () => Selection().Length == 0));
         RefreshPendingMenuOnOpen(menu);
         staged.ContextMenu = menu;
     }

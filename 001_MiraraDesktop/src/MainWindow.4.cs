@@ -167,8 +167,8 @@ namespace Mirara.Desktop
             // preferences.
             recent.SubmenuOpened+=(_,e)=>{ if(!ReferenceEquals(e.Source,recent))return; PopulateRecent(recent); };
             var favorites=new MenuItem{Header="Favorite connections"};
-            favorites.Items.Add(MenuAction("Add favorite connection…",SaveFavorite,required:WorkspaceCommand.Always));
-            favorites.Items.Add(MenuAction("Manage favorite connections…",ManageFavorites,required:WorkspaceCommand.Always));
+            favorites.Items.Add(MenuAction("Add favorite connection…",SaveFavorite,kind:WorkspaceCommand.Always));
+            favorites.Items.Add(MenuAction("Manage favorite connections…",ManageFavorites,kind:WorkspaceCommand.Always));
             favorites.Items.Add(new Separator());
             favorites.SubmenuOpened+=(_,e)=>{ if(ReferenceEquals(e.Source,favorites)) PopulateFavorites(favorites); };
             // The new items go after the menu's first item, so the menu must already hold at least

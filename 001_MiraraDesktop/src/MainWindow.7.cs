@@ -85,7 +85,7 @@ public sealed partial class MainWindow : Window
         _ => null };
     Button ToolbarAction(string title, string caption, Func<Task> action, WorkspaceCommand? kind = null)
     {
-        var b = Action(title, action, primary: true, kind);
+        var b = Action(title, action, track: true, kind);
         b.Width = 58; b.Height = 58; b.Padding = new(2); b.HorizontalContentAlignment = HorizontalAlignment.Center;
         var stack = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
         var icon = ToolbarGlyph(b, caption); icon.Margin = new(0, 0, 0, 5);

@@ -101,6 +101,17 @@ public sealed partial class MainWindow : Window{
         // be collected.
         property.AddValueChanged(connecting,paused);Closed+=(_,_)=>property.RemoveValueChanged(connecting,paused);return overlay;
     }
+    // The startup and loading mark: eight dots on a ring. PulseCircuitMotion lights the dots of one
+    // slot in every mark shown; PauseCircuitMotion stops them all.
+    private readonly List<System.Windows.Shapes.Ellipse> circuitDots=new();
+    private FrameworkElement CircuitMotion(bool pulsing){
+        var ring=new Canvas{Width=64,Height=64,Margin=new Thickness(0,0,0,16),HorizontalAlignment=HorizontalAlignment.Center};
+        for(var i=0;i<8;i++){var dot=new System.Windows.Shapes.Ellipse{Width=8,Height=8,Fill=Theme.Accent,Opacity=.3};Canvas.SetLeft(dot,28+24*Math.Cos(i*Math.PI/4));Canvas.SetTop(dot,28+24*Math.Sin(i*Math.PI/4));ring.Children.Add(dot);circuitDots.Add(dot);}
+        if(pulsing)for(var i=0;i<8;i++)PulseCircuitMotion(i);
+        return ring;
+    }
+    private void PulseCircuitMotion(int slot){if(!MotionEnabled)return;for(var i=slot;i<circuitDots.Count;i+=8)circuitDots[i].BeginAnimation(UIElement.OpacityProperty,new DoubleAnimation(1,.3,TimeSpan.FromMilliseconds(560)){BeginTime=TimeSpan.FromMilliseconds(70*slot)});}
+    private void PauseCircuitMotion(){foreach(var dot in circuitDots)dot.BeginAnimation(UIElement.OpacityProperty,null);}
     private async Task<FrameworkElement> BuildLicensingPanel(Api connection,Action? changed=null)
     {
         StackPanel panel=new() { Margin = new Thickness(22) };

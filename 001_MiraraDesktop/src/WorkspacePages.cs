@@ -14,13 +14,13 @@ public static partial class WorkspaceListInteraction
     {
         grid.ToolTip = "Double-click or press Enter to edit workspace settings. Use Switch workspace to activate it.";
         grid.MouseDoubleClick += (_, e) => { if (available?.Invoke() == false) return;
-            if (Ancestor<DataGridRow>(e.OriginalSource as DependencyObject) is { } row && name(row.Item) is { } n) { e.Handled = true; edit(n); } };
+            if (MainWindow.TreeAncestor<DataGridRow>(e.OriginalSource as DependencyObject) is { } row && name(row.Item) is { } n) { e.Handled = true; edit(n); } };
         // Enter opens the editor only when exactly one row is selected. The key is then marked
         // handled so the grid does not also act on it.
         grid.PreviewKeyDown += (_, e) => { if (e.Key != Key.Return || available?.Invoke() == false || grid.SelectedItems.Count != 1 || name(grid.SelectedItem) is not { } n) return; e.Handled = true; edit(n); };
         // Right-click selects the row under the pointer so the menu acts on it. A row that is
         // already selected keeps the current selection.
-        grid.PreviewMouseRightButtonDown += (_, e) => { if (Ancestor<DataGridRow>(e.OriginalSource as DependencyObject) is { } row) { if (!row.IsSelected) grid.SelectedItem = row.Item; row.Focus(); } };
+        grid.PreviewMouseRightButtonDown += (_, e) => { if (MainWindow.TreeAncestor<DataGridRow>(e.OriginalSource as DependencyObject) is { } row) { if (!row.IsSelected) grid.SelectedItem = row.Item; row.Focus(); } };
         var menu = new ContextMenu(); var editItem = new MenuItem { Header = "Edit workspace…", ToolTip = "Edit this workspace without switching away from the current one." }; var switchItem = new MenuItem { Header = "Switch workspace", ToolTip = "Activate this workspace and its repository and local folder." };
         editItem.Click += (_, _) => { if (available?.Invoke() != false && name(grid.SelectedItem) is { } n) edit(n); };
         switchItem.Click += (_, _) => { if (available?.Invoke() != false && name(grid.SelectedItem) is { } n) activate(n); };
