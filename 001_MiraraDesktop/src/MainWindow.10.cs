@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
         catalog = await api!.Catalog(); preferences.Server = api.Address; preferences.Username = api.Username; preferences.RecordConnection(api.Address, api.Username); preferences.Save();
         Title = "Mirara — " + api.Username + " @ " + api.Address;
         await LoadServerBranding();
-        await LoadWorkspaceDirectory();
+        await RefreshServerWorkspaceDirectory();
         // A workspace named in restoreWorkspace wins over the preferred one. The result can be
         // null.
         selectedWorkspace = catalog.Workspaces.FirstOrDefault(w => w.Name == restoreWorkspace) ?? PreferredWorkspace();

@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Window
     async Task RefreshCore()
     {
         if (DirectoryMode) await LoadChangeDirectory();
-        if (panels.TryGetValue("Workspaces", out var workspacePanel) && rightTabs.SelectedItem == workspacePanel) await LoadWorkspaceDirectory();
+        if (panels.TryGetValue("Workspaces", out var workspacePanel) && rightTabs.SelectedItem == workspacePanel) await RefreshServerWorkspaceDirectory();
         UpdateWatcher();
         RefreshFollowingHistory();
         RefreshWorkspacePicker();

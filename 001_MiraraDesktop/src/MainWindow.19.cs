@@ -166,27 +166,32 @@ buttons.Children.Add(row("New workspace…",()=>{nextAction="new";window.DialogR
  {
   // The filters combine. Search is a case-insensitive substring match over the row's name,
   // repository, folder and computer.
-  var needle=search.Text.Trim();WorkspaceList.Set(grid,entries.Where(w=>(!ready.IsChecked!.Value||((dynamic)w).LocalAvailable)&&(!hideTests.IsChecked!.Value||((dynamic)w).HideByDefault==false)&&(needle==""||((string)((dynamic)w).Search)!.IndexOf(needle,StringComparison.OrdinalIgnoreCase)>=0)).ToArray());
+  var needle=search.Text.Trim();SetRows(grid,entries.Where(w=>(!ready.IsChecked!.Value||((dynamic)w).LocalAvailable)&&(!hideTests.IsChecked!.Value||((dynamic)w).HideByDefault==false)&&(needle==""||((string)((dynamic)w).Search)!.IndexOf(needle,StringComparison.OrdinalIgnoreCase)>=0)).ToArray(),w=>w.Name);
   note.Text=(string)status.Text;
  }
 
  // Rows are sorted by name, ignoring case. A row is "Ready here" only when a local folder is known
  // for it on this PC.
- void Refresh(){entries=catalog.Workspaces.OrderBy(w=>w.Name,StringComparer.OrdinalIgnoreCase).Select(w=>{var folder=KnownFolder(w);var computer=w.Computer=="" ? "Not recorded" : w.Computer;var hide=WorkspaceViews.IsSmokeFixture(w.Name,w.Repo);return new WorkspaceRow(w.Name,w.Repo,folder!=null?"Ready here":"Needs setup",folder??"Saved on "+computer+"; locate the copied folder.",computer,folder!=null,hide,w.Name+" "+w.Repo+" "+(folder??"")+" "+computer);}).ToArray();View();}
+ void Refresh(){entries=catalog.Workspaces.OrderBy(w=>w.Name,StringComparer.OrdinalIgnoreCase).Select(w=>{var folder=KnownFolder(w);var computer=w.Host=="" ? "Not recorded" : w.Host;var hide=WorkspaceViews.IsSmokeFixture(w.Name,w.Repo);return new WorkspaceRow(w.Name,w.Repo,folder!=null?"Ready here":"Needs setup",folder??"Saved on "+computer+"; locate the copied folder.",computer,folder!=null,hide,w.Name+" "+w.Repo+" "+(folder??"")+" "+computer);}).ToArray();View();}
  grid.SelectionChanged+=(_,_)=>delete.IsEnabled=grid.SelectedItem is WorkspaceRow d&&d.LocalAvailable;
- delete.Click+=(_,_)=>{nextAction="delete";window.DialogResult=true;};
+ // Each selected workspace other than the current one is confirmed on its own, then deleted on the server; local files stay.
+ delete.Click+=async(_,_)=>{try{foreach(var d in grid.SelectedItems.OfType<WorkspaceRow>().ToArray())if(d.Name!=WorkspaceName&&Notice.Show(window,$"Remove {d.Name} from the server and desktop? Local files are kept.","Delete workspace",MessageBoxButton.YesNo,MessageBoxImage.Warning)==MessageBoxResult.Yes){LogCommand("workspace delete",d.Name);await api.Command(HttpMethod.Delete,"v1/workspaces/"+Uri.EscapeDataString(d.Name));preferences.Folders.Remove(WorkspaceKey(d.Name));preferences.Save();}catalog=await api.Catalog();Refresh();}catch(Exception ex)when(ex is InvalidOperationException or IOException or HttpRequestException){note.Text=ex.Message;}};
  // The dialog cannot close while a transfer or submit is running.
  window.Closing+=(_,e)=>e.Cancel=busy;
  WorkspaceListInteraction.Attach(grid,w=>(w as WorkspaceRow)?.Name,n=>{switchTo=n;window.DialogResult=true;},n=>{switchTo=n;nextAction="edit";window.DialogResult=true;},()=>nextAction=="");search.TextChanged+=(_,_)=>View();ready.Click+=(_,_)=>View();hideTests.Click+=(_,_)=>View();
  Refresh();
  // The catalog is refreshed however the dialog closed. At most one follow-up action runs.
  window.ShowDialog();await RefreshCatalog();if(nextAction=="new"){await NewWorkspace();return;}
- if(nextAction=="edit"&&switchTo!=null){await EditWorkspace(switchTo);return;}
+ if(nextAction=="edit"&&switchTo!=null){await WorkspaceSettings(switchTo);return;}
  // After switching, the folder dialog opens when setup was requested or no local folder could be
  // opened.
  if(switchTo!=null){await SwitchWorkspace(switchTo);if(nextAction=="setup"||local==null)await ChooseFolder();}}
 
- private Task EditWorkspaceSettings()=>EditWorkspace(WorkspaceName);
+ private Task EditWorkspaceSettings()=>WorkspaceSettings(WorkspaceName);
+ /// <summary>
+ /// The repository chosen in the main window.
+ /// </summary>
+ private Repository SelectedRepository()=>selectedRepository??throw new InvalidOperationException("Select a repository first.");
 private static readonly (string Key,string Label,double Width)[] ChangeFields={("Change","Change",95),("Description","Description",-1),("User","User",110),("Workspace","Workspace",160),("Repo","Depot / stream",150),("Date","Created",150),("Status","Status",90),("Access","Access",90)};
  private static readonly Brush Green=Theme.Accent;
  private record RecoveryKey(string Code,DateTimeOffset Expires);

@@ -18,6 +18,9 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class hh
     {
+        public MainWindow bpz = null!;
+        public WrapPanel filters = null!;
+        public Button edit = null!, change = null!, delete = null!, archive = null!, reload = null!;
         internal void CommonFilter(string label, ComboBox box)
         {
             var stack = new StackPanel { Margin = new Thickness(0, 0, 10, 6) };
@@ -80,7 +83,7 @@ public sealed partial class MainWindow : Window
 
         internal async void EditNamed(string name)
         {
-            if (edit.IsEnabled) await bpz.Run(() => bpz.EditWorkspace(name));
+            if (edit.IsEnabled) await bpz.Run(() => bpz.WorkspaceSettings(name));
         }
 
         internal async void SwitchNamed(string name)
@@ -230,7 +233,7 @@ public sealed partial class MainWindow : Window
                 chosenRepo = view?.Mode == "classic" ? view.Rules.First(r => !r.Exclude).Depot[2..].Split('/')[0] : (repository.SelectedItem as Repository)!.Name;
                 // The view is previewed on the server before the dialog closes. A failure leaves
                 // the dialog open and shows the error.
-                if (create) await owner.api.Command(System.Net.Http.HttpMethod.Post, "v1/workspaces/view/preview", new ar<string, WorkspaceView>(chosenRepo, view));
+                if (create) await owner.api.Command(System.Net.Http.HttpMethod.Post, "v1/workspaces/view/preview", new { repo = chosenRepo, view });
                 window.DialogResult = true;
             }
             catch (Exception exception) { error.Text = exception.Message; }
@@ -365,7 +368,7 @@ public sealed partial class MainWindow : Window
             {
                 // "Default" and the current workspace are never queued. Each other row needs its
                 // own confirmation.
-                if (row.Name != "Default" && row.Name != owner.WorkspaceName && Notice.Confirm(window, "Delete workspace", $"Remove {row.Name} from the server and desktop?")) names.Add(row.Name);
+                if (row.Name != "Default" && row.Name != owner.WorkspaceName && Notice.Show(window, $"Remove {row.Name} from the server and desktop?", "Delete workspace", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes) names.Add(row.Name);
             }
             if (names.Count == 0) return;
             // Buttons stay disabled while the delete runs. WindowClosing and IsIdle read this
@@ -376,7 +379,7 @@ public sealed partial class MainWindow : Window
                 if (names.Contains(owner.WorkspaceName)) await owner.SwitchWorkspace("Default");
                 await owner.api!.Command(System.Net.Http.HttpMethod.Post, "v1/workspaces/delete", names.ToArray());
                 // The catalog is fetched again so the grid shows the server's list after deletion.
-                owner.catalog = await owner.api.GetJson<Catalog>("v1/handshake");
+                owner.catalog = await owner.api.Catalog();
                 LoadEntries();
             }
             catch (Exception exception) { Notice.Show(window, exception.Message, "Mirara"); } finally { buttons.IsEnabled = true; }

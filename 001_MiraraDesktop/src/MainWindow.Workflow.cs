@@ -357,7 +357,7 @@ public partial class MainWindow
     Task EditPanelWorkspace()
     {
         // With no workspace selected, nothing is edited.
-        return workspacePanel.SelectedItem is Workspace workspace ? EditWorkspace(workspace.Name) : Task.CompletedTask;
+        return workspacePanel.SelectedItem is Workspace workspace ? WorkspaceSettings(workspace.Name) : Task.CompletedTask;
     }
     void RefreshWorkspacePanel()
     {

@@ -29,22 +29,24 @@ public sealed partial class MainWindow : Window
     private FrameworkElement BuildWorkspaceDirectoryPanel()
     {
         var root = new DockPanel();
-        var edit = Button("Edit…", EditPanelWorkspace);
-        var change = Button("Switch", () => LoadWorkspaceDirectory());
-        var delete = Button("Delete…", DeleteDirectoryWorkspace);
-        var archive = Button("Archive / clean up…", ArchiveDirectoryWorkspace);
-        var reload = Button("Reload archive", ReloadDirectoryWorkspace);
+        var directory = new hh { bpz = this };
+        var edit = Action("Edit…", EditPanelWorkspace);
+        var change = Action("Switch", directory.SwitchToSelectedWorkspace);
+        var delete = Action("Delete…", DeleteDirectoryWorkspace);
+        var archive = Action("Archive / clean up…", ArchiveDirectoryWorkspace);
+        var reload = Action("Reload archive", ReloadDirectoryWorkspace);
         var filters = new WrapPanel { Margin = new(8, 6, 0, 0) };
+        directory.filters = filters; directory.edit = edit; directory.change = change; directory.delete = delete; directory.archive = archive; directory.reload = reload;
         // An empty value means the current user and null means all users;
         // MatchesWorkspaceDirectory relies on this difference.
         workspaceUserFilter.ItemsSource = new[] { new WorkspaceFilterChoice("", "Current user"), new WorkspaceFilterChoice(null, "All users") };
         workspaceUserFilter.SelectedIndex = 0;
         workspaceNameFilter.ItemsSource = new[] { new WorkspaceFilterChoice(null, "All workspaces") };
         workspaceNameFilter.SelectedIndex = 0;
-        Labeled("User", workspaceUserFilter);
-        Labeled("Workspace", workspaceNameFilter);
+        directory.CommonFilter("User", workspaceUserFilter);
+        directory.CommonFilter("Workspace", workspaceNameFilter);
         var header = new DockPanel();
-        var create = Button("New workspace…", NewWorkspace);
+        var create = Action("New workspace…", NewWorkspace);
         create.Content = DrawIcon("Add", 16, false);
         create.Width = 28;
         create.Height = 28;
@@ -61,14 +63,14 @@ public sealed partial class MainWindow : Window
         foreach (var option in new[] { workspaceDevice, workspaceArchived })
         {
             options.Children.Add(option);
-            option.Click += (_, _) => _ = RefreshDirectoryWorkspaces(selection: false);
+            option.Click += directory.RefreshClicked;
         }
         DockPanel.SetDock(options, Dock.Top);
         root.Children.Add(options);
         // Refresh only while the grid is shown and not while RefreshWorkspaceFilters is resetting
         // ItemsSource.
-        workspaceUserFilter.SelectionChanged += (_, _) => { if (workspacePanel.IsVisible && !rebuildingWorkspaceFilters) _ = RefreshDirectoryWorkspaces(selection: false); };
-        workspaceNameFilter.SelectionChanged += (_, _) => { if (workspacePanel.IsVisible && !rebuildingWorkspaceFilters) _ = RefreshDirectoryWorkspaces(selection: false); };
+        workspaceUserFilter.SelectionChanged += directory.ScopeFilterChanged;
+        workspaceNameFilter.SelectionChanged += directory.FilterChanged;
         workspacePanel.SelectionMode = DataGridSelectionMode.Single;
         WorkspaceNameColumn(workspacePanel);
         Column(workspacePanel, "Owner", nameof(Workspace.Owner), 100);
@@ -79,18 +81,12 @@ public sealed partial class MainWindow : Window
         Column(workspacePanel, "Shelves", nameof(Workspace.Shelves), 65);
         Column(workspacePanel, "State", nameof(Workspace.State), 85);
         root.Children.Add(workspacePanel);
-        workspacePanel.SelectionChanged += (_, _) =>
-        {
-            // Switching to the workspace already in use is disabled.
-            change.IsEnabled = workspacePanel.SelectedItem is Workspace selected && selected.Name != WorkspaceName;
-            // Edit and delete need an admin and a workspace with no ArchiveId.
-            edit.IsEnabled = delete.IsEnabled = workspacePanel.SelectedItem is Workspace admin && catalog?.User.Admin == true && admin.ArchiveId is null;
-            archive.IsEnabled = workspacePanel.SelectedItem is Workspace archiveCandidate && !archiveCandidate.Archived && catalog?.User.Admin == true;
-            reload.IsEnabled = workspacePanel.SelectedItem is Workspace archived && archived.Archived && catalog?.User.Admin == true;
-        };
+        // The server's CanEdit decides edit and delete; without it, an admin or the owner on this
+        // computer may edit. Switching needs the owner's own workspace on this computer.
+        workspacePanel.SelectionChanged += directory.WorkspaceSelectionChanged;
         // No SelectionChanged has fired yet, so these start disabled until a row is selected.
         change.IsEnabled = edit.IsEnabled = false;
-        WorkspaceListInteraction.Attach(workspacePanel, item => (item as Workspace)?.Name, name => _ = SwitchWorkspace(name), _ => _ = LoadWorkspaceDirectory(), () => change.IsEnabled);
+        WorkspaceListInteraction.Attach(workspacePanel, item => (item as Workspace)?.Name, directory.EditNamed, directory.SwitchNamed, directory.IsIdle);
         var menu = new ContextMenu();
         menu.Items.Add(MenuAction("New workspace…", NewWorkspace));
         menu.Items.Add(new Separator());
@@ -112,7 +108,7 @@ public sealed partial class MainWindow : Window
         // open refer to that row.
         workspacePanel.PreviewMouseRightButtonDown += (_, evt) =>
         {
-            var row = ControlContent.FindParent<DataGridRow>(evt.OriginalSource as DependencyObject);
+            var row = TreeAncestor<DataGridRow>(evt.OriginalSource as DependencyObject);
             if (row is null) return;
             row.IsSelected = true;
         };
@@ -214,14 +210,14 @@ public sealed partial class MainWindow : Window
         workspacePickerMenu.Items.Add(MenuAction("Open existing workspace folder…", LocateExistingWorkspace));
         workspacePickerMenu.Items.Add(MenuAction("Open local folder", OpenFolder));
         workspacePicker.ContextMenu = workspacePickerMenu;
-        workspacePicker.Click += (_, _) => OpenWorkspaceSelector();
+        workspacePicker.Click += (_, _) => OpenWorkspacePicker();
         workspacePicker.PreviewKeyDown += (_, evt) =>
         {
             // With Alt held, WPF reports Key.System and puts the real key in SystemKey, so both
             // forms are checked.
             if (evt.SystemKey == Key.Down || (evt.Key == Key.Down && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)))
             {
-                OpenWorkspaceSelector();
+                OpenWorkspacePicker();
                 evt.Handled = true;
             }
         };
@@ -261,13 +257,13 @@ public sealed partial class MainWindow : Window
                 ToolTip = workspace.Repo + "\n" + (KnownFolder(workspace) ?? workspace.Root)
             };
             ToolTipService.SetShowOnDisabled(item, true);
-            // Only HTTP and IO failures are reported through Error here; other exceptions leave
+            // Only HTTP and IO failures are reported to the output log here; other exceptions leave
             // this async handler.
             item.Click += async (_, _) =>
             {
                 try { await SwitchWorkspace(workspace.Name); }
-                catch (HttpRequestException exception) { Error(exception, $"Switch workspace {workspace.Name}"); }
-                catch (IOException exception) { Error(exception, $"Switch workspace {workspace.Name}"); }
+                catch (HttpRequestException exception) { AddLog(LogLevel.Error, $"Switch workspace {workspace.Name}: {exception.Message}"); }
+                catch (IOException exception) { AddLog(LogLevel.Error, $"Switch workspace {workspace.Name}: {exception.Message}"); }
             };
             recentWorkspaceMenu.Items.Add(item);
         }

@@ -121,6 +121,34 @@ public sealed class WorkspaceMappingEditor : DockPanel
         }
         // The default rule maps the initial depot onto the workspace root.
         rows.Add(new MappingRow { Depot = "//" + initial + "/...", Client = "..." });
+        RepositoryName = initial;
+    }
+
+    /// <summary>The repository the rules were made for.</summary>
+    public string RepositoryName { get; set; }
+
+    /// <summary>Whether a stream workspace downloads progressively instead of in full.</summary>
+    public bool Progressive { get; set; }
+
+    /// <summary>The rules in grid order, with any edit in progress committed first.</summary>
+    public WorkspaceMappingRule[] Rules
+    {
+        get
+        {
+            grid.CommitEdit(DataGridEditingUnit.Cell, true); grid.CommitEdit(DataGridEditingUnit.Row, true);
+            return rows.Select(r => new WorkspaceMappingRule(r.Depot.Trim(), r.Client.Trim(), r.Action == "Exclude")).ToArray();
+        }
+    }
+
+    /// <summary>The rules in view syntax, one per line: "-" marks an exclusion, then depot and local path.</summary>
+    public string ViewSource => string.Join("\n", Rules.Select(r => (r.Exclude ? "-" : "") + r.Depot + " " + r.Client));
+
+    /// <summary>Shows a view's rules; the repository becomes the view's stream or its first included depot.</summary>
+    public void SetView(WorkspaceView view)
+    {
+        rows.Clear();
+        foreach (var rule in view.Rules) rows.Add(new MappingRow { Action = rule.Exclude ? "Exclude" : "Include", Depot = rule.Depot, Client = rule.Client });
+        RepositoryName = view.Mode == "stream" ? view.Stream : view.Rules.FirstOrDefault(r => !r.Exclude)?.Depot[2..].Split('/')[0] ?? RepositoryName;
     }
 
     public WorkspaceView ReadView()

@@ -27,8 +27,15 @@ public record Account(
 /// </summary>
 public record Repository(
 	string Name,
-	string Role
+	string Role,
+	RepositoryMode Mode = RepositoryMode.Classic
 );
+
+/// <summary>
+/// A stream repository is mapped whole; a classic one through depot mappings.
+/// </summary>
+[System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter))]
+public enum RepositoryMode { Classic, Stream }
 
 /// <summary>
 /// Remote client workspace.

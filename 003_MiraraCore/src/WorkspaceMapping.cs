@@ -33,6 +33,16 @@ public record WorkspaceView(string Mode, string Stream, WorkspaceMappingRule[] R
         }
         return result;
     }
+    /// <summary>
+    /// Why the server would refuse this view, or null. A classic view needs an include rule, and
+    /// every rule a //depot/path and a relative local path without empty, "." or ".." segments.
+    /// </summary>
+    [JsonIgnore]
+    public string? ValidationError => Mode == "stream"
+        ? string.IsNullOrWhiteSpace(Stream) ? "Choose a stream for this workspace." : null
+        : Rules.Length == 0 || Rules.All(r => r.Exclude) ? "Include at least one depot or folder."
+        : Rules.All(r => r.Depot.StartsWith("//") && r.Depot[2..].IndexOf('/') >= 1 && !r.Client.StartsWith('/') && !r.Client.Contains('\\') && !r.Client.Split('/').Any(p => p is "" or "." or ".."))
+            ? null : "Use //depot/path on the left and a relative local path on the right.";
     /// <summary>Maps a client-relative path to a depot path using the last matching rule.</summary>
     public string? DepotPath(string client)
     {

@@ -192,6 +192,11 @@ public class CoreRuleTests
         Assert.Equal("//game/Default.ini", view.DepotPath("Config/Default.ini"));
         Assert.Null(view.DepotPath("Source/Main.cpp"));
         Assert.Equal("//main/Source/Main.cpp", new WorkspaceView("stream", "main", []).DepotPath("Source/Main.cpp"));
+        Assert.Null(view.ValidationError);
+        Assert.Equal("//game/x.txt", WorkspaceViews.Generate(WorkspaceMode.Classic, "game", "ws", PresetKind.Basic).DepotPath("x.txt"));
+        Assert.Equal("Include at least one depot or folder.", WorkspaceViews.Custom(WorkspaceMode.Classic, "game", "ws", [new("//game/...", "...", true)]).ValidationError);
+        Assert.NotNull(WorkspaceViews.Custom(WorkspaceMode.Classic, "game", "ws", [new("//game/...", "../out/...")]).ValidationError);
+        Assert.NotNull(WorkspaceViews.Custom(WorkspaceMode.Classic, "game", "ws", [new("game/...", "...")]).ValidationError);
     }
 
     [Fact]
