@@ -29,7 +29,7 @@ public sealed partial class MainWindow : Window
 
 	    if(pendingSelectionActive && selectedChangeForDelete != null)
 	    {
-	    	await RevertChangelist(Change());
+	    	await RevertChange(Change(), false);
 	    	return;
 	    }
        	await RevertPaths(Selection().Select(f => f.Path).ToArray(), false);

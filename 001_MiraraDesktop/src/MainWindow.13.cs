@@ -14,21 +14,23 @@ public sealed partial class MainWindow : Window
         {
             // If the metadata file has a pending change action, this button reverts that file with
             // local deletion instead of deleting the changelist.
-            var file = CurrentRows().FirstOrDefault(f => f.Path == RemoteMetadataFile.Path && RemoteMetadataFile.IsChange(f.Action));
+            var file = CurrentRows().FirstOrDefault(f => f.Path == RemoteMetadataFile.Path && RemoteMetadataFile.IsChange(f.Remote?.Action));
             if (file is not null) await ReviewRevertFiles([RemoteMetadataFile.Path], true, file);
             else
             {
                 // An empty changelist is deleted without asking. Cancelling any prompt returns
                 // before Refresh.
                 if ((Change().Files.Count > 0) && MessageBox.Show("Delete this pending changelist? Its pending actions and retained files will be removed. Server revisions are not deleted.", "Confirm", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
-                try { LogCommand("change delete " + ChangeLogArgument(Change())); await api!.Delete("v1/changelists/" + Change().Id); status.Text = "Changelist deleted."; }
+                try { LogCommand("change delete " + ChangeLogArgument(Change())); await api!.Command(System.Net.Http.HttpMethod.Delete, "v1/changelists/" + Uri.EscapeDataString(Change().Id)); status.Text = "Changelist deleted."; }
                 catch (ApiException ex) when (ex.Status == System.Net.HttpStatusCode.Conflict)
                 {
                     // The server answers Conflict when pending actions still exist. Only then is a
                     // local discard offered.
                     if (MessageBox.Show("This changelist has pending actions. Revert those actions locally and delete the changelist?", "Confirm", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
                     LogCommand("change delete --revert-pending " + ChangeLogArgument(Change()));
-                    (await local!.DiscardPending(api!, Change())).Cleanup();
+                    var reviewed = await local!.ReviewRevert(api!, [], Change().Id);
+                    await local.ApplyRevert(api!, reviewed, false, false, false);
+                    await api!.Command(System.Net.Http.HttpMethod.Delete, "v1/changelists/" + Uri.EscapeDataString(Change().Id));
                     status.Text = "Changelist reverted and deleted.";
                 }
             }
@@ -39,7 +41,7 @@ public sealed partial class MainWindow : Window
         {
             // A right click selects an unselected row under the pointer. A row that is already
             // selected keeps the whole multi-selection for the menu.
-            if (FindVisualParent<DataGridRow>(e.OriginalSource as DependencyObject) is { IsSelected: false } row)
+            if (TreeAncestor<DataGridRow>(e.OriginalSource as DependencyObject) is { IsSelected: false } row)
                 row.IsSelected = true;
         };
         var menu = new ContextMenu();
@@ -60,7 +62,7 @@ public sealed partial class MainWindow : Window
             ShelvePending));
         menu.Items.Add(MenuAction("Browse / restore shelves…",
             "Review saved shelves for this workspace and restore selected files.",
-            BrowseShelves, () => Selection().Length == 0 || Selection().Any(f => f.Action == "Shelved checkout")));
+            BrowseShelves, () => Selection().Length == 0 || Selection().Any(f => f.Remote?.Action == "Shelved checkout")));
         menu.Items.Add(new Separator());
         menu.Items.Add(MenuAction("Edit changelist description…", EditDescription, ""));
         menu.Items.Add(MenuAction("Copy file paths", "Copy selected repository-relative paths.", async () => Clipboard.SetText(string.Join("\n", Selection().Select(f => f.Path))), () => Selection().Length == 0));
@@ -122,6 +124,103 @@ public sealed partial class MainWindow : Window
     private static string ChangeLogArgument(Changelist change) => LogName(ChangeCaption(change));
     private async Task RevertPending(bool remove) => await RevertPaths(PendingSelection(), remove);
     private async Task RevertPaths(string[] paths, bool remove) => await ReviewRevertFiles(paths, remove);
+    private Task RevertChange(Changelist change, bool remove) => ReviewRevertFiles([], remove, null, change);
+    /// <summary>
+    /// The revert review: lists what the paths, or the whole changelist, would revert, lets the
+    /// user choose, then reverts the chosen files keeping recovery copies. remove deletes their
+    /// local copies too; without it, added files stay on disk.
+    /// </summary>
+    private async Task ReviewRevertFiles(string[] paths, bool remove, LocalFile? metadataFile = null, Changelist? change = null)
+    {
+        RequireWriter();
+        var state = new fn { workspace = Local(), connection = api!, paths = paths, change = change };
+        var preview = await state.LoadPreview();
+        if (preview.Length == 0) { status.Text = "Nothing to revert."; return; }
+        state.choices = [.. preview.Select(f => new SubmitChoice(new SubmitFile(f.Path, f.Action, f.Baseline?.Revision ?? 0, f.Hash ?? "", f.Unchanged, f.Problem), f.Problem is null))];
+        var panel = new DockPanel { Margin = new Thickness(15) };
+        var header = new StackPanel();
+        header.Children.Add(Heading(remove ? "Revert and delete local files" : "Revert files", 18));
+        header.Children.Add(new TextBlock { Text = (metadataFile is null ? "" : metadataFile.Path + ": " + metadataFile.DisplayState + "\n") + (remove ? "Pending actions are removed and local copies deleted; recovery copies are kept." : "Tracked files return to their synced revision; newly added files stay on disk. Recovery copies are kept."), TextWrapping = TextWrapping.Wrap });
+        DockPanel.SetDock(header, Dock.Top); panel.Children.Add(header);
+        var stack = new StackPanel();
+        state.unchanged = new CheckBox { Content = "Revert only unchanged files", Margin = new Thickness(0, 4, 0, 4) };
+        state.go = new Button { IsDefault = true, HorizontalAlignment = HorizontalAlignment.Right };
+        stack.Children.Add(state.unchanged); stack.Children.Add(state.go);
+        var footer = ReviewFooter(stack); DockPanel.SetDock(footer, Dock.Bottom); panel.Children.Add(footer);
+        panel.Children.Add(ReviewChecklist(state.choices));
+        foreach (var choice in state.choices) choice.PropertyChanged += state.NumberChanged;
+        state.unchanged.Click += state.OnlyChanged;
+        state.go.Click += state.Accept;
+        state.dialog = DialogWindow("Revert files", panel, 860, 600);
+        state.Selection();
+        if ((revertReviewDialog is null ? state.dialog.ShowDialog() : revertReviewDialog(state.dialog)) != true) return;
+        state.only = state.unchanged.IsChecked == true;
+        state.selected = state.choices.Where(c => c.Include).Select(c => c.Path).ToHashSet(StringComparer.Ordinal);
+        state.files = [.. preview.Where(state.Explicit)];
+        state.deleteLocal = remove;
+        LogPaths("revert" + (remove ? " --delete-local" : "") + (state.only ? " --unchanged" : ""), state.selected);
+        RevertResult[] results;
+        try { results = await Task.Run(state.Revert); } finally { await Refresh(); }
+        status.Text = $"{results.Length} files reverted; recovery copies are under .mirara/recovery.";
+    }
+    /// <summary>
+    /// Scans the workspace for new, edited and deleted files that nothing records, lets the user
+    /// choose, then records the chosen ones in the selected pending changelist.
+    /// </summary>
+    private async Task Reconcile()
+    {
+        RequireWriter();
+        var state = new fl { biv = this, workspace = Local(), name = WorkspaceName, change = Change() };
+        var items = await state.Scan();
+        if (items.Count == 0) { status.Text = "No additional local changes to reconcile."; return; }
+        state.choices = [.. items.Select(item => new ReconcileChoice(item))];
+        var panel = new DockPanel { Margin = new Thickness(15) };
+        var header = new StackPanel();
+        header.Children.Add(Heading("Reconcile local changes", 18));
+        header.Children.Add(new TextBlock { Text = "Record files changed outside Mirara in " + ChangeCaption(state.change) + ". Edits and deletions are checked out first.", TextWrapping = TextWrapping.Wrap });
+        DockPanel.SetDock(header, Dock.Top); panel.Children.Add(header);
+        var footerPanel = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
+        var includeAll = new Button { Content = "Include all" }; var excludeAll = new Button { Content = "Exclude all" };
+        state.count = new TextBlock { Margin = new Thickness(0, 6, 12, 6) };
+        state.apply = new Button { Content = "Reconcile", IsDefault = true };
+        foreach (UIElement element in new UIElement[] { state.count, includeAll, excludeAll, state.apply }) footerPanel.Children.Add(element);
+        var footer = ReviewFooter(footerPanel); DockPanel.SetDock(footer, Dock.Bottom); panel.Children.Add(footer);
+        var grid = Table(); grid.IsReadOnly = false;
+        grid.Columns.Add(new DataGridCheckBoxColumn { Header = "Include", Binding = new System.Windows.Data.Binding(nameof(ReconcileChoice.Include)) { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged }, Width = 65 });
+        Column(grid, "Action", nameof(ReconcileChoice.Action), 80); Column(grid, "File", nameof(ReconcileChoice.Path)); Column(grid, "Reason", nameof(ReconcileChoice.Reason), 160);
+        foreach (var column in grid.Columns.Skip(1)) column.IsReadOnly = true;
+        grid.ItemsSource = state.choices; panel.Children.Add(grid);
+        foreach (var choice in state.choices) choice.PropertyChanged += state.NumberChanged;
+        includeAll.Click += state.IncludeAll; excludeAll.Click += state.ExcludeAll; state.apply.Click += state.Accept;
+        state.dialog = DialogWindow("Reconcile local changes", panel, 860, 600);
+        state.Selection();
+        if (state.dialog.ShowDialog() != true) return;
+        state.selected = [.. state.choices.Where(c => c.Include).Select(c => c.Item)];
+        LogPaths("reconcile --change " + ChangeLogArgument(state.change), state.selected.Select(item => item.Path));
+        try { await Task.Run(state.Apply); } finally { await Refresh(); }
+        status.Text = $"{state.selected.Length} local changes recorded in {ChangeCaption(state.change)}.";
+    }
+    /// <summary>
+    /// A pending file's row; the workspace file, when this workspace has it, gives its state.
+    /// </summary>
+    private PendingFileRow ChangeFileRow(ChangeFile file) => rows.FirstOrDefault(f => f.Path == file.Path) is { } row
+        ? new(file.Path, file.Action, row.DisplayState, row) : new(file.Path, file.Action, "Included", null);
+    /// <summary>
+    /// Another workspace's pending changelist: its bytes stay on that computer, so this lists each
+    /// pending file with the revision it is based on and the server's head.
+    /// </summary>
+    private async Task OpenChangeDiffs(TreeViewItem node)
+    {
+        if (node.Tag is not Changelist c || api is null) return;
+        var lines = new List<string>();
+        foreach (var file in c.Files.Values.OrderBy(f => f.Path, StringComparer.Ordinal))
+        {
+            var history = await api.History(c.Repo, file.Path);
+            var head = history.Length == 0 ? 0 : history.Max(r => r.Number);
+            lines.Add($"{file.Action} · {file.Path} · based on #{file.BaseRevision}" + (head != file.BaseRevision ? $" · server head #{head}" : "") + (file.Action == "delete" ? "" : $" · {file.Size:N0} bytes"));
+        }
+        await TextWindow("Changelist · " + c.DisplayName, ChangeDetails(c) + "\n\n" + string.Join("\n", lines));
+    }
     private async Task<Changelist?> ChoosePendingTarget(string title, string? exclude = null)
     {
         // Only pending changelists other than the source are offered, oldest first, and the first
@@ -166,6 +265,7 @@ public sealed partial class MainWindow : Window
         var review = await Local().ReviewShelfChoices(api!, source);
         var selected = paths.ToHashSet();
         var choices = review.Files.Select(f => new SubmitChoice(f, selected.Contains(f.Path))).ToArray();
+        string[] CheckedPaths() => choices.Where(c => c.Include).Select(c => c.Path).ToArray();
 
         var actions = new DockPanel { Margin = new Thickness(15) };
         var header = new StackPanel();
@@ -230,7 +330,7 @@ public sealed partial class MainWindow : Window
                     var isAdd = choices.Single(c => c.Path == path).File.Action == "add";
                     // Local copies are deleted only for add files, and only when remove is
                     // checked. Other files keep their local contents.
-                    await Local().RevertLocal(api!, path, remove.IsChecked == true && isAdd ? RevertMode.DeleteLocalFiles : RevertMode.KeepLocalFiles);
+                    await Local().RevertLocal(api!, path, remove.IsChecked == true && isAdd ? RevertMode.DeleteLocalFiles : RevertMode.KeepAddedFiles);
                 }
             }
         }

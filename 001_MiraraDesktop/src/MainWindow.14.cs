@@ -72,16 +72,16 @@ public sealed partial class MainWindow : Window
             if (shelfPick.SelectedItem is not Shelf shelf) return;
             // Status rows are matched to shelf files only when at least one depot path overlaps;
             // otherwise no choice gets a review row.
-            bool sameTemplate = shelfStatus.Any(f => shelf.Files.Values.Any(s => s.DepotPath == f.DepotPath));
+            bool sameTemplate = shelfStatus.Any(f => shelf.Files.Values.Any(s => s.Path == f.Path));
             choices = shelf.Files.Values.Select(f =>
             {
-                RemoteFile? review = sameTemplate ? shelfStatus.FirstOrDefault(r => r.DepotPath == f.DepotPath) : null;
-                return new SubmitChoice(f.LocalPath, true, review, f.Pending ? "edit" : "Add");
+                RemoteFile? review = sameTemplate ? shelfStatus.FirstOrDefault(r => r.Path == f.Path) : null;
+                return new SubmitChoice(f.Path, true, review, f.Action);
             }).ToArray();
-            host.Content = Review(choices, file => FileDetails(file));
+            host.Content = ReviewChecklist(choices);
             targetPick.IsEnabled = !deleteOnly;
             go.IsEnabled = true;
-            bool needsResolve = choices.Any(c => c.Include && c.Review?.PendingWriter.StartsWith("orphan-") == true);
+            bool needsResolve = choices.Any(c => c.Include && c.Review?.PendingChange.StartsWith("orphan-") == true);
             go.Content = needsResolve ? "Restore for Resolve" : "Unshelve";
             status.Text = $"{choices.Length} files saved in {shelf.Description}.";
         }
@@ -112,8 +112,8 @@ public sealed partial class MainWindow : Window
         // Computed before the restore and the Refresh, from the status and pending lists read when
         // the dialog opened. A path needs Resolve when its server entry has a pending writer, or
         // when it already sits locally in a changelist as an add or delete.
-        bool needsResolve = paths.Any(path => shelfStatus.FirstOrDefault(f => f.DepotPath == RemoteDepot(path))?.PendingWriter != "" ||
-            (Local().Find(path)?.Pending is { Length: > 0 } ownerId && pending.Items.Cast<Changelist>().FirstOrDefault(c => c.Id == ownerId)?.Files.GetValueOrDefault(path)?.Action is "add" or "delete"));
+        bool needsResolve = paths.Any(path => shelfStatus.FirstOrDefault(f => f.Path == path)?.PendingChange is { Length: > 0 } ||
+            (rows.FirstOrDefault(f => f.Path == path)?.Pending is { Length: > 0 } ownerId && pending.Items.Cast<Changelist>().FirstOrDefault(c => c.Id == ownerId)?.Files.GetValueOrDefault(path)?.Action is "add" or "delete"));
         // The finally refreshes even when the restore or the shelf removal throws. The exception
         // still propagates, so the selection and status below are set only on success.
         try

@@ -174,7 +174,7 @@ public sealed partial class MainWindow : Window {
 					};
 					grid.PreviewMouseLeftButtonUp += (_, e) => { if (TreeAncestor<System.Windows.Controls.DataGridRow>(e.OriginalSource as DependencyObject)?.Item is PendingFileRow) SelectPending(change.Id); };
 					ConfigureChangeDrag(grid, change);
-					grid.PreviewMouseRightButtonDown += (_, e) => { if (TreeAncestor<System.Windows.Controls.DataGridRow>(e.OriginalSource as DependencyObject)?.Item is PendingFileRow f) change.Files.TryGetValue(f.Path, out _); };
+					grid.PreviewMouseRightButtonDown += (_, e) => { if (TreeAncestor<System.Windows.Controls.DataGridRow>(e.OriginalSource as DependencyObject)?.Item is PendingFileRow f) change.Files.TryGetValue(f.Path, out var _); };
 					root.Items.Add(grid);
 					if (files.Count > InlinePendingLimit) { var all = new Button { Content = $"View all {files.Count} files…", HorizontalAlignment = System.Windows.HorizontalAlignment.Left }; all.Click += (_, _) => ViewChangelist(change); root.Items.Add(all); }
 				}
@@ -184,7 +184,7 @@ public sealed partial class MainWindow : Window {
 				root.ContextMenu.Items.Add(MenuAction("New changelist…", NewChange));
 				RefreshPendingMenuOnOpen(root.ContextMenu);
 				root.ContextMenu.Items.Add(MenuAction("Submit changelist…", Submit));
-				root.ContextMenu.Items.Add(ChangeAction("Revert changelist…", () => RevertChange(change, false)));
+				root.ContextMenu.Items.Add(ChangeAction("Revert changelist…", () => RevertChange(change, false), false));
 				root.ContextMenu.Items.Add(MenuAction("Edit description…", EditDescription));
 				root.ContextMenu.Items.Add(MenuAction("Browse all changelists…", BrowseChanges));
 				root.ContextMenu.Items.Add(MenuAction("Delete changelist…", CancelChange));

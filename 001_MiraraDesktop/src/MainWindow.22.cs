@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Window
     static IEnumerable<TreeViewItem> BySize(IEnumerable<TreeViewItem> nodes, Dictionary<string, long> values) =>
         nodes.OrderByDescending(node => values.GetValueOrDefault((string)node.Tag));
     bool CanWriteRepository(Changelist c) =>
-        repositories.Any(repository => repository.Name == c.Repo && repository.Role is "writer" or "maintainer" or "admin");
+        CanWriteRepository(c.Repo);
     void ChangeNodeMenus(Changelist c, IEnumerable<TreeViewItem> nodes)
     {
         foreach (var node in nodes)

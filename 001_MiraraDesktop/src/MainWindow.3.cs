@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window
         // their index, and OrderBy is stable, so ties keep ChangeFields order.
         var visible = ChangeFields.Where(f => f.Key == "Change" || preferences.ChangeColumns.Contains(f.Key))
             .OrderBy(f => preferences.ChangeColumnOrder.IndexOf(f.Key) < 0 ? InlinePendingLimit : preferences.ChangeColumnOrder.IndexOf(f.Key))
-            .Select(f => (f.Key, f.Label, preferences.ChangeColumnWidths.GetValueOrDefault(f.Key, f.Width < 0 ? 240 : f.Width))).ToArray();
+            .Select(f => (f.Key, f.Label, Width: preferences.ChangeColumnWidths.GetValueOrDefault(f.Key, f.Width < 0 ? 240 : f.Width))).ToArray();
         // Leftover tree width goes to one column and is never negative. For example, a 1000 px
         // tree with 700 px of columns gives 1000 - 30 - 700 = 270 px extra.
         double extra = Math.Max(0, ((DirectoryMode ? changeDirectoryTree : changelistTree).ActualWidth - 30) - visible.Sum(f => f.Width));

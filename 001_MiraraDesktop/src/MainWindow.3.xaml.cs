@@ -172,7 +172,6 @@ public sealed partial class MainWindow : Window
         /// Files with a problem start excluded and can never be included.
         /// </summary>
         public SubmitChoice(SubmitFile file, bool included) { File = file; allowUnchanged = true; include = included && file.Problem is null; }
-        public SubmitChoice(SubmitFile file) : this(file, true) { }
         /// <summary>A shelved file, with the workspace row it would restore over.</summary>
         public SubmitChoice(string path, bool included, RemoteFile? review, string action) : this(new SubmitFile(path, action, review?.Head ?? 0, ""), included) => Review = review;
         public RemoteFile? Review { get; }

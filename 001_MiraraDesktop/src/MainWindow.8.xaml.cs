@@ -329,6 +329,15 @@ public sealed partial class MainWindow
 
     private sealed partial class fl
     {
+  public LocalWorkspace workspace = null!; public MainWindow biv = null!; public string name = ""; public ReconcileChoice[] choices = null!;
+  public TextBlock count = null!; public Button apply = null!; public Window dialog = null!; public Changelist change = null!; public ReconcileItem[] selected = null!;
+
+  public async Task<List<ReconcileItem>> Scan()
+  {var local=workspace;return local.Reconcile(await biv.api!.Status(name));}
+  public void IncludeAll(object sender,RoutedEventArgs e)
+  {foreach(var choice in choices)choice.Include=true;}
+  public void ExcludeAll(object sender,RoutedEventArgs e)
+  {foreach(var choice in choices)choice.Include=false;}
         public void Selection()
         {
             var selected = this.choices.Where(c => c.Include).ToArray();

@@ -38,15 +38,17 @@ public sealed partial class MainWindow {
     w.ShowDialog();
   }
 
-  private async Task SubmitChanges(Changelist change, IEnumerable<string> paths, bool inspect=false)
+  private Task Submit() => SubmitSelection(Change(), PendingSelection());
+  private async void ViewChangelist(Changelist change) => await Run(() => SubmitSelection(change, [], true));
+
+  private async Task SubmitSelection(Changelist change, IEnumerable<string> paths, bool inspect=false)
   {
     RequireWriter();
-    Workspace w = Local();
+    LocalWorkspace w = Local();
     HashSet<string> selected=paths.ToHashSet(StringComparer.Ordinal);
-    // Reading the review runs off the UI thread. A null result means the changelist can no longer
-    // be edited, and that stops the submit.
-    SubmitReview review = await Task.Run(() => UltraLog.Services.Storage.SubmitReview(w.Root, change.Id)
-      ?? throw new InvalidOperationException("This changelist is no longer editable."));
+    // Reading the review runs off the UI thread; it lists blocked and unchanged files too, each
+    // with its problem.
+    SubmitReview review = await Task.Run(() => w.ReviewSubmitChoices(api!, change));
     // In inspect mode the dialog still opens with no files, so the description can be viewed or
     // saved.
     if (review.Files.Length==0 && !inspect) { status.Text="No pending or checked-out files in this changelist. Refresh the workspace if files were changed by another application."; return; }
@@ -59,7 +61,8 @@ public sealed partial class MainWindow {
     // Picking only "b.txt" that was moved from "a.txt" also adds "a.txt". An empty selection is
     // left empty.
     if (selected.Count > 0) foreach ((string source, string target) in pairs) if (selected.Contains(source) || selected.Contains(target)) { selected.Add(source); selected.Add(target); }
-    SubmitChoice[] choices=[.. review.Files.Select(f=>new SubmitChoice(f))];
+    SubmitChoice[] choices=[.. review.Files.Select(f=>new SubmitChoice(f,selected.Count==0||selected.Contains(f.Path)))];
+    bool updatingChoices=true; Action RefreshSelection=()=>{};
     CheckBox unchanged=new CheckBox { Content="Include unchanged checkouts for this submit", IsChecked=review.UnchangedByDefault, Margin=new(0,0,0,8), Visibility=review.Files.Any(f=>f.Unchanged)?Visibility.Visible:Visibility.Collapsed, ToolTip="Allow new revisions with identical contents for this submission only. Your workspace setting stays unchanged."};
     top.Children.Add(unchanged); updatingChoices=false; RefreshSelection();
     unchanged.Checked+=(_,_)=>RefreshSelection(); unchanged.Unchecked+=(_,_)=>RefreshSelection();
@@ -84,10 +87,22 @@ public sealed partial class MainWindow {
     footer.Children.Add(new Button{Content="Cancel",IsCancel=true,Margin=new(0,14,8,0)}); footer.Children.Add(saveChange); footer.Children.Add(submit);
     Border actionBar=ReviewFooter(footer); DockPanel.SetDock(actionBar,Dock.Bottom); p.Children.Add(actionBar); p.Children.Add(grid);
     // Files that cannot be included stay unticked.
-    all.Click+=(_,_)=>{for(int i=0;i<choices.Length;i++)choices[i].Include=choices[i].File.CanInclude;RefreshSelection();grid.Items.Refresh();};
+    all.Click+=(_,_)=>{for(int i=0;i<choices.Length;i++)choices[i].Include=choices[i].CanInclude;RefreshSelection();grid.Items.Refresh();};
     none.Click+=(_,_)=>{for(int i=0;i<choices.Length;i++)choices[i].Include=false;RefreshSelection();grid.Items.Refresh();};
     foreach(SubmitChoice c in choices) c.PropertyChanged+=(_,e)=>{if(e.PropertyName=="Include")RefreshSelection();};
     unchanged.Checked+=(_,_)=>RefreshSelection(); unchanged.Unchecked+=(_,_)=>RefreshSelection();
+    // Unchanged files follow the checkbox; the count, the rename pairing and a description decide
+    // whether Submit is enabled.
+    RefreshSelection=()=>{
+      if(updatingChoices)return;
+      updatingChoices=true;
+      try{foreach(SubmitChoice c in choices)if(c.File.Unchanged&&c.File.Problem==null&&c.CanInclude!=(unchanged.IsChecked==true))c.SetUnchangedAllowed(unchanged.IsChecked==true,selected.Count==0||selected.Contains(c.Path));}
+      finally{updatingChoices=false;}
+      int included=choices.Count(c=>c.Include); long bytes=choices.Where(c=>c.Include).Sum(c=>c.Size);
+      bool paired=pairs.All(pair=>choices.Any(c=>c.Path==pair.Source&&c.Include)==choices.Any(c=>c.Path==pair.Target&&c.Include));
+      count.Text=$"{included} of {choices.Length} files included · {bytes:N0} bytes to upload."+(paired?"":" Select both sides of each rename / move.")+(string.IsNullOrWhiteSpace(description.Text)?" Enter a description.":"");
+      submit.IsEnabled=included>0&&paired&&!string.IsNullOrWhiteSpace(description.Text);
+    };
     // When submitReviewDialog is set, a plain window is handed to it instead of being shown
     // modally here.
     Window window=submitReviewDialog is null ? DialogWindow("Submit changelist",p,850,620) : new() { Content=p, Width=850, Height=620 };
@@ -110,10 +125,7 @@ public sealed partial class MainWindow {
     ShowSubmitActivity(true, review.Files.Length);
     bool submitted=false;
     try {
-      await Task.Run(() => { UltraLog.Services.Storage.ExecuteSubmit(
-          review, workspaceSettings?.KeepCheckedOut == false, _ => { }, (n,t) => Activity($"[{n}/{t}] Registering {n}. {review.Files[n - 1].Path}\n")
-          ,
-          (n,t) => Activity($"[{n}/{t}] Uploading {n}. {review.Files[n - 1].Path}\n") ); });
+      await Task.Run(() => w.SubmitWorking(api!, review, message));
       // The activity panel is hidden only when the submit did not complete. The refresh runs
       // either way, so the workspace view matches the storage state after a failure too.
       submitted = true;

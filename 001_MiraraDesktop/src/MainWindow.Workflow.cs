@@ -53,6 +53,38 @@ public partial class MainWindow
         // The z-index of 25 keeps the overlay above layout children with a lower z-index.
         Panel.SetZIndex(administrationLoading, 25);
     }
+    /// <summary>
+    /// Shows the submit overlay for a submit of files, or removes it. The generation lets a later
+    /// submit cancel an earlier completion's delayed close.
+    /// </summary>
+    void ShowSubmitActivity(bool show, int files)
+    {
+        submitMotionGeneration++;
+        if (submitActivity != null) { layout.Children.Remove(submitActivity); submitActivity = null; }
+        if (!show) return;
+        var stack = new System.Windows.Controls.StackPanel();
+        stack.Children.Add(CircuitMotion(true));
+        stack.Children.Add(new System.Windows.Controls.TextBlock { Text = $"Submitting {files} file(s)", HorizontalAlignment = System.Windows.HorizontalAlignment.Center, FontWeight = System.Windows.FontWeights.SemiBold });
+        submitActivity = new Border
+        {
+            Child = stack, Background = Theme.Surface, BorderBrush = Theme.Border, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8),
+            HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center, Padding = new Thickness(16)
+        };
+        layout.Children.Add(submitActivity);
+        Panel.SetZIndex(submitActivity, 25);
+    }
+    /// <summary>
+    /// Reports the finished submit, with the quiet sound when preferred, and closes the overlay
+    /// shortly after.
+    /// </summary>
+    async void CompleteSubmitActivity(int files)
+    {
+        if (submitActivity?.Child is System.Windows.Controls.StackPanel { Children: [_, System.Windows.Controls.TextBlock caption] }) caption.Text = $"Submitted {files} file(s)";
+        if (preferences.SubmitSound) System.Media.SystemSounds.Asterisk.Play();
+        var generation = submitMotionGeneration;
+        await Task.Delay(1200);
+        if (generation == submitMotionGeneration) ShowSubmitActivity(false, 0);
+    }
     async Task RefreshAfterAdministration()
     {
         // The quiet scope stays active across the await and ends when this method returns.

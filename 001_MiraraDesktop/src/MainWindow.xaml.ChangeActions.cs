@@ -65,6 +65,10 @@ public partial class MainWindow
 
         internal bool IsChosen(Shelf shelf) => shelf.Id == shelfId;
 
+        static string ShelfOrder(ChangeFile file) => file.Path;
+
+        SubmitChoice ShelfChoice(ChangeFile file) => new(file.Path, true, shelfStatus.FirstOrDefault(f => f.Path == file.Path), file.Action);
+
         internal bool IsSelected(Changelist change) => change.Id == (owner.pending.SelectedItem as Changelist)?.Id;
 
         internal void Load()

@@ -8,6 +8,32 @@ namespace Mirara.Desktop;
 
 public partial class MainWindow
 {
+    // The state this grid form reads: the pending paths it selects, the changelist selected in
+    // the pending list or the directory, and the workspace rows.
+    ContextMenu? pendingMenu;
+    readonly HashSet<string> selected = new(StringComparer.Ordinal);
+    Changelist? change => pending.SelectedItem as Changelist;
+    Changelist? selectableChange => directorySelectedChange;
+    string selectedRepo => Repo;
+    IEnumerable<LocalFile> Files => rows;
+    IEnumerable<LocalFile> Filter(Changelist change) => rows.Where(MatchesTreeFilter);
+    static DataGridTextColumn TextColumn(string header, string binding, double width) => new() { Header = header, Binding = new Binding(binding), Width = width };
+    DataGridTextColumn RepositoryColumn(double width) => new() { Header = "Repository", Binding = new Binding { Source = Repo }, Width = width };
+    /// <summary>
+    /// Shows which repository the rows belong to while no repository is selected.
+    /// </summary>
+    void RepositoryScope(DataGrid grid) => grid.Columns.Add(RepositoryColumn(110));
+    void Pending(DataGrid grid, string title, string help, RoutedEventHandler click)
+    {
+        var item = new MenuItem { Header = title, ToolTip = help };
+        item.Click += click;
+        grid.ContextMenu.Items.Add(item);
+    }
+    async Task MovePendingToDefault(string[] paths)
+    {
+        try { await Local().MovePending(api!, Change(), workspaceChanges.Single(c => c.Default), paths); }
+        finally { await Refresh(); }
+    }
     /// <summary>
     /// Builds the pending-file grid and its context menu. Each call replaces pendingMenu.
     /// </summary>

@@ -1086,8 +1086,8 @@ public sealed class LocalWorkspace : IDisposable
         RunOperation(() => CheckoutCore(api, paths), api.Cancellation);
     public Task<SubmitReview> ReviewSubmit(Api api, Changelist change) =>
         RunOperation(() => ReviewSubmitCore(api, change, false, null, false), api.Cancellation);
-    public Task<SubmitReview> ReviewShelfChoices(Api api, Changelist change) =>
-        RunOperation(() => ReviewSubmitCore(api, change, true, null, true), api.Cancellation);
+    public Task<SubmitReview> ReviewShelfChoices(Api api, Changelist change, string[]? paths = null) =>
+        RunOperation(() => ReviewSubmitCore(api, change, true, paths, true), api.Cancellation);
     public Task<SubmitReview> ReviewSubmitChoices(Api api, Changelist change) =>
         RunOperation(() => ReviewSubmitCore(api, change, true, null, true), api.Cancellation);
     public Task SubmitWorking(Api api, SubmitReview review, string description) =>

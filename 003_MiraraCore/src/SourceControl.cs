@@ -11,4 +11,8 @@ public record SubmitFile(string Path, string Action, int BaseRevision, string Ha
 /// Both unchanged-file flags default to false; each SubmitFile still reports its own state through
 /// DisplayAction.
 /// </summary>
-public record SubmitReview(Changelist Change, SubmitFile[] Files, bool UnchangedByDefault = false, bool IncludeUnchanged = false);
+public record SubmitReview(Changelist Change, SubmitFile[] Files, bool UnchangedByDefault = false, bool IncludeUnchanged = false)
+{
+    /// <summary>The (source, target) pairs of the changelist's moves, which submit together.</summary>
+    public (string Source, string Target)[] Renames => Change.Files.Values.Where(f => f.Source?.Kind == "move").Select(f => (f.Source!.Path, f.Path)).ToArray();
+}
