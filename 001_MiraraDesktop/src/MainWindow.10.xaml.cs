@@ -57,11 +57,8 @@ var applied=false;
 string Details()=>title+lockText;
 var apply=new Action(()=>
 {
-panels.ApplyHistory(history);
-CancelDiffWaiters();
-historyUsesWorkspace=historyWorkspace!="";
-currentTargetLock=lockText;
-versionFooter.Text=$".hgr v{Version}";
+historyGrid.ItemsSource=history.Entries;
+details.Text=Details();
 applied=true;
 });
 // A background refresh never overwrites the panels during user interaction. The apply waits in

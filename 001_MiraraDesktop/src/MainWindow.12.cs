@@ -70,18 +70,26 @@ public sealed partial class MainWindow : Window
             if(revision.Deleted) throw new InvalidOperationException("A deleted revision has no downloadable file.");
             SaveFileDialog dialog = new()
             {
-                FileName = FileNameFromPath(file.Path),
+                FileName = Path.GetFileName(file.Path),
                 Filter = "All files|*.*",
                 Title = "Save revision copy"
             };
             if(dialog.ShowDialog(window) != true) return;
-            await api!.SaveFile(selectedRepo, physical.Path, revision.Number, dialog.FileName);
+            LogCommand("revision export --revision", revision.Number.ToString(), $"//{selectedRepo}/{file.Path}", dialog.FileName);
+                    // The download lands in a per-user staging folder under LocalApplicationData
+                    // and is then copied out. The copy overwrites, because the dialog already
+                    // asked before replacing a file.
+                    var sessions = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Mirara", "revision-transfers");
+                    LocalWorkspace.CheckAncestors(sessions);
+                    var downloaded = await api!.DownloadFile("v1/transfers/content" + Api.Query(("repo", selectedRepo), ("path", physical.Path), ("revision", revision.Number.ToString())), sessions, file.Path);
+                    LocalWorkspace.CheckAncestors(dialog.FileName);
+                    File.Copy(downloaded.File, dialog.FileName, true);
             status.Text = $"Revision {revision.Number} saved to {dialog.FileName}.";
         }
         async Task Preview(Revision revision)
         {
             if(revision.Deleted) throw new InvalidOperationException("A deleted revision has no downloadable content.");
-            string text = await api!.OpenFile(selectedRepo, physical.Path, revision.Number);
+            string text = System.Text.Encoding.UTF8.GetString((await api!.ReadRevision(selectedRepo, physical.Path, revision.Number)).Bytes!);
             if(new System.Text.RegularExpressions.Regex(@"\\p\{C\}").IsMatch(text))
             {
                 await TextWindow($"{file.Path} #{revision.Number}", "This file appears to be binary. Save it as a local copy instead.");
@@ -91,8 +99,26 @@ public sealed partial class MainWindow : Window
             // appended saying so.
             await TextWindow($"{file.Path} #{revision.Number}", text.Length > 600000 ? text[..600000] + "\n\n[Preview truncated at 600,000 characters.]" : text);
         }
-        Button(buttons, "Save revision copy…", SaveSelected);
-        Button(buttons, "Preview text", Preview);
+            // Each button is enabled only while a non-deleted revision is selected. During an
+            // action the whole button row is disabled so actions cannot overlap. Errors become a
+            // warning instead of escaping the async handler.
+            Button RevisionAction(string title, Func<Revision, Task> action)
+            {
+                var button = new Button { Content = title, IsEnabled = grid.SelectedItem is Revision { Deleted: false } };
+                grid.SelectionChanged += (_, _) => button.IsEnabled = grid.SelectedItem is Revision { Deleted: false };
+                button.Click += async (_, _) =>
+                {
+                    if (grid.SelectedItem is not Revision revision) return;
+                    buttons.IsEnabled = false;
+                    try { await action(revision); }
+                    catch (Exception error) { Notice.Show(window, error.Message, "Mirara", MessageBoxButton.OK, MessageBoxImage.Warning); }
+                    finally { buttons.IsEnabled = true; }
+                };
+                buttons.Children.Add(button);
+                return button;
+            }
+        RevisionAction("Save revision copy…", SaveSelected);
+        RevisionAction("Preview text", Preview);
         window.ShowDialog();
     }
 

@@ -20,6 +20,17 @@ public sealed partial class MainWindow : Window
     /// revisions that name them. The returned panel owns the zoom slider, the detail box and the
     /// scrollable canvas.
     /// </summary>
+    /// <summary>
+    /// Shows the selected file's revisions and the revisions they were copied, moved or merged
+    /// from.
+    /// </summary>
+    private async Task ShowRevisionGraph()
+    {
+        LocalFile file = Selection()[0];
+        WorkspaceFileTarget target = WorkspaceName == "" ? new(Repo, file.Path) : await api!.WorkspaceTarget(WorkspaceName, file.Path);
+        GraphNode[] nodes = await api!.Get<GraphNode[]>("v1/history/graph" + Api.Query(("repo", target.Repo), ("path", target.Path)));
+        DialogWindow("Revision graph · " + file.Path, BuildRevisionGraph([.. nodes.OrderByDescending(n => n.CreatedAt).Take(500)]), 1100, 720).ShowDialog();
+    }
     private FrameworkElement BuildRevisionGraph(GraphNode[] nodes)
     {
         DockPanel panel = new DockPanel { Margin = new Thickness(12) };
@@ -36,9 +47,9 @@ public sealed partial class MainWindow : Window
         ScrollViewer scroller = new ScrollViewer { Content = canvas, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         panel.Children.Add(scroller);
         string[] lanes = nodes.Select(n => n.Repo + "\n" + n.Path).Distinct().ToArray();
-        // Keys are Id(repo, path, number), so two nodes with the same triple make ToDictionary
+        // Keys are PathKey(repo, path, number), so two nodes with the same triple make ToDictionary
         // throw.
-        Dictionary<string, int> depths = nodes.ToDictionary(n => Id(n.Repo, n.Path, n.Number), _ => 0);
+        Dictionary<string, int> depths = nodes.ToDictionary(n => PathKey(n.Repo, n.Path, n.Number), _ => 0);
         // Longest-path layering: each source is pushed at least one row below every shown revision
         // that names it. Passes are capped at the node count, and the loop stops early once a pass
         // moves nothing. A cycle among sources therefore ends at the cap instead of looping.
@@ -49,8 +60,8 @@ public sealed partial class MainWindow : Window
             {
                 foreach (RevisionSource s in n.Sources)
                 {
-                    string sourceId = Id(s.Repo, s.Path, s.Revision);
-                    int shifted = depths[Id(n.Repo, n.Path, n.Number)] + 1;
+                    string sourceId = PathKey(s.Repo, s.Path, s.Revision);
+                    int shifted = depths[PathKey(n.Repo, n.Path, n.Number)] + 1;
                     // Sources outside the fetched set get no depth and are left out of the layout.
                     if (depths.ContainsKey(sourceId) && depths[sourceId] < shifted)
                     {
@@ -63,7 +74,7 @@ public sealed partial class MainWindow : Window
                 break;
         }
         // A node in lane 2 at depth 3 sits at (20 + 2*300, 20 + 3*100) = (620, 320).
-        Dictionary<string, Point> positions = nodes.Select(n => new { n, Point = new Point(20 + Array.IndexOf(lanes, n.Repo + "\n" + n.Path) * 300, 20 + depths[Id(n.Repo, n.Path, n.Number)] * 100) }).ToDictionary(x => Id(x.n.Repo, x.n.Path, x.n.Number), x => x.Point);
+        Dictionary<string, Point> positions = nodes.Select(n => new { n, Point = new Point(20 + Array.IndexOf(lanes, n.Repo + "\n" + n.Path) * 300, 20 + depths[PathKey(n.Repo, n.Path, n.Number)] * 100) }).ToDictionary(x => PathKey(x.n.Repo, x.n.Path, x.n.Number), x => x.Point);
         canvas.Width = Math.Max(700, lanes.Length * 300 + 40);
         // DefaultIfEmpty keeps Max from throwing when there are no nodes. The canvas is never
         // smaller than 700 by 450.
@@ -72,10 +83,10 @@ public sealed partial class MainWindow : Window
         // Edges are added before the buttons so that the buttons draw over them.
         foreach (GraphNode node in nodes)
         {
-            Point source = positions[Id(node.Repo, node.Path, node.Number)];
+            Point source = positions[PathKey(node.Repo, node.Path, node.Number)];
             foreach (RevisionSource link in node.Sources)
             {
-                if (!positions.TryGetValue(Id(link.Repo, link.Path, link.Revision), out Point target))
+                if (!positions.TryGetValue(PathKey(link.Repo, link.Path, link.Revision), out Point target))
                     continue;
                 // Runs from the bottom centre of the 260 by 78 card to the top centre of the
                 // source card.
@@ -88,7 +99,7 @@ public sealed partial class MainWindow : Window
         }
         foreach (GraphNode node in nodes)
         {
-            Point position = positions[Id(node.Repo, node.Path, node.Number)];
+            Point position = positions[PathKey(node.Repo, node.Path, node.Number)];
             StackPanel content = new StackPanel();
             content.Children.Add(new TextBlock { Text = $"#{node.Number} · {node.Repo}" + (node.Deleted ? " · deleted" : ""), FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
             content.Children.Add(new TextBlock { Text = node.Path, TextTrimming = TextTrimming.CharacterEllipsis });

@@ -175,11 +175,7 @@ namespace Mirara.Desktop
             checkingWorkspace = true;
             try
             {
-                async Task<(RemoteFile[] files, Changelist[] changes, List<LocalFile> scanned, string[] directories)> Snapshot() => workspace is null
-                    ? (await source.GetFiles(name), await source.GetChangelists(name), await WorkspaceModel.DescribeLocalFilesAsync(name, source.Address), Array.Empty<string>())
-                    : (await source.GetFiles(name), await source.GetChangelists(name),
-                        await WorkspaceModel.DescribeLocalFilesAsync(workspace.Root, name, source.Address, CancellationToken.None),
-                        await Task.Run(() => workspace.LocalDirectories(CancellationToken.None)));
+                Task<(RemoteFile[] Files, Changelist[] Changes, List<LocalFile> Local, string[] Directories)> Snapshot() => LoadRepository(source, repo, name, workspace);
                 var (files, changesOnServer, scanned, directories) = workspace is null
                     ? await Snapshot()
                     : await workspace.RunOperation(Snapshot);
@@ -272,11 +268,10 @@ namespace Mirara.Desktop
         {
             var workspace = Local();
             string[] paths = [.. Selection().Select(f => f.Path)];
-            var progress = new Progress<string>(value => status.Text = value);
-            var comparisons = await Task.Run(() => workspace.Compare(paths, head, progress));
             DockPanel panel = new() { Margin = new Thickness(18) }; StackPanel top = new();
             top.Children.Add(Heading(head ? "Compare with server head" : "Compare with have revisions"));
-            top.Children.Add(new TextBlock { Text = $"{comparisons.Length} files · {comparisons.Count(c => c.State == "Identical")} identical · {comparisons.Count(c => c.State == "Different")} different · {comparisons.Count(c => c.State == "Local only")} local only · {comparisons.Count(c => c.State == "Missing locally")} missing locally", TextWrapping=TextWrapping.Wrap});
+            TextBlock summary = new() { TextWrapping = TextWrapping.Wrap }; top.Children.Add(summary);
+            string Summary(WorkspaceComparison[] comparisons) => $"{comparisons.Length} files · {comparisons.Count(c => c.State == "Identical")} identical · {comparisons.Count(c => c.State == "Different")} different · {comparisons.Count(c => c.State == "Local only")} local only · {comparisons.Count(c => c.State == "Missing locally")} missing locally";
             CheckBox changed = new() { Content = "Hide identical files", Margin = new Thickness(0,8,0,8) }; top.Children.Add(changed);
             DockPanel.SetDock(top, Dock.Top); panel.Children.Add(top);
             DataGrid files = Table(); files.SelectionMode = DataGridSelectionMode.Single; files.Height = 170;
@@ -284,37 +279,20 @@ namespace Mirara.Desktop
             DockPanel.SetDock(files, Dock.Top); panel.Children.Add(files);
             TextBlock message = new() { Text = "Select a file to view its comparison.", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0,8,0,8) }; DockPanel.SetDock(message, Dock.Top); panel.Children.Add(message);
             DataGrid preview = Table(); preview.FontFamily = new FontFamily("Consolas");
-            Column(preview, "", nameof(PreviewLine.Kind), 35); Column(preview, "Before", nameof(PreviewLine.BeforeLine), 60); Column(preview, "After", nameof(PreviewLine.AfterLine), 60); Column(preview, "Text", nameof(PreviewLine.Text), -1);
+            Column(preview, "", nameof(DiffLine.Kind), 35); Column(preview, "Before", nameof(DiffLine.BeforeLine), 60); Column(preview, "After", nameof(DiffLine.AfterLine), 60); Column(preview, "Text", nameof(DiffLine.Text), -1);
             panel.Children.Add(preview);
-            // Each selection bumps the generation; a preview that finishes after a newer
-            // selection, or after the dialog closes, is dropped.
-            int generation = 0;
-            bool closed = false;
-            files.SelectionChanged += async (_,_)=> {
-                // No selection falls back to the last comparison. An empty list gives index -1 and
-                // shows nothing.
-                int current = ++generation; int index = files.SelectedItem is null ? comparisons.Length - 1 : Array.IndexOf(comparisons, files.SelectedItem); if (index < 0) return;
-                message.Text = "Preparing comparison…"; preview.ItemsSource = null;
-                var task = Task.Run(() => workspace.ComparisonPreview(comparisons[index], head, 5));
-                PreviewModel result;
-                try { result = await task; } catch (Exception ex) when (ex is IOException or OperationCanceledException) { if(!closed && current == generation) message.Text="Comparison unavailable: "+ex.Message; return; }
-                if (closed || current != generation) return;
-                message.Text = $"{comparisons[index].Path}: {comparisons[index].State}. {result.ChangedHunks} changed section(s). Local and server bytes were both read for this view.";
-                preview.ItemsSource = result.Lines;
-            };
-            changed.Click += (_, _) => files.ItemsSource = changed.IsChecked == true ? comparisons.Where(c => c.State != "Identical") : comparisons;
-            files.ItemsSource = comparisons;
-            // Closing cancels the workspace operation so an unfinished preview does not keep
-            // running.
-            var window = DialogWindow("File / folder comparison", panel, 1080, 690); window.Closed += (_, _) => { closed = true; workspace.CancelOperation(); };
+            // CompareWorkspace compares the files and previews the selected one's text lines.
+            var window = DialogWindow("File / folder comparison", panel, 1080, 690);
+            await CompareWorkspace(window, workspace, paths, head, files, preview, message, changed);
+            summary.Text = Summary([.. files.Items.Cast<WorkspaceComparison>()]);
             window.ShowDialog(); status.Text = "Comparison complete. Workspace files were not changed.";
         }
         static void WorkspaceNameColumn(DataGrid grid)
         {
             FrameworkElementFactory text = new(typeof(ContentPresenter));
             // Displays the converted label but sorts by the raw Name.
-            text.SetBinding(ContentPresenter.ContentProperty, new Binding(nameof(StatusChoice.Name)) { Converter = new WorkspaceLabelConverter() });
-            grid.Columns.Add(new DataGridTemplateColumn { Header = "Workspace", SortMemberPath = nameof(StatusChoice.Name), Width = 180,
+            text.SetBinding(ContentPresenter.ContentProperty, new Binding(nameof(Workspace.Name)) { Converter = new WorkspaceLabelConverter() });
+            grid.Columns.Add(new DataGridTemplateColumn { Header = "Workspace", SortMemberPath = nameof(Workspace.Name), Width = 180,
                 CellTemplate = new DataTemplate { VisualTree = text } });
         }
     }

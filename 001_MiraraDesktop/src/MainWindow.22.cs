@@ -9,7 +9,13 @@ namespace Mirara.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    async void Save()
+    /// <summary>
+    /// Saves a submitted changelist's edited description from its preview window.
+    /// </summary>
+    private sealed class DescriptionEdit
+    {
+    public MainWindow bmv = null!; public Button save = null!; public HistoryEntry? first; public string change = ""; public TextBox description = null!; public Window window = null!;
+    public async void Save()
     {
         // The button stays disabled until the request ends, so one click sends one PATCH. The
         // finally block re-enables it after success or failure.
@@ -18,7 +24,7 @@ public sealed partial class MainWindow : Window
         {
             bmv.LogCommand("change edit-description", new[] { first?.ChangeLabel ?? change });
             await bmv.api.Command(HttpMethod.Patch, $"v1/changelists/{Uri.EscapeDataString(change)}/description",
-                new { from = first.Message, to = description.Text });
+                new { from = first?.Message, to = description.Text });
             window.Close();
             bmv.RefreshFollowingHistory();
         }
@@ -30,6 +36,7 @@ public sealed partial class MainWindow : Window
         {
             save.IsEnabled = true;
         }
+    }
     }
     void WorkspaceKit(Window window)
     {

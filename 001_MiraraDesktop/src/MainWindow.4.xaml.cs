@@ -265,14 +265,4 @@ public sealed partial class MainWindow : Window
             unsynced.IsChecked=owner.unsyncedOnly;
         }
     }
-    private sealed partial class dv
-    {
-        public DataGrid grid;
-        public WrapPanel buttons;
-        public Window window;
-        public LocalFile @file;
-        public MainWindow owner;
-        public string selectedRepo;
-        public WorkspaceFileTarget physical;
-    }
 }

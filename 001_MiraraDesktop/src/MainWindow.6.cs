@@ -265,7 +265,7 @@ public sealed partial class MainWindow : Window
             // Use the repository the history was loaded for, which may differ from the current
             // Repo.
             if (historyTarget is not { } target || historyGrid.SelectedItem is not HistoryEntry entry) return;
-            await Run(() => PreviewSubmittedChange(target.Repo, entry.Changelist));
+            await Run(() => ChangeDetails(target.Repo, entry.Changelist));
         };
         historyRowMenu.Items.Add(preview);
         historyGrid.ContextMenu = historyRowMenu;
@@ -273,7 +273,7 @@ public sealed partial class MainWindow : Window
         {
             if (historyTarget is not { } target || TreeAncestor<DataGridRow>(e.OriginalSource as DependencyObject)?.Item is not HistoryEntry row) return;
             e.Handled = true;
-            await Run(() => PreviewSubmittedChange(target.Repo, row.Changelist));
+            await Run(() => ChangeDetails(target.Repo, row.Changelist));
         };
         historyGrid.PreviewMouseRightButtonDown += (_, e) =>
         {
@@ -320,8 +320,8 @@ public sealed partial class MainWindow : Window
     {
         // Refresh only when the target is in the current repository and no load is running.
         if (historyTarget is { } target && target.Repo == Repo && historyCancellation is null)
-            LoadFollowingHistoryCore(true);
+            _ = ShowHistory(true);
     }
 
-    private Task LoadFollowingHistory() => LoadFollowingHistoryCore(false);
+    private Task LoadFollowingHistory() => ShowHistory(false);
 }

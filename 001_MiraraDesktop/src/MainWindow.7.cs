@@ -171,7 +171,7 @@ public sealed partial class MainWindow : Window
                 var revision = (await api.History(sourceRepo, file.Path)).Max(r => r.Number);
                 source = new RevisionSource(sourceRepo, file.Path, revision, "merge");
             }
-            var plan = await Task.Run(() => workspace.PrepareResolve(api, change, file.Path, source));
+            var plan = new ResolveReview(workspace, api!, await Task.Run(() => workspace.ReviewResolve(api, change, file.Path, source)));
             var panel = new DockPanel { Margin = new(18) }; var explanation = new TextBlock { Text = $"{file.Path}\n{plan.Merge.Summary}", TextWrapping = TextWrapping.Wrap, Margin = new(0, 0, 0, 12) }; DockPanel.SetDock(explanation, Dock.Top); panel.Children.Add(explanation);
             // The automatic merge option appears only when the plan produced merged bytes. Without
             // them, index 0 is "Keep local version".
@@ -200,5 +200,26 @@ public sealed partial class MainWindow : Window
             finally { await Refresh(); }
         }
         status.Text = "Review completed. Resolved files remain pending for Submit.";
+    }
+    enum MergeChoice { Source, Target, Merge }
+    /// <summary>
+    /// A resolve plan with its three outcomes: the incoming version (Source), the local one
+    /// (Target) or the automatic merge.
+    /// </summary>
+    sealed class ResolveReview(LocalWorkspace workspace, Api api, ResolvePlan plan)
+    {
+        public MergeResult Merge => plan.Merge;
+        /// <summary>The merged bytes; they exist only when a common base let both edits merge.</summary>
+        public byte[]? Base => plan.Merge.Bytes;
+        /// <summary>What the outcome changes in the local file, line by line.</summary>
+        public string Diff(MergeChoice choice)
+        {
+            var mine = plan.Mine ?? [];
+            var comparison = TextDiff.Compare(mine, choice == MergeChoice.Source ? plan.Theirs ?? [] : choice == MergeChoice.Target ? mine : plan.Merge.Bytes ?? mine);
+            return comparison.Summary + "\n\n" + string.Join("\n", comparison.Lines.Select(l => l.Kind + " " + l.Text));
+        }
+        public Task Apply(MergeChoice result, MergeChoice choice) => result == MergeChoice.Merge
+            ? workspace.ApplyResolve(api, plan, plan.Merge.Bytes ?? throw new InvalidOperationException("This conflict has no automatic merge."))
+            : workspace.ApplyResolveVersion(api, plan, result == MergeChoice.Source);
     }
 }

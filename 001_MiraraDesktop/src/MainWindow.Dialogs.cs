@@ -25,7 +25,7 @@ public sealed partial class MainWindow {
     info.Children.Add(new TextBlock { Text = e==null?"No readable files in this changelist.":$"{e.User} · {e.Workspace} · {e.SubmittedLocal} · {h.Entries.Length} files", Margin = new(0,0,0,6) });
     // Editing requires at least one readable entry. Admins may always edit; otherwise only the
     // submitting user may, and only for a repository in their catalog.
-    bool canEdit = e != null && ((catalog?.User.Admin==true) || (e.User==api.Username && catalog?.Repositories.Any(r=>r.Url==repo) == true));
+    bool canEdit = e != null && ((catalog?.User.Admin==true) || (e.User==api.Username && catalog?.Repositories.Any(r=>r.Name==repo) == true));
     TextBox description = new() { Text = e?.Message ?? "", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 90, IsReadOnly = !canEdit,
       VerticalScrollBarVisibility = ScrollBarVisibility.Auto, ToolTip = canEdit?"Correct this submitted changelist description. File revisions remain unchanged.":"Changelist description" };
     info.Children.Add(description); DockPanel.SetDock(info, Dock.Top); p.Children.Add(info);
@@ -34,10 +34,20 @@ public sealed partial class MainWindow {
     Window? w = DialogWindow("Submitted changelist · "+(e?.ChangeLabel ?? change),p,1100,600);
     // The button is re-enabled in finally, so a failed request leaves the dialog open for another
     // try. The dialog closes only when the request succeeds.
-    save.Click += async (_,_) => { save.IsEnabled=false; try { await api.Command(HttpMethod.Patch,$"v1/changelists/{Uri.EscapeDataString(change)}",new { description = description.Text.Trim() }); w.Close(); } finally { save.IsEnabled=true; } };
+    save.Click += (_,_) => new DescriptionEdit { bmv=this, save=save, first=e, change=change, description=description, window=w }.Save();
     w.ShowDialog();
   }
 
+  /// <summary>
+  /// The files of a submitted changelist, one row each.
+  /// </summary>
+  private static DataGrid SubmittedFilesTable(HistoryEntry[] entries)
+  {
+    DataGrid grid = Table();
+    ActionColumn(grid, nameof(HistoryEntry.Action)); Column(grid, "File", nameof(HistoryEntry.Path)); Column(grid, "Revision", nameof(HistoryEntry.Number), 70); Column(grid, "Size (bytes)", nameof(HistoryEntry.Size), 100);
+    grid.ItemsSource = entries;
+    return grid;
+  }
   private Task Submit() => SubmitSelection(Change(), PendingSelection());
   private async void ViewChangelist(Changelist change) => await Run(() => SubmitSelection(change, [], true));
 
