@@ -162,52 +162,6 @@ serverWorkspaceDirectory=null;
 }
 }
 }
-async Task StreamsClick()
-{
-var connection=api;
-var panel=new DockPanel{Margin=new(16)};
-var tools=new WrapPanel{Margin=new(0,0,0,10)};
-DockPanel.SetDock(tools,Dock.Top);
-panel.Children.Add(tools);
-var create=new Button{Content="New child stream…",Visibility=catalog?.User.Admin==true||catalog?.Repositories.Any(r=>r.Role=="maintainer")==true?Visibility.Visible:Visibility.Collapsed};
-var edit=new Button{Content="Edit stream…",Visibility=create.Visibility,IsEnabled=false};
-var refresh=new Button{Content="Refresh"};
-tools.Children.Add(create);
-tools.Children.Add(edit);
-tools.Children.Add(refresh);
-var help=new TextBlock{Text="Each stream has separate revisions, permissions and workspace folders. Create a workspace and choose the stream in its Repository / stream setting. Child streams inherit the parent's grants and path restrictions at creation.",TextWrapping=TextWrapping.Wrap,Margin=new(0,12,0,0)};
-DockPanel.SetDock(help,Dock.Bottom);
-panel.Children.Add(help);
-var grid=Table();
-grid.SelectionMode=DataGridSelectionMode.Single;
-Column(grid,"Stream","Name",220);
-Column(grid,"Type","Type",100);
-Column(grid,"Parent","Parent",180);
-Column(grid,"Locked","Locked",70);
-Column(grid,"Description","Description");
-panel.Children.Add(grid);
-var window=DialogWindow("Streams",panel,1050,600);
-async Task Reload()
-{
-await RefreshCatalog();
-grid.ItemsSource=catalog?.Repositories.OrderBy(r=>r.Name).ToArray();
-// With a repository scope on a remote connection, stream creation is hidden and disabled.
-bool restricted=repositoryScope!="" && !ReferenceEquals(connection,localApi);
-// Children[0] is the create button.
-tools.Children[0].Visibility=restricted||!(catalog?.User.Admin==true||catalog?.Repositories.Any(r=>r.Role=="maintainer")==true)?Visibility.Collapsed:Visibility.Visible;
-tools.Children[0].IsEnabled=!restricted;
-window.Title=repositoryScope==""?"Streams":$"Stream: //{repositoryScope}";
-}
-grid.SelectionChanged+=(_,_)=>edit.IsEnabled=grid.SelectedItem is Repository repository && (catalog?.User.Admin==true || repository.Role=="maintainer");
-create.Click+=async(_,_)=>{if(await CreateStream(window)){await Reload();SelectRepository(grid,(catalog?.Repositories.OrderBy(r=>r.Name).FirstOrDefault()?.Name??""));}};
-edit.Click+=async(_,_)=>{if(grid.SelectedItem is Repository repository && await EditStream(window,repository)){await Reload();SelectRepository(grid,repository.Name);}};
-refresh.Click+=async(_,_)=>{await Reload();SelectRepository(grid,(catalog?.Repositories.OrderBy(r=>r.Name).FirstOrDefault()?.Name??""));};
-await Reload();
-window.ShowDialog();
-// Reload after the dialog closes so the main window sees streams created or edited in it.
-await RefreshCatalog();
-}
-
 async Task InstallUpdate(DesktopRelease release,SignedDocument signed)
 {
 // Download into the per-user data directory, never the machine-wide install.

@@ -256,16 +256,16 @@ public sealed partial class MainWindow : Window
         Api? source = api;
         if (source == null)
         {
-            ApplyServerBranding(new ServerBranding());
+            ApplyServerBranding(new ServerBranding(0, []));
             return;
         }
         try
         {
-            ApplyServerBranding(await source.Branding());
+            ApplyServerBranding(await source.Get<ServerBranding>("v1/server/branding"));
         }
         catch
         {
-            ApplyServerBranding(new ServerBranding());
+            ApplyServerBranding(new ServerBranding(0, []));
         }
     }
 
@@ -305,108 +305,38 @@ public sealed partial class MainWindow : Window
         Image preview = new() { Width = 128, Height = 128, Margin = new Thickness(0, 0, 0, 12) };
         System.Windows.Automation.AutomationProperties.SetName(preview, "Current server image");
         TextBlock status = new() { Foreground = Theme.Muted, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 8) };
-        TextBox name = new() { ToolTip = "Shown beside the server address in the title bar." };
-        System.Windows.Automation.AutomationProperties.SetName(name, "Server name");
-        panel.Children.Add(name);
         Button choose = new() { Content = "Choose image…", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 12, 0, 0) };
         Button clear = new() { Content = "Clear image", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
+        Button save = new() { Content = "Save image", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
+        Button reload = new() { Content = "Revert edits", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
         panel.Children.Add(choose);
         panel.Children.Add(clear);
+        panel.Children.Add(save);
+        panel.Children.Add(reload);
         StackPanel outer = new();
         outer.Children.Add(panel);
         outer.Children.Add(preview);
         outer.Children.Add(status);
 
+        ServerBranding current;
         try
         {
-            ServerBranding current = await source.Branding();
-            name.Text = current.Name;
-            status.Text = current.Png.Length == 0 ? "No custom image is configured." : "Current image is shown above.";
-            BitmapSource? currentSource = BrandingSource(current);
-            preview.Source = currentSource;
+            current = await source.Get<ServerBranding>("v1/server/branding");
+            status.Text = current.Png is not { Length: > 0 } ? "No custom image is configured." : "Current image is shown above.";
         }
         catch (Exception exception)
         {
             status.Text = "Current branding could not be read: " + exception.Message;
             return outer;
         }
-
-        async Task SaveBranding(byte[]? image)
-        {
-            // Name and image are always saved together, so the trimmed text in the name box is
-            // sent by both Choose and Clear.
-            try
-            {
-                ServerBranding saved = await source.SetBranding(new ServerBranding { Name = name.Text.Trim(), Png = image });
-                status.Text = saved.Png.Length == 0 ? "Custom image cleared." : "Server image saved.";
-                // Both the preview and the main window show what the server returned, not what was
-                // sent.
-                preview.Source = BrandingSource(saved);
-                ApplyServerBranding(saved);
-            }
-            catch (Exception exception)
-            {
-                MessageBox.Show("Server image could not be saved. " + exception.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-        }
-
-        choose.Click += async (_, _) =>
-        {
-            Microsoft.Win32.OpenFileDialog dialog = new()
-            {
-                Title = "Choose server image",
-                Filter = "PNG image|*.png",
-                CheckFileExists = true
-            };
-            if (dialog.ShowDialog(this) != true)
-                return;
-            try
-            {
-                // Selection()[0] throws when nothing is selected, and the catch below reports
-                // that.
-                string root = System.IO.Path.GetFullPath(Selection()[0].Local.WorkspaceRoot);
-                FileInfo info = new(dialog.FileName);
-                // Appending the separator keeps a sibling folder that shares the root's prefix
-                // from counting as inside. Paths compare case-insensitively, and the root itself
-                // also counts as inside.
-                if (!System.IO.Path.GetFullPath(info.FullName).StartsWith(root + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && !System.IO.Path.GetFullPath(info.FullName).Equals(root, StringComparison.OrdinalIgnoreCase))
-                {
-                    MessageBox.Show("Repository workspace locations are 'public' and readable by all repository members. Choose a PNG outside that workspace.", Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-                // Uses the same 1 MB limit as BrandingSource, checked before the file is read.
-                if (info.Length > 1024 * 1024)
-                {
-                    MessageBox.Show("Choose a PNG no larger than 1 MB.", Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-                byte[] bytes = File.ReadAllBytes(info.FullName);
-                // Decoding here enforces the size and dimension limits before the user is asked to
-                // confirm.
-                BitmapSource? validated = BrandingSource(new ServerBranding { Png = bytes });
-                if (validated == null)
-                {
-                    MessageBox.Show("Choose a valid PNG image.", Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-                if (MessageBox.Show("Use this image for the server icon, login screen, splash screen and welcome page?" + Environment.NewLine + "Repository workspaces are public; do not choose a sensitive file." + Environment.NewLine + info.FullName, Title, MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
-                    return;
-                preview.Source = validated;
-                await SaveBranding(bytes);
-            }
-            catch (Exception exception)
-            {
-                MessageBox.Show("Choose a valid PNG image. " + exception.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
-        };
-
-        clear.Click += async (_, _) =>
-        {
-            preview.Source = null;
-            // Sends an empty array, not null. BrandingSource treats the empty Png in the reply as
-            // no image.
-            await SaveBranding([]);
-        };
+        // The editor keeps the draft apart from the saved image and sends the version it read, so
+        // a concurrent change is reported and can be saved again.
+        ft editor = new() { preview = preview, choose = choose, save = save, remove = clear, reload = reload, message = status, source = source, panel = outer, bki = this, current = current };
+        choose.Click += editor.Choose;
+        save.Click += editor.Save;
+        clear.Click += editor.Remove;
+        reload.Click += editor.Discard;
+        editor.SetBrandingControls();
         return outer;
     }
 
@@ -416,6 +346,17 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(Heading("Session policy", 16));
         TextBlock status = new() { Foreground = Theme.Muted, Text = "Desktop sign-in remains subject to the authentication mode, session policy and any emergency local administrator access configured by the server." };
         panel.Children.Add(status);
+        fv policy = new() { source = source, current = await source.GetSessionPolicy(), message = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) } };
+        policy.saved = new CheckBox { Content = "Allow saved sign-ins for new, recent and favorite connections", IsChecked = policy.current.AllowSavedSignIn, Margin = new Thickness(0, 6, 0, 8), ToolTip = "Windows protects the session ticket. Passwords are never saved." };
+        policy.expires = new CheckBox { Content = "Expire sign-ins automatically", IsChecked = policy.current.LifetimeHours > 0, Margin = new Thickness(0, 6, 0, 8) };
+        // A lifetime of 0 means no expiry; the box then starts at 24, a value that passes validation.
+        policy.hours = new TextBox { Text = (policy.current.LifetimeHours == 0 ? 24 : policy.current.LifetimeHours).ToString(), Width = 85 };
+        policy.save = new Button { Content = "Save sign-in policy", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 12, 0, 0) };
+        StackPanel hourRow = new() { Orientation = Orientation.Horizontal };
+        hourRow.Children.Add(policy.hours); hourRow.Children.Add(new TextBlock { Text = "hours (1–8760)", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) });
+        foreach (UIElement element in new UIElement[] { policy.saved, policy.expires, hourRow, policy.save, policy.message }) panel.Children.Add(element);
+        policy.saved.Click += policy.SignInChanged; policy.expires.Click += policy.PolicyChanged; policy.hours.TextChanged += policy.HoursChanged; policy.save.Click += policy.SavePolicy;
+        policy.UpdatePolicyControls();
         return panel;
     }
 }

@@ -52,7 +52,7 @@ public sealed partial class MainWindow : Window
             streamButton.IsEnabled=false;
             try
             {
-                await ayh.ManageStreams();
+                await ayh.StreamsPage();
             }
             catch(Exception ex){Notice.Show(ayh,ex.Message,"Streams",MessageBoxButton.OK,MessageBoxImage.None);}
             finally{streamButton.IsEnabled=true;}

@@ -130,9 +130,10 @@ public sealed partial class MainWindow : Window{
         var detail=new TextBox{IsReadOnly=true,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MinHeight=100,Margin=new Thickness(0,16,0,12)};panel.Children.Add(detail);
         panel.Children.Add(new TextBlock{Text="Create as many accounts as needed. Double-click a user in Users to assign or release a license. Super accounts need a license for source-control work too; administration remains available without one. The website owner authorizes a maximum desktop allocation in Your servers. Only existing seats in that account can be assigned here. No payment takes place.",TextWrapping=TextWrapping.Wrap,Foreground=Theme.Muted});
         panel.Children.Add(new TextBlock{Text="Extra seats have a signed 24-hour offline entitlement. After expiry or capacity reduction, Super accounts are retained first, then the oldest assignments and excess users become unlicensed. Other licensed users continue working. Restored capacity requires explicit reassignment. Sign-in and administration stay available. Reduced seats remain reserved until old entitlements expire. Unlinking is confirmed by the website owner.",TextWrapping=TextWrapping.Wrap,Foreground=Theme.Muted,Margin=new Thickness(0,10,0,0)});
-        extra.TextChanged+=NumericText;link.Click+=Click;refresh.Click+=async(_,_)=>await Refresh();assign.Click+=SetAllocation;portal.Click+=(_,_)=>OpenAny("https://mirara.example/servers");
+        var license=new LicenseDialog{link=link,label=label,refresh=refresh,extra=extra,assign=assign,connection=connection,identity=identity,summary=summary,detail=detail,pool=pool,changed=changed,owner=this};
+        extra.TextChanged+=license.KeepExtrasChanged;link.Click+=license.Link;refresh.Click+=license.Refresh;assign.Click+=license.Allocate;portal.Click+=license.OpenPortal;
         // Licensing is loaded before the page is returned, so it opens with current values.
-        await Refresh();ScrollViewer page=new() { Content= panel};return page;
+        try{await license.RefreshLicense();}catch(Exception exception){detail.Text=exception.Message;}ScrollViewer page=new() { Content= panel};return page;
     }
     private string WorkspaceName=>selectedWorkspace?.Name??"";
     private string Repo=>selectedRepository?.Name??"";

@@ -244,6 +244,21 @@ public sealed partial class MainWindow
           }
         }
 
+        /// <summary>
+        /// A loaded history slice: each document's path and text.
+        /// </summary>
+        private sealed record LoadedHistoryView(LoadedHistoryFile[] Files);
+        private sealed record LoadedHistoryFile(string Path, string Content);
+        /// <summary>
+        /// Runs an action with the panel and its button disabled, reporting failure on the output log.
+        /// </summary>
+        private async Task WithBusy(FrameworkElement panel, Button button, Func<Task> action)
+        {
+            panel.IsEnabled = button.IsEnabled = false;
+            try { await action(); }
+            catch (Exception exception) when (exception is ApiException or HttpRequestException or IOException) { AddLog(LogLevel.Error, exception.Message); }
+            finally { panel.IsEnabled = button.IsEnabled = true; }
+        }
         private sealed partial class fw
         {
                 public MainWindow bla = null!;

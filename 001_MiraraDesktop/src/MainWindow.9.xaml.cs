@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window
             working=true;Update();
             try{
                 // When the hours text does not parse, 0 is sent.
-                var body=new{saved.IsChecked,useExpiry=expires.IsChecked,hours=int.TryParse(hours.Text,out int n)?n:0}; current=await source.Update<SessionPolicy>("v1/auth/session-policy",body); message.Text="Sign-in policy saved. Expired sign-ins were not restored.";
+                var body=new{saved.IsChecked,useExpiry=expires.IsChecked,hours=int.TryParse(hours.Text,out int n)?n:0}; await source.Command(HttpMethod.Put,"v1/auth/session-policy",body);current=await source.GetSessionPolicy(); message.Text="Sign-in policy saved. Expired sign-ins were not restored.";
             }
             catch(Exception e){message.Text=e.Message;}
             finally{working=false;Update();}

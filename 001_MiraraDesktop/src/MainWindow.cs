@@ -53,7 +53,7 @@ async Task OpenAdministration()
         Margin = new(0, 0, 0, 10),
         ToolTip = "Create child streams and configure type, description and write lock.",
     };
-    streamButton.Click += async (_, _) => await ConfigureStreams();
+    streamButton.Click += async (_, _) => await StreamsPage();
     TabControl tabs = new();
     root.Children.Add(tabs);
     var window = DialogWindow($"Mirara Administration - {api.Address}", root, 1180, 780);
@@ -337,7 +337,7 @@ Still planned: nested groups, triggers, configurable history retention and ident
 """,
     };
     var serverPanel = new StackPanel();
-    serverPanel.Children.Add(await BuildStoragePanel(api));
+    serverPanel.Children.Add(StorageStatus(api));
     serverPanel.Children.Add(await BuildSessionPolicyPanel(api));
     serverPanel.Children.Add(await BuildBrandingPanel(api));
     serverPanel.Children.Add(help);
