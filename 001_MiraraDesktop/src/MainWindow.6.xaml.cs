@@ -11,15 +11,15 @@ namespace Mirara.Desktop;
 public sealed partial class MainWindow : Window
 {
     // Captures target-editor state without creating mutable backing fields for every closure variable.
-    private sealed partial class ProtectedPermissionPage
+    sealed partial class ProtectionsEditor
     {
         internal void RemoveSelected() => Remove();
         internal void MoveUp() => Move(-1);
         internal void MoveDown() => Move(1);
         internal void RefreshCaption()
         {
-            var subject=Subject();caption.Text=$"{(dirty?"Unsaved preview":"Effective access")} for {RepositoryScope()}: {subject}"+
-                (RepositoryScope()=="group"?" · members may have additional direct access":"");string? selected=(tree.SelectedItem as TreeViewItem)?.Tag?.ToString();
+            var subject=SubjectName();caption.Text=$"{(dirty?"Unsaved preview":"Effective access")} for {SubjectKind()}: {subject}"+
+                (SubjectKind()=="group"?" · members may have additional direct access":"");string? selected=(tree.SelectedItem as TreeViewItem)?.Tag?.ToString();
             // Expansion and selection are read before Clear and restored by tag further down.
             HashSet<string> expanded=TreeNodes(tree).Where(static node=>node.IsExpanded).Select(static node=>node.Tag?.ToString()??"").ToHashSet();
             // firstBuild must be read before Clear. With no subject, both the tree and targets
@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
             // entry, so Add cannot aim at them.
             foreach(var repo in new[]{"spec","unload"}.Where(n=>snapshot.Repositories.All(r=>r.Name!=n))){
                 // Only user scope can show "super"; group scope always shows "no access".
-                bool edit=RepositoryScope()=="user"&&proposed.Any(rule=>rule.Subjects.Any(s=>ProtectionAccess.SubjectApplies(RepositoryScope(),subject,s)));
+                bool edit=SubjectKind()=="user"&&proposed.Any(rule=>rule.SubjectType==SubjectKind()&&ProtectionAccess.SubjectMatches(rule.Subject,subject));
                 StackPanel panel=new(){Orientation=OxyOrientation.Horizontal};
                 panel.Children.Add(new TextBlock{Text="//"+repo,Width=240});panel.Children.Add(new TextBlock{Text=edit?"super":"no access",Width=90,
                     Foreground=edit?Theme.IconGreen:Theme.IconRed});
@@ -51,7 +51,7 @@ public sealed partial class MainWindow : Window
                 // ordinal order only breaks ties. A parent is always shorter than its child, so it
                 // gets its node first; "a" comes before "a/b" and "a/b/c".
                 foreach(var path in visible.OrderBy(static p=>p.Count(c=>c=='/')).ThenBy(static p=>p,StringComparer.Ordinal).OrderBy(static p=>p.Length)){
-                    var effective=ProtectionAccess.ForPath(snapshot,proposed,RepositoryScope(),subject,repoName,path);
+                    var effective=ProtectionAccess.ForPath(snapshot,proposed,SubjectKind(),subject,repoName,path);
                     string text=path==""?$"//{repoName}":path[(path.LastIndexOf('/')+1)..];
                     StackPanel row=new(){Orientation=OxyOrientation.Horizontal};
                     row.Children.Add(new TextBlock{Text=text,Width=240,TextTrimming=TextTrimming.CharacterEllipsis});
@@ -84,7 +84,7 @@ public sealed partial class MainWindow : Window
             if(loading)return;
             var current=rules.Select(static r=>r.Value).ToArray();
             // History only grows when the rule values change. Any new edit drops the redo branch.
-            if(!current.SequenceEqual(lastDraft)){PushLimited(undoHistory,lastDraft);redoHistory.Clear();lastDraft=current;}
+            if(!current.SequenceEqual(lastDraft)){RememberDraft(undoHistory,lastDraft);redoHistory.Clear();lastDraft=current;}
             dirty=rules.Any(r=>r.Error!="")||!current.SequenceEqual(saved.Rules);
             note.Text=rules.FirstOrDefault(r=>r.Error!="")?.Error??(dirty?"Unsaved edits":"");
             // Row containers for moved or inserted rows may not exist yet, so numbering waits for
@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
             var source=forward?redoHistory:undoHistory;var destination=forward?undoHistory:redoHistory;
             if(source.Count==0)return;
             // The current draft goes onto the opposite stack, so the step can be reversed.
-            var proposed=source[^1];source.RemoveAt(source.Count-1);PushLimited(destination,lastDraft);Load(proposed);
+            var proposed=source[^1];source.RemoveAt(source.Count-1);RememberDraft(destination,lastDraft);Load(proposed);
         }
         internal void Add()
         {
@@ -123,7 +123,7 @@ public sealed partial class MainWindow : Window
             // if there are none.
             var target=tree.SelectedItem is TreeViewItem item&&item.Tag is string tag&&targets.TryGetValue(tag,out var found)?found
                 :(snapshot.Repositories.FirstOrDefault()?.Name??"","");
-            var editor=AddRule(new(RepositoryScope(),Subject(),target.Item1,target.Item2,"reader",""));rules.Add(editor);grid.SelectedItem=editor;grid.ScrollIntoView(editor);
+            var editor=AddRule(new(SubjectKind(),SubjectName(),target.Item1,target.Item2,"reader",""));rules.Add(editor);grid.SelectedItem=editor;grid.ScrollIntoView(editor);
         }
         internal void Remove()
         {if(!working&&grid.SelectedItem is RuleEditor editor)rules.Remove(editor);}

@@ -177,7 +177,7 @@ public partial class MainWindow
             if (bar != null) { bar.IsIndeterminate = false; bar.Maximum = Math.Max(1, progress.Total); bar.Value = progress.Completed; }
         });
     }
-    void LogCommand(string command, params string[] arguments)
+    internal void LogCommand(string command, params string[] arguments)
     { AddLog(LogLevel.Command, "mirara " + command + " " + string.Join(" ", arguments.Select(a => JsonSerializer.Serialize(a)))); }
     void LogPaths(string command, IEnumerable<string> paths)
     {

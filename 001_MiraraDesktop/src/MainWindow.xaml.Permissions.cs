@@ -79,6 +79,59 @@ public partial class MainWindow
         internal string SubjectKind() => subjects.SelectedIndex == 1 ? "group" : "user";
 
         /// <summary>
+        /// Joins the editor's handlers to its controls and shows the saved table for the connected
+        /// user, or the first account.
+        /// </summary>
+        internal async Task Start(Button apply, Button history)
+        {
+            save.Click += SaveRules; reload.Click += Reload; history.Click += ShowHistory; apply.Click += SaveRights;
+            users.SelectionChanged += UsersChanged; groups.SelectionChanged += GroupsChanged; subjects.SelectionChanged += (_, _) => ShowRights();
+            repoChoice.SelectionChanged += RepoChanged; search.TextChanged += SearchChanged;
+            await FillRepos();
+            Filter();
+            users.SelectedItem = users.Items.Cast<Account>().FirstOrDefault(u => u.Username == connection.Username) ?? users.SelectedItem;
+            RenderRules();
+            Populate();
+        }
+
+        /// <summary>
+        /// Reads the repositories and their folders again.
+        /// </summary>
+        internal async Task FillRepos()
+        {
+            await LoadPaths();
+            var selected = repoChoice.SelectedItem as string;
+            repoChoice.ItemsSource = snapshot.Repositories.Select(r => r.Name).ToArray();
+            repoChoice.SelectedItem = repoChoice.Items.Cast<string>().FirstOrDefault(r => r == selected) ?? repoChoice.Items.Cast<string>().FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Shows the saved table as the draft, with no undo or redo steps.
+        /// </summary>
+        internal void RenderRules() => Load();
+
+        /// <summary>
+        /// Refreshes what the administration snapshot shows: the grants and the selected
+        /// subject's rights.
+        /// </summary>
+        internal void Populate() { GrantsBuild(); ShowRights(); }
+
+        /// <summary>
+        /// Sets the role box to the selected subject's grant in the chosen repository and
+        /// redraws its effective access.
+        /// </summary>
+        internal void ShowRights()
+        {
+            var repo = repoChoice.SelectedItem as string ?? "";
+            var subject = SubjectName();
+            var role = SubjectKind() == "user"
+                ? snapshot.Permissions.FirstOrDefault(p => p.User == subject && p.Repo == repo)?.Role
+                : snapshot.Groups?.FirstOrDefault(g => g.Name == subject)?.Grants.GetValueOrDefault(repo);
+            roleChoice.SelectedItem = string.IsNullOrEmpty(role) ? "none" : role;
+            RefreshCaption();
+        }
+
+        /// <summary>
         /// Empty string when nothing is selected on the active tab.
         /// </summary>
         internal string SubjectName() => SubjectKind() == "group"

@@ -21,6 +21,26 @@ sealed class ProtectionHistoryDialog
   ProtectionHistoryDialog(MainWindow main,Api source,ProtectionTable current,Window owner)
   { this.main=main;this.source=source;this.current=current; dialog=new() { Title="Saved permission history",Width=460,Height=255,Owner=owner }; }
 
+  /// <summary>
+  /// Opens the history of the protection table; a restore appends a new revision on the server.
+  /// </summary>
+  public static async Task Open(MainWindow main,Api source,Window? owner)
+  {
+    var history=new ProtectionHistoryDialog(main,source,await source.Get<ProtectionTable>("v1/admin/protections"),owner??main);
+    history.grid.Columns.Add(new DataGridTextColumn{Header="Revision",Binding=new System.Windows.Data.Binding(nameof(ProtectionRevision.Revision)),Width=65});
+    history.grid.Columns.Add(new DataGridTextColumn{Header="Saved",Binding=new System.Windows.Data.Binding(nameof(ProtectionRevision.CreatedAt)),Width=150});
+    history.grid.Columns.Add(new DataGridTextColumn{Header="By",Binding=new System.Windows.Data.Binding(nameof(ProtectionRevision.Actor)),Width=90});
+    history.grid.Columns.Add(new DataGridTextColumn{Header="Description",Binding=new System.Windows.Data.Binding(nameof(ProtectionRevision.Description)),Width=new DataGridLength(1,DataGridLengthUnitType.Star)});
+    var refresh=new Button{Content="Refresh",Margin=new(0,6,6,0),Padding=new(8,3,8,3)};
+    history.tools.Children.Add(history.restore);history.tools.Children.Add(refresh);
+    var panel=new StackPanel{Margin=new(10)};
+    foreach(UIElement element in new UIElement[]{history.grid,history.preview,history.tools,history.note})panel.Children.Add(element);
+    history.dialog.Content=new ScrollViewer{Content=panel,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};history.dialog.Height=560;
+    history.grid.SelectionChanged+=history.Show;refresh.Click+=history.Reload;history.restore.Click+=history.Restore;
+    try{await history.Load();}catch(Exception x){history.note.Text=x.Message;}
+    history.dialog.ShowDialog();
+  }
+
   async Task Load()
   {
     // current is fetched first, so the base version and the change check use the latest table.
