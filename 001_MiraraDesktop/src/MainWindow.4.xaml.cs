@@ -20,30 +20,30 @@ namespace Mirara.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class cs
+    private sealed partial class AdministrationDialog
     {
         internal async Task RevokeSessions()
         {
             // The user name is escaped so that it stays a single path segment in the URL.
-            if(sessions.SelectedItem is AdminSession session&&ayt("Revoke sessions","Sign "+session.User+" out everywhere?"))
-                await ayh.api.Command(HttpMethod.Delete,"v1/admin/users/"+Uri.EscapeDataString(session.User)+"/sessions",null);
+            if(sessions.SelectedItem is AdminSession session&&ConfirmAdministration("Revoke sessions","Sign "+session.User+" out everywhere?"))
+                await owner.api.Command(HttpMethod.Delete,"v1/admin/users/"+Uri.EscapeDataString(session.User)+"/sessions",null);
         }
         internal bool CanRevokeSessions()
         {
             // Revoking is disabled for the signed-in user's own sessions, and also when nothing is
             // selected.
-            return sessions.SelectedItem is AdminSession session&&session.User!=ayh.api.Username;
+            return sessions.SelectedItem is AdminSession session&&session.User!=owner.api.Username;
         }
         internal async void Reload()
         {
-            await ayo(()=>Task.CompletedTask);
+            await GuardedAdministrationCommand(()=>Task.CompletedTask);
         }
         internal async void AdministrationChanged(object sender,EventArgs e)
         {
             // Only refreshes once the window has loaded, and only for changes raised by the
             // connection currently in use; events from any other api instance are ignored.
-            if(!ayh.IsLoaded||!ReferenceEquals(ayh.api,source))return;
-            await ayh.RefreshAfterAdministration();
+            if(!owner.IsLoaded||!ReferenceEquals(owner.api,source))return;
+            await owner.RefreshAfterAdministration();
         }
         internal async void OpenStreams()
         {
@@ -52,55 +52,55 @@ public sealed partial class MainWindow : Window
             streamButton.IsEnabled=false;
             try
             {
-                await ayh.StreamsPage();
+                await owner.StreamsPage();
             }
-            catch(Exception ex){Notice.Show(ayh,ex.Message,"Streams",MessageBoxButton.OK,MessageBoxImage.None);}
+            catch(Exception ex){Notice.Show(owner,ex.Message,"Streams",MessageBoxButton.OK,MessageBoxImage.None);}
             finally{streamButton.IsEnabled=true;}
         }
         internal async void EditUser(Account user)
         {
-            await ayo(()=>ayh.AdminEditUser(window,user));
+            await GuardedAdministrationCommand(()=>owner.AdminEditUser(window,user));
         }
         internal async void ResetUser(Account user)
         {
-            await ayo(()=>ayh.AdminResetUser(window,user));
+            await GuardedAdministrationCommand(()=>owner.AdminResetUser(window,user));
         }
         internal async Task EditGroup()
         {
-            if(groups.SelectedItem is AdminGroup group)await ayh.AdminEditGroup(window,snapshot,group);
+            if(groups.SelectedItem is AdminGroup group)await owner.AdminEditGroup(window,snapshot,group);
         }
         internal async Task CreateRepository()
         {
             // The trimmed name is logged before the request, so it is logged even if the request
             // fails. The field is cleared only when Command returns without throwing.
-            ayh.LogCommand("depot create",new[]{newRepo.Text.Trim()});
-            await ayh.api.Command(HttpMethod.Post,"v1/repos",new{name=newRepo.Text.Trim()});
+            owner.LogCommand("depot create",new[]{newRepo.Text.Trim()});
+            await owner.api.Command(HttpMethod.Post,"v1/repos",new{name=newRepo.Text.Trim()});
             newRepo.Clear();
         }
         internal async Task EditRepository()
         {
-            if(repos.SelectedItem is AdminRepository repository)await ayh.EditRepositoryPolicy(repository.Name,window);
+            if(repos.SelectedItem is AdminRepository repository)await owner.EditRepositoryPolicy(repository.Name,window);
         }
         internal async Task ReleaseLock()
         {
             // Returns without doing anything when no checkout is selected or the confirmation is
             // declined.
-            if(locks.SelectedItem is not FileLock fileLock||!ayt("Release checkout",$"Release {fileLock.User}'s checkout of {fileLock.Repo}/{fileLock.Path}?\n\nCoordinate with the owner before allowing someone else to edit. Their local work stays on disk."))return;
-            ayh.LogCommand("unlock --admin --owner",new[]{fileLock.User,"//"+fileLock.Repo+"/"+fileLock.Path});
+            if(locks.SelectedItem is not FileLock fileLock||!ConfirmAdministration("Release checkout",$"Release {fileLock.User}'s checkout of {fileLock.Repo}/{fileLock.Path}?\n\nCoordinate with the owner before allowing someone else to edit. Their local work stays on disk."))return;
+            owner.LogCommand("unlock --admin --owner",new[]{fileLock.User,"//"+fileLock.Repo+"/"+fileLock.Path});
             // The request identifies the checkout by its owner and creation time as well as by
             // repo and path.
-            await ayh.api.Command(HttpMethod.Post,"v1/admin/locks/release",new{fileLock.Repo,fileLock.Path,fileLock.User,fileLock.CreatedAt});
+            await owner.api.Command(HttpMethod.Post,"v1/admin/locks/release",new{fileLock.Repo,fileLock.Path,fileLock.User,fileLock.CreatedAt});
         }
     }
     private sealed class AdminButton
     {
         public Button button;
         public Func<Task> action;
-        public cs administration;
+        public AdministrationDialog administration;
         internal async void Click(object sender,RoutedEventArgs e)
         {
             // Skips the action when the button is disabled.
-            if(button.IsEnabled)await administration.ayo(action);
+            if(button.IsEnabled)await administration.GuardedAdministrationCommand(action);
         }
     }
     private sealed class GridSearch

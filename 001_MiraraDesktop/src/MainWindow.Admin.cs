@@ -43,33 +43,66 @@ public sealed partial class MainWindow {
         email.TextChanged+=(_,_)=>save.IsEnabled=Trim(n.Text)!=user.FullName || EmailChanged();
         // Unchecking only triggers a fetch of the administrator count. More than one means another
         // administrator remains. If the fetch fails, the current text is kept.
-        admin.Click+=async (_,_)=>{save.IsEnabled=true; if(admin.IsChecked==true) return; try {capacity.Text=(await api.Command(HttpMethod.Get,"v1/admin/license")).Node?["admin_accounts"]?.GetValue<int>()>1 ? "This will revoke this administrator's server access. The server must retain at least one administrator." : "This server requires at least one administrator."; if(!admin.IsChecked==true) error.Text=capacity.Text;} catch {}};
+        admin.Click+=async (_,_)=>{save.IsEnabled=true; if(admin.IsChecked==true) return; try {capacity.Text=(await api.Get<JsonObject>("v1/admin/license"))["admin_accounts"]?.GetValue<int>()>1 ? "This will revoke this administrator's server access. The server must retain at least one administrator." : "This server requires at least one administrator."; if(!admin.IsChecked==true) error.Text=capacity.Text;} catch {}};
         disabled.Click+=(_,_)=>save.IsEnabled=true;
         license.Click+=(_,_)=>save.IsEnabled=true;
         // A failed fetch leaves row null and shows the "Checking" text instead of failing. The
         // comparisons are on nullable ints, so a missing seats or pool value keeps allocate
         // disabled.
-        Task refreshCapacity() { return Api.OnUi(async()=>{ try { JsonObject? row=null; try {row=(await api.Command(HttpMethod.Get,"v1/admin/license")).Node;} catch {} string state=row==null?"Checking licensed capacity...":"Licensed desktop seats are "+row["active_seats"]?["used"]+" of "+row["desktop_seats"]+" used.\nActive licensed accounts are "+row["admin_accounts"]+" of "+row["authorized_accounts"]+" authorized; the service retries below authorized renewals until this server has at least one administrator after changes."; if(license.IsChecked==true && license.IsEnabled) state+="\nLicensing this account uses one seat."; if(row!=null && row["account"] is JsonObject seat) { seats=seat["seats"]?.GetValue<int>(); pool=seat["pool_remaining"]?.GetValue<int>(); state+=" This account has "+seats+" allocated "+(seats==1?"seat":"seats")+(user.Username==api.Username && user.Admin?" and this desktop requires one to remain active":"")+". The website account has "+pool+" unallocated "+(pool==1?"seat":"seats")+". Allocating one immediately enables this account on this server."; allocate.IsEnabled=license.IsChecked==true && seats!=null && seats>0 && pool>0; allocate.ToolTip=pool>0 && license.IsChecked==true ? "Use one extra seat from the website account, within its authorized desktop limit." : "The website account has no extra desktop seat available. Purchase another desktop invoice."; } else { allocate.IsEnabled=false; allocate.ToolTip="Allocated seats are loaded with the account."; } capacity.Text=state; } catch {capacity.Text="This account is licensed, but this server has not granted it a desktop seat.";}});}
+        Task refreshCapacity() { return Dispatcher.InvokeAsync(async()=>{ try { JsonObject? row=null; try {row=await api.Get<JsonObject>("v1/admin/license");} catch {} string state=row==null?"Checking licensed capacity...":"Licensed desktop seats are "+row["active_seats"]?["used"]+" of "+row["desktop_seats"]+" used.\nActive licensed accounts are "+row["admin_accounts"]+" of "+row["authorized_accounts"]+" authorized; the service retries below authorized renewals until this server has at least one administrator after changes."; if(license.IsChecked==true && license.IsEnabled) state+="\nLicensing this account uses one seat."; if(row!=null && row["account"] is JsonObject seat) { seats=seat["seats"]?.GetValue<int>(); pool=seat["pool_remaining"]?.GetValue<int>(); state+=" This account has "+seats+" allocated "+(seats==1?"seat":"seats")+(user.Username==api.Username && user.Admin?" and this desktop requires one to remain active":"")+". The website account has "+pool+" unallocated "+(pool==1?"seat":"seats")+". Allocating one immediately enables this account on this server."; allocate.IsEnabled=license.IsChecked==true && seats!=null && seats>0 && pool>0; allocate.ToolTip=pool>0 && license.IsChecked==true ? "Use one extra seat from the website account, within its authorized desktop limit." : "The website account has no extra desktop seat available. Purchase another desktop invoice."; } else { allocate.IsEnabled=false; allocate.ToolTip="Allocated seats are loaded with the account."; } capacity.Text=state; } catch {capacity.Text="This account is licensed, but this server has not granted it a desktop seat.";}}).Task.Unwrap();}
         Window window=DialogWindow("Edit account",new ScrollViewer {Content=form,VerticalScrollBarVisibility=ScrollBarVisibility.Auto},620,680); window.Owner=owner;
         // Requests exactly one seat. The cached counts change before the refresh so the text stays
         // plausible if that refresh fails. seats++ leaves a null value null.
-        allocate.Click+=async (_,_)=>{try {JsonObject body=new() {["count"]=1}; (await api.Command(HttpMethod.Post,Escape(user.Username)+"/license/allocate",body)).RequireOk(); seats++; if(pool!=null) pool--; await refreshCapacity();} catch(Exception x){error.Text=x.Message;}};
+        allocate.Click+=async (_,_)=>{try {JsonObject body=new() {["count"]=1}; await api.Command(HttpMethod.Post,Escape(user.Username)+"/license/allocate",body); seats++; if(pool!=null) pool--; await refreshCapacity();} catch(Exception x){error.Text=x.Message;}};
         // Closing cannot wait for an async handler, so the close is cancelled before the first
         // await and repeated after success. Requests run in order: profile, email, admin,
         // disabled, licence. A failure stops the later ones, keeps the earlier ones applied, and
         // leaves the dialog open with the message.
-        window.Closing+=async (_,e)=>{ if(!(window.DialogResult==true) || save.IsEnabled==false || saving) return; e.Cancel=true; saving=true; try { if(Trim(n.Text)!=user.FullName) (await api.Command(HttpMethod.Patch,Escape(user.Username)+"/profile",new {full_name=Trim(n.Text)})).RequireOk(); if(EmailChanged()) (await api.Command(HttpMethod.Patch,Escape(user.Username)+"/email",new string?[] {Blank(email.Text)})).RequireOk(); if(admin.IsChecked!=user.Admin) (await api.Command(HttpMethod.Put,Escape(user.Username)+"/admin",new {admin=admin.IsChecked==true})).RequireOk(); if(disabled.IsChecked!=user.Disabled) (await api.Command(HttpMethod.Put,Escape(user.Username)+"/disabled",new {disabled=disabled.IsChecked==true})).RequireOk(); if(license.IsChecked!=user.Licensed) {
+        window.Closing+=async (_,e)=>{ if(!(window.DialogResult==true) || save.IsEnabled==false || saving) return; e.Cancel=true; saving=true; try { if(Trim(n.Text)!=user.FullName) await api.Command(HttpMethod.Patch,Escape(user.Username)+"/profile",new {full_name=Trim(n.Text)}); if(EmailChanged()) await api.Command(HttpMethod.Patch,Escape(user.Username)+"/email",new string?[] {Blank(email.Text)}); if(admin.IsChecked!=user.Admin) await api.Command(HttpMethod.Put,Escape(user.Username)+"/admin",new {admin=admin.IsChecked==true}); if(disabled.IsChecked!=user.Disabled) await api.Command(HttpMethod.Put,Escape(user.Username)+"/disabled",new {disabled=disabled.IsChecked==true}); if(license.IsChecked!=user.Licensed) {
                 // Declining the removal prompt throws. The dialog then stays open with that
                 // message, although earlier changes in this save have already been sent.
-                if(license.IsChecked==true) (await api.Command(user.Licensed ? HttpMethod.Put : HttpMethod.Post,Escape(user.Username)+"/license",new {active=true,admin=false})).RequireOk(); else {if(MessageBox.Show(window,"Remove this user's server-wide desktop licence? In a regular organization, they retain any direct repository grants and group roles and may continue on the web. Signed-out desktop users without WebView2 cannot sign in until it is restored.","Remove user licence", MessageBoxButton.OKCancel,MessageBoxImage.Warning)!=MessageBoxResult.OK) throw new InvalidOperationException("Desktop access change was not confirmed."); (await api.Command(HttpMethod.Delete,Escape(user.Username)+"/license")).RequireOk();}
+                if(license.IsChecked==true) await api.Command(user.Licensed ? HttpMethod.Put : HttpMethod.Post,Escape(user.Username)+"/license",new {active=true,admin=false}); else {if(MessageBox.Show(window,"Remove this user's server-wide desktop licence? In a regular organization, they retain any direct repository grants and group roles and may continue on the web. Signed-out desktop users without WebView2 cannot sign in until it is restored.","Remove user licence", MessageBoxButton.OKCancel,MessageBoxImage.Warning)!=MessageBoxResult.OK) throw new InvalidOperationException("Desktop access change was not confirmed."); await api.Command(HttpMethod.Delete,Escape(user.Username)+"/license");}
             }
             // Seat activation is not awaited, so the dialog closes without waiting for it.
-            window.DialogResult=true; window.Close(); _=Task.Run(()=>ActivateStoredSeatReservation("server_admin_update:"+user.Username)); } catch(Exception x){error.Text=x.Message;} finally {saving=false;} };
+            window.DialogResult=true; window.Close(); _=Task.Run(()=>api.Post<LicenseInfo>("v1/admin/license/refresh",null)); } catch(Exception x){error.Text=x.Message;} finally {saving=false;} };
         // Setting DialogResult closes the window, and that runs the Closing handler above.
         save.Click+=(_,_)=>{window.DialogResult=true;};
         // Capacity text is loaded before the dialog appears.
         await refreshCapacity(); window.ShowDialog();
     }
+    /// <summary>
+    /// Edits a repository's typemap (file patterns, their type and whether they need an exclusive
+    /// checkout) and whether submits need a description. The whole policy is saved at once.
+    /// </summary>
+    private async Task EditRepositoryPolicy(string repo, Window owner) {
+        string path="v1/repository-policy"+Api.Query(("repo",repo));
+        RepositoryPolicy policy=await api!.Get<RepositoryPolicy>(path);
+        DockPanel body=new() {Margin=new Thickness(20)}; StackPanel details=new(); details.Children.Add(Heading("Typemaps and rules · "+repo,18));
+        CheckBox describe=new() {Content="Require a description for every submit",IsChecked=policy.RequireDescription,Margin=new Thickness(0,0,0,10)}; details.Children.Add(describe);
+        details.Children.Add(new TextBlock {Text="Later rows win. Patterns use * and ...; binary files need Exclusive to require a checkout before editing.",TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,8)}); DockPanel.SetDock(details,Dock.Top); body.Children.Add(details);
+        Button save=new() {Content="Save rules",IsDefault=true,HorizontalAlignment=HorizontalAlignment.Right,Margin=new Thickness(0,12,0,0)}; DockPanel.SetDock(save,Dock.Bottom); body.Children.Add(save);
+        var rules=new System.Collections.ObjectModel.ObservableCollection<TypeRuleRow>(policy.Typemap.Select(r=>new TypeRuleRow {Pattern=r.Pattern,Type=r.Type,Exclusive=r.Exclusive}));
+        DataGrid grid=Table(); grid.IsReadOnly=false; grid.CanUserAddRows=true; grid.CanUserDeleteRows=true; grid.ItemsSource=rules;
+        grid.Columns.Add(new DataGridTextColumn{Header="Pattern",Binding=new System.Windows.Data.Binding(nameof(TypeRuleRow.Pattern)),Width=new DataGridLength(1,DataGridLengthUnitType.Star)});
+        grid.Columns.Add(new DataGridComboBoxColumn{Header="Type",ItemsSource=new[]{"text","binary"},SelectedItemBinding=new System.Windows.Data.Binding(nameof(TypeRuleRow.Type)),Width=110});
+        grid.Columns.Add(new DataGridCheckBoxColumn{Header="Exclusive",Binding=new System.Windows.Data.Binding(nameof(TypeRuleRow.Exclusive)),Width=80});
+        body.Children.Add(grid);
+        Window window=DialogWindow("Typemaps and rules",body,720,560); window.Owner=owner;
+        save.Click+=(_,_)=>{grid.CommitEdit(DataGridEditingUnit.Cell,true); grid.CommitEdit(DataGridEditingUnit.Row,true); window.DialogResult=true;};
+        if(window.ShowDialog()!=true) return;
+        LogCommand("typemap save",repo);
+        await api.Command(HttpMethod.Put,path,new RepositoryPolicy(rules.Where(r=>!string.IsNullOrWhiteSpace(r.Pattern)).Select(r=>new TypeRule(r.Pattern.Trim(),r.Type,r.Exclusive)).ToArray(),describe.IsChecked==true));
+    }
+    private sealed class TypeRuleRow { public string Pattern { get; set; } = ""; public string Type { get; set; } = "text"; public bool Exclusive { get; set; } }
+    /// <summary>
+    /// An account's administration path, with the name escaped as one segment.
+    /// </summary>
+    private static string Escape(string user) => "v1/admin/users/" + Uri.EscapeDataString(user);
+    private static string Trim(string text) => text.Trim();
+    /// <summary>
+    /// Blank text means no value.
+    /// </summary>
+    private static string? Blank(string text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
     /// <summary>
     /// A null group creates a new one. The group name is the key in the PUT path, so it is
     /// read-only when editing.
@@ -89,14 +122,14 @@ public sealed partial class MainWindow {
         DataGrid grants=Table(); grants.IsReadOnly=false; grants.SelectionMode=DataGridSelectionMode.Single; grants.RowHeight=36; grants.Columns.Add(new DataGridTextColumn{Header="Repository",Binding=new System.Windows.Data.Binding("Repo"),IsReadOnly=true,Width=new DataGridLength(1,DataGridLengthUnitType.Star)});
         grants.Columns.Add(new DataGridComboBoxColumn{Header="Role",ItemsSource=new[]{"none","reader","writer","maintainer"},SelectedItemBinding=new System.Windows.Data.Binding("Role") {UpdateSourceTrigger=System.Windows.Data.UpdateSourceTrigger.PropertyChanged},Width=145});
         // One editor per repository, starting from the group's current role or "none".
-        GroupGrantEditor[] editors=snapshot.Repositories.Select(repo=>new GroupGrantEditor(repo.Name,group?.Repositories.GetValueOrDefault(repo.Name) ?? "none")).ToArray(); grants.ItemsSource=editors;
+        GroupGrantEditor[] editors=snapshot.Repositories.Select(repo=>new GroupGrantEditor(repo.Name,group?.Grants.GetValueOrDefault(repo.Name) ?? "none")).ToArray(); grants.ItemsSource=editors;
         DockPanel rights=new(); TextBlock repositories=Heading("Repository access",18); DockPanel.SetDock(repositories,Dock.Top); rights.Children.Add(repositories); rights.Children.Add(grants); Grid.SetColumn(rights,1); layout.Children.Add(rights);
-        name.TextChanged+=(_,_)=>save.IsEnabled=ValidName(name.Text); Validate();
+        name.TextChanged+=(_,_)=>save.IsEnabled=ValidIdentifier(name.Text); save.IsEnabled=ValidIdentifier(name.Text);
         Window window=DialogWindow(group==null ? "New group" : "Group: "+group.Name,body,850,690); window.Owner=owner;
         // The name is trimmed before it is used in the path. Closing any other way sends nothing.
         save.Click+=(_,_)=>{name.Text=name.Text.Trim(); window.DialogResult=true; window.Close();}; if(window.ShowDialog()!=true) return;
         // The whole group is sent in one PUT. Members are sorted, and "none" rows are left out so
         // their grants disappear.
-        await api.Command(HttpMethod.Put,"v1/admin/groups/"+Uri.EscapeDataString(name.Text),new {description.Text,AllUsers=all.IsChecked==true,Members=users.SelectedItems.Cast<Account>().Select(u=>u.Username).Order().ToArray(),Repositories=editors.Where(g=>g.Role!="none").ToDictionary(g=>g.Repo,g=>g.Role)});
+        await api.Command(HttpMethod.Put,"v1/admin/groups/"+Uri.EscapeDataString(name.Text),new {description.Text,AllUsers=all.IsChecked==true,Members=users.SelectedItems.Cast<Account>().Select(u=>u.Username).Order().ToArray(),Grants=editors.Where(g=>g.Role!="none").ToDictionary(g=>g.Repo,g=>g.Role)});
     }}
 }

@@ -12,6 +12,21 @@ namespace Mirara.Desktop;
 
 public sealed partial class MainWindow : Window
 {
+Window? administrationWindow;
+/// <summary>
+/// Titles the administration window with its account and server, and counts it among the dialogs
+/// that hide the main window's progress bar.
+/// </summary>
+void AdministrationFrame(Window window, string user, string address) { window.Title = $"Mirara Administration - {user} @ {address}"; TrackDialogFeedback(window); }
+/// <summary>
+/// Releases the main window's progress display once the administration window is gone: the delay
+/// before it shows starts again.
+/// </summary>
+void LockForFeedback(bool locked) { if (!locked) { feedbackStarted = Environment.TickCount64; RefreshOperationFeedback(); } }
+/// <summary>
+/// A repository name: letters, digits, '.', '-', '_' and single spaces, without leading or trailing spaces.
+/// </summary>
+static bool ValidRepositoryName(string name) => name.Length is > 0 and <= 128 && name == name.Trim() && !name.Contains("  ") && name.All(c => char.IsAsciiLetterOrDigit(c) || c is '.' or '-' or '_' or ' ');
 async Task OpenAdministration()
 {
     if (api is null || catalog?.User.Admin is not true)
@@ -87,23 +102,23 @@ async Task OpenAdministration()
     Column(users, "Disabled", nameof(Account.Disabled), 85);
     Column(users, "License", nameof(Account.LicenseStatus), 230);
     var groups = Table();
-    Column(groups, "Group", nameof(Group.Name), 180);
-    Column(groups, "Description", nameof(Group.Description));
-    Column(groups, "Members", nameof(Group.Membership), 90);
-    Column(groups, "Repositories", nameof(Group.RepositoryCount), 110);
+    Column(groups, "Group", nameof(AdminGroup.Name), 180);
+    Column(groups, "Description", nameof(AdminGroup.Description));
+    Column(groups, "Members", nameof(AdminGroup.Membership), 90);
+    Column(groups, "Repositories", nameof(AdminGroup.RepositoryCount), 110);
     var repos = Table();
     Column(repos, "Repository / depot", nameof(AdminRepository.Name));
     Column(repos, "Live files", nameof(AdminRepository.Files), 100);
     Column(repos, "Workspaces", nameof(AdminRepository.Workspaces), 110);
     Column(repos, "Pending changes", nameof(AdminRepository.PendingChanges), 130);
     var grants = Table();
-    Column(grants, "Repository", nameof(Grant.Repo));
-    Column(grants, "User", nameof(Grant.User), 180);
-    Column(grants, "Direct role", nameof(Grant.Role), 140);
+    Column(grants, "Repository", nameof(RoleGrant.Repo));
+    Column(grants, "User", nameof(RoleGrant.User), 180);
+    Column(grants, "Direct role", nameof(RoleGrant.Role), 140);
     var sessions = Table();
-    Column(sessions, "User", nameof(SessionSummary.User));
-    Column(sessions, "Active sessions", nameof(SessionSummary.Count), 140);
-    Column(sessions, "Latest expiry", nameof(SessionSummary.Expiry), 230);
+    Column(sessions, "User", nameof(AdminSession.User));
+    Column(sessions, "Active sessions", nameof(AdminSession.Count), 140);
+    Column(sessions, "Latest expiry", nameof(AdminSession.Expiry), 230);
     var allWorkspaces = Table();
     Column(allWorkspaces, "Workspace", nameof(Workspace.Name), 180);
     Column(allWorkspaces, "Repository", nameof(Workspace.Repo), 180);
@@ -112,28 +127,33 @@ async Task OpenAdministration()
     Column(allWorkspaces, "Local folder", nameof(Workspace.Root), 300);
     Column(allWorkspaces, "Pending changes", nameof(Workspace.Pending), 130);
     var locks = Table();
-    Column(locks, "Repository", nameof(AdminCheckout.Repo), 170);
-    Column(locks, "Path", nameof(AdminCheckout.Path));
+    Column(locks, "Repository", nameof(FileLock.Repo), 170);
+    Column(locks, "Path", nameof(FileLock.Path));
     // Index 1 is the Path column, so this depends on the column order above.
     locks.Columns[1].MinWidth = 230;
-    Column(locks, "Owner", nameof(AdminCheckout.User), 130);
-    Column(locks, "Checked out", nameof(AdminCheckout.CreatedAt), 220);
+    Column(locks, "Owner", nameof(FileLock.User), 130);
+    Column(locks, "Checked out", nameof(FileLock.CreatedAt), 220);
     var audit = Table();
-    Column(audit, "Time", nameof(AdminAudit.CreatedAt), 210);
-    Column(audit, "Actor", nameof(AdminAudit.Actor), 110);
-    Column(audit, "Action", nameof(AdminAudit.Action), 160);
-    Column(audit, "Target", nameof(AdminAudit.Target), 240);
-    Column(audit, "Details", nameof(AdminAudit.Detail));
+    Column(audit, "Time", nameof(AuditEvent.CreatedAt), 210);
+    Column(audit, "Actor", nameof(AuditEvent.Actor), 110);
+    Column(audit, "Action", nameof(AuditEvent.Action), 160);
+    Column(audit, "Target", nameof(AuditEvent.Target), 240);
+    Column(audit, "Details", nameof(AuditEvent.Detail));
     // Index 4 is the Details column.
     audit.Columns[4].MinWidth = 240;
     var effective = Table();
-    Column(effective, "Repository", nameof(Grant.Repo), 200);
-    Column(effective, "Effective role", nameof(Grant.Role), 130);
-    Column(effective, "Access comes from", nameof(Grant.Sources));
+    Column(effective, "Repository", nameof(EffectivePermission.Repo), 200);
+    Column(effective, "Effective role", nameof(EffectivePermission.Role), 130);
+    Column(effective, "Access comes from", nameof(EffectivePermission.Sources));
     ComboBox repoChoice = new() { Width = 210, DisplayMemberPath = nameof(AdminRepository.Name) };
     ComboBox userChoice = new() { Width = 180, DisplayMemberPath = nameof(Account.Username) };
     var role = new ComboBox { Width = 140, ItemsSource = new[] { "reader", "writer", "maintainer", "none" }, SelectedIndex = 0 };
     ComboBox inspectUser = new() { Width = 220, DisplayMemberPath = nameof(Account.Username) };
+    // The administration dialog holds the tables, the selections and the guarded command runner;
+    // this method lays them out.
+    var dialog = new AdministrationDialog { owner = this, window = window, tabs = tabs, message = message, licenseSummary = licenseSummary, streamButton = streamButton, snapshot = snapshot, source = api, filters = filters, checks = checks, users = users, groups = groups, repos = repos, grants = grants, sessions = sessions, allWorkspaces = allWorkspaces, locks = locks, audit = audit, effective = effective, repoChoice = repoChoice, userChoice = userChoice, inspectUser = inspectUser };
+    // Reloads the administration snapshot into every table.
+    async Task Refresh() { snapshot = dialog.snapshot = await api.Get<Administration>("v1/admin"); dialog.AdministrationChanged(); await dialog.RefreshAdministration(); }
 
     // Closing is refused while a change is in flight, so a pending request finishes with its
     // window still open.
@@ -144,16 +164,17 @@ async Task OpenAdministration()
         message.Text = "Please wait for the current account or group change to finish.";
         message.Visibility = Visibility.Visible;
     };
-    var usersPanel = Section("Users", users, "Manage account profiles, administrator access and enabled state. Disabling or changing administrator status revokes existing sessions.");
+    var usersPanel = dialog.Section("Users", users, "Manage account profiles, administrator access and enabled state. Disabling or changing administrator status revokes existing sessions.");
     ((StackPanel)((DockPanel)usersPanel.Parent!).Parent!).Children.Insert(0, licenseSummary);
-    usersPanel.Children.Add(Action("Create user...", "Create an account, then grant access through groups or direct permissions.", async () =>
+    usersPanel.Children.Add(dialog.Button("Create user...", "Create an account, then grant access through groups or direct permissions.", async () =>
     {
-        var account = Array.Find(snapshot.Accounts, item => item.Username == userChoice.SelectedValue as string);
-        var created = await UserDialog(account, snapshot.Repositories);
+        var known = snapshot.Users.Select(u => u.Username).ToHashSet();
+        await AdminCreateUser(window);
+        await Refresh();
+        var created = snapshot.Users.FirstOrDefault(u => !known.Contains(u.Username));
         if (created is not null)
         {
             users.SelectedItem = created;
-            await Refresh();
             // The window may have closed during Refresh, so focus and scrolling happen only while
             // it is visible.
             if (window.IsVisible)
@@ -171,10 +192,10 @@ async Task OpenAdministration()
         if (!IsVisible) return;
         inspectUser.Focus();
     }
-    void ActivateAccount(Account selected) { InspectAccount(selected); DispatchAdministrationWork(() => ManageAccount(selected)); }
+    void ActivateAccount(Account selected) { InspectAccount(selected); _ = dialog.GuardedAdministrationCommand(() => AdminEditUser(window, selected)); }
     // Row activation is gated on !working, so no account dialog opens during an in-flight change.
-    AccountListInteraction.Attach(users, ActivateAccount, () => !working, InspectAccount, EditableCell);
-    usersPanel.Children.Add(Action("Revoke sessions...", "Sign this user out on every computer. Their files and pending changes remain saved.", async () =>
+    AccountListInteraction.Attach(users, ActivateAccount, () => !working, dialog.ResetUser, dialog.IsOtherUser);
+    usersPanel.Children.Add(dialog.Button("Revoke sessions...", "Sign this user out on every computer. Their files and pending changes remain saved.", async () =>
     {
         // This is set before the selection check, so the finally block clears it on the early
         // return too.
@@ -184,11 +205,11 @@ async Task OpenAdministration()
         {
             if (userChoice.SelectedItem is not Account { Username: { } name } account) return;
             var yours = name == api.Username;
-            var others = yours ? null : $"\n\nOpen sessions for {name} on this server: {account.Sessions}.";
+            var others = yours ? null : $"\n\nOpen sessions for {name} on this server: {snapshot.Sessions?.FirstOrDefault(session => session.User == name)?.Count ?? 0}.";
             // Your own account is confirmed with Yes/No and any other account with OK/Cancel. The
             // result is compared with the button set actually shown.
             if (Notice.Show(this, $"Revoke all sessions for {name}?\n\nThis user will be signed out on every computer.{others}{(yours ? "\n\nThe changes stay in each user's saved workspace." : "")}", "Administration", yours ? MessageBoxButton.YesNo : MessageBoxButton.OKCancel, MessageBoxImage.Warning) != (yours ? MessageBoxResult.Yes : MessageBoxResult.OK)) return;
-            await api.Post0($"v1/admin/users/{name}/revoke-sessions");
+            await api.Command(System.Net.Http.HttpMethod.Post, $"v1/admin/users/{name}/revoke-sessions");
             message.Text = $"Sessions revoked for {name}.";
             message.Visibility = Visibility.Visible;
             // Revoking your own sessions ends this connection's sign-in. Refresh and pruning are
@@ -196,119 +217,100 @@ async Task OpenAdministration()
             if (yours)
             {
                 revokedSelf = true;
-                SynchronizeAdministrationConnections(api, null);
+                await SignOut();
                 return;
             }
             await Refresh();
-            PruneAdministrationSessions(this);
-        }
-        catch (HttpException failure)
-        {
-            await AdministrationPanel.ShowClientError(this, $"{failure.Message}\n\n{failure.Detail}");
         }
         catch (InvalidOperationException failure)
         {
-            await AdministrationPanel.ShowClientError(this, failure.Message);
+            Notice.Show(this, failure.Message, "Administration", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
-        finally { working = false; if (!revokedSelf) ShowBackgroundActivity(); }
+        finally { working = false; if (!revokedSelf) _ = RefreshAfterAdministration(); }
     }, () => userChoice.SelectedItem is Account, "Select another user with active sessions. Use Connection > Sign out for this window."));
-    usersPanel.Children.Add(Action("Refresh", "Reload users, refresh the signed entitlement and show the current website seat pool.", Refresh, block: "Select one row first."));
-    var groupPanel = Section("Groups", groups, "Assign users to groups, then grant each group repository access. Direct and group grants combine; the strongest role wins.");
-    groupPanel.Children.Add(Action("New group...", "Create a group with members and repository roles.", async () => { if (await CreateGroup() is { } created) { Reselect(groups, () => groups.SelectedItem = created); await Refresh(); } }));
-    groupPanel.Children.Add(Action("Edit group...", "Update group members and repository roles.", EditGroup, () => groups.SelectedItem is Group, "Select one row first."));
-    groupPanel.Children.Add(Action("Delete group...", "Remove this group and its inherited grants. User accounts and files stay intact.", DeleteGroup, () => groups.SelectedItem is Group group && !group.BuiltIn, "Select one row first."));
+    usersPanel.Children.Add(dialog.Button("Refresh", "Reload users, refresh the signed entitlement and show the current website seat pool.", Refresh, disabled: "Select one row first."));
+    var groupPanel = dialog.Section("Groups", groups, "Assign users to groups, then grant each group repository access. Direct and group grants combine; the strongest role wins.");
+    groupPanel.Children.Add(dialog.Button("New group...", "Create a group with members and repository roles.", dialog.AddGroup));
+    groupPanel.Children.Add(dialog.Button("Edit group...", "Update group members and repository roles.", dialog.EditGroup, dialog.GroupSelected, "Select one row first."));
+    groupPanel.Children.Add(dialog.Button("Delete group...", "Remove this group and its inherited grants. User accounts and files stay intact.", dialog.DeleteGroup, dialog.DeleteGroupEnabled, "Select one row first."));
     TextBox newRepo = new()
     {
         Width = 240,
         ToolTip = "New repository name. Single spaces are allowed.",
     };
-    var repoPanel = Section("Depots", repos, "Repositories hold independent file histories. Select a depot to configure its server-enforced typemap and submit rules.");
+    dialog.newRepo = newRepo;
+    var repoPanel = dialog.Section("Depots", repos, "Repositories hold independent file histories. Select a depot to configure its server-enforced typemap and submit rules.");
     repoPanel.Children.Add(streamButton);
     repoPanel.Children.Add(newRepo);
-    repoPanel.Children.Add(Action("Create depot", "Create an empty repository.", async () =>
+    repoPanel.Children.Add(dialog.Button("Create depot", "Create an empty repository.", async () =>
     {
-        if (!Branding.ValidRepository(newRepo.Text)) throw new InvalidOperationException("Enter a valid repository name first.");
-        await api.Post0("v1/admin/repositories", new AdminRepositoryRequest(newRepo.Text));
+        if (!ValidRepositoryName(newRepo.Text)) throw new InvalidOperationException("Enter a valid repository name first.");
+        await api.Command(System.Net.Http.HttpMethod.Post, "v1/admin/repositories", new { name = newRepo.Text });
         await Refresh();
         repos.ItemsSource = snapshot.Repositories;
         newRepo.Clear();
-    }, () => Branding.ValidRepository(newRepo.Text), "Enter a new repository name."));
+    }, () => ValidRepositoryName(newRepo.Text), "Enter a new repository name."));
     newRepo.TextChanged += (_, _) => filters[1]();
-    repoPanel.Children.Add(Action("Typemaps and rules...", "Configure text/binary rules, exclusive checkout requirements and required submit descriptions.", EditRepositorySettings, () => repos.SelectedItem is AdminRepository));
-    FrameworkElement? permissionsPanel = await BuildPermissionsPanel(api, snapshot);
+    repoPanel.Children.Add(dialog.Button("Typemaps and rules...", "Configure text/binary rules, exclusive checkout requirements and required submit descriptions.", dialog.EditRepository, dialog.RepoSelected));
+    FrameworkElement? permissionsPanel = dialog.permissionsPanel = await BuildPermissionsPanel(api, snapshot);
     tabs.Items.Add(new TabItem { Header = "Permissions", Content = permissionsPanel });
     tabs.Items.Add(new TabItem { Header = "Specifications", Content = await BuildSpecifications(api) });
-    // This runs after the handler above, including when that handler has set Cancel.
-    window.Closing += (_, _) =>
-    {
-        if (specifications?.Changed == true)
-            SettingsPanel.Dirty(specifications.View);
-    };
-    var workspacePanel = Section("Workspaces", allWorkspaces, "All active workspaces, their owners and local locations. Use the main Workspace menu to configure your own workspace. Local folders live on the listed computer.");
+    // This runs after the handler above: unsaved permission rules are confirmed before closing.
+    window.Closing += dialog.PermissionsClosing;
+    var workspacePanel = dialog.Section("Workspaces", allWorkspaces, "All active workspaces, their owners and local locations. Use the main Workspace menu to configure your own workspace. Local folders live on the listed computer.");
     // The enable check guarantees SelectedItem is a Workspace before these casts run.
-    workspacePanel.Children.Add(Action("Copy details", "Copy the selected workspace's owner, repository and location.", () => { Clipboard.SetText($"Owner: {((Workspace)allWorkspaces.SelectedItem).Owner}\nClient: {((Workspace)allWorkspaces.SelectedItem).Client}\nRepository: {((Workspace)allWorkspaces.SelectedItem).Repo}\nFolder: {((Workspace)allWorkspaces.SelectedItem).Root}"); message.Text = "Copied workspace details."; message.Visibility = Visibility.Visible; return Task.CompletedTask; }, () => allWorkspaces.SelectedItem is Workspace, "Select one row first."));
-    var checkoutPanel = Section("Checkouts", locks, "Exclusive checkouts across all repositories. Administrative release is for abandoned locks; it never discards the owner's local files or pending changes.");
-    checkoutPanel.Children.Add(Action("Release checkout...", "Release the selected lock if its owner and timestamp still match. This action is audited.", async () =>
+    workspacePanel.Children.Add(dialog.Button("Copy details", "Copy the selected workspace's owner, repository and location.", dialog.CopyWorkspace, dialog.WorkspaceSelected, "Select one row first."));
+    var checkoutPanel = dialog.Section("Checkouts", locks, "Exclusive checkouts across all repositories. Administrative release is for abandoned locks; it never discards the owner's local files or pending changes.");
+    checkoutPanel.Children.Add(dialog.Button("Release checkout...", "Release the selected lock if its owner and timestamp still match. This action is audited.", async () =>
     {
         working = true;
         try
         {
             // The pattern is evaluated first, so found is assigned whenever the confirmation is
             // shown. Rows with a null Owner are never sent.
-            if (locks.SelectedItem is not AdminCheckout { Owner: not null } found || Notice.Show(this, $"Release the exclusive checkout from {found.User}?\n\nTheir workspace will return to the content they edited.", "Administration", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
-            await api.Post0($"v1/admin/repositories/{found.Repo}/locks/release", found.Owner);
-            // Only the checkout and workspace tables are reloaded here, not the full snapshot.
-            locks.ItemsSource = await api.Get<AdminCheckout[]>("v1/admin/locks");
-            allWorkspaces.ItemsSource = await api.Get<Workspace[]>("v1/admin/workspaces");
+            if (locks.SelectedItem is not FileLock { User: not null } found || Notice.Show(this, $"Release the exclusive checkout from {found.User}?\n\nTheir workspace will return to the content they edited.", "Administration", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
+            await api.Command(System.Net.Http.HttpMethod.Post, $"v1/admin/repositories/{found.Repo}/locks/release", found.User);
+            await Refresh();
             message.Text = $"Released checkout from {found.Path}.";
             message.Visibility = Visibility.Visible;
         }
-        catch (HttpException failure)
-        {
-            await AdministrationPanel.ShowClientError(this, $"{failure.Message}\n\n{failure.Detail}");
-        }
         catch (InvalidOperationException failure)
         {
-            await AdministrationPanel.ShowClientError(this, failure.Message);
+            Notice.Show(this, failure.Message, "Administration", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
-        finally { working = false; ShowBackgroundActivity(); }
-    }, () => locks.SelectedItem is AdminCheckout, "Select one row first."));
-    var sessionPanel = Section("Sessions", sessions, "Active sign-ins per account and latest expiry. No passwords or session tokens are exposed here.");
-    sessionPanel.Children.Add(Action("Revoke all for user...", "Invalidate every current session for the selected user.", async () =>
+        finally { working = false; _ = RefreshAfterAdministration(); }
+    }, () => locks.SelectedItem is FileLock, "Select one row first."));
+    var sessionPanel = dialog.Section("Sessions", sessions, "Active sign-ins per account and latest expiry. No passwords or session tokens are exposed here.");
+    sessionPanel.Children.Add(dialog.Button("Revoke all for user...", "Invalidate every current session for the selected user.", async () =>
     {
         working = true;
         var revokedSelf = false;
         try
         {
-            if (sessions.SelectedItem is not SessionSummary { User: { } sessionUser })
+            if (sessions.SelectedItem is not AdminSession { User: { } sessionUser })
                 return;
             var yours = sessionUser == api.Username;
             var others = yours ? null : "\n\nOpen sessions for this user on this server are listed in this panel.";
             if (Notice.Show(this, $"Revoke all sessions for {sessionUser}?\n\nThis user will be signed out on every computer.{others}{(yours ? "\n\nThe changes stay in each user's saved workspace." : "")}", "Administration", yours ? MessageBoxButton.YesNo : MessageBoxButton.OKCancel, MessageBoxImage.Warning) != (yours ? MessageBoxResult.Yes : MessageBoxResult.OK)) return;
-            await api.Post0($"v1/admin/users/{sessionUser}/revoke-sessions");
+            await api.Command(System.Net.Http.HttpMethod.Post, $"v1/admin/users/{sessionUser}/revoke-sessions");
             message.Text = $"Sessions revoked for {sessionUser}.";
             message.Visibility = Visibility.Visible;
             if (yours)
             {
                 revokedSelf = true;
-                SynchronizeAdministrationConnections(api, null);
+                await SignOut();
                 return;
             }
             await Refresh();
-            PruneAdministrationSessions(this);
-        }
-        catch (HttpException failure)
-        {
-            await AdministrationPanel.ShowClientError(this, $"{failure.Message}\n\n{failure.Detail}");
         }
         catch (InvalidOperationException failure)
         {
-            await AdministrationPanel.ShowClientError(this, failure.Message);
+            Notice.Show(this, failure.Message, "Administration", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
-        finally { working = false; if (!revokedSelf) ShowBackgroundActivity(); }
-    }, () => sessions.SelectedItem is SessionSummary { User: { } user } && user != api.Username, "Select another user's sessions. Use Connection > Sign out for this window."));
-    var activityPanel = Section("Activity", audit, "Latest 250 administration events. Account changes, groups, role grants, depot creation, typemaps, session revocation and forced checkout releases are retained on the server.");
-    activityPanel.Children.Add(Action("Refresh", "Load the latest administration activity.", () => Task.CompletedTask, block: "Select one row first."));
+        finally { working = false; if (!revokedSelf) _ = RefreshAfterAdministration(); }
+    }, () => sessions.SelectedItem is AdminSession { User: { } user } && user != api.Username, "Select another user's sessions. Use Connection > Sign out for this window."));
+    var activityPanel = dialog.Section("Activity", audit, "Latest 250 administration events. Account changes, groups, role grants, depot creation, typemaps, session revocation and forced checkout releases are retained on the server.");
+    activityPanel.Children.Add(dialog.Button("Refresh", "Load the latest administration activity.", () => Task.CompletedTask, disabled: "Select one row first."));
     var help = new TextBlock
     {
         Margin = new(20),
@@ -352,16 +354,16 @@ Still planned: nested groups, triggers, configurable history retention and ident
         Content = await BuildLicensingPanel(api, async () =>
         {
             await Refresh();
-            await RefreshAdministrationWindows();
+            await dialog.RefreshAdministration();
         }),
     });
     // The snapshot is loaded after every tab exists, so Refresh can fill them all.
     await Refresh();
-    RefreshStreamButton();
     var source = api;
     // Feedback is unlocked when the window closes after a successful presentation.
     window.Closed += (_, _) => LockForFeedback(false);
     ConnectionPanel.Show(this, window, administrationPresenter);
+    administrationWindow = window;
     // This is set only after Show returns. If Show throws, the cleanup scope still treats the
     // window as unpresented.
     presented = true;

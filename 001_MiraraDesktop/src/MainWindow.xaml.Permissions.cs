@@ -87,6 +87,8 @@ public partial class MainWindow
             save.Click += SaveRules; reload.Click += Reload; history.Click += ShowHistory; apply.Click += SaveRights;
             users.SelectionChanged += UsersChanged; groups.SelectionChanged += GroupsChanged; subjects.SelectionChanged += (_, _) => ShowRights();
             repoChoice.SelectionChanged += RepoChanged; search.TextChanged += SearchChanged;
+            // The administration window asks this state before closing over unsaved rules.
+            root.Tag = (Func<string>)State;
             await FillRepos();
             Filter();
             users.SelectedItem = users.Items.Cast<Account>().FirstOrDefault(u => u.Username == connection.Username) ?? users.SelectedItem;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
@@ -68,14 +69,14 @@ public sealed partial class MainWindow
             var repoName = (repoChoice.SelectedItem as AdminRepository)?.Name;
             var userName = (userChoice.SelectedItem as Account)?.Username;
             var inspect = (inspectUser.SelectedItem as Account)?.Username;
-            MainWindow.Fill(users, snapshot.Users, u => u.Username);
-            MainWindow.Fill(groups, snapshot.Groups, g => g.Name);
-            MainWindow.Fill(repos, snapshot.Repositories, r => r.Name);
-            MainWindow.Fill(grants, snapshot.Permissions, g => g.Repo + "/" + g.User);
-            MainWindow.Fill(sessions, snapshot.Sessions, s => s.User);
-            MainWindow.Fill(allWorkspaces, snapshot.Workspaces, w => w.Name);
-            MainWindow.Fill(locks, snapshot.Locks, l => l.Repo + "/" + l.Path);
-            MainWindow.Fill(audit, snapshot.Audit, a => a.Id);
+            MainWindow.SetRows(users, snapshot.Users, u => u.Username);
+            MainWindow.SetRows(groups, snapshot.Groups ?? [], g => g.Name);
+            MainWindow.SetRows(repos, snapshot.Repositories, r => r.Name);
+            MainWindow.SetRows(grants, snapshot.Permissions, g => g.Repo + "/" + g.User);
+            MainWindow.SetRows(sessions, snapshot.Sessions ?? [], s => s.User);
+            MainWindow.SetRows(allWorkspaces, snapshot.Workspaces ?? [], w => w.Name);
+            MainWindow.SetRows(locks, snapshot.Locks ?? [], l => l.Repo + "/" + l.Path);
+            MainWindow.SetRows(audit, snapshot.Audit ?? [], a => a.Id);
             repoChoice.ItemsSource = snapshot.Repositories;
             repoChoice.SelectedItem = snapshot.Repositories.FirstOrDefault(r => r.Name == repoName) ?? snapshot.Repositories.FirstOrDefault();
             userChoice.ItemsSource = snapshot.Users;
@@ -156,6 +157,25 @@ public sealed partial class MainWindow
             DockPanel.SetDock(header, Dock.Top);
             tab.Children.Add(header); tab.Children.Add(grid); tabs.Items.Add(new TabItem { Header = title, Content = tab });
             return actions;
+        }
+
+        /// <summary>
+        /// Runs one administration request at a time, then reloads the snapshot so every table
+        /// shows the server's state. A failure is reported on the message line.
+        /// </summary>
+        internal async Task GuardedAdministrationCommand(Func<Task> action)
+        {
+            if (working) return;
+            working = true; RefreshAdministrationChecks();
+            try
+            {
+                await action();
+                snapshot = await owner.api!.Get<Administration>("v1/admin");
+                AdministrationChanged();
+                await RefreshAdministration();
+            }
+            catch (Exception exception) when (exception is InvalidOperationException or HttpRequestException or IOException) { message.Text = exception.Message; }
+            finally { working = false; RefreshAdministrationChecks(); }
         }
 
         internal bool ConfirmAdministration(string title, string text) { return Notice.Show(window, text, title, MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes; }
