@@ -170,7 +170,7 @@ Directory.CreateDirectory(folder);
 string archive=Path.Combine(folder,"desktop.zip");
 await api!.DownloadUpdate(archive,release.Size);
 // Hash and signature are checked before any helper or job file is prepared.
-await Task.Run(()=>VerifyUpdateArchive(archive,release.Sha256,release.Signature));
+await Task.Run(()=>ProductUpdates.VerifyArchive(archive,release));
 string source=Path.GetDirectoryName(Environment.ProcessPath)!;
 string helperDirectory=Path.Combine(folder,"helper");
 Directory.CreateDirectory(helperDirectory);
@@ -188,6 +188,6 @@ updateWait ??= new(){Interval=TimeSpan.FromSeconds(2)};
 updateWait.Tick-=UpdateIdleTick;updateWait.Tick+=UpdateIdleTick;updateWait.Start();
 // The helper runs from the copied set under the same executable name. Launch failures are
 // swallowed because the window is already closing.
-Closed+= (s,e) => {if(pendingUpdate != null)try{Process.Start(new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(archive)!,"helper",Path.GetFileName(Environment.ProcessPath!)),"update \""+pendingUpdate+"\""){UseShellExecute=false,CreateNoWindow=true});}catch{}};
+Closed+= (s,e) => {if(pendingUpdate != null)try{Process.Start(new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(archive)!,"helper",Path.GetFileName(Environment.ProcessPath!)),"--apply-update \""+pendingUpdate+"\""){UseShellExecute=false,CreateNoWindow=true});}catch{}};
 }
 }

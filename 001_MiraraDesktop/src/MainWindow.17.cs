@@ -352,7 +352,7 @@ public sealed partial class MainWindow : Window
             if (preferences.AutoInstallUpdates)
             {
                 automaticUpdate = true;
-                await PrepareUpdate(document, release);
+                await InstallUpdate(release, document);
                 StartPreparedUpdate();
                 return;
             }
@@ -384,7 +384,7 @@ public sealed partial class MainWindow : Window
         if (window.ShowDialog() != true) return;
         updatePreparing = true;
         // Unlike the automatic path, StartPreparedUpdate is not called here.
-        try { automaticUpdate = false; await PrepareUpdate(document, release); }
+        try { automaticUpdate = false; await InstallUpdate(release, document); }
         finally { updatePreparing = false; }
     }
 }

@@ -17,6 +17,7 @@ public sealed partial class MainWindow : Window
         // Held until the modal dialog closes, since ShowDialog blocks this method.
         using var __ = QuietOperationFeedback();
         var panel = new StackPanel { Margin = new Thickness(22) };
+        var state = new PreferencesDialog { panel = panel, owner = this };
         panel.Children.Add(Heading("Display", 18));
         var theme = Choice("Color theme", [ "Light", "Dark", "System" ], preferences.Theme);
         var size = Choice("Interface size", [ "Small", "Medium", "Large" ], preferences.InterfaceSize);
@@ -40,33 +41,16 @@ public sealed partial class MainWindow : Window
         var dialog = DialogWindow(
             "Preferences",
             new ScrollViewer { Content = panel }, 600, 600);
-        save.Click += (_, _) => {
-            preferences.Theme = (string)theme.SelectedItem;
-            ApplyInterfaceSize((string)size.SelectedItem, false);
-            preferences.ReconnectOnStartup = reconnect.IsChecked == true;
-            preferences.CheckForUpdates = updates.IsChecked == true;
-            preferences.AutoInstallUpdates = autoInstall.IsChecked == true;
-            preferences.SubmitSound = sound.IsChecked == true;
-            preferences.AutoRefreshLocal = automatic.IsChecked == true;
-            // If nothing is selected, the cast yields null, parsing fails and the interval falls
-            // back to 10 seconds.
-            preferences.RefreshSeconds = int.TryParse((string)interval.SelectedItem, out var seconds) ? seconds : 10;
-            // Preferences are saved before theme and timer are applied.
-            preferences.Save();
-            ApplyTheme();
-            UpdateLocalRefreshTimer();
-            dialog.Close();
-        };
+        // Save assigns, stores and then applies the preferences: appearance, size and the refresh
+        // watcher.
+        state.theme = theme; state.size = size; state.reconnect = reconnect; state.updates = updates; state.autoInstall = autoInstall;
+        state.sound = sound; state.automatic = automatic; state.interval = interval; state.dialog = dialog;
+        save.Click += state.Save;
         dialog.ShowDialog();
         // All work happens inside the modal dialog, so the returned task is already complete.
         return Task.CompletedTask;
 
-        ComboBox Choice(string label, string[] values, string selected)
-        {
-            var box = new ComboBox { ItemsSource = values, SelectedItem = selected };
-            panel.Children.Add(Field(label, box));
-            return box;
-        }
+        ComboBox Choice(string label, string[] values, string selected) => state.AddChoice(label, values, selected);
     }
 
     /// <summary>

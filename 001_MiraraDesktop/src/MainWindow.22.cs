@@ -38,13 +38,20 @@ public sealed partial class MainWindow : Window
         }
     }
     }
-    void WorkspaceKit(Window window)
+    /// <summary>
+    /// The recovery-kit controls of the account recovery dialog.
+    /// </summary>
+    private sealed class RecoveryKit
+    {
+    public Button copy = null!, generate = null!, revoke = null!; public string kit = ""; public bool running; public Func<bool, Task> On = null!;
+    public void WorkspaceKit(Window window)
     {
         copy.Click += (_, _) => Clipboard.SetText(kit);
         // The window cannot close while a generate or revoke request is running.
         window.Closing += (_, e) => { if (running) e.Cancel = true; };
         generate.Click += async (_, _) => await On(true);
         revoke.Click += async (_, _) => await On(false);
+    }
     }
     static IEnumerable<TreeViewItem> BySize(IEnumerable<TreeViewItem> nodes, Dictionary<string, long> values) =>
         nodes.OrderByDescending(node => values.GetValueOrDefault((string)node.Tag));

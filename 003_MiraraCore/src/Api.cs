@@ -305,6 +305,12 @@ public sealed class Api : IDisposable
 
     public void Dispose() => http.Dispose();
 
+    /// <summary>Replaces the signed-in account's recovery key, after checking its password.</summary>
+    public Task<CreatedRecoveryKey> CreateRecoveryKey(string currentPassword) =>
+        Post<CreatedRecoveryKey>("v1/auth/recovery-key", new { current_password = currentPassword });
+
+    public Task DeleteRecoveryKey() => Command(HttpMethod.Delete, "v1/auth/recovery-key");
+
     public async Task DownloadUpdate(string destination, long expectedSize, IProgress<long>? progress = null)
     {
         RequestObserved?.Invoke("HTTP GET /v1/updates/package");

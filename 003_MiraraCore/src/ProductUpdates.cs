@@ -17,6 +17,8 @@ public record DesktopRelease(string Version, string Kind, string Platform, strin
 /// <summary>Verifies and stages desktop app updates.</summary>
 public static class ProductUpdates
 {
+    /// <summary>Where the desktop sends feedback.</summary>
+    public const string FeedbackEndpoint = "https://accounts.mirara.com/api/feedback";
     /// <summary>Desktop package version of the current process/core.</summary>
     public static string Version => typeof(ProductUpdates).Assembly.GetName().Version!.ToString();
 

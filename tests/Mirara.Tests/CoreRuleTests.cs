@@ -220,6 +220,7 @@ public class CoreRuleTests
         var release = ProductUpdates.Verify(Sign(good), key);
         Assert.Equal("Notes", release.Notes);
         Assert.True(ProductUpdates.IsNewer(release));
+        Assert.Equal("Update publisher signature is invalid.", Assert.Throws<IOException>(() => ProductUpdates.Verify(Sign(good))).Message);
         Assert.Throws<IOException>(() => ProductUpdates.Verify(Sign(good with { Expires = now - 1 }), key));
         Assert.Throws<IOException>(() => ProductUpdates.Verify(Sign(good with { Channel = "stable" }), key));
         var tampered = Sign(good) with { Payload = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(good with { Size = 1 }, Api.Json)) };
