@@ -69,7 +69,7 @@ public sealed class Preferences
     public void SaveFavorite(FavoriteConnection favorite, FavoriteConnection? original)
     {
         if (string.IsNullOrWhiteSpace(favorite.Name) || string.IsNullOrWhiteSpace(favorite.User)) throw new ArgumentException("Enter a name and a user.");
-        using (var api = new Api(favorite.Server.Trim())) favorite = favorite with { Name = favorite.Name.Trim(), Server = api.Address, User = favorite.User.Trim() };
+        favorite = favorite with { Name = favorite.Name.Trim(), Server = PasswordRecovery.NormalizeServerAddress(favorite.Server), User = favorite.User.Trim() };
         var at = original is null ? -1 : FavoriteConnections.IndexOf(original);
         if (at < 0) FavoriteConnections.Add(favorite); else FavoriteConnections[at] = favorite;
         Save();

@@ -154,19 +154,9 @@ public sealed class WorkspaceMappingEditor : DockPanel
     public WorkspaceView ReadView()
     {
         // Commit the cell and then the row so that an edit still in progress reaches its
-        // MappingRow before the rules are read.
-        grid.CommitEdit(DataGridEditingUnit.Cell, true); grid.CommitEdit(DataGridEditingUnit.Row, true);
-        var converted = rows.Select(r => new WorkspaceMappingRule(r.Depot.Trim(), r.Client.Trim(), r.Action == "Exclude")).ToArray();
-        // A view made only of Exclude rules, or of no rules, is rejected.
-        if (converted.Length == 0 || !converted.Any(r => !r.Exclude)) throw new InvalidOperationException("Include at least one depot or folder.");
-        foreach (var rule in converted)
-        {
-            // The depot must look like //name/rest with a non-empty name. The local path must be
-            // relative, use forward slashes and contain no empty, "." or ".." segments. "..." is
-            // still allowed.
-            if (rule.Depot.StartsWith("//") && rule.Depot[2..].IndexOf('/') >= 1 && !rule.Client.StartsWith('/') && !rule.Client.Contains('\\') && !rule.Client.Split('/').Any(p => p is "" or "." or "..")) continue;
-            throw new InvalidOperationException("Use //depot/path on the left and a relative local path on the right.");
-        }
-        return new WorkspaceView("classic", "", converted);
+        // MappingRow before the rules are read; Rules does both. The view's own rule rejects a view
+        // without an Include rule and any rule that is not //depot/path beside a relative path.
+        var view = new WorkspaceView("classic", "", Rules);
+        return view.ValidationError is { } error ? throw new InvalidOperationException(error) : view;
     }
 }

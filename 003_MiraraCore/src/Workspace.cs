@@ -17,7 +17,7 @@ public static class WorkspaceViews
 	/// <summary>
 	/// A stream view; the server downloads progressively or in full, the mapping is the same.
 	/// </summary>
-	public static WorkspaceView Stream(string repo,string workspace,WorkspaceStreamView view)=>new("stream",repo,[]);
+	public static WorkspaceView Stream(string repo,string workspace,WorkspaceStreamView view)=>Custom(WorkspaceMode.Stream,repo,workspace,[]);
 	/// <summary>
 	/// A classic view of rules chosen for repo; the current repository doesn't change them.
 	/// </summary>
