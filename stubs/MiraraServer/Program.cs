@@ -1,6 +1,6 @@
 // Stand-in for the Mirara server, which is not in this repository. It keeps users, repositories,
 // workspaces, revisions, blobs, changelists, locks, shelves and uploads in memory and answers the
-// endpoints that Mirara.Core and the Unreal bridge call. Start it with
+// endpoints that Mirara.Core, the Unreal bridge and Mirara Desktop call. Start it with
 //   dotnet run --project stubs/MiraraServer -- --urls http://127.0.0.1:5000 [--seed file.json]
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -12,8 +12,6 @@ using MiraraServer;
 var builder = WebApplication.CreateBuilder(args);
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
 var app = builder.Build();
-var urls = app.Urls.Count > 0 ? app.Urls : [.. (builder.Configuration["urls"] ?? "http://127.0.0.1:5000").Split(';')];
-if (urls.Any(u => !new Uri(u.Replace("*", "x").Replace("+", "x")).IsLoopback)) throw new InvalidOperationException("The stand-in listens on 127.0.0.1 only.");
 var seed = builder.Configuration["seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json");
 var state = new State(JsonNode.Parse(File.ReadAllText(seed))!.AsObject());
 var gate = new SemaphoreSlim(1);
@@ -26,7 +24,7 @@ app.Use(async (context, next) =>
     try
     {
         var path = context.Request.Path.Value!;
-        if (path is not ("/v1/auth/login" or "/v1/auth/session-policy"))
+        if (path is not ("/v1/auth/login" or "/v1/auth/session-policy" or "/v1/auth/recover"))
             context.Items["user"] = state.Authenticate(context.Request.Headers.Authorization.ToString());
         await next();
     }
@@ -53,6 +51,44 @@ app.MapPost("/v1/auth/login", async (HttpContext c) =>
 app.MapGet("/v1/auth/session-policy", () => state.Policy);
 app.MapPost("/v1/auth/logout", (HttpContext c) => { state.Logout(c.Request.Headers.Authorization.ToString()); return Results.Ok(); });
 app.MapGet("/v1/catalog", (HttpContext c) => state.Catalog(Caller(c)));
+app.MapPost("/v1/auth/password", async (HttpContext c) =>
+{
+    var body = await Body(c.Request);
+    state.ChangePassword(Caller(c), State.Text(body, "current_password"), State.Text(body, "new_password"));
+    return Results.Ok();
+});
+app.MapPost("/v1/auth/recovery-key", async (HttpContext c) => { var body = await Body(c.Request); return state.CreateRecoveryKey(Caller(c), State.Text(body, "current_password")); });
+app.MapDelete("/v1/auth/recovery-key", (HttpContext c) => { state.DeleteRecoveryKey(Caller(c)); return Results.Ok(); });
+app.MapPost("/v1/auth/recover", async (HttpContext c) =>
+{
+    var body = await Body(c.Request);
+    state.Recover(State.Text(body, "username"), State.Text(body, "recovery_key"), State.Text(body, "new_password"));
+    return Results.Ok();
+});
+app.MapPost("/v1/repos", async (HttpContext c) => { state.CreateRepository(Caller(c), State.Text(await Body(c.Request), "name")); return Results.Ok(); });
+app.MapGet("/v1/repository-policy", (HttpContext c) => state.Rules(state.Readable(Caller(c), Q(c, "repo"), "").Repo));
+app.MapPut("/v1/repository-policy", async (HttpContext c) =>
+{
+    state.SavePolicy(Caller(c), Q(c, "repo"), (await Body(c.Request)).Deserialize<RepositoryPolicy>(State.Web)!);
+    return Results.Ok();
+});
+app.MapGet("/v1/file-rule", (HttpContext c) => state.Rule(state.Readable(Caller(c), Q(c, "repo"), Q(c, "path"))));
+app.MapPut("/v1/file-rule", async (HttpContext c) => { state.SaveRule(Caller(c), state.Readable(Caller(c), Q(c, "repo"), Q(c, "path")), await Body(c.Request)); return Results.Ok(); });
+app.MapGet("/v1/streams", (HttpContext c) => state.Streams(Caller(c)));
+app.MapPost("/v1/streams/{name}", async (HttpContext c, string name) => { state.SaveStream(Caller(c), name, await Body(c.Request), true); return Results.Ok(); });
+app.MapPut("/v1/streams/{name}", async (HttpContext c, string name) => { state.SaveStream(Caller(c), name, await Body(c.Request), false); return Results.Ok(); });
+// No desktop update is published: nothing here can be signed with the publisher's key.
+foreach (var part in new[] { "manifest", "package" })
+    app.MapGet("/v1/updates/" + part, () => Results.Json(new { error = "No desktop update is published." }, statusCode: 404));
+
+app.MapGet("/v1/workspace-directory", (HttpContext c) => state.WorkspaceDirectory(Caller(c)));
+app.MapPost("/v1/workspaces", async (HttpContext c) => { state.CreateWorkspace(Caller(c), await Body(c.Request)); return Results.Ok(); });
+app.MapMethods("/v1/workspaces/{name}", ["PATCH"], async (HttpContext c, string name) => { state.LocateWorkspace(Caller(c), name, await Body(c.Request)); return Results.Ok(); });
+app.MapDelete("/v1/workspaces/{name}", (HttpContext c, string name) => { state.DeleteWorkspace(Caller(c), name); return Results.Ok(); });
+app.MapMethods("/v1/workspaces/{name}/settings", ["PATCH"], async (HttpContext c, string name) => { state.SaveWorkspaceSettings(Caller(c), name, await Body(c.Request)); return Results.Ok(); });
+app.MapPost("/v1/workspaces/{name}/pending", (HttpContext c, string name) => state.DefaultChange(state.Workspace(Caller(c), name)));
+app.MapGet("/v1/workspaces/history", (HttpContext c) => state.Selection(Caller(c),
+    Q(c, "workspace") == "" ? (Q(c, "repo"), Q(c, "path")) : State.Target(state.Workspace(Caller(c), Q(c, "workspace")), Q(c, "path")), Q(c, "folder") == "true", Q(c, "change")));
 
 app.MapGet("/v1/workspaces/{name}/settings", (HttpContext c, string name) => state.Workspace(Caller(c), name));
 app.MapGet("/v1/workspaces/status", (HttpContext c) => state.Status(state.Workspace(Caller(c), Q(c, "workspace"))));
@@ -87,9 +123,9 @@ app.MapMethods("/v1/transfers/content", ["GET", "HEAD"], (HttpContext c) =>
     return Content(c, state.Revision(state.Readable(user, Q(c, "repo"), Q(c, "path")), N(c, "revision")), true);
 });
 app.MapGet("/v1/files/content", (HttpContext c) => Content(c, state.Revision(state.Readable(Caller(c), Q(c, "repo"), Q(c, "path")), N(c, "revision")), false));
-app.MapGet("/v1/sync", (HttpContext c) => Content(c, state.Revision(State.Target(state.Workspace(Caller(c), Q(c, "workspace")), Q(c, "path")), N(c, "revision")), false));
 app.MapGet("/v1/files", (HttpContext c) => state.Files(state.Readable(Caller(c), Q(c, "repo"), "").Repo));
 app.MapGet("/v1/history", (HttpContext c) => state.History(state.Readable(Caller(c), Q(c, "repo"), Q(c, "path"))));
+app.MapGet("/v1/history/selection", (HttpContext c) => state.Selection(Caller(c), (Q(c, "repo"), Q(c, "path")), Q(c, "folder") == "true", Q(c, "change")));
 app.MapGet("/v1/history/graph", (HttpContext c) => state.Graph(state.Readable(Caller(c), Q(c, "repo"), Q(c, "path"))));
 
 app.MapPost("/v1/locks", async (HttpContext c) =>
@@ -98,9 +134,18 @@ app.MapPost("/v1/locks", async (HttpContext c) =>
     state.Lock(Caller(c), State.Text(body, "repo"), State.Text(body, "path"), State.Text(body, "workspace"));
     return Results.Ok();
 });
+app.MapGet("/v1/locks", (HttpContext c) => state.FileLock(Caller(c), Q(c, "repo"), Q(c, "path")));
+app.MapGet("/v1/locks/list", (HttpContext c) => state.Locks(Caller(c), Q(c, "repo")));
 app.MapDelete("/v1/locks", (HttpContext c) => { state.Unlock(Caller(c), Q(c, "repo"), Q(c, "path")); return Results.Ok(); });
 
 app.MapGet("/v1/changelists", (HttpContext c) => state.Changes(state.Workspace(Caller(c), Q(c, "workspace"))));
+app.MapGet("/v1/changelist-directory", (HttpContext c) => state.ChangelistDirectory(Caller(c), Q(c, "user"), Q(c, "workspace")));
+app.MapMethods("/v1/changelists/{id}/description", ["PATCH"], async (HttpContext c, string id) =>
+{
+    var body = await Body(c.Request);
+    state.Redescribe(Caller(c), id, State.Text(body, "from"), State.Text(body, "to"));
+    return Results.Ok();
+});
 app.MapPost("/v1/changelists", async (HttpContext c) =>
 {
     var body = await Body(c.Request);
@@ -158,19 +203,29 @@ app.MapPost("/v1/shelves/{id}/restore", async (HttpContext c, string id) =>
         State.Field(body, "update_baselines")?.Deserialize<Dictionary<string, int>>() ?? []);
     return Results.Ok();
 });
-app.MapDelete("/v1/shelves/{id}", (HttpContext c, string id) => { state.DeleteShelf(Caller(c), id); return Results.Ok(); });
+app.MapPost("/v1/shelves/{id}/remove-files", async (HttpContext c, string id) =>
+{
+    state.RemoveShelfFiles(Caller(c), id, State.Field(await Body(c.Request), "paths")!.Deserialize<string[]>()!);
+    return Results.Ok();
+});
 
 app.MapPost("/v1/transfers/uploads", async (HttpContext c) => { var body = await Body(c.Request); return state.StartUpload(Caller(c), body); });
 app.MapPut("/v1/transfers/uploads/{id}", async (HttpContext c, string id) => state.Append(Caller(c), id, long.Parse(Q(c, "offset")), await Bytes(c.Request)));
 app.MapPost("/v1/transfers/uploads/{id}/finish", (HttpContext c, string id) => { state.Finish(Caller(c), id); return Results.Ok(); });
 
-app.Run();
+// Whatever set the address (--urls, ASPNETCORE_URLS or _HTTP_PORTS), the addresses actually bound
+// must all be loopback.
+app.Start();
+if (app.Urls.Any(u => !new Uri(u).IsLoopback)) { app.StopAsync().Wait(); throw new InvalidOperationException("The stand-in listens on loopback addresses only: " + string.Join(", ", app.Urls)); }
+app.WaitForShutdown();
 
 namespace MiraraServer
 {
     public sealed class Fail(int status, string message) : Exception(message) { public int Status { get; } = status; }
     public sealed record User(string Name, string Password, bool Admin);
-    public sealed record Rev(int Number, string Hash, long Size, string User, string Message, DateTimeOffset CreatedAt, bool Deleted, RevisionSource? Source);
+    public sealed record Rev(int Number, string Hash, long Size, string User, string Message, DateTimeOffset CreatedAt, bool Deleted, RevisionSource? Source,
+        string Workspace = "", string Action = "", string Change = "", long ChangeNumber = 0);
+    public sealed record FileRule(string Path, int Head, string Type, bool Exclusive, bool Override);
     public sealed class Upload
     {
         public required string Id, Change, Path, Action, Hash, User; public required int Base; public required long Size;

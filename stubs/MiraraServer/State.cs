@@ -1,8 +1,12 @@
 // Stand-in for the Mirara server: its whole state, in memory, and the rules it enforces.
 // Revision numbers are per file, from 1, +1 per submit; blobs are kept by lowercase SHA-256; a
 // workspace has a have revision per path; one lock per repository path. Workspace views are
-// honoured where they map a client path onto the same path in the workspace's repository.
+// honoured where they map a client path onto the same path in the workspace's repository. A
+// stream is a repository of the same name; a repository's typemap and a file's own rule give its
+// type and whether edits need the caller's checkout.
 using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Mirara.Core;
@@ -23,6 +27,11 @@ public sealed class State
     readonly Dictionary<string, Shelf> shelves = [];
     readonly Dictionary<string, Upload> uploads = [];
     readonly Dictionary<string, (User User, DateTimeOffset Issued)> tokens = [];
+    readonly Dictionary<string, (string Hash, DateTimeOffset Expires)> recoveryKeys = [];
+    readonly HashSet<string> workspaceNames = [];
+    readonly Dictionary<string, RepositoryPolicy> policies = [];
+    readonly Dictionary<(string Repo, string Path), (string Type, bool Exclusive)> fileRules = [];
+    readonly Dictionary<string, StreamInfo> streams = [];
     long number;
     public SessionPolicy Policy { get; }
 
@@ -31,18 +40,19 @@ public sealed class State
         Policy = seed["session_policy"]?.Deserialize<SessionPolicy>(Api.Json) ?? new(1, 24, true);
         foreach (var u in seed["users"]!.AsArray()) users[Text(u!.AsObject(), "name")] = new(Text(u.AsObject(), "name"), Text(u.AsObject(), "password"), u["admin"]?.GetValue<bool>() == true);
         foreach (var r in seed["repositories"]!.AsArray()) roles[Text(r!.AsObject(), "name")] = r["roles"]?.Deserialize<Dictionary<string, string>>() ?? [];
-        foreach (var w in seed["workspaces"]!.Deserialize<WorkspaceSettings[]>(Api.Json)!)
-        {
-            workspaces[w.Name] = w;
-            // Every workspace has a default changelist that can't be deleted.
-            changes["default-" + w.Name] = new("default-" + w.Name, w.Name, w.Repo, w.Owner, "Default", "pending", [], DateTimeOffset.UtcNow, true, 0, ++number);
-        }
+        foreach (var w in seed["workspaces"]!.Deserialize<WorkspaceSettings[]>(Api.Json)!) Add(w);
+        foreach (var s in seed["streams"]?.Deserialize<StreamInfo[]>(Api.Json) ?? []) streams[s.Name] = s;
     }
+    void Add(WorkspaceSettings w) { workspaces[w.Name] = w; workspaceNames.Add(w.Name); DefaultChange(w); }
+    // Every workspace has a default changelist that can't be deleted.
+    public Changelist DefaultChange(WorkspaceSettings w) => changes.TryGetValue("default-" + w.Name, out var c) ? c
+        : changes["default-" + w.Name] = new("default-" + w.Name, w.Name, w.Repo, w.Owner, "Default", "pending", [], DateTimeOffset.UtcNow, true, 0, ++number);
 
     // Request bodies come camelCase or snake_case; names match with underscores and case ignored.
     public static JsonNode? Field(JsonObject o, string name) => o.FirstOrDefault(p => p.Key.Replace("_", "").Equals(name.Replace("_", ""), StringComparison.OrdinalIgnoreCase)).Value;
     public static string Text(JsonObject o, string name) => Field(o, name)?.GetValue<string>() ?? "";
     public static int Number(JsonObject o, string name) => Field(o, name)?.GetValue<int>() ?? 0;
+    public static bool Flag(JsonObject o, string name) => Field(o, name)?.GetValue<bool>() == true;
     static string NewId(string kind) => kind + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8));
 
     public string Login(string name, string password)
@@ -54,6 +64,38 @@ public sealed class State
     }
     static string Bearer(string header) => header.StartsWith("Bearer ", StringComparison.Ordinal) ? header[7..] : "";
     public void Logout(string header) => tokens.Remove(Bearer(header));
+    static void CheckPassword(string password)
+    {
+        if (Encoding.UTF8.GetByteCount(password) is < 12 or > 72) throw new Fail(400, "Use a password of 12 to 72 UTF-8 bytes.");
+    }
+    void Revoke(string name) { foreach (var t in tokens.Where(t => t.Value.User.Name == name).Select(t => t.Key).ToArray()) tokens.Remove(t); }
+    /// <summary>Sets a password; the account's sessions and recovery key end with the old one.</summary>
+    void SetPassword(string name, string password)
+    {
+        CheckPassword(password);
+        users[name] = users[name] with { Password = password };
+        Revoke(name); recoveryKeys.Remove(name);
+    }
+    void CheckCurrent(User user, string password)
+    {
+        if (users[user.Name].Password != password) throw new Fail(403, "The current password is incorrect.");
+    }
+    public void ChangePassword(User user, string current, string next) { CheckCurrent(user, current); SetPassword(user.Name, next); }
+    public CreatedRecoveryKey CreateRecoveryKey(User user, string current)
+    {
+        CheckCurrent(user, current);
+        var key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)).Replace('+', '-').Replace('/', '_');
+        recoveryKeys[user.Name] = (LocalWorkspace.Hash(Encoding.UTF8.GetBytes(key)), DateTimeOffset.UtcNow.AddYears(1));
+        return new(key, recoveryKeys[user.Name].Expires);
+    }
+    public void DeleteRecoveryKey(User user) => recoveryKeys.Remove(user.Name);
+    /// <summary>A valid key sets the new password once; using it consumes it.</summary>
+    public void Recover(string name, string key, string password)
+    {
+        if (!recoveryKeys.TryGetValue(name, out var k) || k.Expires < DateTimeOffset.UtcNow || k.Hash != LocalWorkspace.Hash(Encoding.UTF8.GetBytes(key)))
+            throw new Fail(403, "The user name or recovery key is not valid.");
+        SetPassword(name, password);
+    }
     public User Authenticate(string header)
     {
         if (!tokens.TryGetValue(Bearer(header), out var session)) throw new Fail(401, "");
@@ -65,16 +107,57 @@ public sealed class State
     void Writer(User user, string repo)
     {
         if (!user.Admin && Role(user, repo) is not ("writer" or "maintainer" or "admin")) throw new Fail(403, "Writer access is required.");
+        if (streams.GetValueOrDefault(repo)?.Locked == true) throw new Fail(409, "The stream " + repo + " is locked against file changes.");
     }
+    bool Maintainer(User user, string repo) => user.Admin || Role(user, repo) == "maintainer";
     public (string Repo, string Path) Readable(User user, string repo, string path) =>
         roles.ContainsKey(repo) && (user.Admin || Role(user, repo) != null) ? (repo, path) : throw new Fail(404, "Repository not found.");
     public WorkspaceSettings Workspace(User user, string name) =>
         workspaces.TryGetValue(name, out var w) && (w.Owner == user.Name || user.Admin) ? w : throw new Fail(404, "Workspace not found.");
 
     public Catalog Catalog(User user) => new(new Account(user.Name, user.Admin),
-        roles.Where(r => user.Admin || r.Value.ContainsKey(user.Name)).Select(r => new Repository(r.Key, r.Value.GetValueOrDefault(user.Name) ?? "admin")).ToArray(),
-        workspaces.Values.Where(w => w.Owner == user.Name).Select(w => new Workspace(w.Name, w.Repo, w.Root, w.Host, w.Owner, true,
-            Pending(w).Count(), shelves.Values.Count(s => s.Workspace == w.Name))).ToArray());
+        roles.Where(r => user.Admin || r.Value.ContainsKey(user.Name)).Select(r => new Repository(r.Key, r.Value.GetValueOrDefault(user.Name) ?? "admin",
+            streams.ContainsKey(r.Key) ? RepositoryMode.Stream : RepositoryMode.Classic)).ToArray(),
+        workspaces.Values.Where(w => w.Owner == user.Name).Select(w => Listed(user, w)).ToArray());
+    Workspace Listed(User user, WorkspaceSettings w) => new(w.Name, w.Repo, w.Root, w.Host, w.Owner, w.Owner == user.Name || user.Admin,
+        Pending(w).Count(), shelves.Values.Count(s => s.Workspace == w.Name));
+    /// <summary>The workspaces the caller may see: an administrator sees all.</summary>
+    public Workspace[] WorkspaceDirectory(User user) => workspaces.Values.Where(w => user.Admin || w.Owner == user.Name).Select(w => Listed(user, w)).ToArray();
+
+    public void CreateRepository(User user, string name)
+    {
+        if (!user.Admin) throw new Fail(403, "Only administrators can create repositories.");
+        if (string.IsNullOrWhiteSpace(name)) throw new Fail(400, "Enter a repository name.");
+        if (!roles.TryAdd(name, [])) throw new Fail(409, "The repository " + name + " already exists.");
+    }
+
+    /// <summary>Creates a workspace owned by the caller; a name once used stays taken.</summary>
+    public void CreateWorkspace(User user, JsonObject body)
+    {
+        var name = Text(body, "name"); var repo = Text(body, "repo");
+        if (string.IsNullOrWhiteSpace(name)) throw new Fail(400, "Enter a workspace name.");
+        Readable(user, repo, "");
+        var view = Field(body, "view")?.Deserialize<WorkspaceView>(Web);
+        if (view?.ValidationError is { } error) throw new Fail(400, error);
+        if (workspaceNames.Contains(name)) throw new Fail(409, "The workspace name " + name + " is taken.");
+        Add(new(name, repo, user.Name, Text(body, "root"), Text(body, "computer"), false, View: view));
+    }
+    public void LocateWorkspace(User user, string name, JsonObject body) =>
+        workspaces[name] = Workspace(user, name) with { Root = Text(body, "root"), Host = Text(body, "computer") };
+    public void SaveWorkspaceSettings(User user, string name, JsonObject body) => workspaces[name] = Workspace(user, name) with
+    {
+        Description = Text(body, "description"), SubmitUnchanged = Flag(body, "submit_unchanged"), KeepCheckedOut = Flag(body, "keep_checked_out"),
+        RemoveEmptyDirectories = Flag(body, "remove_empty_directories"), ManualSyncBeforeCheckout = Flag(body, "manual_sync_before_checkout"), DisableAutoRefresh = Flag(body, "disable_auto_refresh"),
+    };
+    public void DeleteWorkspace(User user, string name)
+    {
+        var ws = Workspace(user, name);
+        if (Pending(ws).Any() || shelves.Values.Any(s => s.Workspace == name) || locks.Values.Any(l => l.Workspace == name))
+            throw new Fail(409, "Submit or revert pending files, delete shelves and release checkouts of " + name + " first.");
+        workspaces.Remove(name);
+        foreach (var c in changes.Values.Where(c => c.Workspace == name && c.Status == "pending").ToArray()) changes.Remove(c.Id);
+        foreach (var k in have.Keys.Where(k => k.Workspace == name).ToArray()) have.Remove(k);
+    }
 
     /// <summary>Client path to repository path through the workspace's view.</summary>
     public static (string Repo, string Path) Target(WorkspaceSettings ws, string client)
@@ -100,6 +183,8 @@ public sealed class State
         }).ToArray();
     }
     public FileLock[] WorkspaceLocks(WorkspaceSettings ws) => locks.Values.Where(l => l.Repo == ws.Repo && Mapped(ws, l.Path)).ToArray();
+    public FileLock FileLock(User user, string repo, string path) => locks.GetValueOrDefault(Readable(user, repo, path)) ?? throw new Fail(404, "Not locked.");
+    public FileLock[] Locks(User user, string repo) => locks.Values.Where(l => l.Repo == Readable(user, repo, "").Repo).ToArray();
     public void Acknowledge(WorkspaceSettings ws, string path, int revision, string hash)
     {
         var rev = depot.GetValueOrDefault(Target(ws, path))?.FirstOrDefault(r => r.Number == revision);
@@ -132,6 +217,62 @@ public sealed class State
                     nodes.Add(new(file.Repo, file.Path, r.Number, r.User, r.Message, r.CreatedAt, r.Deleted, sources));
                 }
         return nodes.ToArray();
+    }
+    /// <summary>The newest entries of a file, of every file under a folder ("" is the whole
+    /// repository), or of one submitted changelist.</summary>
+    public SelectionHistory Selection(User user, (string Repo, string Path) target, bool folder, string change)
+    {
+        Readable(user, target.Repo, target.Path);
+        var entries = depot.Where(d => d.Key.Repo == target.Repo && (change != "" || (folder ? target.Path == "" || d.Key.Path.StartsWith(target.Path + "/", StringComparison.Ordinal) : d.Key.Path == target.Path)))
+            .SelectMany(d => d.Value.Where(r => change == "" || r.Change == change).Select(r => new HistoryEntry(d.Key.Path, r.Number, r.User, r.Message, r.CreatedAt, r.Deleted, r.Workspace, r.Action, r.Change, r.Size, r.Hash, r.ChangeNumber)))
+            .OrderByDescending(e => e.CreatedAt).ToArray();
+        return new(entries.Take(500).ToArray(), entries.Length > 500);
+    }
+
+    public RepositoryPolicy Rules(string repo) => policies.GetValueOrDefault(repo) ?? new([], false);
+    public void SavePolicy(User user, string repo, RepositoryPolicy policy)
+    {
+        if (!user.Admin) throw new Fail(403, "Only administrators can change repository rules.");
+        policies[Readable(user, repo, "").Repo] = policy;
+    }
+    /// <summary>The file's own rule, else the last typemap row that matches its path or its
+    /// //repo/path (* within a folder, ... across folders), else text.</summary>
+    public FileRule Rule((string Repo, string Path) t)
+    {
+        var head = Head(t)?.Number ?? 0;
+        if (fileRules.TryGetValue(t, out var own)) return new(t.Path, head, own.Type, own.Exclusive, true);
+        bool Matches(string pattern) => new[] { t.Path, "//" + t.Repo + "/" + t.Path }.Any(p =>
+            Regex.IsMatch(p, "^" + Regex.Escape(pattern).Replace(@"\.\.\.", ".*").Replace(@"\*", "[^/]*") + "$"));
+        var typed = Rules(t.Repo).Typemap.LastOrDefault(r => Matches(r.Pattern));
+        return new(t.Path, head, typed?.Type ?? "text", typed?.Exclusive ?? false, false);
+    }
+    public void SaveRule(User user, (string Repo, string Path) t, JsonObject body)
+    {
+        if (!user.Admin) throw new Fail(403, "Super access is required to change server file policy.");
+        if (Flag(body, "reset")) fileRules.Remove(t); else fileRules[t] = (Text(body, "type"), Flag(body, "exclusive"));
+    }
+
+    public StreamInfo[] Streams(User user) => streams.Values.Where(s => user.Admin || Role(user, s.Name) != null).ToArray();
+    /// <summary>Creates a stream as a repository holding its parent's live heads, with the
+    /// parent's grants, or edits one at the version the client saw.</summary>
+    public void SaveStream(User user, string name, JsonObject body, bool create)
+    {
+        if (!create)
+        {
+            var stream = streams.GetValueOrDefault(name) ?? throw new Fail(404, "Stream not found.");
+            if (!Maintainer(user, name)) throw new Fail(403, "Maintainer access is required.");
+            if (Number(body, "version") != stream.Version) throw new Fail(409, "Another administrator changed this stream. Reload it.");
+            streams[name] = stream with { Type = Text(body, "type"), Description = Text(body, "description"), Locked = Flag(body, "locked"), Version = stream.Version + 1 };
+            return;
+        }
+        var parent = Text(body, "parent");
+        if (!roles.ContainsKey(parent)) throw new Fail(404, "Parent stream not found.");
+        if (!Maintainer(user, parent)) throw new Fail(403, "Maintainer access to " + parent + " is required.");
+        if (string.IsNullOrWhiteSpace(name) || roles.ContainsKey(name)) throw new Fail(409, "The repository " + name + " already exists.");
+        roles[name] = new(roles[parent]);
+        foreach (var (key, list) in depot.Where(d => d.Key.Repo == parent && !d.Value[^1].Deleted).ToArray())
+            depot[(name, key.Path)] = [list[^1] with { Number = 1, User = user.Name, Message = "Snapshot of " + parent, CreatedAt = DateTimeOffset.UtcNow, Source = new(parent, key.Path, list[^1].Number, "copy") }];
+        streams[name] = new(name, parent, Text(body, "type"), Text(body, "description"), Flag(body, "locked"), 1);
     }
 
     void NoForeignLock(User user, string workspace, (string Repo, string Path) target)
@@ -167,6 +308,20 @@ public sealed class State
         return changes[change.Id] = change;
     }
     public void Describe(User user, string id, string description) => changes[id] = Change(user, id) with { Description = description };
+    /// <summary>Corrects a submitted changelist's description, and its revisions' messages, if it
+    /// is still the one the client showed.</summary>
+    public void Redescribe(User user, string id, string from, string to)
+    {
+        if (!changes.TryGetValue(id, out var change) || change.Status != "submitted") throw new Fail(404, "Submitted changelist not found.");
+        if (!user.Admin && change.User != user.Name) throw new Fail(403, "Only the submitter or an administrator can edit this description.");
+        if (change.Description != from) throw new Fail(409, "The description changed since it was shown. Reload it.");
+        changes[id] = change with { Description = to };
+        foreach (var list in depot.Values) for (var i = 0; i < list.Count; i++) if (list[i].Change == id) list[i] = list[i] with { Message = to };
+    }
+    /// <summary>Pending changelists in repositories the caller can read, of one user or workspace when named.</summary>
+    public Changelist[] ChangelistDirectory(User user, string owner, string workspace) => changes.Values
+        .Where(c => c.Status == "pending" && (user.Admin || Role(user, c.Repo) != null) && (owner == "" || c.User == owner) && (workspace == "" || c.Workspace == workspace))
+        .Select(c => c with { ShelfCount = shelves.Values.Count(s => s.ChangeId == c.Id) }).ToArray();
     public void DeleteChange(User user, string id)
     {
         var change = Change(user, id);
@@ -187,6 +342,7 @@ public sealed class State
             throw new Fail(409, (action == "add" ? "Already on the server: " : "Not live on the server: ") + path);
         if (Pending(ws).Any(p => p.File.Path == path && p.Change.Id != change.Id)) throw new Fail(409, "Pending in another changelist: " + path);
         NoForeignLock(user, ws.Name, target);
+        if (action != "add" && Rule(target).Exclusive && locks.GetValueOrDefault(target)?.User != user.Name) throw new Fail(409, "Check out " + path + " first: its type needs an exclusive checkout.");
         change.Files[path] = new(path, action, @base, action == "delete" ? "" : Store(bytes), action == "delete" ? 0 : bytes.Length, source);
     }
     public void Stage(User user, string id, string path, string action, int @base, byte[] bytes) => Put(user, Change(user, id), path, action, @base, bytes, null);
@@ -203,21 +359,22 @@ public sealed class State
             if (change.Files.GetValueOrDefault(f.Path) != f) throw new Fail(409, "The changelist changed: " + f.Path);
             var target = Target(ws, f.Path); var head = Head(target);
             if (f.BaseRevision != (head?.Number ?? 0)) throw new Fail(409, "Resolve the newer server revision of " + f.Path);
-            NoForeignLock(user, ws.Name, target);
+            NoForeignLock(user, ws.Name, target); Writer(user, target.Repo);
         }
         description ??= change.Description;
+        if (string.IsNullOrWhiteSpace(description) && Rules(ws.Repo).RequireDescription) throw new Fail(409, "Describe this changelist: " + ws.Repo + " requires a description.");
+        // A whole ordinary changelist is submitted as itself; the default one and a partial
+        // submit hand the files to a new submitted changelist.
+        var done = files.Length == change.Files.Count && !change.Default ? change : change with { Id = NewId("c"), Default = false, Number = ++number };
         foreach (var f in files)
         {
             var target = Target(ws, f.Path);
             if (!depot.TryGetValue(target, out var list)) depot[target] = list = [];
-            list.Add(new(f.BaseRevision + 1, f.BlobHash, f.Size, user.Name, description, DateTimeOffset.UtcNow, f.Action == "delete", f.Source));
+            list.Add(new(f.BaseRevision + 1, f.BlobHash, f.Size, user.Name, description, DateTimeOffset.UtcNow, f.Action == "delete", f.Source, ws.Name, f.Action, done.Id, done.Number));
             have[(ws.Name, f.Path)] = f.BaseRevision + 1;
             if (!ws.KeepCheckedOut && locks.GetValueOrDefault(target)?.User == user.Name) locks.Remove(target);
             change.Files.Remove(f.Path);
         }
-        // A whole ordinary changelist is submitted as itself; the default one and a partial
-        // submit hand the files to a new submitted changelist.
-        var done = change.Files.Count == 0 && !change.Default ? change : change with { Id = NewId("c"), Default = false, Number = ++number };
         return changes[done.Id] = done with { Status = "submitted", Description = description, Files = files.ToDictionary(f => f.Path) };
     }
 
@@ -295,7 +452,13 @@ public sealed class State
             if (updateBaselines.ContainsKey(path)) have[(ws.Name, path)] = shelf.Files[path].BaseRevision;
         }
     }
-    public void DeleteShelf(User user, string id) => shelves.Remove(OwnShelf(user, id).Id);
+    /// <summary>Removes entries from a shelf; a shelf left empty is deleted.</summary>
+    public void RemoveShelfFiles(User user, string id, string[] paths)
+    {
+        var shelf = OwnShelf(user, id);
+        foreach (var path in paths) shelf.Files.Remove(path);
+        if (shelf.Files.Count == 0) shelves.Remove(id);
+    }
 
     /// <summary>Starts a resumable upload, or resumes the same one, at the bytes already held.</summary>
     public UploadState StartUpload(User user, JsonObject body)

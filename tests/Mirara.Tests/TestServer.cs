@@ -5,16 +5,19 @@ using Mirara.Core;
 
 namespace Mirara.Tests;
 
+static class TicketFolder
+{
+    /// <summary>Saved session tickets of the whole test run stay in a folder of their own.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Redirect() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("mirara-tickets-").FullName);
+}
+
 /// <summary>Starts the server stand-in from stubs/ on a free loopback port, with its own seed.</summary>
 public sealed class TestServer : IDisposable
 {
     readonly Process process;
     public string Address { get; }
     public string Folder { get; } = Directory.CreateTempSubdirectory("mirara-test-").FullName;
-
-    static TestServer() =>
-        // Saved session tickets of the test run stay in a folder of their own.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("mirara-tickets-").FullName);
 
     public TestServer()
     {

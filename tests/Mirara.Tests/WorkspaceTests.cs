@@ -44,7 +44,7 @@ public class WorkspaceTests
         var wrong = await Assert.ThrowsAsync<ApiException>(() => api.Login("ann", "nope"));
         Assert.Contains("credentials are incorrect", wrong.Message);
         await api.Login("ann", "ann-password");
-        Assert.Equal(new SessionPolicy(1, 24, true), await api.GetSessionPolicy());
+        Assert.Equal(new SessionPolicy(3, 12, true), await api.GetSessionPolicy());
         api.RememberSession();
         using (var later = new Api(server.Address))
         {
@@ -62,7 +62,7 @@ public class WorkspaceTests
     }
 
     [Fact]
-    public async Task SavedTicketsAreForgottenOnlyWhileTheyAreStillTheSame()
+    public void SavedTicketsAreForgottenOnlyWhileTheyAreStillTheSame()
     {
         SessionTickets.Save("http://127.0.0.1:9", "ann", "old");
         SessionTickets.Save("http://127.0.0.1:9", "ann", "new");
@@ -70,7 +70,6 @@ public class WorkspaceTests
         Assert.Equal("new", SessionTickets.Load("http://127.0.0.1:9", "ann"));
         SessionTickets.Forget("http://127.0.0.1:9", "ann", "new");
         Assert.Null(SessionTickets.Load("http://127.0.0.1:9", "ann"));
-        await Task.CompletedTask;
     }
 
     [Fact]
@@ -138,7 +137,7 @@ public class WorkspaceTests
         Assert.Equal(new[] { "a.txt:edit", "c.txt:add" }, review.Files.Select(f => f.Path + ":" + f.DisplayAction));
         var choices = await ann.Local.ReviewSubmitChoices(ann.Api, change);
         Assert.Equal(new[] { "a.txt:edit", "b.txt:edit (unchanged)", "c.txt:add" }, choices.Files.Select(f => f.Path + ":" + f.DisplayAction));
-        Assert.Equal(choices.Files, (await ann.Local.ReviewShelfChoices(ann.Api, change)).Files);
+        Assert.Equal(new[] { "a.txt" }, (await ann.Local.ReviewShelfChoices(ann.Api, change, ["a.txt"])).Files.Select(f => f.Path));
         await ann.Local.SubmitWorking(ann.Api, review, "Described");
         Assert.Equal("Described", (await ann.Api.History("game", "a.txt"))[^1].Message);
         Assert.Equal(new[] { "b.txt" }, (await ann.Api.WorkspaceLocks("ann-main")).Select(l => l.Path));
