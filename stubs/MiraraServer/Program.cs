@@ -16,8 +16,9 @@ var seed = builder.Configuration["seed"] ?? Path.Combine(AppContext.BaseDirector
 var state = new State(JsonNode.Parse(File.ReadAllText(seed))!.AsObject());
 var gate = new SemaphoreSlim(1);
 
-// One request at a time; a Fail becomes {"error": …} with its status; every route but login and
-// the session policy needs a bearer token.
+// One request at a time; a Fail becomes {"error": …} with its status; every route but login,
+// recovery and the session policy needs a bearer token, v1/admin an administrator, and
+// source-control routes a licence seat.
 app.Use(async (context, next) =>
 {
     await gate.WaitAsync();
@@ -25,7 +26,11 @@ app.Use(async (context, next) =>
     {
         var path = context.Request.Path.Value!;
         if (path is not ("/v1/auth/login" or "/v1/auth/session-policy" or "/v1/auth/recover"))
-            context.Items["user"] = state.Authenticate(context.Request.Headers.Authorization.ToString());
+        {
+            var user = state.Authenticate(context.Request.Headers.Authorization.ToString());
+            context.Items["user"] = path.StartsWith("/v1/admin", StringComparison.Ordinal) ? State.Admin(user) : user;
+            State.SourceControl(user, path);
+        }
         await next();
     }
     catch (Fail e)
@@ -65,7 +70,8 @@ app.MapPost("/v1/auth/recover", async (HttpContext c) =>
     state.Recover(State.Text(body, "username"), State.Text(body, "recovery_key"), State.Text(body, "new_password"));
     return Results.Ok();
 });
-app.MapPost("/v1/repos", async (HttpContext c) => { state.CreateRepository(Caller(c), State.Text(await Body(c.Request), "name")); return Results.Ok(); });
+foreach (var route in new[] { "/v1/repos", "/v1/admin/repositories" })
+    app.MapPost(route, async (HttpContext c) => { state.CreateDepot(Caller(c), State.Text(await Body(c.Request), "name")); return Results.Ok(); });
 app.MapGet("/v1/repository-policy", (HttpContext c) => state.Rules(state.Readable(Caller(c), Q(c, "repo"), "").Repo));
 app.MapPut("/v1/repository-policy", async (HttpContext c) =>
 {
@@ -80,6 +86,61 @@ app.MapPut("/v1/streams/{name}", async (HttpContext c, string name) => { state.S
 // No desktop update is published: nothing here can be signed with the publisher's key.
 foreach (var part in new[] { "manifest", "package" })
     app.MapGet("/v1/updates/" + part, () => Results.Json(new { error = "No desktop update is published." }, statusCode: 404));
+
+app.MapGet("/v1/admin", (HttpContext c) => state.Snapshot());
+app.MapPost("/v1/users", async (HttpContext c) => { state.CreateUser(State.Admin(Caller(c)), await Body(c.Request)); return Results.Ok(); });
+app.MapPost("/v1/users/{name}/password", async (HttpContext c, string name) => { state.ResetPassword(State.Admin(Caller(c)), name, await Body(c.Request)); return Results.Ok(); });
+app.MapMethods("/v1/admin/users/{name}/profile", ["PATCH"], async (HttpContext c, string name) => { state.SetProfile(Caller(c), name, State.Text(await Body(c.Request), "full_name"), null); return Results.Ok(); });
+app.MapMethods("/v1/admin/users/{name}/email", ["PATCH"], async (HttpContext c, string name) =>
+{
+    // The body is a one-element array: the address, or null to clear it.
+    state.SetProfile(Caller(c), name, null, JsonNode.Parse(await new StreamReader(c.Request.Body).ReadToEndAsync())!.AsArray()[0]?.GetValue<string>());
+    return Results.Ok();
+});
+app.MapPut("/v1/admin/users/{name}/admin", async (HttpContext c, string name) => { state.SetAdmin(Caller(c), name, State.Flag(await Body(c.Request), "admin")); return Results.Ok(); });
+app.MapPut("/v1/admin/users/{name}/disabled", async (HttpContext c, string name) => { state.SetDisabled(Caller(c), name, State.Flag(await Body(c.Request), "disabled")); return Results.Ok(); });
+app.MapPost("/v1/admin/users/{name}/revoke-sessions", (HttpContext c, string name) => { state.RevokeSessions(Caller(c), name); return Results.Ok(); });
+app.MapPost("/v1/admin/users/{name}/license", (HttpContext c, string name) => { state.License(Caller(c), name, true); return Results.Ok(); });
+app.MapDelete("/v1/admin/users/{name}/license", (HttpContext c, string name) => { state.License(Caller(c), name, false); return Results.Ok(); });
+app.MapGet("/v1/admin/license", () => state.LicenseInfo());
+// There is no licence website: whatever would go through it is refused, and no seat is ever added.
+foreach (var (method, route) in new[] { ("GET", "/v1/admin/license/management"), ("POST", "/v1/admin/license/link"), ("POST", "/v1/admin/license/refresh"),
+    ("POST", "/v1/admin/license/allocation"), ("POST", "/v1/admin/users/{name}/license/allocate") })
+    app.MapMethods(route, [method], () => Results.Json(new { error = "The licence website is not reachable from this server." }, statusCode: 403));
+app.MapPut("/v1/admin/groups/{name}", async (HttpContext c, string name) => { state.SaveGroup(Caller(c), name, await Body(c.Request)); return Results.Ok(); });
+app.MapDelete("/v1/admin/groups/{name}", (HttpContext c, string name) => { state.DeleteGroup(Caller(c), name); return Results.Ok(); });
+app.MapPut("/v1/permissions", async (HttpContext c) => { state.Grant(Caller(c), await Body(c.Request)); return Results.Ok(); });
+app.MapPost("/v1/admin/locks/release", async (HttpContext c) => { state.ReleaseLock(Caller(c), await Body(c.Request)); return Results.Ok(); });
+app.MapGet("/v1/admin/protections", () => state.Protections());
+app.MapPut("/v1/admin/protections", async (HttpContext c) =>
+{
+    var table = (await Body(c.Request)).Deserialize<ProtectionTable>(State.Web)!;
+    state.SaveProtections(Caller(c), table.Rules, "Saved by " + Caller(c).Name, table.Version);
+    return Results.Ok();
+});
+app.MapGet("/v1/admin/protections/history", () => state.ProtectionHistory());
+app.MapGet("/v1/admin/protections/history/{revision:int}", (int revision) => state.ProtectionRevision(revision));
+app.MapPost("/v1/admin/protections/restore", async (HttpContext c) =>
+{
+    var body = await Body(c.Request);
+    state.SaveProtections(Caller(c), state.ProtectionRevision(State.Number(body, "revision")).Rules, "Restored revision " + State.Number(body, "revision"), State.Text(body, "base_version"));
+    return Results.Ok();
+});
+app.MapGet("/v1/server/storage", (HttpContext c) =>
+{
+    // The stand-in keeps its data in memory; these are the figures of the disk its seed is on.
+    var drive = new DriveInfo(Path.GetDirectoryName(Path.GetFullPath(seed))!); State.Admin(Caller(c));
+    return new StorageUsage((ulong)drive.TotalSize, (ulong)(drive.TotalSize - drive.TotalFreeSpace), (ulong)drive.TotalFreeSpace, (ulong)drive.AvailableFreeSpace);
+});
+app.MapPut("/v1/admin/session-policy", async (HttpContext c) => { state.SaveSessionPolicy(Caller(c), await Body(c.Request)); return Results.Ok(); });
+app.MapGet("/v1/server/branding", () => state.Branding);
+app.MapPut("/v1/server/branding", async (HttpContext c) => { state.SaveBranding(Caller(c), await Body(c.Request)); return Results.Ok(); });
+app.MapPost("/v1/server/branding/preview-svg", async (HttpContext c) => { var body = await Body(c.Request); return state.PreviewSvg(Caller(c), Convert.FromBase64String(State.Text(body, "file"))); });
+app.MapPost("/v1/admin/workspaces/{name}/archive", (HttpContext c, string name) => { state.Archive(Caller(c), name); return Results.Ok(); });
+app.MapPost("/v1/admin/workspace-archives/{id}/reload", (HttpContext c, string id) => { state.Reload(Caller(c), id); return Results.Ok(); });
+app.MapGet("/v1/maintenance/smoke-cleanup", (HttpContext c) => state.Smoke(State.Admin(Caller(c)), false));
+app.MapPost("/v1/maintenance/smoke-cleanup", (HttpContext c) => state.Smoke(State.Admin(Caller(c)), true));
+app.MapPost("/v1/changelists/{id}/admin-revert", async (HttpContext c, string id) => { state.AdminRevert(State.Admin(Caller(c)), id, await Body(c.Request)); return Results.Ok(); });
 
 app.MapGet("/v1/workspace-directory", (HttpContext c) => state.WorkspaceDirectory(Caller(c)));
 app.MapPost("/v1/workspaces", async (HttpContext c) => { state.CreateWorkspace(Caller(c), await Body(c.Request)); return Results.Ok(); });
@@ -222,7 +283,8 @@ app.WaitForShutdown();
 namespace MiraraServer
 {
     public sealed class Fail(int status, string message) : Exception(message) { public int Status { get; } = status; }
-    public sealed record User(string Name, string Password, bool Admin);
+    public sealed record User(string Name, string Password, bool Admin, bool Disabled = false, string FullName = "", string Email = "", bool Licensed = false);
+    public sealed record SmokeCleanup(string[] Workspaces, string[] Repositories);
     public sealed record Rev(int Number, string Hash, long Size, string User, string Message, DateTimeOffset CreatedAt, bool Deleted, RevisionSource? Source,
         string Workspace = "", string Action = "", string Change = "", long ChangeNumber = 0);
     public sealed record FileRule(string Path, int Head, string Type, bool Exclusive, bool Override);

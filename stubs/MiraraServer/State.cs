@@ -13,7 +13,7 @@ using Mirara.Core;
 
 namespace MiraraServer;
 
-public sealed class State
+public sealed partial class State
 {
     public static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
     readonly Dictionary<string, User> users = [];
@@ -33,12 +33,13 @@ public sealed class State
     readonly Dictionary<(string Repo, string Path), (string Type, bool Exclusive)> fileRules = [];
     readonly Dictionary<string, StreamInfo> streams = [];
     long number;
-    public SessionPolicy Policy { get; }
+    public SessionPolicy Policy { get; private set; }
 
     public State(JsonObject seed)
     {
         Policy = seed["session_policy"]?.Deserialize<SessionPolicy>(Api.Json) ?? new(1, 24, true);
-        foreach (var u in seed["users"]!.AsArray()) users[Text(u!.AsObject(), "name")] = new(Text(u.AsObject(), "name"), Text(u.AsObject(), "password"), u["admin"]?.GetValue<bool>() == true);
+        foreach (var u in seed["users"]!.AsArray()) users[Text(u!.AsObject(), "name")] = new(Text(u.AsObject(), "name"), Text(u.AsObject(), "password"), u["admin"]?.GetValue<bool>() == true, Licensed: u["licensed"]?.GetValue<bool>() == true);
+        protections = [new(1, DateTimeOffset.UtcNow, "", "Super rows of the seed's administrators", users.Values.Where(u => u.Admin).Select(Super).ToArray())];
         foreach (var r in seed["repositories"]!.AsArray()) roles[Text(r!.AsObject(), "name")] = r["roles"]?.Deserialize<Dictionary<string, string>>() ?? [];
         foreach (var w in seed["workspaces"]!.Deserialize<WorkspaceSettings[]>(Api.Json)!) Add(w);
         foreach (var s in seed["streams"]?.Deserialize<StreamInfo[]>(Api.Json) ?? []) streams[s.Name] = s;
@@ -58,6 +59,7 @@ public sealed class State
     public string Login(string name, string password)
     {
         if (!users.TryGetValue(name, out var user) || user.Password != password) throw new Fail(401, "");
+        if (user.Disabled) throw new Fail(403, "This account is disabled.");
         var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).Replace('+', '-').Replace('/', '_').TrimEnd('=');
         tokens[token] = (user, DateTimeOffset.UtcNow);
         return token;
@@ -100,27 +102,33 @@ public sealed class State
     {
         if (!tokens.TryGetValue(Bearer(header), out var session)) throw new Fail(401, "");
         if (Policy.LifetimeHours > 0 && session.Issued.AddHours(Policy.LifetimeHours) < DateTimeOffset.UtcNow) { tokens.Remove(Bearer(header)); throw new Fail(401, ""); }
-        return session.User;
+        return users[session.User.Name];
     }
 
-    string? Role(User user, string repo) => roles.GetValueOrDefault(repo)?.GetValueOrDefault(user.Name);
-    void Writer(User user, string repo)
+    /// <summary>Direct and group grants, the strongest winning, narrowed by the protection table,
+    /// as the desktop's effective-access view computes them; null for no access.</summary>
+    string? Role(User user, string repo, string path = "") =>
+        ProtectionAccess.ForPath(Snapshot(), protections[^1].Rules, "user", user.Name, repo, path).Role is ("reader" or "writer" or "maintainer" or "admin") and var role ? role : null;
+    void Writer(User user, string repo, string path = "")
     {
-        if (!user.Admin && Role(user, repo) is not ("writer" or "maintainer" or "admin")) throw new Fail(403, "Writer access is required.");
+        if (!user.Admin && Role(user, repo, path) is not ("writer" or "maintainer" or "admin")) throw new Fail(403, "Writer access is required.");
         if (streams.GetValueOrDefault(repo)?.Locked == true) throw new Fail(409, "The stream " + repo + " is locked against file changes.");
     }
     bool Maintainer(User user, string repo) => user.Admin || Role(user, repo) == "maintainer";
     public (string Repo, string Path) Readable(User user, string repo, string path) =>
-        roles.ContainsKey(repo) && (user.Admin || Role(user, repo) != null) ? (repo, path) : throw new Fail(404, "Repository not found.");
+        roles.ContainsKey(repo) && (user.Admin || Role(user, repo, path) != null) ? (repo, path) : throw new Fail(404, "Repository not found.");
     public WorkspaceSettings Workspace(User user, string name) =>
         workspaces.TryGetValue(name, out var w) && (w.Owner == user.Name || user.Admin) ? w : throw new Fail(404, "Workspace not found.");
 
-    public Catalog Catalog(User user) => new(new Account(user.Name, user.Admin),
-        roles.Where(r => user.Admin || r.Value.ContainsKey(user.Name)).Select(r => new Repository(r.Key, r.Value.GetValueOrDefault(user.Name) ?? "admin",
+    public Catalog Catalog(User user) => new(Account(user),
+        roles.Where(r => user.Admin || Role(user, r.Key) != null).Select(r => new Repository(r.Key, Role(user, r.Key) ?? "admin",
             streams.ContainsKey(r.Key) ? RepositoryMode.Stream : RepositoryMode.Classic)).ToArray(),
         workspaces.Values.Where(w => w.Owner == user.Name).Select(w => Listed(user, w)).ToArray());
-    Workspace Listed(User user, WorkspaceSettings w) => new(w.Name, w.Repo, w.Root, w.Host, w.Owner, w.Owner == user.Name || user.Admin,
-        Pending(w).Count(), shelves.Values.Count(s => s.Workspace == w.Name));
+    Workspace Listed(User user, WorkspaceSettings w)
+    {
+        var archive = archives.FirstOrDefault(a => a.Value.Workspace == w.Name).Key;
+        return new(w.Name, w.Repo, w.Root, w.Host, w.Owner, w.Owner == user.Name || user.Admin, Pending(w).Count(), shelves.Values.Count(s => s.Workspace == w.Name), archive != null, archive ?? "");
+    }
     /// <summary>The workspaces the caller may see: an administrator sees all.</summary>
     public Workspace[] WorkspaceDirectory(User user) => workspaces.Values.Where(w => user.Admin || w.Owner == user.Name).Select(w => Listed(user, w)).ToArray();
 
@@ -154,8 +162,16 @@ public sealed class State
         var ws = Workspace(user, name);
         if (Pending(ws).Any() || shelves.Values.Any(s => s.Workspace == name) || locks.Values.Any(l => l.Workspace == name))
             throw new Fail(409, "Submit or revert pending files, delete shelves and release checkouts of " + name + " first.");
+        Drop(name);
+    }
+    /// <summary>Removes a workspace with its pending changelists, shelves, checkouts and have
+    /// revisions; its name stays taken.</summary>
+    void Drop(string name)
+    {
         workspaces.Remove(name);
         foreach (var c in changes.Values.Where(c => c.Workspace == name && c.Status == "pending").ToArray()) changes.Remove(c.Id);
+        foreach (var k in shelves.Values.Where(s => s.Workspace == name).Select(s => s.Id).ToArray()) shelves.Remove(k);
+        foreach (var k in locks.Values.Where(l => l.Workspace == name).Select(l => (l.Repo, l.Path)).ToArray()) locks.Remove(k);
         foreach (var k in have.Keys.Where(k => k.Workspace == name).ToArray()) have.Remove(k);
     }
 
@@ -234,6 +250,7 @@ public sealed class State
     {
         if (!user.Admin) throw new Fail(403, "Only administrators can change repository rules.");
         policies[Readable(user, repo, "").Repo] = policy;
+        Audit(user, "typemap save", repo);
     }
     /// <summary>The file's own rule, else the last typemap row that matches its path or its
     /// //repo/path (* within a folder, ... across folders), else text.</summary>
@@ -282,7 +299,7 @@ public sealed class State
     }
     public void Lock(User user, string repo, string path, string workspace)
     {
-        Writer(user, repo);
+        Writer(user, repo, path);
         if (workspace != "") Workspace(user, workspace);
         NoForeignLock(user, workspace, (repo, path));
         locks.TryAdd((repo, path), new(repo, path, user.Name, DateTimeOffset.UtcNow, workspace));
@@ -335,7 +352,7 @@ public sealed class State
     /// deletes need one, and the path may be pending nowhere else in the workspace.</summary>
     void Put(User user, Changelist change, string path, string action, int @base, byte[] bytes, RevisionSource? source)
     {
-        var ws = workspaces[change.Workspace]; var target = Target(ws, path); Writer(user, target.Repo);
+        var ws = workspaces[change.Workspace]; var target = Target(ws, path); Writer(user, target.Repo, target.Path);
         var head = Head(target);
         if (@base != (head?.Number ?? 0)) throw new Fail(409, "The server revision changed: " + path);
         if (action == "add" ? head is { Deleted: false } : action is not ("edit" or "delete") || head is null or { Deleted: true })
@@ -359,7 +376,7 @@ public sealed class State
             if (change.Files.GetValueOrDefault(f.Path) != f) throw new Fail(409, "The changelist changed: " + f.Path);
             var target = Target(ws, f.Path); var head = Head(target);
             if (f.BaseRevision != (head?.Number ?? 0)) throw new Fail(409, "Resolve the newer server revision of " + f.Path);
-            NoForeignLock(user, ws.Name, target); Writer(user, target.Repo);
+            NoForeignLock(user, ws.Name, target); Writer(user, target.Repo, target.Path);
         }
         description ??= change.Description;
         if (string.IsNullOrWhiteSpace(description) && Rules(ws.Repo).RequireDescription) throw new Fail(409, "Describe this changelist: " + ws.Repo + " requires a description.");
@@ -382,7 +399,7 @@ public sealed class State
     /// client reviewed. The workspace then has the head.</summary>
     public void Resolve(User user, string id, string path, int head, int expectedBase, string pendingHash, RevisionSource? source, byte[] bytes)
     {
-        var change = Change(user, id); var ws = workspaces[change.Workspace]; var target = Target(ws, path); Writer(user, target.Repo);
+        var change = Change(user, id); var ws = workspaces[change.Workspace]; var target = Target(ws, path); Writer(user, target.Repo, target.Path);
         if (Head(target) is not { Deleted: false } current || current.Number != head) throw new Fail(409, "The server revision changed again: " + path);
         var entry = change.Files.GetValueOrDefault(path);
         if ((entry?.BlobHash ?? "") != pendingHash || (entry?.BaseRevision ?? have.GetValueOrDefault((ws.Name, path))) != expectedBase) throw new Fail(409, "The pending file changed since review: " + path);
