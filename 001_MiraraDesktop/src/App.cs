@@ -20,9 +20,11 @@ public sealed class App : Application
         if (args is ["--apply-update", var update]) { ApplyUpdate(update); return; }
         var connections = args is ["--reopen", var job] ? JsonSerializer.Deserialize<UpdateJob>(File.ReadAllText(job))?.Connections : null;
         if (connections is not { Length: > 0 }) { app.Run(new MainWindow()); return; }
+        // The reopened windows share one Preferences, so one window's save keeps another's changes.
+        var preferences = Preferences.Load();
         foreach (var connection in connections.Skip(1))
-            new MainWindow(connection.Server, null, true, connection.User, reuseSavedConnection: true, initialWorkspace: connection.Workspace).Show();
-        app.Run(new MainWindow(connections[0].Server, null, true, connections[0].User, reuseSavedConnection: true, initialWorkspace: connections[0].Workspace));
+            new MainWindow(connection.Server, preferences, true, connection.User, reuseSavedConnection: true, initialWorkspace: connection.Workspace).Show();
+        app.Run(new MainWindow(connections[0].Server, preferences, true, connections[0].User, reuseSavedConnection: true, initialWorkspace: connections[0].Workspace));
     }
 
     /// <summary>

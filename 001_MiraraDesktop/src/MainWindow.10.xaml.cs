@@ -176,7 +176,8 @@ string helperDirectory=Path.Combine(folder,"helper");
 Directory.CreateDirectory(helperDirectory);
 // The running updater cannot replace itself while its process runs. Copy the
 // small helper set to LocalAppData before starting it.
-foreach(var file in Directory.GetFiles(source).Where(f=>Path.GetExtension(f)==".exe" || Path.GetExtension(f)==".dll"))
+// A framework-dependent Mirara.exe also needs its runtimeconfig and deps files beside it.
+foreach(var file in Directory.GetFiles(source).Where(f=>Path.GetExtension(f)==".exe" || Path.GetExtension(f)==".dll" || f.EndsWith(".runtimeconfig.json") || f.EndsWith(".deps.json")))
 File.Copy(file,Path.Combine(helperDirectory,Path.GetFileName(file)));
 UpdateJob job=new(source,archive,signed,Environment.ProcessId,api!.Address);
 string jobPath=Path.Combine(folder,"job.json");

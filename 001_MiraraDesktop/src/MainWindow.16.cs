@@ -179,7 +179,7 @@ public sealed partial class MainWindow : Window
         // Single throws unless exactly one file is selected.
         LocalFile file = Selection().Single();
         // Deleted revisions have no contents to restore, so they are not offered.
-        Revision[] revisions = (await api.History(Repo, file.Path)).Where(r => !r.Deleted).ToArray();
+        Revision[] revisions = (await api.WorkspaceHistory(WorkspaceName, file.Path)).Where(r => !r.Deleted).ToArray();
         DockPanel body = new DockPanel { Margin = new Thickness(18) };
         DataGrid grid = Table();
         grid.SelectionMode = DataGridSelectionMode.Single;

@@ -59,9 +59,9 @@ public sealed partial class MainWindow:Window
     }
     else if(mapping.RepositoryName!=defaultRepository&&!mapping.ViewSource.Any(char.IsWhiteSpace))mapping.RepositoryName=defaultRepository;
    }
-   // The editor is shown only for the first mode when creating. Classic mode and editing rely on
+   // The editor is shown only for classic mode when creating. Stream mode and editing rely on
    // the text below.
-   mapping.Visibility=create&&mode.SelectedIndex==0?Visibility.Visible:Visibility.Collapsed;
+   mapping.Visibility=create&&mode.SelectedIndex==1?Visibility.Visible:Visibility.Collapsed;
    generated.Text=mapping.Visibility==Visibility.Visible?"You can search, choose many selected branches, or edit mappings by standard Perforce view syntax.":mode.SelectedIndex==0?"Beginner preset: the chosen repository's default branch and everything below it. Classic repositories include //<name>/....; stream workspaces use a local folder map.":"Choose exactly which paths will be kept while you work offline. Inclusions are visible in the grid; exclusions are marked with a minus.";
   }
   // Run once now so the editor and help text match the initial selection before the dialog opens.
@@ -73,8 +73,8 @@ public sealed partial class MainWindow:Window
   var window=DialogWindow(create?"New workspace":"Set up local folder",new ScrollViewer{Content=panel,VerticalScrollBarVisibility=ScrollBarVisibility.Auto},920,create?850:600);
   // The repository comes from the picked item, or else from the typed text. The first mode builds
   // a stream or classic view from the editor. The second mode uses the editor rules with the mode
-  // of SelectedRepository().
-  save.Click+=(_,_)=>{try{var chosen=(repository.SelectedItem as Mirara.Core.Repository)?.Name??repository.Text.Trim();if(string.IsNullOrWhiteSpace(chosen))throw new InvalidOperationException("Create a repository in Administration before continuing.");var selected=catalog.Repositories.FirstOrDefault(r=>r.Name==chosen);if(create&&mode.SelectedIndex==0)view=selected?.Mode==RepositoryMode.Stream?WorkspaceViews.Stream(chosen,name.Text.Trim(),mapping.Progressive?WorkspaceStreamView.Progressive:WorkspaceStreamView.Full):WorkspaceViews.CustomClassicForRepository(chosen,name.Text.Trim(),mapping.Rules,Repo);else if(create)view=WorkspaceViews.Custom(SelectedRepository().Mode==RepositoryMode.Stream?WorkspaceMode.Stream:WorkspaceMode.Classic,chosen,name.Text.Trim(),mapping.Rules);
+  // of the chosen repository.
+  save.Click+=(_,_)=>{try{var chosen=(repository.SelectedItem as Mirara.Core.Repository)?.Name??repository.Text.Trim();if(string.IsNullOrWhiteSpace(chosen))throw new InvalidOperationException("Create a repository in Administration before continuing.");var selected=catalog.Repositories.FirstOrDefault(r=>r.Name==chosen);if(create&&mode.SelectedIndex==0)view=selected?.Mode==RepositoryMode.Stream?WorkspaceViews.Stream(chosen,name.Text.Trim(),mapping.Progressive?WorkspaceStreamView.Progressive:WorkspaceStreamView.Full):WorkspaceViews.CustomClassicForRepository(chosen,name.Text.Trim(),mapping.Rules,Repo);else if(create)view=WorkspaceViews.Custom(selected?.Mode==RepositoryMode.Stream?WorkspaceMode.Stream:WorkspaceMode.Classic,chosen,name.Text.Trim(),mapping.Rules);
    // DialogResult closes the window, so it is set only after validation passes. On failure the
    // message goes to both the dialog and the main status bar, and the dialog stays open.
    if(view?.ValidationError is{}viewError)throw new InvalidOperationException(viewError);chosenRepo=chosen;window.DialogResult=true;}catch(Exception ex){error.Text=status.Text=ex.Message;}};
@@ -178,7 +178,7 @@ buttons.Children.Add(row("New workspace…",()=>{nextAction="new";window.DialogR
  delete.Click+=async(_,_)=>{try{foreach(var d in grid.SelectedItems.OfType<WorkspaceRow>().ToArray())if(d.Name!=WorkspaceName&&Notice.Show(window,$"Remove {d.Name} from the server and desktop? Local files are kept.","Delete workspace",MessageBoxButton.YesNo,MessageBoxImage.Warning)==MessageBoxResult.Yes){LogCommand("workspace delete",d.Name);await api.Command(HttpMethod.Delete,"v1/workspaces/"+Uri.EscapeDataString(d.Name));preferences.Folders.Remove(WorkspaceKey(d.Name));preferences.Save();}catalog=await api.Catalog();Refresh();}catch(Exception ex)when(ex is InvalidOperationException or IOException or HttpRequestException){note.Text=ex.Message;}};
  // The dialog cannot close while a transfer or submit is running.
  window.Closing+=(_,e)=>e.Cancel=busy;
- WorkspaceListInteraction.Attach(grid,w=>(w as WorkspaceRow)?.Name,n=>{switchTo=n;window.DialogResult=true;},n=>{switchTo=n;nextAction="edit";window.DialogResult=true;},()=>nextAction=="");search.TextChanged+=(_,_)=>View();ready.Click+=(_,_)=>View();hideTests.Click+=(_,_)=>View();
+ WorkspaceListInteraction.Attach(grid,w=>(w as WorkspaceRow)?.Name,n=>{switchTo=n;nextAction="edit";window.DialogResult=true;},n=>{switchTo=n;window.DialogResult=true;},()=>nextAction=="");search.TextChanged+=(_,_)=>View();ready.Click+=(_,_)=>View();hideTests.Click+=(_,_)=>View();
  Refresh();
  // The catalog is refreshed however the dialog closed. At most one follow-up action runs.
  window.ShowDialog();await RefreshCatalog();if(nextAction=="new"){await NewWorkspace();return;}

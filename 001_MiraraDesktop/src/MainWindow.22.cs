@@ -88,7 +88,7 @@ public sealed partial class MainWindow : Window
         var changes = (name == "" ? Array.Empty<Changelist>() : await source.Changes(name))
             .Where(static c => c.Status == "pending").OrderBy(static c => c.CreatedAt).ToArray();
         var local = workspace == null
-            ? files.Select(static f => new LocalFile(f.Path, "Server only", 0, f.Head, "", null, false, f)).ToList()
+            ? files.Select(f => new LocalFile(f.Path, name == "" ? "Server only" : "Not on this PC", 0, f.Head, f.PendingChange ?? "", null, false, f)).ToList()
             : await Task.Run(() => workspace.Scan(files));
         local = await WithFileLocks(source, repo, local, WorkspaceName);
         var directories = workspace == null ? Array.Empty<string>() : await Task.Run(workspace.Directories);

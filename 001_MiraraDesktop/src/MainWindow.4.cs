@@ -60,7 +60,7 @@ namespace Mirara.Desktop
             nameof(DeleteSelected)=>CurrentDeleteCommand(),
             nameof(CancelChange)=>WorkspaceCommand.DeleteChange,
             nameof(ResolveSelected)=>WorkspaceCommand.Resolve,
-            nameof(MergeSelected)=>WorkspaceCommand.Resolve,
+            nameof(MergeSelected)=>WorkspaceCommand.BranchFiles,
             nameof(BranchFromStream)=>WorkspaceCommand.BranchFromStream,
             nameof(ShowRevisionGraph)=>WorkspaceCommand.HistoryFile,
             nameof(GetRevisions)=>WorkspaceCommand.GetRevision,
@@ -105,7 +105,7 @@ namespace Mirara.Desktop
             // call during the attempt returns at once. It also skips when a connection already
             // exists, or when neither an explicit connection nor the startup preference asks for
             // one.
-            if(attemptedRestore||!(explicitConnection||preferences.ReconnectOnStartup)||api is not null)return;
+            if(attemptedRestore||!(explicitConnection||preferences.ReconnectOnStartup&&preferences.Server!="")||api is not null)return;
             attemptedRestore=true;
             login.Visibility=Visibility.Collapsed;connecting.Visibility=Visibility.Visible;
             try
@@ -135,13 +135,13 @@ namespace Mirara.Desktop
         }
 
         private MainWindow CreateConnectionWindow(string? address = null, string? user = null, Preferences? connectionPreferences = null) =>
-            new(address ?? api?.Address ?? server.Text, connectionPreferences, true, user ?? api?.Username ?? username.Text,reuseSavedConnection:true);
+            new(address ?? api?.Address ?? server.Text, connectionPreferences ?? preferences, true, user ?? api?.Username ?? username.Text,reuseSavedConnection:true);
 
         /// <summary>
         /// With both flags off, the new window neither connects nor restores a saved sign-in.
         /// </summary>
         private MainWindow CreateNewConnectionWindow() =>
-            new(api?.Address ?? server.Text, autoConnect: false, initialUser: api?.Username ?? username.Text, reuseSavedConnection: false);
+            new(api?.Address ?? server.Text, preferences, autoConnect: false, initialUser: api?.Username ?? username.Text, reuseSavedConnection: false);
 
         /// <summary>
         /// With neither value given, a fresh window opens without connecting. If only one is given,
@@ -166,6 +166,8 @@ namespace Mirara.Desktop
             // rebuilding this list. Rebuilding on every open keeps the list in step with
             // preferences.
             recent.SubmenuOpened+=(_,e)=>{ if(!ReferenceEquals(e.Source,recent))return; PopulateRecent(recent); };
+            // Filled once now: a menu item without children is a leaf and never opens.
+            PopulateRecent(recent);
             var favorites=new MenuItem{Header="Favorite connections"};
             favorites.Items.Add(MenuAction("Add favorite connection…",SaveFavorite,kind:WorkspaceCommand.Always));
             favorites.Items.Add(MenuAction("Manage favorite connections…",ManageFavorites,kind:WorkspaceCommand.Always));
@@ -258,7 +260,7 @@ namespace Mirara.Desktop
             Column(grid,"User","User",100);
             Load();
             actions=new StackPanel{Orientation=Orientation.Horizontal,Margin=new Thickness(0,10,0,0)};
-            Button("Add…", () => EditFavorite());
+            Button("Add…", () => { EditFavorite(); Load(); });
             edit=Button("Edit…", EditAction);
             open=Button("Open connection", OpenAction);
             remove=Button("Remove", RemoveAction);

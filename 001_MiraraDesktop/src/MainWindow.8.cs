@@ -86,6 +86,8 @@ public sealed partial class MainWindow : Window{
         connecting.Text="Connecting to your server";connecting.Foreground=Theme.Muted;text.Children.Add(connecting);
         Button cancel=new(){Content="Cancel",HorizontalAlignment=HorizontalAlignment.Center,Margin=new Thickness(0,16,0,0),Padding=new Thickness(12,4,12,4)};cancel.Click+=(_,_)=>Close();text.Children.Add(cancel);
         var overlay=new Border{Child=text,Background=Theme.Background,Visibility=Visibility.Collapsed};
+        // The overlay is shown whenever the connecting text is, so its Cancel can be reached.
+        overlay.SetBinding(VisibilityProperty,new System.Windows.Data.Binding(nameof(Visibility)){Source=connecting});
         // The resource reference replaces the fixed background so theme changes apply.
         overlay.SetResourceReference(Border.BackgroundProperty,"RmtBackground");
         var started=DateTime.UtcNow;var generation=0;

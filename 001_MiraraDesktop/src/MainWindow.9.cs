@@ -259,7 +259,7 @@ public sealed partial class MainWindow : Window
         shell.Visibility = Visibility.Collapsed;
         // When reconnecting automatically, the login form is hidden and "Connecting…" is shown
         // instead. RestoreConnection then runs once the window has loaded.
-        if (autoConnect && (reuseSavedConnection || preferences.ReconnectOnStartup))
+        if (autoConnect && (reuseSavedConnection || preferences.ReconnectOnStartup && preferences.Server != ""))
         {
             login.Visibility = Visibility.Collapsed;
             connecting.Visibility = Visibility.Visible;
