@@ -290,14 +290,14 @@ public sealed partial class MainWindow : Window
         actions.Children.Add(ReviewChecklist(choices));
         // A partial selection shows its count, for example "Shelve 3" when 3 of 5 are included.
         // While remove is checked, add files are marked for removal and their checkbox is
-        // disabled.
+        // locked as it is. Only a change of Include reruns it, so its own settings don't recurse.
         Action refresh = () => { int n = choices.Count(c => c.Include); go.Content = n == choices.Length ? "Shelve" : $"Shelve {n}"; foreach (var c in choices) if (c.File.Action == "add") { c.WillRemove = remove.IsChecked == true; c.CanInclude = remove.IsChecked != true; } };
-        PropertyChangedEventHandler changed = (_, _) => refresh();
+        PropertyChangedEventHandler changed = (_, e) => { if (e.PropertyName == nameof(SubmitChoice.Include)) refresh(); };
         foreach (var choice in choices) choice.PropertyChanged += changed;
         description.TextChanged += (_, _) => refresh();
         // Remove follows revert, so clearing revert also clears removal of add files.
         revert.Click += (_, _) => { remove.IsChecked = revert.IsChecked == true; refresh(); };
-        unchanged.Click += async (_, _) => choices = (await Local().ReviewShelfChoices(api!, source, CheckedPaths())).Files.Select(f => new SubmitChoice(f, true)).ToArray();
+        unchanged.Click += (_, _) => { foreach (var c in choices) c.SetUnchangedAllowed(unchanged.IsChecked != true, true); refresh(); };
         refresh();
         var dialog = DialogWindow("Shelve files", actions, 860, 610);
         // The first box is informational only. Only OK on the second box closes the dialog with

@@ -305,6 +305,9 @@ public sealed partial class MainWindow : Window
         Image preview = new() { Width = 128, Height = 128, Margin = new Thickness(0, 0, 0, 12) };
         System.Windows.Automation.AutomationProperties.SetName(preview, "Current server image");
         TextBlock status = new() { Foreground = Theme.Muted, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 8) };
+        TextBox name = new() { ToolTip = "Shown beside the server address in the title bar." };
+        System.Windows.Automation.AutomationProperties.SetName(name, "Server name");
+        panel.Children.Add(name);
         Button choose = new() { Content = "Choose image…", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 12, 0, 0) };
         Button clear = new() { Content = "Clear image", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
         Button save = new() { Content = "Save image", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
@@ -322,6 +325,7 @@ public sealed partial class MainWindow : Window
         try
         {
             current = await source.Get<ServerBranding>("v1/server/branding");
+            name.Text = current.Name;
             status.Text = current.Png is not { Length: > 0 } ? "No custom image is configured." : "Current image is shown above.";
         }
         catch (Exception exception)
@@ -331,7 +335,7 @@ public sealed partial class MainWindow : Window
         }
         // The editor keeps the draft apart from the saved image and sends the version it read, so
         // a concurrent change is reported and can be saved again.
-        ft editor = new() { preview = preview, choose = choose, save = save, remove = clear, reload = reload, message = status, source = source, panel = outer, bki = this, current = current };
+        ft editor = new() { preview = preview, choose = choose, name = name, save = save, remove = clear, reload = reload, message = status, source = source, panel = outer, bki = this, current = current };
         choose.Click += editor.Choose;
         save.Click += editor.Save;
         clear.Click += editor.Remove;

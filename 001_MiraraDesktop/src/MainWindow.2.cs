@@ -222,8 +222,8 @@ public sealed partial class MainWindow : Window
                 if (c.ShelfCount > 0)
                     node.Items.Add(new TreeViewItem { Header = IconLabel("Shelve", c.ShelfCount + " saved shelves", !IsCurrentChange(c)), Tag = c });
                 var menu = new ContextMenu();
-                menu.Items.Add(new MenuItem { Header = "Delete empty changelist…", Icon = DrawIcon("Delete", 14), Command = new PendingCommand(this, () => Run(CancelChange), () => (catalog?.User.Admin == true || c.User == api?.Username) && c.Files.Count == 0), ToolTip = "Only its owner or Super can delete an empty numbered changelist without shelves." });
-                var revert = new MenuItem { Header = "Revert server-side pending files…", Icon = DrawIcon("Revert", 14), Command = new PendingCommand(this, () => Run(() => AdminRevertDirectory(c)), () => CanAdminRevertDirectory(c)) };
+                menu.Items.Add(new MenuItem { Header = "Delete empty changelist…", Icon = DrawIcon("Delete", 14), Command = new PendingCommand(this, CancelChange, () => (catalog?.User.Admin == true || c.User == api?.Username) && c.Files.Count == 0), ToolTip = "Only its owner or Super can delete an empty numbered changelist without shelves." });
+                var revert = new MenuItem { Header = "Revert server-side pending files…", Icon = DrawIcon("Revert", 14), Command = new PendingCommand(this, () => AdminRevertDirectory(c), () => CanAdminRevertDirectory(c)) };
                 menu.Items.Add(revert);
                 menu.Items.Add(MenuAction("New changelist…", NewChange));
                 node.ContextMenu = menu;
@@ -234,7 +234,7 @@ public sealed partial class MainWindow : Window
                     var file = c.Files.Values.OrderBy(f => f.Path).ElementAt(node.Items.IndexOf(item));
                     item.ContextMenu = new ContextMenu();
                     item.ContextMenu.Items.Add(new MenuItem { Header = "Revert server-side pending file…",
-                        Command = new PendingCommand(this, () => Run(() => AdminRevertDirectory(c, file.Path)), () => CanAdminRevertDirectory(c)) });
+                        Command = new PendingCommand(this, () => AdminRevertDirectory(c, file.Path), () => CanAdminRevertDirectory(c)) });
                 }
                 node.MouseDoubleClick += async (s, e) => { await OpenChangeDiffs(node); };
                 node.Width = Math.Max(300, ChangeRowWidth() + 28);

@@ -121,9 +121,9 @@ public sealed partial class MainWindow : Window {
 				};
 				root.Width = Math.Max(300, ChangeRowWidth() + 28); root.Template = ChangeContainerTemplate();
 				root.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; root.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch;
-				// Any press in the container selects this changelist and records it in
+				// Any press in the container, outside its file grid, selects this changelist and records it in
 				// selectedPendingHeader, so the selection is restored after the next rebuild.
-				root.Selected += (_, _) => SelectPending(change.Id); root.PreviewMouseLeftButtonDown += (s, e) => { selectedPendingHeader = change.Id; if (ReferenceEquals(s, e.OriginalSource) || e.OriginalSource is not System.Windows.Controls.Image) e.Handled = true; root.IsSelected = true; root.Focus(); };
+				root.Selected += (_, _) => SelectPending(change.Id); root.PreviewMouseLeftButtonDown += (s, e) => { if (TreeAncestor<System.Windows.Controls.DataGrid>(e.OriginalSource as DependencyObject) is not null) return; selectedPendingHeader = change.Id; if (ReferenceEquals(s, e.OriginalSource) || e.OriginalSource is not System.Windows.Controls.Image) e.Handled = true; root.IsSelected = true; root.Focus(); };
 				root.GotKeyboardFocus += (_, _) => SelectPending(change.Id);
 				// ToDictionary throws on a duplicate path, as do the two lookups built above.
 				var files = change.Files.Values.Select(ChangeFileRow).ToDictionary(f => f.Path);
@@ -154,7 +154,7 @@ public sealed partial class MainWindow : Window {
 					// touches files already visible here, so it is safe for large lists.
 					if (change.Id == selectedId)
 						foreach (var row in grid.Items.Cast<PendingFileRow>().Where(f => selectedPaths.Contains(f.Path))) grid.SelectedItems.Add(row);
-					grid.SelectionChanged += (_, _) => { SelectPending(change.Id); PaintPendingSelection(); };
+					grid.SelectionChanged += (_, _) => ActivatePendingFiles(change, grid);
 					var fileMenu = new ContextMenu();
 					fileMenu.Items.Add(MenuAction("Submit…", Submit));
 					fileMenu.Items.Add(MenuAction("Revert…", () => RevertPending(false), "", WorkspaceCommand.Change));
@@ -189,8 +189,9 @@ public sealed partial class MainWindow : Window {
 				root.ContextMenu.Items.Add(MenuAction("Browse all changelists…", BrowseChanges));
 				root.ContextMenu.Items.Add(MenuAction("Delete changelist…", CancelChange));
 				root.ContextMenu.Items.Add(MenuAction("Shelve files…", ShelvePending, "", WorkspaceCommand.Change));
-				// Records which changelist the right-click was over, for the delete action.
-				root.PreviewMouseRightButtonDown += (_, e) => selectedChangeForDelete = change.Id;
+				// Records which changelist the right-click was over, for the delete action, and selects
+				// it for the menu's other actions without rebuilding the tree under the opening menu.
+				root.PreviewMouseRightButtonDown += (_, e) => { selectedChangeForDelete = change.Id; selectedPendingHeader = change.Id; buildingChangeTree = true; try { SelectPending(change.Id); } finally { buildingChangeTree = false; } };
 				root.MouseDoubleClick += (_, _) => ViewChangelist(change);
 				changelistTree.Items.Add(root);
 				if (change.Id == selectedPendingHeader) root.IsSelected = true;

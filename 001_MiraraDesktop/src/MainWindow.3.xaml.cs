@@ -183,9 +183,9 @@ public sealed partial class MainWindow : Window
         public string DisplayAction => File.DisplayAction;
         public long Size => File.Size;
         /// <summary>
-        /// Setting it false blocks the file and excludes it; setting it true lifts only that block.
+        /// Setting it false locks the file's row as it is; setting it true lifts only that lock.
         /// </summary>
-        public bool CanInclude { get => !blocked && File.Problem == null && (!File.Unchanged || allowUnchanged); set { blocked = !value; if (blocked) Include = false; PropertyChanged?.Invoke(this, new(nameof(CanInclude))); } }
+        public bool CanInclude { get => !blocked && File.Problem == null && (!File.Unchanged || allowUnchanged); set { blocked = !value; PropertyChanged?.Invoke(this, new(nameof(CanInclude))); } }
         public string Problem => File.Problem ?? (File.Unchanged && !allowUnchanged ? "Unchanged: enable the option above to include" : "Ready");
         /// <summary>
         /// Unchanged files follow the toggle, and are selected only when both value and select are

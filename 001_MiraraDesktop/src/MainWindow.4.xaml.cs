@@ -90,6 +90,7 @@ public sealed partial class MainWindow : Window
             // The request identifies the checkout by its owner and creation time as well as by
             // repo and path.
             await owner.api.Command(HttpMethod.Post,"v1/admin/locks/release",new{fileLock.Repo,fileLock.Path,fileLock.User,fileLock.CreatedAt});
+            message.Text=$"Released checkout from {fileLock.Path}.";_=owner.RefreshAfterAdministration();
         }
     }
     private sealed class AdminButton

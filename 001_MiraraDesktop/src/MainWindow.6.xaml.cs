@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Window
         {
             // Saving stays off while any rule reports an error, even when there are changes.
             save.IsEnabled=dirty&&!working&&rules.All(r=>r.Error=="");reload.IsEnabled=!working;undo.IsEnabled=!working&&undoHistory.Count>0;redo.IsEnabled=!working&&redoHistory.Count>0;add.IsEnabled=!working;
-            duplicate.IsEnabled=remove.IsEnabled=!working&&grid.SelectedItem is RuleEditor;int i=grid.SelectedItem is RuleEditor r?rules.IndexOf(r):-1;
+            duplicate.IsEnabled=remove.IsEnabled=!working&&grid.SelectedItem is RuleEditor{Role:not "super"};int i=grid.SelectedItem is RuleEditor r?rules.IndexOf(r):-1;
             up.IsEnabled=!working&&i>0;down.IsEnabled=!working&&i>=0&&i<rules.Count-1;
         }
         internal void MarkDirty()
@@ -126,10 +126,10 @@ public sealed partial class MainWindow : Window
             var editor=AddRule(new(SubjectKind(),SubjectName(),target.Item1,target.Item2,"reader",""));rules.Add(editor);grid.SelectedItem=editor;grid.ScrollIntoView(editor);
         }
         internal void Remove()
-        {if(!working&&grid.SelectedItem is RuleEditor editor)rules.Remove(editor);}
+        {if(!working&&grid.SelectedItem is RuleEditor editor&&editor.Role!="super")rules.Remove(editor);}
         internal void Duplicate()
         {
-            if(working||grid.SelectedItem is not RuleEditor selected)return;
+            if(working||grid.SelectedItem is not RuleEditor selected||selected.Role=="super")return;
             var editor=AddRule(selected.Value);rules.Insert(rules.IndexOf(selected)+1,editor);grid.SelectedItem=editor;grid.ScrollIntoView(editor);
         }
         internal void Move(int delta)
@@ -141,8 +141,9 @@ public sealed partial class MainWindow : Window
         internal void GridSelectionChanged(object _,SelectionChangedEventArgs __)=>UpdateButtons();
         internal void PreviewKeyDown(object _,KeyEventArgs e)
         {
-            // Shortcuts are skipped inside text and combo editors, so Delete and Ctrl+Z keep their
-            // editing meaning.
+            // Ctrl+Enter saves from anywhere in the grid. Other shortcuts are skipped inside text
+            // and combo editors, so Delete and Ctrl+Z keep their editing meaning.
+            if(e.Key==Key.Enter &&(Keyboard.Modifiers&ModifierKeys.Control)!=0){e.Handled=true;save.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));return;}
             if(working||e.OriginalSource is TextBox or ComboBox)return;
             bool control=(Keyboard.Modifiers&ModifierKeys.Control)!=0;
             if(control&&e.Key==Key.Z)

@@ -33,6 +33,7 @@ public sealed partial class MainWindow
           public byte[]? draft;
 
           public Button choose = null!;
+          public TextBox name = null!;
 
           public bool working;
           public Button save = null!;
@@ -94,6 +95,10 @@ public sealed partial class MainWindow
                if (picker.ShowDialog(Window.GetWindow(this.panel) ?? this.bki) != true) return;
                await this.BrandingMutation(async () =>
                {
+                    // Workspace folders are readable by every repository member, so an image
+                    // inside the open workspace, or the workspace root itself, is refused.
+                    if (this.bki.local is { } workspace && (Path.GetFullPath(picker.FileName) + Path.DirectorySeparatorChar).StartsWith(Path.GetFullPath(workspace.Root) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                         throw new IOException("Repository workspace locations are 'public' and readable by all repository members. Choose an image outside that workspace.");
                     using FileStream stream = new(picker.FileName, FileMode.Open, FileAccess.Read, FileShare.Read);
                     // Checked before allocating, which also keeps the int cast below from
                     // overflowing (1 MiB is 1,048,576 bytes).
@@ -116,6 +121,8 @@ public sealed partial class MainWindow
                     {
                          throw new IOException("Image must be at most 4096 pixels per side and 4 megapixels.");
                     }
+                    if (MessageBox.Show(Window.GetWindow(this.panel) ?? this.bki, "Use this image for the server icon, login screen, splash screen and welcome page?" + Environment.NewLine + "Repository workspaces are public; do not choose a sensitive file." + Environment.NewLine + picker.FileName, this.bki.Title, MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
+                         return;
                     // Set only after every check passes, so a rejected file keeps the previous
                     // draft.
                     this.draft = bytes;
@@ -130,7 +137,8 @@ public sealed partial class MainWindow
                {
                     // The version lets the server refuse a stale write with 409. A null draft asks
                     // it to remove the image.
-                    await this.source.Command(HttpMethod.Put, "v1/server/branding", new { this.current.Version, this.draft });
+                    // The server name is saved together with the image.
+                    await this.source.Command(HttpMethod.Put, "v1/server/branding", new { this.current.Version, this.draft, name = this.name.Text.Trim() });
                     // Re-read so the next save carries the version the server assigned.
                     this.current = await this.source.Get<ServerBranding>("v1/server/branding");
                     this.dirty = false;
@@ -160,6 +168,7 @@ public sealed partial class MainWindow
                this.current = await this.source.Get<ServerBranding>("v1/server/branding");
                this.dirty = false;
                this.draft = null;
+               this.name.Text = this.current.Name;
                this.message.Text = "Saved server image loaded.";
           });
         }

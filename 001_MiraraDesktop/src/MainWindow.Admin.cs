@@ -130,6 +130,6 @@ public sealed partial class MainWindow {
         save.Click+=(_,_)=>{name.Text=name.Text.Trim(); window.DialogResult=true; window.Close();}; if(window.ShowDialog()!=true) return;
         // The whole group is sent in one PUT. Members are sorted, and "none" rows are left out so
         // their grants disappear.
-        await api.Command(HttpMethod.Put,"v1/admin/groups/"+Uri.EscapeDataString(name.Text),new {description.Text,AllUsers=all.IsChecked==true,Members=users.SelectedItems.Cast<Account>().Select(u=>u.Username).Order().ToArray(),Grants=editors.Where(g=>g.Role!="none").ToDictionary(g=>g.Repo,g=>g.Role)});
+        await api.Command(HttpMethod.Put,"v1/admin/groups/"+Uri.EscapeDataString(name.Text),new {Description=description.Text,AllUsers=all.IsChecked==true,Members=users.SelectedItems.Cast<Account>().Select(u=>u.Username).Order().ToArray(),Grants=editors.Where(g=>g.Role!="none").ToDictionary(g=>g.Repo,g=>g.Role)});
     }}
 }

@@ -28,7 +28,7 @@ public sealed partial class MainWindow : Window {
 		// Check marks are rebuilt from the filter flags each time the menu opens. The
 		// state can change elsewhere, for example through Clear file filters.
 		var view=Top("_View",MenuAction("Refresh workspace",Refresh,"F5"),changed,deleted,unsynced,WatchMenu(),MenuAction("Collapse all folders",CollapseFolders),MenuAction("Clear file filters",async()=>{await files.ClearFilters();status.Text="Filters cleared.";}),new Separator(),MenuAction("Activity log",ShowLog));view.SubmenuOpened+=files.Opened;AddPanelMenu(view);
-		var repo=Top("_Repository",MenuAction("Streams…",StreamsPage),MenuAction("Branch from stream…",BranchFromStream,"",WorkspaceCommand.BranchFromStream),MenuAction("New repository…",NewRepository));
+		var repo=Top("_Repository",MenuAction("Streams…",StreamsPage),MenuAction("Branch from stream…",BranchFromStream,"",WorkspaceCommand.BranchFromStream),MenuAction("New repository…",NewRepository),MenuAction("Clean up smoke tests…",CleanupSmoke));
 		var settings=Top("_Settings",MenuAction("Preferences…",EditPreferences));
 		var help=Top("_Help",MenuAction("Send feedback…",SendFeedback,"",WorkspaceCommand.Always),MenuAction("Check for updates…",CheckForUpdates),MenuAction("Workspace workflow",Help),MenuAction("About Mirara",About));
 		var menuRow=new DockPanel();menuRow.Children.Add(menu);DockPanel.SetDock(menuRow,Dock.Top);shell.Children.Add(menuRow);

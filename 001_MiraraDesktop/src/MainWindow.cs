@@ -203,7 +203,7 @@ async Task OpenAdministration()
         var revokedSelf = false;
         try
         {
-            if (userChoice.SelectedItem is not Account { Username: { } name } account) return;
+            if (users.SelectedItem is not Account { Username: { } name } account) return;
             var yours = name == api.Username;
             var others = yours ? null : $"\n\nOpen sessions for {name} on this server: {snapshot.Sessions?.FirstOrDefault(session => session.User == name)?.Count ?? 0}.";
             // Your own account is confirmed with Yes/No and any other account with OK/Cancel. The
@@ -227,7 +227,7 @@ async Task OpenAdministration()
             Notice.Show(this, failure.Message, "Administration", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally { working = false; if (!revokedSelf) _ = RefreshAfterAdministration(); }
-    }, () => userChoice.SelectedItem is Account, "Select another user with active sessions. Use Connection > Sign out for this window."));
+    }, () => users.SelectedItem is Account, "Select another user with active sessions. Use Connection > Sign out for this window."));
     usersPanel.Children.Add(dialog.Button("Refresh", "Reload users, refresh the signed entitlement and show the current website seat pool.", Refresh, disabled: "Select one row first."));
     var groupPanel = dialog.Section("Groups", groups, "Assign users to groups, then grant each group repository access. Direct and group grants combine; the strongest role wins.");
     groupPanel.Children.Add(dialog.Button("New group...", "Create a group with members and repository roles.", dialog.AddGroup));
@@ -250,7 +250,7 @@ async Task OpenAdministration()
         repos.ItemsSource = snapshot.Repositories;
         newRepo.Clear();
     }, () => ValidRepositoryName(newRepo.Text), "Enter a new repository name."));
-    newRepo.TextChanged += (_, _) => filters[1]();
+    newRepo.TextChanged += dialog.NewRepoChanged;
     repoPanel.Children.Add(dialog.Button("Typemaps and rules...", "Configure text/binary rules, exclusive checkout requirements and required submit descriptions.", dialog.EditRepository, dialog.RepoSelected));
     FrameworkElement? permissionsPanel = dialog.permissionsPanel = await BuildPermissionsPanel(api, snapshot);
     tabs.Items.Add(new TabItem { Header = "Permissions", Content = permissionsPanel });
@@ -261,25 +261,7 @@ async Task OpenAdministration()
     // The enable check guarantees SelectedItem is a Workspace before these casts run.
     workspacePanel.Children.Add(dialog.Button("Copy details", "Copy the selected workspace's owner, repository and location.", dialog.CopyWorkspace, dialog.WorkspaceSelected, "Select one row first."));
     var checkoutPanel = dialog.Section("Checkouts", locks, "Exclusive checkouts across all repositories. Administrative release is for abandoned locks; it never discards the owner's local files or pending changes.");
-    checkoutPanel.Children.Add(dialog.Button("Release checkout...", "Release the selected lock if its owner and timestamp still match. This action is audited.", async () =>
-    {
-        working = true;
-        try
-        {
-            // The pattern is evaluated first, so found is assigned whenever the confirmation is
-            // shown. Rows with a null Owner are never sent.
-            if (locks.SelectedItem is not FileLock { User: not null } found || Notice.Show(this, $"Release the exclusive checkout from {found.User}?\n\nTheir workspace will return to the content they edited.", "Administration", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
-            await api.Command(System.Net.Http.HttpMethod.Post, $"v1/admin/repositories/{found.Repo}/locks/release", found.User);
-            await Refresh();
-            message.Text = $"Released checkout from {found.Path}.";
-            message.Visibility = Visibility.Visible;
-        }
-        catch (InvalidOperationException failure)
-        {
-            Notice.Show(this, failure.Message, "Administration", MessageBoxButton.OK, MessageBoxImage.Warning);
-        }
-        finally { working = false; _ = RefreshAfterAdministration(); }
-    }, () => locks.SelectedItem is FileLock, "Select one row first."));
+    checkoutPanel.Children.Add(dialog.Button("Release checkout...", "Release the selected lock if its owner and timestamp still match. This action is audited.", dialog.ReleaseLock, () => locks.SelectedItem is FileLock, "Select one row first."));
     var sessionPanel = dialog.Section("Sessions", sessions, "Active sign-ins per account and latest expiry. No passwords or session tokens are exposed here.");
     sessionPanel.Children.Add(dialog.Button("Revoke all for user...", "Invalidate every current session for the selected user.", async () =>
     {

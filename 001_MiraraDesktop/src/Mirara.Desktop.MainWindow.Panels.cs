@@ -170,12 +170,14 @@ public sealed partial class MainWindow
             try
             {
                 await action();
+                // Revoking your own sessions signs this window out; then there is nothing to reload.
+                if (owner.api is null) return;
                 snapshot = await owner.api!.Get<Administration>("v1/admin");
                 AdministrationChanged();
                 await RefreshAdministration();
             }
             catch (Exception exception) when (exception is InvalidOperationException or HttpRequestException or IOException) { message.Text = exception.Message; }
-            finally { working = false; RefreshAdministrationChecks(); }
+            finally { working = false; if (owner.api is not null) RefreshAdministrationChecks(); }
         }
 
         internal bool ConfirmAdministration(string title, string text) { return Notice.Show(window, text, title, MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes; }
@@ -244,7 +246,10 @@ public sealed partial class MainWindow
             // Does nothing without a selected workspace. The task is returned completed so the
             // method fits the button action signature.
             if (allWorkspaces.SelectedItem is AdminWorkspace w)
+            {
                 Clipboard.SetText($"Workspace: {w.Name}\nRepository: {w.Repo}\nOwner: {w.Owner}\nComputer: {w.Host}\nFolder: {w.Root}\nPending changes: {w.Pending}");
+                message.Text = "Copied workspace details.";
+            }
             return Task.CompletedTask;
         }
 

@@ -227,7 +227,7 @@ public sealed partial class State
         if (Number(body, "version") != branding.Version) throw new Fail(409, "Another administrator changed the server image.");
         var draft = Text(body, "draft"); var png = draft == "" ? null : Convert.FromBase64String(draft);
         if (png?.Length > 1 << 20) throw new Fail(400, "Choose an image no larger than 1 MiB.");
-        branding = new(branding.Version + 1, png!);
+        branding = new(branding.Version + 1, png!, Text(body, "name"));
         Audit(actor, png is null ? "branding remove" : "branding save", "");
     }
     /// <summary>Rasterizes an SVG to PNG for the image editor, without storing it.</summary>
