@@ -81,8 +81,9 @@ app.MapPut("/v1/repository-policy", async (HttpContext c) =>
 app.MapGet("/v1/file-rule", (HttpContext c) => state.Rule(state.Readable(Caller(c), Q(c, "repo"), Q(c, "path"))));
 app.MapPut("/v1/file-rule", async (HttpContext c) => { state.SaveRule(Caller(c), state.Readable(Caller(c), Q(c, "repo"), Q(c, "path")), await Body(c.Request)); return Results.Ok(); });
 app.MapGet("/v1/streams", (HttpContext c) => state.Streams(Caller(c)));
-app.MapPost("/v1/streams/{name}", async (HttpContext c, string name) => { state.SaveStream(Caller(c), name, await Body(c.Request), true); return Results.Ok(); });
-app.MapPut("/v1/streams/{name}", async (HttpContext c, string name) => { state.SaveStream(Caller(c), name, await Body(c.Request), false); return Results.Ok(); });
+// A stream's name may hold '/', which arrives escaped in its one path segment.
+app.MapPost("/v1/streams/{name}", async (HttpContext c, string name) => { state.SaveStream(Caller(c), Uri.UnescapeDataString(name), await Body(c.Request), true); return Results.Ok(); });
+app.MapPut("/v1/streams/{name}", async (HttpContext c, string name) => { state.SaveStream(Caller(c), Uri.UnescapeDataString(name), await Body(c.Request), false); return Results.Ok(); });
 // No desktop update is published: nothing here can be signed with the publisher's key.
 foreach (var part in new[] { "manifest", "package" })
     app.MapGet("/v1/updates/" + part, () => Results.Json(new { error = "No desktop update is published." }, statusCode: 404));

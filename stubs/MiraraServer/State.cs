@@ -179,6 +179,8 @@ public sealed partial class State
     public static (string Repo, string Path) Target(WorkspaceSettings ws, string client)
     {
         if (ws.View is null) return (ws.Repo, client);
+        // A stream view maps the whole stream, whose name may hold '/'.
+        if (ws.View.Mode == "stream") return (ws.View.Stream, client);
         var depot = ws.View.DepotPath(client) ?? throw new Fail(404, "Outside the workspace mappings: " + client);
         var slash = depot.IndexOf('/', 2);
         return (depot[2..slash], depot[(slash + 1)..]);
