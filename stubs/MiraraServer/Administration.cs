@@ -73,7 +73,7 @@ public sealed partial class State
     public void SetAdmin(User actor, string name, bool admin)
     {
         Guard(actor, name);
-        var rules = protections[^1].Rules.Where(r => !(r.Role == "super" && r.SubjectType == "user" && r.Subject == name && r.Repo == "*" && r.Path == "..."));
+        var rules = protections[^1].Rules.Where(r => !(IsSuper(r) && r.Subject == name));
         SaveProtections(actor, [.. rules, .. admin ? [Super(users[name])] : Array.Empty<ProtectionRule>()], (admin ? "Super granted to " : "Super removed from ") + name);
     }
     public void SetDisabled(User actor, string name, bool disabled)
@@ -194,6 +194,8 @@ public sealed partial class State
     }
 
     static ProtectionRule Super(User u) => new("user", u.Name, "*", "...", "super", "");
+    /// <summary>A global super row: its user is an administrator.</summary>
+    static bool IsSuper(ProtectionRule r) => r.Role == "super" && r.SubjectType == "user" && r.Repo == "*" && r.Path == "...";
     public ProtectionTable Protections() => new(protections[^1].Rules, protections[^1].Revision.ToString());
     public ProtectionRevision[] ProtectionHistory() => Enumerable.Reverse(protections).ToArray();
     public ProtectionRevision ProtectionRevision(int revision) => protections.FirstOrDefault(p => p.Revision == revision) ?? throw new Fail(404, "No such permission revision.");
@@ -202,7 +204,7 @@ public sealed partial class State
     public void SaveProtections(User actor, ProtectionRule[] rules, string description, string? version = null)
     {
         if (version is not null && version != Protections().Version) throw new Fail(409, "Another administrator changed the permissions. Reload them.");
-        var admins = rules.Where(r => r.Role == "super" && r.SubjectType == "user" && r.Repo == "*" && r.Path == "...").Select(r => r.Subject).ToHashSet();
+        var admins = rules.Where(IsSuper).Select(r => r.Subject).ToHashSet();
         if (!admins.Contains(actor.Name)) throw new Fail(409, "Keep your own Super row.");
         foreach (var u in users.Values.Where(u => u.Admin != admins.Contains(u.Name)).ToArray()) { users[u.Name] = u with { Admin = !u.Admin }; Revoke(u.Name); }
         protections.Add(new(protections[^1].Revision + 1, DateTimeOffset.UtcNow, actor.Name, description, rules));
