@@ -91,10 +91,9 @@ public sealed partial class MainWindow : Window
             if(revision.Deleted) throw new InvalidOperationException("A deleted revision has no downloadable content.");
             byte[] bytes = (await api!.ReadRevision(selectedRepo, physical.Path, revision.Number)).Bytes!;
             string text = System.Text.Encoding.UTF8.GetString(bytes);
-            // The comparison against empty content only tells whether the bytes are text.
-            if(TextDiff.Compare([], bytes) is { IsText: false } compared)
+            if(new System.Text.RegularExpressions.Regex(@"[\p{Cc}-[\t\r\n]]").IsMatch(text))
             {
-                await TextWindow($"{file.Path} #{revision.Number}", compared.Summary + " Save it as a local copy instead.");
+                await TextWindow($"{file.Path} #{revision.Number}", "This file appears to be binary. Save it as a local copy instead.");
                 return;
             }
             // Very large text is cut to its first 600,000 characters before display, with a note

@@ -248,6 +248,7 @@ public sealed partial class MainWindow : Window
         serverImage.Visibility = serverImage.Source == null ? Visibility.Collapsed : Visibility.Visible;
         System.Windows.Automation.AutomationProperties.SetName(serverImage, "Custom server image");
         serverImage.ToolTip = api?.Address;
+        if (api != null) Title = "Mirara — " + api.Username + " @ " + api.Address + (string.IsNullOrEmpty(value.Name) ? "" : " · " + value.Name);
     }
 
     private async Task LoadServerBranding()

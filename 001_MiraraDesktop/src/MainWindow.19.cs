@@ -176,8 +176,6 @@ buttons.Children.Add(row("New workspace…",()=>{nextAction="new";window.DialogR
  grid.SelectionChanged+=(_,_)=>delete.IsEnabled=grid.SelectedItem is WorkspaceRow d&&d.LocalAvailable;
  // Each selected workspace other than the current one is confirmed on its own, then deleted on the server; local files stay.
  delete.Click+=async(_,_)=>{try{foreach(var d in grid.SelectedItems.OfType<WorkspaceRow>().ToArray())if(d.Name!=WorkspaceName&&Notice.Show(window,$"Remove {d.Name} from the server and desktop? Local files are kept.","Delete workspace",MessageBoxButton.YesNo,MessageBoxImage.Warning)==MessageBoxResult.Yes){LogCommand("workspace delete",d.Name);await api.Command(HttpMethod.Delete,"v1/workspaces/"+Uri.EscapeDataString(d.Name));preferences.Folders.Remove(WorkspaceKey(d.Name));preferences.Save();}catalog=await api.Catalog();Refresh();}catch(Exception ex)when(ex is InvalidOperationException or IOException or HttpRequestException){note.Text=ex.Message;}};
- // The dialog cannot close while a transfer or submit is running.
- window.Closing+=(_,e)=>e.Cancel=busy;
  WorkspaceListInteraction.Attach(grid,w=>(w as WorkspaceRow)?.Name,n=>{switchTo=n;nextAction="edit";window.DialogResult=true;},n=>{switchTo=n;window.DialogResult=true;},()=>nextAction=="");search.TextChanged+=(_,_)=>View();ready.Click+=(_,_)=>View();hideTests.Click+=(_,_)=>View();
  Refresh();
  // The catalog is refreshed however the dialog closed. At most one follow-up action runs.

@@ -191,7 +191,7 @@ public sealed partial class MainWindow : Window {
 				root.ContextMenu.Items.Add(MenuAction("Shelve files…", ShelvePending, "", WorkspaceCommand.Change));
 				// Records which changelist the right-click was over, for the delete action, and selects
 				// it for the menu's other actions without rebuilding the tree under the opening menu.
-				root.PreviewMouseRightButtonDown += (_, e) => { selectedChangeForDelete = change.Id; selectedPendingHeader = change.Id; buildingChangeTree = true; try { SelectPending(change.Id); } finally { buildingChangeTree = false; } };
+				root.PreviewMouseRightButtonDown += (_, e) => { directorySelectedChange = null; selectedChangeForDelete = change.Id; selectedPendingHeader = change.Id; buildingChangeTree = true; try { SelectPending(change.Id); } finally { buildingChangeTree = false; } };
 				root.MouseDoubleClick += (_, _) => ViewChangelist(change);
 				changelistTree.Items.Add(root);
 				if (change.Id == selectedPendingHeader) root.IsSelected = true;

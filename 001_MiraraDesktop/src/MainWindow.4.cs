@@ -60,7 +60,7 @@ namespace Mirara.Desktop
             nameof(DeleteSelected)=>CurrentDeleteCommand(),
             nameof(CancelChange)=>WorkspaceCommand.DeleteChange,
             nameof(ResolveSelected)=>WorkspaceCommand.Resolve,
-            nameof(MergeSelected)=>WorkspaceCommand.BranchFiles,
+            nameof(MergeSelected)=>WorkspaceCommand.Merge,
             nameof(BranchFromStream)=>WorkspaceCommand.BranchFromStream,
             nameof(ShowRevisionGraph)=>WorkspaceCommand.HistoryFile,
             nameof(GetRevisions)=>WorkspaceCommand.GetRevision,

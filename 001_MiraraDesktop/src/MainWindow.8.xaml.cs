@@ -97,7 +97,7 @@ public sealed partial class MainWindow
                {
                     // Workspace folders are readable by every repository member, so an image
                     // inside the open workspace, or the workspace root itself, is refused.
-                    if (this.bki.local is { } workspace && (Path.GetFullPath(picker.FileName) + Path.DirectorySeparatorChar).StartsWith(Path.GetFullPath(workspace.Root) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    if (this.bki.local is { } workspace && (Path.GetFullPath(picker.FileName) + Path.DirectorySeparatorChar).StartsWith(workspace.Root, StringComparison.OrdinalIgnoreCase))
                          throw new IOException("Repository workspace locations are 'public' and readable by all repository members. Choose an image outside that workspace.");
                     using FileStream stream = new(picker.FileName, FileMode.Open, FileAccess.Read, FileShare.Read);
                     // Checked before allocating, which also keeps the int cast below from

@@ -47,10 +47,13 @@ public sealed partial class MainWindow
         {
             foreach (var (button, can, help, disabled) in checks)
             {
-                button.IsEnabled = !working && can();
+                // Once this window is signed out every button is off, and no predicate reads the
+                // missing connection.
+                var allowed = owner.api is not null && can();
+                button.IsEnabled = !working && allowed;
                 // When the predicate fails, the tooltip puts the reason for the disabled state
                 // before the normal help text.
-                button.ToolTip = can() ? help : disabled + "\n\n" + help;
+                button.ToolTip = allowed ? help : disabled + "\n\n" + help;
             }
         }
 

@@ -58,7 +58,7 @@ public static class CommandAvailability
         // Revert is not in this list because it does its own per-file writer check later.
         if (command is WorkspaceCommand.Checkout or WorkspaceCommand.Unlock or WorkspaceCommand.Add or WorkspaceCommand.Delete or WorkspaceCommand.Submit or WorkspaceCommand.Shelve or WorkspaceCommand.Unshelve
             or WorkspaceCommand.NewChange or WorkspaceCommand.Change or WorkspaceCommand.Reconcile or WorkspaceCommand.MoveFiles or WorkspaceCommand.BranchFiles
-            or WorkspaceCommand.Resolve or WorkspaceCommand.Undo)
+            or WorkspaceCommand.Resolve or WorkspaceCommand.Merge or WorkspaceCommand.Undo)
             if (!canWrite)
                 return "Writer access is required.";
         // A new changelist needs only writer access, not an existing pending changelist.
@@ -67,7 +67,7 @@ public static class CommandAvailability
         // Past this check, Change is non-null for these commands, which the Shelve and Submit code
         // relies on.
         if (command is WorkspaceCommand.Add or WorkspaceCommand.Delete or WorkspaceCommand.Submit or WorkspaceCommand.Shelve or WorkspaceCommand.Unshelve or WorkspaceCommand.Change
-            or WorkspaceCommand.Reconcile or WorkspaceCommand.MoveFiles or WorkspaceCommand.BranchFiles or WorkspaceCommand.Resolve or WorkspaceCommand.Undo) if (c.Change?.Status != "pending") return "Select a pending changelist first.";
+            or WorkspaceCommand.Reconcile or WorkspaceCommand.MoveFiles or WorkspaceCommand.BranchFiles or WorkspaceCommand.Resolve or WorkspaceCommand.Merge or WorkspaceCommand.Undo) if (c.Change?.Status != "pending") return "Select a pending changelist first.";
         // Files checked out by you count only when they belong to no changelist or to this one.
         if (command == WorkspaceCommand.Shelve)
             return c.Change.Files.Count > 0
@@ -123,6 +123,7 @@ public static class CommandAvailability
                 WorkspaceCommand.MoveFiles or WorkspaceCommand.BranchFiles =>
                     state == "Up to date" && f.Pending == "" && !OtherLock(f) ? null : "Sync and resolve local changes before copying or moving files.",
                 WorkspaceCommand.Resolve => f.Have != 0 && f.Head > f.Have && f.Remote?.Deleted != true ? null : "Select files with a newer live server revision and a known local base.",
+                WorkspaceCommand.Merge => f.Head > 0 && f.Have == f.Head && f.Remote?.Deleted != true && f.Pending == "" && !OtherLock(f) ? null : "Sync to the latest revision, with no pending change or other checkout, before merging another stream.",
                 WorkspaceCommand.Unlock => f.Checkout == "Checked out by you" ? null : "Only your checked-out files can be unlocked.",
                 WorkspaceCommand.Add => f.Pending != "" ? "Already included in a pending changelist."
                     : f.Exists && (f.Head <= 0 || f.Remote?.Deleted == true) ? null

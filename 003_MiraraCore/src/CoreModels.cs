@@ -6,4 +6,4 @@ public enum RevertMode{Restore,KeepAddedFiles,DeleteLocalFiles}
 public enum WorkspaceCommand{OpenFile,Always,Connected,Repository,Workspace,Local,Administrator,Maintainer,
 Checkout,Unlock,Sync,SyncAll,Add,Delete,Revert,Submit,Shelve,Unshelve,NewChange,Change,DeleteChange,
 DiffHave,DiffHead,HistoryFile,SelectFiles,LocalFiles,Verify,Reconcile,GetRevision,MoveFiles,
-BranchFiles,BranchFromStream,Resolve,Undo}
+BranchFiles,BranchFromStream,Resolve,Merge,Undo}

@@ -81,6 +81,8 @@ public class CoreRuleTests
         var change = new Changelist("c1", "w", "r", "u", "", "pending", new() { ["a.txt"] = new("a.txt", "edit", 2, "h", 1) }, default);
         Assert.Null(CommandAvailability.DisabledReason(WorkspaceCommand.Submit, Context("writer", [current with { Pending = "c1" }], change)));
         Assert.Equal("Move or revert its files before deleting this changelist.", CommandAvailability.DisabledReason(WorkspaceCommand.DeleteChange, Context("writer", [], change)));
+        Assert.Null(CommandAvailability.DisabledReason(WorkspaceCommand.Merge, Context("writer", [current], change)));
+        Assert.StartsWith("b.txt: Sync to the latest revision", CommandAvailability.DisabledReason(WorkspaceCommand.Merge, Context("writer", [behind], change)));
         Assert.True(CommandAvailability.NeedsSync(behind));
         Assert.False(CommandAvailability.CanSync(behind with { Pending = "c1" }));
         Assert.Null(CommandAvailability.DisabledReason(WorkspaceCommand.DiffHave, Context("reader", [current])));
