@@ -35,9 +35,10 @@ public sealed partial class State
     /// <summary>An account without a licence seat is refused source-control work.</summary>
     public static void SourceControl(User user, string path)
     {
-        string[] routes = ["/v1/files", "/v1/history", "/v1/locks", "/v1/changelists", "/v1/changelist-directory", "/v1/shelves", "/v1/transfers",
+        string[] routes = ["/v1/files", "/v1/file-rule", "/v1/history", "/v1/locks", "/v1/changelists", "/v1/changelist-directory", "/v1/shelves", "/v1/transfers",
             "/v1/workspaces/status", "/v1/workspaces/target", "/v1/workspaces/locks", "/v1/workspaces/sync", "/v1/workspaces/history"];
-        if (!user.Licensed && routes.Any(r => path.StartsWith(r, StringComparison.Ordinal)))
+        if (!user.Licensed && (routes.Any(r => path.StartsWith(r, StringComparison.OrdinalIgnoreCase))
+            || path.StartsWith("/v1/workspaces/", StringComparison.OrdinalIgnoreCase) && path.TrimEnd('/').EndsWith("/pending", StringComparison.OrdinalIgnoreCase)))
             throw new Fail(403, "This account has no server licence, so source-control work is refused. An administrator can assign one under Administration › Users.");
     }
 

@@ -28,7 +28,7 @@ app.Use(async (context, next) =>
         if (path is not ("/v1/auth/login" or "/v1/auth/session-policy" or "/v1/auth/recover"))
         {
             var user = state.Authenticate(context.Request.Headers.Authorization.ToString());
-            context.Items["user"] = path.StartsWith("/v1/admin", StringComparison.Ordinal) ? State.Admin(user) : user;
+            context.Items["user"] = path.StartsWith("/v1/admin", StringComparison.OrdinalIgnoreCase) ? State.Admin(user) : user;
             State.SourceControl(user, path);
         }
         await next();

@@ -147,6 +147,9 @@ public sealed partial class State
         Readable(user, repo, "");
         var view = Field(body, "view")?.Deserialize<WorkspaceView>(Web);
         if (view?.ValidationError is { } error) throw new Fail(400, error);
+        // Every repository the view reaches needs the same read access as repo.
+        IEnumerable<string> reached = view is null ? [] : view.Mode == "stream" ? [view.Stream] : view.Rules.Where(r => !r.Exclude).Select(r => r.Depot[2..r.Depot.IndexOf('/', 2)]);
+        foreach (var other in reached) Readable(user, other, "");
         if (workspaceNames.Contains(name)) throw new Fail(409, "The workspace name " + name + " is taken.");
         Add(new(name, repo, user.Name, Text(body, "root"), Text(body, "computer"), false, View: view));
     }
@@ -241,7 +244,7 @@ public sealed partial class State
     public SelectionHistory Selection(User user, (string Repo, string Path) target, bool folder, string change)
     {
         Readable(user, target.Repo, target.Path);
-        var entries = depot.Where(d => d.Key.Repo == target.Repo && (change != "" || (folder ? target.Path == "" || d.Key.Path.StartsWith(target.Path + "/", StringComparison.Ordinal) : d.Key.Path == target.Path)))
+        var entries = depot.Where(d => d.Key.Repo == target.Repo && (change != "" || (folder ? target.Path == "" || d.Key.Path.StartsWith(target.Path.TrimEnd('/') + "/", StringComparison.Ordinal) : d.Key.Path == target.Path)))
             .SelectMany(d => d.Value.Where(r => change == "" || r.Change == change).Select(r => new HistoryEntry(d.Key.Path, r.Number, r.User, r.Message, r.CreatedAt, r.Deleted, r.Workspace, r.Action, r.Change, r.Size, r.Hash, r.ChangeNumber)))
             .OrderByDescending(e => e.CreatedAt).ToArray();
         return new(entries.Take(500).ToArray(), entries.Length > 500);
@@ -290,7 +293,7 @@ public sealed partial class State
         if (string.IsNullOrWhiteSpace(name) || roles.ContainsKey(name)) throw new Fail(409, "The repository " + name + " already exists.");
         roles[name] = new(roles[parent]);
         foreach (var (key, list) in depot.Where(d => d.Key.Repo == parent && !d.Value[^1].Deleted).ToArray())
-            depot[(name, key.Path)] = [list[^1] with { Number = 1, User = user.Name, Message = "Snapshot of " + parent, CreatedAt = DateTimeOffset.UtcNow, Source = new(parent, key.Path, list[^1].Number, "copy") }];
+            depot[(name, key.Path)] = [list[^1] with { Number = 1, User = user.Name, Message = "Snapshot of " + parent, CreatedAt = DateTimeOffset.UtcNow, Source = new(parent, key.Path, list[^1].Number, "copy"), Workspace = "", Action = "", Change = "", ChangeNumber = 0 }];
         streams[name] = new(name, parent, Text(body, "type"), Text(body, "description"), Flag(body, "locked"), 1);
     }
 
