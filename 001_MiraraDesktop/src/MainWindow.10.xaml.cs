@@ -189,6 +189,6 @@ updateWait ??= new(){Interval=TimeSpan.FromSeconds(2)};
 updateWait.Tick-=UpdateIdleTick;updateWait.Tick+=UpdateIdleTick;updateWait.Start();
 // The helper runs from the copied set under the same executable name. Launch failures are
 // swallowed because the window is already closing.
-Closed+= (s,e) => {if(pendingUpdate != null)try{Process.Start(new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(archive)!,"helper",Path.GetFileName(Environment.ProcessPath!)),"--apply-update \""+pendingUpdate+"\""){UseShellExecute=false,CreateNoWindow=true});}catch{}};
+Closed+= (s,e) => {if(pendingUpdate == jobPath)try{Process.Start(new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(archive)!,"helper",Path.GetFileName(Environment.ProcessPath!)),"--apply-update \""+pendingUpdate+"\""){UseShellExecute=false,CreateNoWindow=true});}catch{}};
 }
 }

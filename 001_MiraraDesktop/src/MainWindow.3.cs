@@ -96,7 +96,7 @@ public sealed partial class MainWindow : Window
         RenderChangeMetadataHeader();
         return changeMetadataScroll;
     }
-    IEnumerable<(string Key, string Label, double Width)> VisibleChangeFields()
+    IEnumerable<(string Key, string Label, double Width)> VisibleChangeFields(bool stretched = true)
     {
         // Change is always shown. Columns missing from the saved order get InlinePendingLimit as
         // their index, and OrderBy is stable, so ties keep ChangeFields order.
@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Window
             .Select(f => (f.Key, f.Label, Width: preferences.ChangeColumnWidths.GetValueOrDefault(f.Key, f.Width < 0 ? 240 : f.Width))).ToArray();
         // Leftover tree width goes to one column and is never negative. For example, a 1000 px
         // tree with 700 px of columns gives 1000 - 30 - 700 = 270 px extra.
-        double extra = Math.Max(0, ((DirectoryMode ? changeDirectoryTree : changelistTree).ActualWidth - 30) - visible.Sum(f => f.Width));
+        double extra = !stretched ? 0 : Math.Max(0, ((DirectoryMode ? changeDirectoryTree : changelistTree).ActualWidth - 30) - visible.Sum(f => f.Width));
         // Description takes the extra width when it is shown; otherwise the last ordered column
         // does.
         string stretch = visible.Any(f => f.Key == "Description") ? "Description" : visible.Last().Key;
@@ -198,12 +198,14 @@ public sealed partial class MainWindow : Window
     void SaveMetadataColumns()
     {
         if (updatingMetadata) return;
+        // The stretched column shows its leftover extra, which is taken off before its width is stored.
+        var extra = VisibleChangeFields().Zip(VisibleChangeFields(false), (shown, stored) => (shown.Key, Width: shown.Width - stored.Width)).ToDictionary(f => f.Key, f => f.Width);
         // Shown columns come first by display position, then every other known key. Distinct drops
         // repeats, so hidden columns still have a place when they are shown again.
         preferences.ChangeColumnOrder = metadataColumns.Columns.OrderBy(c => c.DisplayIndex).Select(c => c.SortMemberPath!)
             .Concat(ChangeFields.Select(f => f.Key)).Distinct().ToList();
         foreach (var c in metadataColumns.Columns)
-            if (c.Width is { IsAbsolute: true, Value: var width }) preferences.ChangeColumnWidths[c.SortMemberPath!] = Math.Clamp(width, 60, 1200);
+            if (c.Width is { IsAbsolute: true, Value: var width }) preferences.ChangeColumnWidths[c.SortMemberPath!] = Math.Clamp(width - extra.GetValueOrDefault(c.SortMemberPath!), 60, 1200);
         preferences.Save();
         changeMetadataHeader.Width = ChangeRowWidth();
         foreach (var item in changelistTree.Items.OfType<TreeViewItem>())

@@ -358,7 +358,7 @@ namespace Mirara.Desktop
                     using var request=new StringContent(JsonSerializer.Serialize(payload),Encoding.UTF8,"application/json");using var http=new HttpClient();using var response=await http.PostAsync(ProductUpdates.FeedbackEndpoint,request);var text=await response.Content.ReadAsStringAsync();var reference=JsonDocument.Parse(text).RootElement.GetProperty("reference").GetString();
                     result.Foreground=Green;result.Text="Thank you. Reference: "+reference;
                 }
-                catch(Exception exception) when(exception is HttpRequestException or TimeoutException or JsonException or IOException or KeyNotFoundException or InvalidOperationException)
+                catch(Exception exception) when(exception is HttpRequestException or TimeoutException or TaskCanceledException or JsonException or IOException or KeyNotFoundException or InvalidOperationException)
                 {result.Foreground=Theme.IconRed;result.Text="Mirara could not send it. Please try again.";}
                 finally{send.IsEnabled=true;}
             };

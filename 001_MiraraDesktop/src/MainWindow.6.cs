@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
             e.Handled = true;
             await OpenSearchSelection();
         };
-        searchResults.KeyDown += async (_, e) =>
+        searchResults.PreviewKeyDown += async (_, e) =>
         {
             if (e.Key != Key.Enter) return;
             e.Handled = true;

@@ -168,7 +168,10 @@ public sealed partial class MainWindow : Window
             {
                 // Merges from the highest revision number in the source stream's history for this
                 // path.
-                var revision = (await api.History(sourceRepo, file.Path)).Max(r => r.Number);
+                var history = await api.History(sourceRepo, file.Path);
+                // A path the source stream never had has nothing to merge, so it is skipped.
+                if (history.Length == 0) continue;
+                var revision = history.Max(r => r.Number);
                 source = new RevisionSource(sourceRepo, file.Path, revision, "merge");
             }
             var plan = new ResolveReview(workspace, api!, await Task.Run(() => workspace.ReviewResolve(api, change, file.Path, source)));
@@ -184,7 +187,7 @@ public sealed partial class MainWindow : Window
             // else maps to Merge. The handler is attached after SelectedIndex is set, so it does
             // not fire for the initial selection.
             choices.SelectionChanged += (_, _) => preview.Text = plan.Diff((string)choices.SelectedItem == "Use incoming version" ? MergeChoice.Source : plan.Base == null || (string)choices.SelectedItem == "Keep local version" ? MergeChoice.Target : MergeChoice.Merge);
-            preview.Text = plan.Diff(MergeChoice.Merge);
+            preview.Text = plan.Diff(plan.Base == null || plan.Merge.Bytes == null ? MergeChoice.Target : MergeChoice.Merge);
             var window = DialogWindow(merge ? "Review merge" : "Resolve newer revision", panel, width: 900, height: 650);
             resolve.Click += (_, _) => { window.DialogResult = true; };
             // Cancelling stops the loop for all remaining files, while files already resolved stay

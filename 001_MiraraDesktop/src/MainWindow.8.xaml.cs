@@ -290,6 +290,7 @@ public sealed partial class MainWindow
                // ToDictionary throws if two files share a path.
                this.documents = loaded.Files.ToDictionary(file => file.Path, file => file.Content);
                TreeViewItem? first = null;
+               this.tree.Items.Clear();
                // One root node per first path segment: "a/x" and "a/y" give a single node "a".
                foreach (string part in loaded.Files.Select(file => file.Path.Split('/')[0]).Distinct())
                {
