@@ -17,7 +17,7 @@ public static class AccessSummary
             if (user.Admin) return new EffectivePermission(repo.Name, "admin", "Server administrator");
             var sources = admin.Permissions.Where(g => g.User == user.Username && g.Repo == repo.Name)
                 .Select(g => (role: g.Role, text: "Direct: " + g.Role))
-                .Concat(admin.Groups!.Where(g => (g.AllUsers || g.Members.Contains(user.Username)) && g.Grants.ContainsKey(repo.Name))
+                .Concat((admin.Groups ?? []).Where(g => (g.AllUsers || g.Members.Contains(user.Username)) && g.Grants.ContainsKey(repo.Name))
                     .Select(g => (role: g.Grants[repo.Name], text: $"Group {g.Name}: {g.Grants[repo.Name]}")))
                 .ToArray();
             // Highest rank wins, and an unknown role ranks 0. If no grant applies, the role is

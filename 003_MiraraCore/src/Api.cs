@@ -166,7 +166,11 @@ public sealed class Api : IDisposable
             // The catalog call both proves the ticket still works and checks that it belongs to
             // this user.
             if ((await Catalog()).User.Username != user)
+            {
+                // A ticket of another account is forgotten and taken off the client before the refusal.
+                SessionTickets.Forget(Address, user, token); http.DefaultRequestHeaders.Authorization = null; Username = "";
                 throw new IOException("Saved ticket belongs to another user. Sign in again.");
+            }
             return true;
         }
         catch (ApiException e) when (e.Status == HttpStatusCode.Unauthorized)

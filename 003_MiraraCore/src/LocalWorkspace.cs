@@ -132,7 +132,7 @@ public sealed class LocalWorkspace : IDisposable
                     Expand(child, path + "/" + Path.GetFileName(child));
                 else if (File.Exists(source)) plan.Add((source, path)); else skipped.Add(new(path, "Source file is no longer available."));
             }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { skipped.Add(new(path, e.Message)); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException && plan.Count < 100000) { skipped.Add(new(path, e.Message)); }
         }
         foreach (var input in sources.Distinct(StringComparer.OrdinalIgnoreCase))
         {
@@ -960,7 +960,7 @@ public sealed class LocalWorkspace : IDisposable
                 result.Add(new SubmitFile(path, staged?.Action ?? "edit", staged?.BaseRevision ?? 0, "", false, e.Message, 0));
             }
         }
-        return new SubmitReview(change, result.ToArray(), settings.SubmitUnchanged, false);
+        return new SubmitReview(change, result.ToArray(), settings.SubmitUnchanged, includeUnchanged);
     }
     private async Task SubmitWorkingCore(Api api, SubmitReview review, string description)
     {

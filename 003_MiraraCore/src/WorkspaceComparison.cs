@@ -16,7 +16,7 @@ public static class WorkspaceFolders
         string full = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
         // After trimming, a drive root such as "C:\" becomes "C:", and "/" becomes "", so both
         // equal their own trimmed root and are refused.
-        if (full == Path.GetPathRoot(full)?.TrimEnd(Path.DirectorySeparatorChar)) throw new IOException("Choose a project folder, not the root of a drive.");
+        if (full == (Path.GetPathRoot(full)?.TrimEnd(Path.DirectorySeparatorChar) ?? "")) throw new IOException("Choose a project folder, not the root of a drive.");
         LocalWorkspace.CheckAncestors(full);
         if (File.Exists(full)) throw new IOException("The local root must be a folder, not a file.");
         // Only ancestors are checked, so a folder that already holds .mirara itself passes and

@@ -161,6 +161,7 @@ public class CoreRuleTests
         var ann = AccessSummary.ForUser(admin, admin.Users[0]);
         Assert.Equal(new[] { "writer", "maintainer" }, ann.Select(p => p.Role));
         Assert.Equal("Direct: reader; Group artists: writer", ann[0].Sources);
+        Assert.Equal(new[] { "reader", "maintainer" }, AccessSummary.ForUser(admin with { Groups = null }, admin.Users[0]).Select(p => p.Role));
         Assert.All(AccessSummary.ForUser(admin, admin.Users[1]), p => Assert.Equal("admin", p.Role));
         Assert.All(AccessSummary.ForUser(admin, admin.Users[2]), p => Assert.Equal("disabled", p.Role));
     }

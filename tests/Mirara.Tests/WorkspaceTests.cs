@@ -54,6 +54,13 @@ public class WorkspaceTests
         }
         Assert.Null(SessionTickets.Load(api.Address, "ann"));
         api.RememberSession();
+        SessionTickets.Save(api.Address, "bob", SessionTickets.Load(api.Address, "ann")!);
+        using (var foreign = new Api(server.Address))
+        {
+            await Assert.ThrowsAsync<IOException>(() => foreign.ResumeSession("bob"));
+            Assert.Null(SessionTickets.Load(api.Address, "bob"));
+            await Assert.ThrowsAsync<ApiException>(() => foreign.Catalog());
+        }
         await api.Logout();
         Assert.Null(SessionTickets.Load(api.Address, "ann"));
         await Assert.ThrowsAsync<ApiException>(() => api.Catalog());
@@ -142,6 +149,8 @@ public class WorkspaceTests
         Assert.Equal("Described", (await ann.Api.History("game", "a.txt"))[^1].Message);
         Assert.Equal(new[] { "b.txt" }, (await ann.Api.WorkspaceLocks("ann-main")).Select(l => l.Path));
         Assert.Equal("Up to date", (await ann.Row("c.txt")).State);
+        await ann.Local.SubmitWorking(ann.Api, await ann.Local.ReviewSubmitChoices(ann.Api, await ann.NewChange("Same")), "Same bytes");
+        Assert.Equal("Same bytes", (await ann.Api.History("game", "b.txt"))[^1].Message);
 
         using var second = new Client(server, "ann", "ann-second", "second");
         await second.Local.Sync(second.Api, await second.Remote("d.txt"));
