@@ -158,6 +158,7 @@ catch(ApiException missing) when(missing.Status==HttpStatusCode.NotFound)
 // Older servers have no workspace directory. We do not fall back to /v1/workspaces,
 // because expired leases remain there for Reclaim and must not be returned to the
 // server's default-workspace path.
+if(ReferenceEquals(api,connection))
 serverWorkspaceDirectory=null;
 }
 }

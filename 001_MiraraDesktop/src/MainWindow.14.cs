@@ -56,9 +56,9 @@ public sealed partial class MainWindow : Window
         targetPanel.Children.Add(restoreOlder);
         targetPanel.Children.Add(new TextBlock { Text = "Other users' locks remain protected. Older edits can be restored and resolved against the latest server revision. Add/delete/move conflicts require separate review. This operation never submits files.", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 8), Foreground = Theme.Muted });
         bool deleteOnly = false;
-        Button remove = new() { Content = "Delete selected shelf files…", ToolTip = "Discard only the saved snapshot; keep local files, checkouts and pending changes", HorizontalAlignment = HorizontalAlignment.Left };
+        Button remove = new() { Content = "Delete selected shelf files…", IsEnabled = shelves.Length > 0, ToolTip = "Discard only the saved snapshot; keep local files, checkouts and pending changes", HorizontalAlignment = HorizontalAlignment.Left };
         targetPanel.Children.Add(remove);
-        Button go = new() { Content = "Unshelve", ToolTip = "Restore the checked files into the selected changelist", IsDefault = true, HorizontalAlignment = HorizontalAlignment.Right };
+        Button go = new() { Content = "Unshelve", IsEnabled = shelves.Length > 0, ToolTip = "Restore the checked files into the selected changelist", IsDefault = true, HorizontalAlignment = HorizontalAlignment.Right };
         targetPanel.Children.Add(go);
         Border footer = ReviewFooter(targetPanel);
         DockPanel.SetDock(footer, Dock.Bottom);

@@ -255,7 +255,7 @@ namespace Mirara.Desktop
             MenuItem item = new() { Header = "Automatically refresh workspace", IsCheckable = true, IsChecked = preferences.AutoRefreshLocal,
                 ToolTip = "Refresh while active, waiting for open menus and dialogs. Configure the interval in Settings > Preferences." };
             // Resyncs the check mark, since another window may have changed the shared preference.
-            item.SubmenuOpened += (_, _) => item.IsChecked = preferences.AutoRefreshLocal;
+            item.IsVisibleChanged += (_, _) => item.IsChecked = preferences.AutoRefreshLocal;
             item.Click += (_, _) =>
             {
                 preferences.AutoRefreshLocal = item.IsChecked;

@@ -176,6 +176,8 @@ public sealed partial class MainWindow : Window
         updatingMetadata = true;
         try
         {
+            // The old columns' width handlers are removed, so the descriptor keeps none of them alive.
+            foreach (var old in metadataColumns.Columns) DependencyPropertyDescriptor.FromProperty(DataGridColumn.WidthProperty, typeof(DataGridColumn)).RemoveValueChanged(old, MetadataWidthChanged);
             metadataColumns.Columns.Clear();
             foreach (var field in fields)
             {
@@ -190,11 +192,12 @@ public sealed partial class MainWindow : Window
                 };
                 metadataColumns.Columns.Add(column);
                 // A user resize fires this handler and persists the new width.
-                DependencyPropertyDescriptor.FromProperty(DataGridColumn.WidthProperty, typeof(DataGridColumn)).AddValueChanged(column, (_, _) => SaveMetadataColumns());
+                DependencyPropertyDescriptor.FromProperty(DataGridColumn.WidthProperty, typeof(DataGridColumn)).AddValueChanged(column, MetadataWidthChanged);
             }
         }
         finally { updatingMetadata = false; }
     }
+    void MetadataWidthChanged(object? sender, EventArgs e) => SaveMetadataColumns();
     void SaveMetadataColumns()
     {
         if (updatingMetadata) return;

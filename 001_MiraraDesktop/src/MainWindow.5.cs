@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
         FileRule rule = await api!.Get<FileRule>(endpoint);
         StackPanel content = new() { Margin = new(20) };
         content.Children.Add(new TextBlock
-        { Text = "//" + Repo + "/" + rule.Path, TextWrapping = TextWrapping.Wrap });
+        { Text = "//" + target.Repo + "/" + rule.Path, TextWrapping = TextWrapping.Wrap });
         ComboBox type = new() { ItemsSource = new[] { "text", "binary" }, SelectedItem = rule.Type, Margin = new(0, 12, 0, 12) };
         content.Children.Add(type);
         CheckBox exclusive = new()

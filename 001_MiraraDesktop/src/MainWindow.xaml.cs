@@ -213,7 +213,7 @@ namespace Mirara.Desktop;public sealed partial class MainWindow:Window{
   // Enables submit only for non-empty fields and matching passwords; the byte range is left to the
   // click handler.
   void Validate(){submit.IsEnabled=!running&&address.Text.Trim().Length>0&&ValidIdentifier(user.Text)&&proof.Password.Length>0&&next.Password==repeat.Password;}
-  proof.PasswordChanged+=(_,_)=>{error.Text="";Validate();};next.PasswordChanged+=(_,_)=>{error.Text="";Validate();};repeat.PasswordChanged+=(_,_)=>{error.Text="";Validate();};user.TextChanged+=(_,_)=>{error.Text="";Validate();};
+  proof.PasswordChanged+=(_,_)=>{error.Text="";Validate();};next.PasswordChanged+=(_,_)=>{error.Text="";Validate();};repeat.PasswordChanged+=(_,_)=>{error.Text="";Validate();};user.TextChanged+=(_,_)=>{error.Text="";Validate();};address.TextChanged+=(_,_)=>{error.Text="";Validate();};
   dialog.Closing+=(_,args)=>{if(running){args.Cancel=true;error.Text="Wait for the password reset to finish before closing.";}};
   submit.Click+=async(_,_)=>{
    // These checks repeat Validate so each failure gets its own message and focus. The 12–72 byte

@@ -84,8 +84,8 @@ public sealed partial class MainWindow : Window
         // The server's CanEdit decides edit and delete; without it, an admin or the owner on this
         // computer may edit. Switching needs the owner's own workspace on this computer.
         workspacePanel.SelectionChanged += directory.WorkspaceSelectionChanged;
-        // No SelectionChanged has fired yet, so these start disabled until a row is selected.
-        change.IsEnabled = edit.IsEnabled = false;
+        // No SelectionChanged has fired yet, so the buttons take their state for no selected row now.
+        directory.UpdateButtons();
         WorkspaceListInteraction.Attach(workspacePanel, item => (item as Workspace)?.Name, directory.EditNamed, directory.SwitchNamed, directory.IsIdle);
         var menu = new ContextMenu();
         menu.Items.Add(MenuAction("New workspace…", NewWorkspace));
