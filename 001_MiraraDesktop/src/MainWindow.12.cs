@@ -89,8 +89,7 @@ public sealed partial class MainWindow : Window
         async Task Preview(Revision revision)
         {
             if(revision.Deleted) throw new InvalidOperationException("A deleted revision has no downloadable content.");
-            byte[] bytes = (await api!.ReadRevision(selectedRepo, physical.Path, revision.Number)).Bytes!;
-            string text = System.Text.Encoding.UTF8.GetString(bytes);
+            string text = System.Text.Encoding.UTF8.GetString((await api!.ReadRevision(selectedRepo, physical.Path, revision.Number)).Bytes!);
             if(new System.Text.RegularExpressions.Regex(@"[\p{Cc}-[\t\r\n]]").IsMatch(text))
             {
                 await TextWindow($"{file.Path} #{revision.Number}", "This file appears to be binary. Save it as a local copy instead.");

@@ -265,7 +265,6 @@ public sealed partial class MainWindow : Window
         var review = await Local().ReviewShelfChoices(api!, source);
         var selected = paths.ToHashSet();
         var choices = review.Files.Select(f => new SubmitChoice(f, selected.Contains(f.Path))).ToArray();
-        string[] CheckedPaths() => choices.Where(c => c.Include).Select(c => c.Path).ToArray();
 
         var actions = new DockPanel { Margin = new Thickness(15) };
         var header = new StackPanel();

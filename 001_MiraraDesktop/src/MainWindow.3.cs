@@ -202,7 +202,7 @@ public sealed partial class MainWindow : Window
     {
         if (updatingMetadata) return;
         // The stretched column shows its leftover extra, which is taken off before its width is stored.
-        var extra = VisibleChangeFields().Zip(VisibleChangeFields(false), (shown, stored) => (shown.Key, Width: shown.Width - stored.Width)).ToDictionary(f => f.Key, f => f.Width);
+        var extra = VisibleChangeFields().Zip(VisibleChangeFields(false)).ToDictionary(p => p.First.Key, p => p.First.Width - p.Second.Width);
         // Shown columns come first by display position, then every other known key. Distinct drops
         // repeats, so hidden columns still have a place when they are shown again.
         preferences.ChangeColumnOrder = metadataColumns.Columns.OrderBy(c => c.DisplayIndex).Select(c => c.SortMemberPath!)

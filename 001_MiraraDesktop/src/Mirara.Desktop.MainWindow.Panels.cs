@@ -180,7 +180,7 @@ public sealed partial class MainWindow
                 await RefreshAdministration();
             }
             catch (Exception exception) when (exception is InvalidOperationException or HttpRequestException or IOException) { message.Text = exception.Message; }
-            finally { working = false; if (owner.api is not null) RefreshAdministrationChecks(); }
+            finally { working = false; RefreshAdministrationChecks(); }
         }
 
         internal bool ConfirmAdministration(string title, string text) { return Notice.Show(window, text, title, MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes; }
