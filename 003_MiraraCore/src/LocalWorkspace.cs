@@ -174,8 +174,7 @@ public sealed class LocalWorkspace : IDisposable
                     await using (var input = new FileStream(pair.source, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, true))
                     await using (var output = new FileStream(staged, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1024 * 1024, true))
                     {
-                        // 64 GiB is 68,719,476,736 bytes.
-                        if (input.Length > 64L * 1024 * 1024 * 1024) throw new IOException("File exceeds the supported transfer size.");
+                        if (input.Length > Api.MaximumFileSize) throw new IOException("File exceeds the supported transfer size.");
                         await input.CopyToAsync(output, api.Cancellation);
                         await output.FlushAsync(api.Cancellation);
                     }
@@ -943,7 +942,7 @@ public sealed class LocalWorkspace : IDisposable
                 if (action != "add" && (file.Remote is null || file.Remote.Deleted || !State.Files.TryGetValue(path, out var baseline) || baseline.Deleted ||
                     baseline.Revision != file.Head || file.Remote.Have != baseline.Revision))
                     throw new IOException("This file needs its revision conflict resolved before submitting: " + path);
-                if (action != "delete" && new FileInfo(Resolve(path)).Length > 64L * 1024 * 1024 * 1024)
+                if (action != "delete" && new FileInfo(Resolve(path)).Length > Api.MaximumFileSize)
                     throw new IOException("File exceeds the 64 GiB limit: " + path);
                 var unchanged = action == "edit" && State.Files.TryGetValue(path, out var stored) && stored.Hash == file.Hash;
                 // Unchanged edits are dropped unless the caller or the workspace settings include
@@ -1243,7 +1242,7 @@ public sealed class LocalWorkspace : IDisposable
             if (item.Action != "add" && (!State.Files.TryGetValue(item.Path, out var baseline) || baseline.Deleted ||
                 baseline.Revision != actual.File.Head || actual.File.Remote?.Have != baseline.Revision))
                 throw new IOException("Sync or resolve before reconciling: " + item.Path);
-            if (item.Action != "delete" && new FileInfo(Resolve(item.Path)).Length > 64L * 1024 * 1024 * 1024)
+            if (item.Action != "delete" && new FileInfo(Resolve(item.Path)).Length > Api.MaximumFileSize)
                 throw new IOException("File exceeds the 64 GiB limit: " + item.Path);
         }
         var locks = await api.WorkspaceLocks(State.Workspace);

@@ -5,9 +5,9 @@ namespace Mirara.Core;
 /// </summary>
 public record StorageUsage(ulong TotalBytes, ulong UsedBytes, ulong FreeBytes, ulong AvailableBytes)
 {
-    public double UsedPercent => TotalBytes != 0 ? 100.0 * UsedBytes / (double)TotalBytes : 0;
+    public double UsedPercent => TotalBytes != 0 ? 100.0 * UsedBytes / TotalBytes : 0;
     public double UnavailablePercent
         => TotalBytes != 0
-        ? 100.0 * (TotalBytes - AvailableBytes) / (double)TotalBytes
+        ? 100.0 * (TotalBytes - AvailableBytes) / TotalBytes
         : 0;
 }
