@@ -15,34 +15,34 @@ internal class Program
         await using var session = new BridgeSession();
         while (true)
         {
-            var Line = await Console.In.ReadLineAsync();
+            var line = await Console.In.ReadLineAsync();
             // End of input ends the loop and disposes the session.
-            if (Line == null)
+            if (line == null)
             {
                 break;
             }
 
-            object Response;
+            object response;
             try
             {
-                if (Line.Length > 4194304)
+                if (line.Length > 4194304)
                 {
                     throw new IOException("Request is too large.");
                 }
 
-                var Request = JsonSerializer.Deserialize<BridgeRequest>(Line, BridgeSession.Json) ??
+                var request = JsonSerializer.Deserialize<BridgeRequest>(line, BridgeSession.Json) ??
                               throw new IOException("Missing request.");
-                var Result = await session.Execute(Request);
-                Response = new { ok = true, result = Result };
+                var result = await session.Execute(request);
+                response = new { ok = true, result };
             }
             catch (Exception ex)
             {
                 // Every failure still yields exactly one reply line; parse errors get a fixed
                 // message.
-                Response = new { ok = false, error = ex is JsonException ? "Invalid request." : ex.Message };
+                response = new { ok = false, error = ex is JsonException ? "Invalid request." : ex.Message };
             }
 
-            await Console.Out.WriteLineAsync(JsonSerializer.Serialize(Response, BridgeSession.Json));
+            await Console.Out.WriteLineAsync(JsonSerializer.Serialize(response, BridgeSession.Json));
             await Console.Out.FlushAsync();
         }
     }

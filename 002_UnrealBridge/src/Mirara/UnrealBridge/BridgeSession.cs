@@ -229,9 +229,7 @@ public sealed class BridgeSession : IAsyncDisposable
         foreach (var f in selected)
         {
             if (f.Head > 0 && f.Pending == "" && f.Checkout is not "Checked out by you") throw new IOException($"Check out this file before submitting: {f.Path}");
-            // 64L * 1024 * 1024 * 1024 = 68,719,476,736 bytes. The L suffix keeps the product in
-            // long arithmetic, because int would overflow.
-            if (f.Exists && new FileInfo(local.Resolve(f.Path)).Length > 64L * 1024 * 1024 * 1024) throw new IOException($"File exceeds the 64 GiB transfer limit: {f.Path}");
+            if (f.Exists && new FileInfo(local.Resolve(f.Path)).Length > Api.MaximumFileSize) throw new IOException($"File exceeds the 64 GiB transfer limit: {f.Path}");
             if (f.Checkout.StartsWith("Locked by ", StringComparison.Ordinal)) throw new IOException($"{f.Path}: {f.Checkout}");
         }
         change ??= await api.Post<Changelist>("v1/changelists", new { Workspace = local.State.Workspace, Description = changeTag });
@@ -270,7 +268,7 @@ public sealed class BridgeSession : IAsyncDisposable
             // A stored hash can validate itself. Until it has done so, opening
             // or saving a file must not look identical to a published change.
             bool storedMatch = local.State.Files.TryGetValue(f.Path, out var baseline) && !baseline.Deleted && baseline.Revision == f.Head && f.Remote?.Have == baseline.Revision;
-            bool changed = storedMatch, checkedOut = f.Checkout == "Checked out by you", available = f.Checkout is "" || checkedOut;
+            bool checkedOut = f.Checkout == "Checked out by you", available = f.Checkout is "" || checkedOut;
             Revision[] revisions = history && f.Head > 0 ? await api.WorkspaceHistory(local.State.Workspace, f.Path) : [];
             // The snapshot's Submit and Checkout flags both depend on the stored-hash match above.
             entries.Add(new {
@@ -279,10 +277,10 @@ public sealed class BridgeSession : IAsyncDisposable
                 LockOwner = f.Checkout is { } o && o.StartsWith("Locked by ", StringComparison.Ordinal) ? o[10..] : "",
                 Dirty = state == "Modified", Synced = f.Have == f.Head, FileRevertable = f.Head > f.Have && state is "Modified" or "Missing locally" or "Unverified local file",
                 Revert = CommandAvailability.DisabledReason(WorkspaceCommand.Revert, context) is null,
-                Submit = writer && available && (f.Head == 0 || f.Remote?.Deleted == true || changed) && (f.Pending != "" || checkedOut && (settings.SubmitUnchanged || state != "Up to date")),
+                Submit = writer && available && (f.Head == 0 || f.Remote?.Deleted == true || storedMatch) && (f.Pending != "" || checkedOut && (settings.SubmitUnchanged || state != "Up to date")),
                 Add = writer && f.Exists && f.Pending == "" && (f.Head == 0 || f.Remote?.Deleted == true),
                 Delete = CommandAvailability.DisabledReason(WorkspaceCommand.Delete, context) is null,
-                Checkout = writer && available && changed && f.Pending == "" && f.Remote?.Deleted == false && f.Remote?.Action != "delete",
+                Checkout = writer && available && storedMatch && f.Pending == "" && f.Remote?.Deleted == false && f.Remote?.Action != "delete",
                 Lock = writer && available && f.Remote?.Action != "delete" && (checkedOut || f.Remote?.Action == "add" || f.Head == 0 || f.Remote?.Deleted == true),
                 Revisions = revisions });
         }
