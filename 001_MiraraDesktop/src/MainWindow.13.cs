@@ -133,7 +133,7 @@ public sealed partial class MainWindow : Window
     private async Task ReviewRevertFiles(string[] paths, bool remove, LocalFile? metadataFile = null, Changelist? change = null)
     {
         RequireWriter();
-        var state = new fn { workspace = Local(), connection = api!, paths = paths, change = change };
+        var state = new RevertReview { workspace = Local(), connection = api!, paths = paths, change = change };
         var preview = await state.LoadPreview();
         if (preview.Length == 0) { status.Text = "Nothing to revert."; return; }
         state.choices = [.. preview.Select(f => new SubmitChoice(new SubmitFile(f.Path, f.Action, f.Baseline?.Revision ?? 0, f.Hash ?? "", f.Unchanged, f.Problem), f.Problem is null))];
@@ -170,7 +170,7 @@ public sealed partial class MainWindow : Window
     private async Task Reconcile()
     {
         RequireWriter();
-        var state = new fl { biv = this, workspace = Local(), name = WorkspaceName, change = Change() };
+        var state = new ReconcileReview { owner = this, workspace = Local(), name = WorkspaceName, change = Change() };
         var items = await state.Scan();
         if (items.Count == 0) { status.Text = "No additional local changes to reconcile."; return; }
         state.choices = [.. items.Select(item => new ReconcileChoice(item))];

@@ -336,7 +336,7 @@ public sealed partial class MainWindow : Window
         }
         // The editor keeps the draft apart from the saved image and sends the version it read, so
         // a concurrent change is reported and can be saved again.
-        ft editor = new() { preview = preview, choose = choose, name = name, save = save, remove = clear, reload = reload, message = status, source = source, panel = outer, bki = this, current = current };
+        BrandingEditor editor = new() { preview = preview, choose = choose, name = name, save = save, remove = clear, reload = reload, message = status, source = source, panel = outer, owner = this, current = current };
         choose.Click += editor.Choose;
         save.Click += editor.Save;
         clear.Click += editor.Remove;
@@ -351,7 +351,7 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(Heading("Session policy", 16));
         TextBlock status = new() { Foreground = Theme.Muted, Text = "Desktop sign-in remains subject to the authentication mode, session policy and any emergency local administrator access configured by the server." };
         panel.Children.Add(status);
-        fv policy = new() { source = source, current = await source.GetSessionPolicy(), message = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) } };
+        SessionPolicyEditor policy = new() { source = source, current = await source.GetSessionPolicy(), message = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) } };
         policy.saved = new CheckBox { Content = "Allow saved sign-ins for new, recent and favorite connections", IsChecked = policy.current.AllowSavedSignIn, Margin = new Thickness(0, 6, 0, 8), ToolTip = "Windows protects the session ticket. Passwords are never saved." };
         policy.expires = new CheckBox { Content = "Expire sign-ins automatically", IsChecked = policy.current.LifetimeHours > 0, Margin = new Thickness(0, 6, 0, 8) };
         // A lifetime of 0 means no expiry; the box then starts at 24, a value that passes validation.

@@ -14,7 +14,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private sealed class DescriptionEdit
     {
-    public MainWindow bmv = null!; public Button save = null!; public HistoryEntry? first; public string change = ""; public TextBox description = null!; public Window window = null!;
+    public MainWindow owner = null!; public Button save = null!; public HistoryEntry? first; public string change = ""; public TextBox description = null!; public Window window = null!;
     public async void Save()
     {
         // The button stays disabled until the request ends, so one click sends one PATCH. The
@@ -22,11 +22,11 @@ public sealed partial class MainWindow : Window
         save.IsEnabled = false;
         try
         {
-            bmv.LogCommand("change edit-description", new[] { first?.ChangeLabel ?? change });
-            await bmv.api.Command(HttpMethod.Patch, $"v1/changelists/{Uri.EscapeDataString(change)}/description",
+            owner.LogCommand("change edit-description", new[] { first?.ChangeLabel ?? change });
+            await owner.api.Command(HttpMethod.Patch, $"v1/changelists/{Uri.EscapeDataString(change)}/description",
                 new { from = first?.Message, to = description.Text });
             window.Close();
-            bmv.RefreshFollowingHistory();
+            owner.RefreshFollowingHistory();
         }
         catch (Exception exception)
         {

@@ -16,9 +16,9 @@ namespace Mirara.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class hh
+    private sealed partial class WorkspaceDirectory
     {
-        public MainWindow bpz = null!;
+        public MainWindow owner = null!;
         public WrapPanel filters = null!;
         public Button edit = null!, change = null!, delete = null!, archive = null!, reload = null!;
         internal void CommonFilter(string label, ComboBox box)
@@ -33,42 +33,42 @@ public sealed partial class MainWindow : Window
 
         internal void RefreshClicked(object sender, RoutedEventArgs e)
         {
-            bpz.RefreshWorkspacePanel();
+            owner.RefreshWorkspacePanel();
         }
 
         internal void ScopeFilterChanged(object sender, SelectionChangedEventArgs e)
         {
             // Resetting the name filter raises FilterChanged; the flag keeps that from refreshing,
             // so the panel refreshes once after the scope change.
-            if (bpz.rebuildingWorkspaceFilters) return;
-            bpz.rebuildingWorkspaceFilters = true;
-            bpz.workspaceNameFilter.SelectedIndex = 0;
-            bpz.rebuildingWorkspaceFilters = false;
-            bpz.RefreshWorkspacePanel();
+            if (owner.rebuildingWorkspaceFilters) return;
+            owner.rebuildingWorkspaceFilters = true;
+            owner.workspaceNameFilter.SelectedIndex = 0;
+            owner.rebuildingWorkspaceFilters = false;
+            owner.RefreshWorkspacePanel();
         }
 
         internal void FilterChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (!bpz.rebuildingWorkspaceFilters) bpz.RefreshWorkspacePanel();
+            if (!owner.rebuildingWorkspaceFilters) owner.RefreshWorkspacePanel();
         }
 
         internal void UpdateButtons()
         {
-            var workspace = bpz.workspacePanel.SelectedItem as Workspace;
+            var workspace = owner.workspacePanel.SelectedItem as Workspace;
             // An empty Owner counts as the current user's. An empty Host below counts as this
             // machine.
-            var mine = workspace is not null && (workspace.Owner == "" || workspace.Owner == bpz.api?.Username);
+            var mine = workspace is not null && (workspace.Owner == "" || workspace.Owner == owner.api?.Username);
             var local = workspace is not null && (workspace.Host == "" || workspace.Host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase));
             // A non-null CanEdit from the server decides alone. Only when it is null does admin,
             // or owning a workspace on this machine, allow editing.
-            var editable = workspace is not null && !workspace.Archived && (workspace.CanEdit ?? bpz.catalog?.User.Admin == true || (mine && local));
+            var editable = workspace is not null && !workspace.Archived && (workspace.CanEdit ?? owner.catalog?.User.Admin == true || (mine && local));
             edit.IsEnabled = delete.IsEnabled = editable;
             // Switching needs an own, local, non-archived workspace other than the current one,
             // whatever CanEdit says.
-            change.IsEnabled = workspace is not null && !workspace.Archived && mine && local && workspace.Name != bpz.WorkspaceName;
-            archive.Visibility = reload.Visibility = bpz.catalog?.User.Admin == true ? Visibility.Visible : Visibility.Collapsed;
-            archive.IsEnabled = bpz.catalog?.User.Admin == true && workspace is not null && !workspace.Archived;
-            reload.IsEnabled = bpz.catalog?.User.Admin == true && workspace is not null && workspace.Archived;
+            change.IsEnabled = workspace is not null && !workspace.Archived && mine && local && workspace.Name != owner.WorkspaceName;
+            archive.Visibility = reload.Visibility = owner.catalog?.User.Admin == true ? Visibility.Visible : Visibility.Collapsed;
+            archive.IsEnabled = owner.catalog?.User.Admin == true && workspace is not null && !workspace.Archived;
+            reload.IsEnabled = owner.catalog?.User.Admin == true && workspace is not null && workspace.Archived;
         }
 
         internal void WorkspaceSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -78,28 +78,28 @@ public sealed partial class MainWindow : Window
 
         internal async Task SwitchToSelectedWorkspace()
         {
-            if (bpz.workspacePanel.SelectedItem is Workspace selected) await bpz.SwitchWorkspace(selected.Name);
+            if (owner.workspacePanel.SelectedItem is Workspace selected) await owner.SwitchWorkspace(selected.Name);
         }
 
         internal async void EditNamed(string name)
         {
-            if (edit.IsEnabled) await bpz.Run(() => bpz.WorkspaceSettings(name));
+            if (edit.IsEnabled) await owner.Run(() => owner.WorkspaceSettings(name));
         }
 
         internal async void SwitchNamed(string name)
         {
-            if (change.IsEnabled) await bpz.Run(() => bpz.SwitchWorkspace(name));
+            if (change.IsEnabled) await owner.Run(() => owner.SwitchWorkspace(name));
         }
 
         internal bool IsIdle()
         {
-            return !bpz.busy;
+            return !owner.busy;
         }
 
         internal void SelectRowUnderMouse(object sender, MouseButtonEventArgs e)
         {
             // Selects the row under the pointer, so later actions use the row that was clicked.
-            if (ItemsControl.ContainerFromElement(bpz.workspacePanel, e.OriginalSource as DependencyObject) is DataGridRow row) bpz.workspacePanel.SelectedItem = row.Item;
+            if (ItemsControl.ContainerFromElement(owner.workspacePanel, e.OriginalSource as DependencyObject) is DataGridRow row) owner.workspacePanel.SelectedItem = row.Item;
         }
     }
 
@@ -241,7 +241,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class ht
+    private sealed partial class WorkspaceListDialog
     {
         public DataGrid grid;
 

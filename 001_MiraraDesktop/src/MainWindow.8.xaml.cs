@@ -25,7 +25,7 @@ namespace Mirara.Desktop;
 
 public sealed partial class MainWindow
 {
-        private sealed class ft
+        private sealed class BrandingEditor
         {
             public Image preview = null!;
           public bool dirty;
@@ -42,7 +42,7 @@ public sealed partial class MainWindow
           public TextBlock message = null!;
           public Api source = null!;
           public StackPanel panel = null!;
-          public MainWindow bki = null!;
+          public MainWindow owner = null!;
 
           public void SetBrandingControls()
           {
@@ -92,12 +92,12 @@ public sealed partial class MainWindow
                     Filter = "Image files|*.png;*.jpg;*.jpeg;*.svg",
                     CheckFileExists = true
                };
-               if (picker.ShowDialog(Window.GetWindow(this.panel) ?? this.bki) != true) return;
+               if (picker.ShowDialog(Window.GetWindow(this.panel) ?? this.owner) != true) return;
                await this.BrandingMutation(async () =>
                {
                     // Workspace folders are readable by every repository member, so an image
                     // inside the open workspace, or the workspace root itself, is refused.
-                    if (this.bki.local is { } workspace && (Path.GetFullPath(picker.FileName) + Path.DirectorySeparatorChar).StartsWith(workspace.Root, StringComparison.OrdinalIgnoreCase))
+                    if (this.owner.local is { } workspace && (Path.GetFullPath(picker.FileName) + Path.DirectorySeparatorChar).StartsWith(workspace.Root, StringComparison.OrdinalIgnoreCase))
                          throw new IOException("Repository workspace locations are 'public' and readable by all repository members. Choose an image outside that workspace.");
                     using FileStream stream = new(picker.FileName, FileMode.Open, FileAccess.Read, FileShare.Read);
                     // Checked before allocating, which also keeps the int cast below from
@@ -121,7 +121,7 @@ public sealed partial class MainWindow
                     {
                          throw new IOException("Image must be at most 4096 pixels per side and 4 megapixels.");
                     }
-                    if (MessageBox.Show(Window.GetWindow(this.panel) ?? this.bki, "Use this image for the server icon, login screen, splash screen and welcome page?" + Environment.NewLine + "Repository workspaces are public; do not choose a sensitive file." + Environment.NewLine + picker.FileName, this.bki.Title, MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
+                    if (MessageBox.Show(Window.GetWindow(this.panel) ?? this.owner, "Use this image for the server icon, login screen, splash screen and welcome page?" + Environment.NewLine + "Repository workspaces are public; do not choose a sensitive file." + Environment.NewLine + picker.FileName, this.owner.Title, MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
                          return;
                     // Set only after every check passes, so a rejected file keeps the previous
                     // draft.
@@ -144,7 +144,7 @@ public sealed partial class MainWindow
                     this.dirty = false;
                     this.draft = null;
                     // The main window is updated only when this editor uses its active connection.
-                    if (this.bki.api == this.source) this.bki.ApplyServerBranding(this.current);
+                    if (this.owner.api == this.source) this.owner.ApplyServerBranding(this.current);
                     this.message.Text = this.current.Png is { Length: > 0 } ? "Server image saved. Other connections receive it when they refresh the connection or reconnect." : "Custom server image removed.";
                });
           }
@@ -173,7 +173,7 @@ public sealed partial class MainWindow
           });
         }
 
-        private sealed class fv
+        private sealed class SessionPolicyEditor
         {
             public TextBox hours = null!;
 
@@ -268,9 +268,9 @@ public sealed partial class MainWindow
             catch (Exception exception) when (exception is ApiException or HttpRequestException or IOException) { AddLog(LogLevel.Error, exception.Message); }
             finally { panel.IsEnabled = button.IsEnabled = true; }
         }
-        private sealed partial class fw
+        private sealed partial class SpecificationsBrowser
         {
-                public MainWindow bla = null!;
+                public MainWindow owner = null!;
                 public Api connection = null!;
                 public DockPanel panel = null!;
                 public TextBox document = null!;
@@ -279,7 +279,7 @@ public sealed partial class MainWindow
                 public Dictionary<string, string> documents = null!;
                 public Button refresh = null!;
 
-          public async void RefreshHistory(object sender, RoutedEventArgs e) => await this.bla.WithBusy(this.panel, this.refresh, async () =>
+          public async void RefreshHistory(object sender, RoutedEventArgs e) => await this.owner.WithBusy(this.panel, this.refresh, async () =>
           {
                var loaded = await this.connection.Post<LoadedHistoryView?>("v1/history/load", new { });
                if (loaded is null)
@@ -318,7 +318,7 @@ public sealed partial class MainWindow
                if (this.document.Text != "") Clipboard.SetText(this.document.Text);
           }
         }
-    private sealed class fn
+    private sealed class RevertReview
     {
         public LocalWorkspace workspace = null!;
         public Api connection = null!;
@@ -352,13 +352,13 @@ public sealed partial class MainWindow
         public Task<RevertResult[]> Revert() => this.workspace.ApplyRevert(this.connection, this.files, this.only, this.removeAdded, this.deleteLocal);
     }
 
-    private sealed partial class fl
+    private sealed partial class ReconcileReview
     {
-  public LocalWorkspace workspace = null!; public MainWindow biv = null!; public string name = ""; public ReconcileChoice[] choices = null!;
+  public LocalWorkspace workspace = null!; public MainWindow owner = null!; public string name = ""; public ReconcileChoice[] choices = null!;
   public TextBlock count = null!; public Button apply = null!; public Window dialog = null!; public Changelist change = null!; public ReconcileItem[] selected = null!;
 
   public async Task<List<ReconcileItem>> Scan()
-  {var local=workspace;return local.Reconcile(await biv.api!.Status(name));}
+  {return workspace.Reconcile(await owner.api!.Status(name));}
   public void IncludeAll(object sender,RoutedEventArgs e)
   {foreach(var choice in choices)choice.Include=true;}
   public void ExcludeAll(object sender,RoutedEventArgs e)
@@ -374,6 +374,6 @@ public sealed partial class MainWindow
         public void NumberChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e) => this.Selection();
         public void Accept(object sender, RoutedEventArgs e) => this.dialog.DialogResult = true;
 
-        public Task Apply() => this.workspace.ApplyReconcile(this.biv.api, this.change, this.selected);
+        public Task Apply() => this.workspace.ApplyReconcile(this.owner.api, this.change, this.selected);
     }
 }

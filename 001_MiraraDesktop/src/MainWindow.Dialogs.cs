@@ -34,7 +34,7 @@ public sealed partial class MainWindow {
     Window? w = DialogWindow("Submitted changelist · "+(e?.ChangeLabel ?? change),p,1100,600);
     // The button is re-enabled in finally, so a failed request leaves the dialog open for another
     // try. The dialog closes only when the request succeeds.
-    save.Click += (_,_) => new DescriptionEdit { bmv=this, save=save, first=e, change=change, description=description, window=w }.Save();
+    save.Click += (_,_) => new DescriptionEdit { owner=this, save=save, first=e, change=change, description=description, window=w }.Save();
     w.ShowDialog();
   }
 

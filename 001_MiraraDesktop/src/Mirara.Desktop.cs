@@ -29,7 +29,7 @@ public sealed partial class MainWindow : Window
     private FrameworkElement BuildWorkspaceDirectoryPanel()
     {
         var root = new DockPanel();
-        var directory = new hh { bpz = this };
+        var directory = new WorkspaceDirectory { owner = this };
         var edit = Action("Edit…", EditPanelWorkspace);
         var change = Action("Switch", directory.SwitchToSelectedWorkspace);
         var delete = Action("Delete…", DeleteDirectoryWorkspace);
