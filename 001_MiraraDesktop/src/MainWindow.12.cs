@@ -392,7 +392,7 @@ Streams and revision ancestry are available under Repository. Resolve supports c
     async Task EditIgnoreRules()
     {
         LocalWorkspace workspace = Local();
-        string path = workspace.Resolve("RMTSignore");
+        string path = workspace.Resolve(RemoteMetadataFile.Path);
         DockPanel panel = new() { Margin = new(18) };
         TextBlock note = new() { Text = "Ignore untracked build output. Tracked files always remain visible.\nOne glob per line: *, ?, **, directory/, !exception, and # comments.", TextWrapping = TextWrapping.Wrap, Margin = new(0, 0, 0, 15) };
         DockPanel.SetDock(note, Dock.Top); panel.Children.Add(note);

@@ -167,7 +167,7 @@ buttons.Children.Add(row("New workspace…",()=>{nextAction="new";window.DialogR
   // The filters combine. Search is a case-insensitive substring match over the row's name,
   // repository, folder and computer.
   var needle=search.Text.Trim();SetRows(grid,entries.Where(w=>(!ready.IsChecked!.Value||((dynamic)w).LocalAvailable)&&(!hideTests.IsChecked!.Value||((dynamic)w).HideByDefault==false)&&(needle==""||((string)((dynamic)w).Search)!.IndexOf(needle,StringComparison.OrdinalIgnoreCase)>=0)).ToArray(),w=>w.Name);
-  note.Text=(string)status.Text;
+  note.Text=status.Text;
  }
 
  // Rows are sorted by name, ignoring case. A row is "Ready here" only when a local folder is known

@@ -328,7 +328,7 @@ public sealed partial class MainWindow : Window
                     Timeout = System.TimeSpan.FromSeconds(30.0)
                 };
                 http.DefaultRequestHeaders.Add("Origin", "https://accounts.mirara.com");
-                System.Net.Http.HttpResponseMessage response = await http.PostAsJsonAsync("https://accounts.mirara.com/api/feedback", new {
+                System.Net.Http.HttpResponseMessage response = await http.PostAsJsonAsync(ProductUpdates.FeedbackEndpoint, new {
                     category = category.SelectedItem as string,
                     subject = subject.Text,
                     message = message.Text,

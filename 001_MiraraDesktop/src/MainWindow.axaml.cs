@@ -50,8 +50,8 @@ public sealed partial class MainWindow : Window {
 	void SetupShortcutsAndContext(){
 		foreach(var tree in new[]{serverTree,folderTree}){
 			// Each tree gets its own menu instance for the same single-parent reason.
-			var frame=(FrameworkElement)tree;var contextMenu=BuildFileContextMenu();frame.ContextMenu=contextMenu;
-			if(frame==folderTree){contextMenu.Items.Add(new Separator());contextMenu.Items.Add(MenuAction("Find / switch workspace…",BrowseWorkspaces));contextMenu.Items.Add(MenuAction("Edit current workspace…",EditWorkspaceSettings));}
+			var contextMenu=BuildFileContextMenu();tree.ContextMenu=contextMenu;
+			if(tree==folderTree){contextMenu.Items.Add(new Separator());contextMenu.Items.Add(MenuAction("Find / switch workspace…",BrowseWorkspaces));contextMenu.Items.Add(MenuAction("Edit current workspace…",EditWorkspaceSettings));}
 		}
 		SetupPendingContext();
 		PreviewKeyDown+=async(_,e)=>{
